@@ -8,7 +8,7 @@ namespace Dalvavel.InputAgent;
 /// </summary>
 public static class AgentEntry
 {
-    private const string SvcName = "DrateTor";
+    internal const string SvcName = "DrateTor";
 
     /// <summary>도우미/서비스 모드면 처리하고 true. 평소 앱 실행이면 false.</summary>
     public static bool TryRun(string[] argv, Func<byte[]>? grabScreen = null)

@@ -32,8 +32,11 @@ internal static class PcProbe
     {
         var roots = new List<string>();
         var parts = new List<string>();
-        string winRoot = Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows)) ?? @"C:\";
-        foreach (string root in new[] { Path.GetPathRoot(appDir) ?? "", winRoot })
+        // Under Mono the Windows folder is "", and GetPathRoot("") throws, so both roots are read in a try.
+        string winRoot = @"C:\", appRoot = "";
+        try { winRoot = Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows)) ?? @"C:\"; } catch { }
+        try { appRoot = Path.GetPathRoot(appDir) ?? ""; } catch { }
+        foreach (string root in new[] { appRoot, winRoot })
         {
             // When the app lives on the Windows drive, both roots are the same, so the second copy
             // is skipped.

@@ -300,9 +300,9 @@ namespace Dalvavel.UI
                                + (Program.StartedAfterUpdate ? "(업데이트 재시작)" : "");
                     }
                     string updater = "";
-                    if (model.Category == VendorCategory.Genie)
+                    if (model.Category == VendorCategory.GiniMappy)
                     {
-                        string ver = _updaterService.GetUpdaterFileVersion(VendorCategory.Genie);
+                        string ver = _updaterService.GetUpdaterFileVersion(VendorCategory.GiniMappy);
                         updater = " · 지니판 " + (ver.Length > 0 ? ver : "모름");
                     }
                     await new BranchEventService().LogAsync("install", account.Id, model.ModelName,

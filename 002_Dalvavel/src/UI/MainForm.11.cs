@@ -193,7 +193,7 @@ public partial class MainForm : Form, IMessageFilter
     /// <summary>분류키를 대리점 이름(envconfig.Vendors 의 Name)으로.</summary>
     private static string VendorAccountName(Dalvavel.Core.Models.VendorCategory c) => c switch
     {
-        Dalvavel.Core.Models.VendorCategory.Genie => "지니",
+        Dalvavel.Core.Models.VendorCategory.GiniMappy => "지니",
         Dalvavel.Core.Models.VendorCategory.Inavi => "아이나비",
         Dalvavel.Core.Models.VendorCategory.Atlan => "아틀란",
         Dalvavel.Core.Models.VendorCategory.FineDrive => "파인드라이브",

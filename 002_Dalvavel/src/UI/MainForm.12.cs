@@ -31,7 +31,7 @@ public partial class MainForm : Form, IMessageFilter
 
             FileSystemWatcher? fsw = null;
             // 지니는 파일 감시를 걸지 않는다 — 감시 핸들이 카드에 남으면 차량이 카드를 포맷하지 못한다.
-            var giniSession = model.Category == VendorCategory.Gini || (model.Company ?? "").Trim().ToLowerInvariant().StartsWith("gini");
+            var giniSession = model.Category == VendorCategory.GiniMappy || (model.Company ?? "").Trim().ToLowerInvariant().StartsWith("gini");
             if (giniSession) { AppendLog("[복사 감시] 지니는 파일 감시를 걸지 않습니다 - 카드 포맷을 막지 않기 위해서입니다."); }
             try
             {
@@ -290,7 +290,7 @@ public partial class MainForm : Form, IMessageFilter
             {
                 _ = Task.Run(() => UpdateAumTimestampAsync(histDrive, histDirect, histPending));
             }
-            if (stillCurrent && category == VendorCategory.Gini)
+            if (stillCurrent && category == VendorCategory.GiniMappy)
             {
                 try
                 {

@@ -303,7 +303,7 @@ namespace Dalvavel.UI
                 {
                     VendorCategory.GiniMappy => "지니",
                     VendorCategory.AtlanFine => "아틀란",
-                    VendorCategory.FinDrive => "파인드라이브",
+                    VendorCategory.FineDrive => "파인드라이브",
                     VendorCategory.Inavi => "아이나비",
                     VendorCategory.HyundaiSdProtect => "현대 순정",
                     VendorCategory.KiaSdProtect => "기아 순정",

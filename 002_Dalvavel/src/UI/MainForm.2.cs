@@ -523,7 +523,7 @@ namespace Dalvavel.UI
                 {
                     if (SlowMediaGuard.IsSuspect(char.ToUpperInvariant(di.Name[0]))) continue;
                     if (di.DriveType != DriveType.Removable || !di.IsReady
-                        || DriveService.GetBacking(di.Name, out _) == DriveBacking.PhysicalDrive) continue;
+                        || DriveService.GetBacking(di.Name, out _) == DriveBacking.Physical) continue;
                     List<string> top = MemoryCardAnalyzer.ListCardTopEntries(di.Name);
                     if (top.Count == 0) continue;
                     if (MemoryCardAnalyzer.LooksLikeBlackboxCard(top))
@@ -546,7 +546,7 @@ namespace Dalvavel.UI
                 {
                     if (SlowMediaGuard.IsSuspect(char.ToUpperInvariant(di.Name[0]))) continue;
                     if (di.DriveType != DriveType.Removable || !di.IsReady
-                        || DriveService.GetBacking(di.Name, out _) == DriveBacking.PhysicalDrive) continue;
+                        || DriveService.GetBacking(di.Name, out _) == DriveBacking.Physical) continue;
                     List<string> top = MemoryCardAnalyzer.ListCardTopEntries(di.Name);
                     if (top.Count == 0) continue;
                     char l = char.ToUpperInvariant(di.Name[0]);

@@ -348,7 +348,7 @@ namespace Dalvavel.UI
         // 완료 화면으로 끝을 확인하는 제조사: 지니·아틀란·파인드라이브
         private static bool VendorHasDoneScreen(Dalvavel.Core.Models.VendorCategory c)
         {
-            return c == Dalvavel.Core.Models.VendorCategory.Genie
+            return c == Dalvavel.Core.Models.VendorCategory.GiniMappy
                 || c == Dalvavel.Core.Models.VendorCategory.Atlan
                 || c == Dalvavel.Core.Models.VendorCategory.FineDrive;
         }
@@ -369,7 +369,7 @@ namespace Dalvavel.UI
                 {
                     switch (_upgradeVoiceCategory)
                     {
-                        case Dalvavel.Core.Models.VendorCategory.Genie: target = "지니"; break;
+                        case Dalvavel.Core.Models.VendorCategory.GiniMappy: target = "지니"; break;
                         case Dalvavel.Core.Models.VendorCategory.Atlan: target = "아틀란"; break;
                         case Dalvavel.Core.Models.VendorCategory.FineDrive: target = "파인드라이브"; break;
                         case Dalvavel.Core.Models.VendorCategory.Inavi: target = "아이나비"; break;

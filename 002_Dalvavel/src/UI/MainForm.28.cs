@@ -28,7 +28,7 @@ namespace Dalvavel.UI
         /// </summary>
         private void StartVendorDlSampler(VendorCategory category, string model)
         {
-            var vendor = category switch { VendorCategory.Volkswagen or VendorCategory.VWZipUpdate or VendorCategory.VWZipAny or VendorCategory.VWZipInBase => "순정", VendorCategory.Genie => "지니", VendorCategory.Inavi => "아이나비", VendorCategory.Atlan => "아틀란", VendorCategory.Findrive => "파인", _ => category.ToString() };
+            var vendor = category switch { VendorCategory.Volkswagen or VendorCategory.VWZipUpdate or VendorCategory.VWZipAny or VendorCategory.VWZipInBase => "순정", VendorCategory.GiniMappy => "지니", VendorCategory.Inavi => "아이나비", VendorCategory.Atlan => "아틀란", VendorCategory.FineDrive => "파인", _ => category.ToString() };
             int gen = System.Threading.Interlocked.Increment(ref _dlSamplerGen);
             _ = Task.Run(async () =>
             {

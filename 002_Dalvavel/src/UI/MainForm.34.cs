@@ -306,12 +306,12 @@ namespace Dalvavel.UI
 
                 PreWriteCardHistory(text, matchedModel, "");
                 // With no drive found, "C" is passed as the drive.
-                bool ok = _updaterService.LaunchUpdaterProcess(VendorCategory.Gini, (text.Length > 0) ? text : "C", out string message, "지니", "", "gini", "", "", "");
+                bool ok = _updaterService.LaunchUpdaterProcess(VendorCategory.GiniMappy, (text.Length > 0) ? text : "C", out string message, "지니", "", "gini", "", "", "");
                 AppendLog("[순정형지니] " + message);
                 if (!ok)
                 {
                     // The retry callback reruns this whole method with the same arguments.
-                    await HandleLaunchFailureAsync(VendorCategory.Gini, "지니 (UpdateCenter)", () => RunGiniSerialOnlyAsync(fixedModelCell, label, company));
+                    await HandleLaunchFailureAsync(VendorCategory.GiniMappy, "지니 (UpdateCenter)", () => RunGiniSerialOnlyAsync(fixedModelCell, label, company));
                     return;
                 }
 
@@ -321,7 +321,7 @@ namespace Dalvavel.UI
                 {
                     ModelName = label
                 }, success: false);
-                BeginUpdaterSession(VendorCategory.Gini, text, matchedModel, false, null, "");
+                BeginUpdaterSession(VendorCategory.GiniMappy, text, matchedModel, false, null, "");
                 _ = Task.Run(() => WatchGiniUpdaterAsync(fixedModelCell, label, company));
             }
             catch (Exception ex2)

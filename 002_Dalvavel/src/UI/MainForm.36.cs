@@ -306,7 +306,7 @@ namespace Dalvavel.UI
                 VendorCategory cat = _selectedModel.Category;
                 // An account of "0" counts as no account.
                 bool hasAccount = !string.IsNullOrWhiteSpace(_selectedModel.RegId) && _selectedModel.RegId.Trim() != "0";
-                if (cat == VendorCategory.Gini && hasAccount && OsInfo.Win7OrBelow())
+                if (cat == VendorCategory.GiniMappy && hasAccount && OsInfo.Win7OrBelow())
                 {
                     string osName = OsInfo.Name();
                     string osLine = "지금 이 PC: " + osName;
@@ -411,7 +411,7 @@ namespace Dalvavel.UI
                     // For these company keys the login pair is emptied even after it was loaded
                     // above, so the updater starts with no account. In the branch below, the
                     // account stored by UpdateCenter is also cleared.
-                    bool pureGini = _selectedModel.Category == VendorCategory.Gini
+                    bool pureGini = _selectedModel.Category == VendorCategory.GiniMappy
                                     && (companyKey == "gini2" || companyKey == "gini3" || companyKey == "gini4" || companyKey == "gini5" || companyKey == "gini2024");
                     if (pureGini)
                     {
@@ -423,7 +423,7 @@ namespace Dalvavel.UI
                     // the card already holds Gini map data. Such a card gets only the account and
                     // the target drive written. The download-path step and the automatic clicking
                     // at the third step are both skipped.
-                    bool reinstallCard = auto && !pureGini && _selectedModel.Category == VendorCategory.Gini
+                    bool reinstallCard = auto && !pureGini && _selectedModel.Category == VendorCategory.GiniMappy
                                          && ExternalUpdaterService.GiniCardHasMapData(drive.DriveLetter);
                     if (reinstallCard)
                     {
@@ -434,7 +434,7 @@ namespace Dalvavel.UI
                         AppendLog(loginId.Length > 0
                             ? "[2단계] 재설치 카드 - 계정과 대상 드라이브만 넣습니다 (설치 관련 값 제외)."
                             : "[2단계] 재설치 카드 - 계정 없는 갈래라 대상 드라이브만 넣습니다 (설치 관련 값 제외).");
-                        string giniPath = new AppSettingsService().Load().GetEffectiveDownloadPath(VendorCategory.Gini);
+                        string giniPath = new AppSettingsService().Load().GetEffectiveDownloadPath(VendorCategory.GiniMappy);
                         string folderNote = _registrySyncService.FixGiniWorkFolderOnly(giniPath);
                         if (folderNote.Length > 0)
                         {
@@ -465,7 +465,7 @@ namespace Dalvavel.UI
 
                     // This is wider than the Gini category. Company keys starting with "gini",
                     // plus gna, gnx and mappy, also get the FAT32 offer and the version file.
-                    bool giniFamily = _selectedModel.Category == VendorCategory.Gini || companyKey.StartsWith("gini")
+                    bool giniFamily = _selectedModel.Category == VendorCategory.GiniMappy || companyKey.StartsWith("gini")
                                       || companyKey == "gna" || companyKey == "gnx" || companyKey == "mappy";
                     // If the FAT32 offer is declined, the start stops before launch. The search is
                     // kept because the reset flag is not yet set.
@@ -528,7 +528,7 @@ namespace Dalvavel.UI
                     {
                         AppendLog("[2단계] 순정 딥링크로 실행합니다 - 차종은 프로그램이 스스로 고릅니다.");
                     }
-                    if (_selectedModel.Category == VendorCategory.Gini)
+                    if (_selectedModel.Category == VendorCategory.GiniMappy)
                     {
                         CheckGiniCardFit(drive.DriveLetter, _selectedModel);
                     }
@@ -618,7 +618,7 @@ namespace Dalvavel.UI
                             return;
                         }
 
-                        if (startedModel.Category == VendorCategory.Gini)
+                        if (startedModel.Category == VendorCategory.GiniMappy)
                         {
                             string gAcc = (startedModel.RegId ?? "").Trim();
                             string gModel = startedModel.ModelName;
@@ -634,7 +634,7 @@ namespace Dalvavel.UI
 
                         // Exchange returns the old value, so only a call that finds 0 starts the
                         // Fine watcher. While the flag stays at 1, later starts skip it.
-                        if (startedModel.Category == VendorCategory.Fine && Interlocked.Exchange(ref _fineNoProductWatch, 1) == 0)
+                        if (startedModel.Category == VendorCategory.FineDrive && Interlocked.Exchange(ref _fineNoProductWatch, 1) == 0)
                         {
                             string fineWho = _loginAccount?.Id ?? "(로그인전)";
                             string fineAcc = (startedModel.RegId ?? "").Trim();
@@ -644,12 +644,12 @@ namespace Dalvavel.UI
                         // After two wrong-password windows, Fine is killed, given 1.5 s,
                         // relaunched once without a deep link, and automated again with a strike
                         // limit of 1.
-                        if (startedModel.Category == VendorCategory.Fine && _automationService.FineGaveUp)
+                        if (startedModel.Category == VendorCategory.FineDrive && _automationService.FineGaveUp)
                         {
                             AppendLog("[파인] '아이디 또는 패스워드가 잘못되었습니다' 2번 - 파인 프로그램을 다시 켜고 한 번 더 해 봅니다.");
                             try
                             {
-                                _updaterService.KillUpdater(VendorCategory.Fine);
+                                _updaterService.KillUpdater(VendorCategory.FineDrive);
                             }
                             catch
                             {
@@ -660,7 +660,7 @@ namespace Dalvavel.UI
                             AppendLog("[파인] 다시 켜기: " + relaunchResult);
                             if (relaunched)
                             {
-                                MonitorUpdaterExitAndRestoreAsync(VendorCategory.Fine, null);
+                                MonitorUpdaterExitAndRestoreAsync(VendorCategory.FineDrive, null);
                                 _automationService.FineStrikeLimit = 1;
                                 try
                                 {
@@ -694,7 +694,7 @@ namespace Dalvavel.UI
                                     Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, true);
                                 try
                                 {
-                                    _updaterService.KillUpdater(VendorCategory.Fine);
+                                    _updaterService.KillUpdater(VendorCategory.FineDrive);
                                 }
                                 catch
                                 {
@@ -744,12 +744,12 @@ namespace Dalvavel.UI
                             // Inavi message, the Fine retry count, or the Gini wrong-password
                             // text.
                             string said = !loggedIn && startedModel.Category == VendorCategory.Inavi ? _automationService.InaviLoginSaid : "";
-                            int fineRetries = startedModel.Category == VendorCategory.Fine ? _automationService.FineWrongPwRetries : 0;
+                            int fineRetries = startedModel.Category == VendorCategory.FineDrive ? _automationService.FineWrongPwRetries : 0;
                             if (fineRetries > 0)
                             {
                                 said = $"틀림창 뒤 재입력 {fineRetries}번";
                             }
-                            if (!loggedIn && startedModel.Category == VendorCategory.Gini && _automationService.GiniWrongPwSeen)
+                            if (!loggedIn && startedModel.Category == VendorCategory.GiniMappy && _automationService.GiniWrongPwSeen)
                             {
                                 said = "아이디 또는 비밀번호가 정확하지 않습니다(지니 틀림창)";
                                 AppendLog("[지니] 계정 '" + account + "' 에 '아이디 또는 비밀번호가 정확하지 않습니다' 창이 떴습니다 - 본사에 기록했습니다.");
@@ -765,14 +765,14 @@ namespace Dalvavel.UI
 
                         // When Gini refused the account, the shop is told and the Gini updater is
                         // killed so it does not stay on the refused login.
-                        if (startedModel.Category == VendorCategory.Gini && _automationService.GiniWrongPwSeen)
+                        if (startedModel.Category == VendorCategory.GiniMappy && _automationService.GiniWrongPwSeen)
                         {
                             Forms.UiStyle.ShowNotice(WindowState == FormWindowState.Minimized ? null : this, "⚠️", "지니 계정에 문제가 생겼습니다",
                                 "지니 쪽에서 이 모델의 계정을 받아 주지 않습니다\n(이 모델은 정지된 모델이거나 기타 다른 문제가 있습니다).\n\n본사에 자동으로 알렸습니다. 계정을 고친 뒤 다시 해 주시면 됩니다.\n급하시면 전화 주세요. (" + Forms.ContactInfo.Tel + ")",
                                 Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, true);
                             try
                             {
-                                _updaterService.KillUpdater(VendorCategory.Gini);
+                                _updaterService.KillUpdater(VendorCategory.GiniMappy);
                             }
                             catch
                             {

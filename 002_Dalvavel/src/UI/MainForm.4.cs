@@ -94,7 +94,7 @@ public partial class MainForm : Form, IMessageFilter
                     ApplyOemBrandByName(found, candidate);
                     var found2 = new List<NaviModelItem> { found };
                     // 같은 버전 파일을 쓰는 모델이 여럿이면 모두 올려 고르기 창을 띄운다.
-                    if (det.Category is VendorCategory.Atlan or VendorCategory.Fine)
+                    if (det.Category is VendorCategory.Atlan or VendorCategory.FineDrive)
                     {
                         // Siblings replace the single hit only when there are two or more. With
                         // one or none, the row found above stays.
@@ -124,7 +124,7 @@ public partial class MainForm : Form, IMessageFilter
             }
         }
         // 사진으로 기종이 잡혔으면 아틀란 표식 후보는 뺀다.
-        if (matches.Any(x => x.Det.Category == VendorCategory.Fine && x.Code.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)))
+        if (matches.Any(x => x.Det.Category == VendorCategory.FineDrive && x.Code.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)))
         {
             // Photo matches (codes ending in .jpg) outrank Atlan marker rows, so once one exists
             // every candidate whose code ends in "_INFO.txt" is dropped.
@@ -372,7 +372,7 @@ public partial class MainForm : Form, IMessageFilter
             // For TUIX cards the sequence is empty, so no OEM judgement runs.
             foreach (var d in tuixCard ? (IEnumerable<CardDetection>)Array.Empty<CardDetection>() : dets)
             {
-                if (d.Category == VendorCategory.Gini)
+                if (d.Category == VendorCategory.GiniMappy)
                 {
                     // Only the first version name of a Gini card is judged.
                     string candidate = d.MemoryVersions.Count > 0 ? d.MemoryVersions[0] : d.MemoryVersion;

@@ -288,13 +288,13 @@ namespace Dalvavel.UI
             {
                 case "oem:hdall":
                     AppendLog($"[메모리 기록] 순정 바로실행(현대자동차)으로 설치했던 카드입니다. 같은 버튼으로 진행합니다.");
-                    await LaunchOemBrandAsync(VendorCategory.HYUNDAI, "hdall", "현대자동차"); return true;
+                    await LaunchOemBrandAsync(VendorCategory.Hyundai, "hdall", "현대자동차"); return true;
                 case "oem:kiaall":
                     AppendLog($"[메모리 기록] 순정 바로실행(기아자동차)으로 설치했던 카드입니다. 같은 버튼으로 진행합니다.");
-                    await LaunchOemBrandAsync(VendorCategory.KIA, "kiaall", "기아자동차"); return true;
+                    await LaunchOemBrandAsync(VendorCategory.Kia, "kiaall", "기아자동차"); return true;
                 case "oem:genall":
                     AppendLog($"[메모리 기록] 순정 바로실행(제네시스)으로 설치했던 카드입니다. 같은 버튼으로 진행합니다.");
-                    await LaunchOemBrandAsync(VendorCategory.GENESIS, "genall", "제네시스"); return true;
+                    await LaunchOemBrandAsync(VendorCategory.Genesis, "genall", "제네시스"); return true;
                 case "commercial:hyundai":
                     AppendLog($"[메모리 기록] 현대 상용차로 설치했던 카드입니다. 같은 버튼으로 진행합니다.");
                     LaunchCommercialUpdater(false, visible: true); return true;
@@ -362,7 +362,7 @@ namespace Dalvavel.UI
                 BusyNoticeCard.Notice(this);
                 return;
             }
-            if (found.Category is VendorCategory.HYUNDAI or VendorCategory.KIA or VendorCategory.GENESIS or VendorCategory.COMMERCIAL)
+            if (found.Category is VendorCategory.Hyundai or VendorCategory.Kia or VendorCategory.Genesis or VendorCategory.Commercial)
             {
                 _ = StartOemUnlessUsbAsync(found, root, pickedByShop);
                 return;

@@ -133,6 +133,13 @@ namespace Dalvavel.Core.Models
         Atlan,
         FineDrive,
         Tmap,
-        Other
+        Other,
+        // 카드 기록과 화면이 쓰는 세부 갈래
+        HdAll3D, KiaAll3D, GenAll3D, Commercial,
+        HyundaiOem, KiaOem, Oem, OemHyundai, OemGenesis, OemKiaGenesis, Agidriver, AwmStandV6,
+        GenuineHyundai, GenuineKia, GenuineGenesis, GenuineMulti,
+        HyundaiSdProtect, HyundaiSdLocalRepair, KiaSdProtect, GenesisSdProtect,
+        Inavi3d, InaviLg, AtlanFine,
+        Volkswagen, VWZipUpdate, VWZipAny, VWZipInBase
     }
 }

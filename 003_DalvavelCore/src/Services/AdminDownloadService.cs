@@ -145,7 +145,7 @@ public class AdminDownloadService
         {
             cmd.Parameters.AddWithValue("@k", "%" + keyword.Trim() + "%");
         }
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             // 시도 행은 음수 Idx 로 두어 삭제 대상에서 빠지게 한다.
@@ -217,7 +217,7 @@ public class AdminDownloadService
             cmd.Parameters.AddWithValue("@k", "%" + keyword.Trim() + "%");
         }
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new DownRow(
@@ -264,7 +264,7 @@ public class AdminDownloadService
 
         using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        await using var tx = (SqlTransaction)await conn.BeginTransactionAsync();
+        using var tx = (SqlTransaction)await conn.BeginTransactionAsync();
         try
         {
             int done = 0;
@@ -276,7 +276,7 @@ public class AdminDownloadService
             {
                 var part = idxList.Skip(at).Take(chunk).ToList();
                 var ps = string.Join(",", part.Select((_, i) => "@p" + i));
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     "DELETE FROM branch_monitor_2012 WHERE idx IN (" + ps + ")" + ScopeAnd(), conn, tx);
                 cmd.CommandTimeout = 120;
                 BindScope(cmd);
@@ -345,7 +345,7 @@ public class AdminDownloadService
         {
             cmd.Parameters.AddWithValue("@k", "%" + keyword.Trim() + "%");
         }
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             list.Add(new CountRow(Str(r, "k"), Str(r, "s"), r.GetInt32(2), Str(r, "last")));
@@ -369,7 +369,7 @@ public class AdminDownloadService
         {
             cmd.Parameters.AddWithValue("@k", "%" + keyword.Trim() + "%");
         }
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         // With no row read, the totals are (0, 0).
         return await r.ReadAsync() ? (r.GetInt32(0), r.GetInt32(1)) : (0, 0);
     }

@@ -70,9 +70,9 @@ namespace Dalvavel.Core.Services
             var list = new List<Row>();
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     $@"SELECT TOP ({max}) n.idx, n.title, ISNULL(n.body,''), ISNULL(DATALENGTH(n.image),0),
                               ISNULL(n.img_name,''), ISNULL(n.link,''), ISNULL(n.target_ad,''),
                               n.start_at, n.end_at, n.once_per_day, n.once_only, ISNULL(n.created_by,''), n.created_at, n.canceled_at,
@@ -80,7 +80,7 @@ namespace Dalvavel.Core.Services
                          FROM broadcast_notice n WHERE 1=1{ScopeAnd("n.")}
                          ORDER BY n.idx DESC", conn);
                 BindScope(cmd);
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     list.Add(new Row(r.GetInt32(0), r.GetString(1), r.GetString(2), r.GetInt64(3),
                         r.GetString(4), r.GetString(5), r.GetString(6), r.GetDateTime(7), r.GetDateTime(8),
@@ -96,9 +96,9 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand("SELECT OBJECT_ID('broadcast_notice')", conn);
+                using var cmd = new SqlCommand("SELECT OBJECT_ID('broadcast_notice')", conn);
                 var id = await cmd.ExecuteScalarAsync();
                 // OBJECT_ID returns NULL for a missing table, which arrives as DBNull.
                 return !(id == null || id is DBNull);
@@ -114,9 +114,9 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand("SELECT image FROM broadcast_notice WHERE idx=@i" + ScopeAnd(), conn);
+                using var cmd = new SqlCommand("SELECT image FROM broadcast_notice WHERE idx=@i" + ScopeAnd(), conn);
                 BindScope(cmd);
                 cmd.Parameters.AddWithValue("@i", idx);
                 return await cmd.ExecuteScalarAsync() as byte[];
@@ -130,9 +130,9 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     @"INSERT INTO broadcast_notice(title, body, image, img_name, link, target_ad,
                                                    start_at, end_at, once_per_day, once_only, created_by)
                       OUTPUT INSERTED.idx VALUES(@t, @b, @img, @n, @l, @ad, @s, @e, @once, @onceOnly, @who)", conn);
@@ -177,9 +177,9 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(sql, conn);
+                using var cmd = new SqlCommand(sql, conn);
                 BindScope(cmd);
                 cmd.Parameters.AddWithValue("@i", idx);
                 return await cmd.ExecuteNonQueryAsync() > 0;
@@ -193,9 +193,9 @@ namespace Dalvavel.Core.Services
             var list = new List<(string, string, DateTime)>();
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     $@"SELECT TOP ({max}) r.branch_id, ISNULL(b.branch_name,''), r.at
                        FROM broadcast_read r LEFT JOIN branchplus2 b ON b.id = r.branch_id
                        WHERE r.notice_idx = @i AND EXISTS
@@ -203,7 +203,7 @@ namespace Dalvavel.Core.Services
                        ORDER BY r.at DESC", conn);
                 BindScope(cmd);
                 cmd.Parameters.AddWithValue("@i", idx);
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     list.Add((r.GetString(0), r.GetString(1), r.GetDateTime(2)));
             }
@@ -220,10 +220,10 @@ namespace Dalvavel.Core.Services
             var list = new List<Live>();
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
                 // urgent 컬럼이 없는 DB(구버전)면 '켤 때마다' 공지를 긴급으로 본다.
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     @"SELECT n.idx, n.title, ISNULL(n.body,''), CASE WHEN n.image IS NULL THEN 0 ELSE 1 END,
                              ISNULL(n.link,''), n.once_per_day,
                        CASE WHEN COL_LENGTH('broadcast_notice','urgent') IS NULL
@@ -239,7 +239,7 @@ namespace Dalvavel.Core.Services
                         SELECT 1 FROM broadcast_read r WHERE r.notice_idx = n.idx AND r.branch_id = @id))
                  ORDER BY n.idx", conn);
                 cmd.Parameters.AddWithValue("@id", branchId ?? "");
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     list.Add(new Live(r.GetInt32(0), r.GetString(1), r.GetString(2),
                         r.GetInt32(3) == 1, r.GetString(4), r.GetBoolean(5),
@@ -253,11 +253,11 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(_connectionString);
+                using var conn = new SqlConnection(_connectionString);
                 await conn.OpenAsync();
                 // Keeps one row per notice and branch, so the first read time is the one kept and
                 // later calls change nothing.
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     @"IF NOT EXISTS (SELECT 1 FROM broadcast_read WHERE notice_idx=@i AND branch_id=@b)
                       INSERT INTO broadcast_read(notice_idx, branch_id, app_ver) VALUES(@i, @b, @v)", conn);
                 cmd.Parameters.AddWithValue("@i", idx);

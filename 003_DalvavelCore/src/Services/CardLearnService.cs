@@ -55,12 +55,12 @@ public sealed class CardLearnService
         if (IsVolatileKey(key)) return;                // scr_* 화면캡처 파일은 학습하지 않음(모델 연결 금지)
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
             const string sql = @"
 INSERT INTO card_learn (at, branch_id, card_key, card_raw, model_name, app_ver)
 VALUES (SYSDATETIME(), @b, @k, @r, @m, @v)";
-            await using var cmd = new SqlCommand(sql, conn);
+            using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@b", Cut(branchId, 50));
             cmd.Parameters.AddWithValue("@k", Cut(key, 300));
             cmd.Parameters.AddWithValue("@r", Cut(cardRaw, 300));
@@ -83,10 +83,10 @@ VALUES (SYSDATETIME(), @b, @k, @r, @m, @v)";
         if (IsGenericKey(key)) return null;   // 공용(='_info.txt') 키는 조회 자체 차단(쉴드)
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
             const string sql = "SELECT TOP 1 model_name FROM card_map WHERE card_key = @k AND state = 'a'";
-            await using var cmd = new SqlCommand(sql, conn);
+            using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@k", key);
             // Both "no row" and a NULL model name come back as null.
             return await cmd.ExecuteScalarAsync() as string;
@@ -141,10 +141,10 @@ ORDER BY CASE WHEN card_key LIKE '%\_info.txt' ESCAPE '\' THEN 1 ELSE 0 END,
          branches DESC, cnt DESC, last_at DESC";
         // Unlike the other calls, errors here are not caught and reach the caller.
         var list = new List<Candidate>();
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand(sql, conn);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var cmd = new SqlCommand(sql, conn);
+        using var r = await cmd.ExecuteReaderAsync();
         // ISNULL in the query makes state, key_state and key_model non-null. Only the two state
         // columns are trimmed before use.
         while (await r.ReadAsync())
@@ -164,7 +164,7 @@ ORDER BY CASE WHEN card_key LIKE '%\_info.txt' ESCAPE '\' THEN 1 ELSE 0 END,
         if (state == 'a' && IsGenericKey(key))
             throw new InvalidOperationException("공용 파일(지도 조각)이라 도장을 찍을 수 없습니다 - 여러 모델 카드에 똑같이 들어 있는 파일입니다.");
         // The generic-key guard throws before any connection is opened.
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
         // A reject for one model must not remove another model's approval. If the key is approved
         // for a different model, the method returns without writing anything.
@@ -172,7 +172,7 @@ ORDER BY CASE WHEN card_key LIKE '%\_info.txt' ESCAPE '\' THEN 1 ELSE 0 END,
         {
             // 쉴드: 반려가 다른 모델의 승인 연결을 끊지 않게
             const string chk = "SELECT TOP 1 model_name FROM card_map WHERE card_key = @k AND state = 'a'";
-            await using (var c2 = new SqlCommand(chk, conn))
+            using (var c2 = new SqlCommand(chk, conn))
             {
                 c2.Parameters.AddWithValue("@k", key);
                 // The stored model name went through Cut, which trimmed it, so the incoming name
@@ -192,7 +192,7 @@ ON t.card_key = s.card_key
 WHEN MATCHED THEN UPDATE SET model_name=@m, state=@st, by_id=@by, at=SYSDATETIME(), note=@note
 WHEN NOT MATCHED THEN INSERT (card_key, model_name, state, by_id, at, note)
      VALUES (@k, @m, @st, @by, SYSDATETIME(), @note);";
-        await using var cmd = new SqlCommand(sql, conn);
+        using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@k", Cut(key, 300));
         cmd.Parameters.AddWithValue("@m", Cut(modelName, 300));
         cmd.Parameters.AddWithValue("@st", state.ToString());
@@ -205,13 +205,13 @@ WHEN NOT MATCHED THEN INSERT (card_key, model_name, state, by_id, at, note)
     // 끈 뒤에는 다시 승인돼야 연결됨
     public async Task<int> DisableAllAsync(string byId)
     {
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
         // Only rows in state 'a' change, and the return value is how many. The note suffix is
         // appended and then cut to 300 characters.
         const string sql = @"UPDATE card_map SET state='r', by_id=@by, at=SYSDATETIME(),
        note=LEFT(ISNULL(note,'') + N' [전부 끄기]', 300) WHERE state='a'";
-        await using var cmd = new SqlCommand(sql, conn);
+        using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@by", Cut(byId, 50));
         return await cmd.ExecuteNonQueryAsync();
     }
@@ -221,7 +221,7 @@ WHEN NOT MATCHED THEN INSERT (card_key, model_name, state, by_id, at, note)
     {
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
             // In SQL, any key that starts with scr_ followed by a digit is excluded, whatever the
             // digit count or extension.
@@ -229,7 +229,7 @@ WHEN NOT MATCHED THEN INSERT (card_key, model_name, state, by_id, at, note)
                        WHERE l.card_key NOT LIKE '%\_info.txt' ESCAPE '\'
                          AND l.card_key NOT LIKE 'scr[_][0-9]%'
                        GROUP BY l.card_key) p WHERE NOT EXISTS (SELECT 1 FROM card_map m WHERE m.card_key = p.card_key)";
-            await using var cmd = new SqlCommand(sql, conn);
+            using var cmd = new SqlCommand(sql, conn);
             return (int)(await cmd.ExecuteScalarAsync() ?? 0);
         }
         catch { return 0; }
@@ -240,9 +240,9 @@ WHEN NOT MATCHED THEN INSERT (card_key, model_name, state, by_id, at, note)
     {
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT COUNT(*) FROM card_map WHERE state='a'", conn);
+            using var cmd = new SqlCommand("SELECT COUNT(*) FROM card_map WHERE state='a'", conn);
             return (int)(await cmd.ExecuteScalarAsync() ?? 0);
         }
         catch { return 0; }

@@ -505,8 +505,8 @@ public partial class DriveFileInstallService
                     await Task.Delay(3000, ct);
                     continue;
                 }
-                await using (var src = await resp.Content.ReadAsStreamAsync(sct))
-                await using (var dst = new FileStream(destPath, FileMode.Append, FileAccess.Write,
+                using (var src = await resp.Content.ReadAsStreamAsync(sct))
+                using (var dst = new FileStream(destPath, FileMode.Append, FileAccess.Write,
                                  FileShare.Read | FileShare.Delete, 65536, true))
                 {
                     var buf = new byte[65536];
@@ -877,7 +877,7 @@ public partial class DriveFileInstallService
         var firstBad = "";
         var bypassed = true;
         var badNames = new List<string>();
-        var raw = GC.AllocateArray<byte>(1024 * 1024 + 4096, pinned: true);
+        var raw = new byte[1024 * 1024 + 4096];
         var handle = GCHandle.Alloc(raw, GCHandleType.Pinned);
         try
         {
@@ -944,14 +944,14 @@ public partial class DriveFileInstallService
 
     private static (uint Crc, long Length) CrcRead(string path, byte[] raw, int off, int chunk, FileOptions opt)
     {
-        using SafeFileHandle handle = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.Read, opt, 0);
+        using var handle = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, opt);
         var crc = uint.MaxValue;
         long pos = 0;
         var span = raw.AsSpan(off, chunk);
         int n;
         do
         {
-            n = RandomAccess.Read(handle, span, pos);
+            n = handle.Read(raw, off, chunk);
             if (n <= 0)
             {
                 break;
@@ -963,6 +963,46 @@ public partial class DriveFileInstallService
             pos += n;
         } while (n >= chunk);
         return (~crc, pos);
+    }
+
+    /// <summary>
+    /// 카드의 파일을 캐시를 거치지 않고(FILE_FLAG_NO_BUFFERING) 읽어 CRC를 낸다 — 윈도우 캐시가 아니라 카드에
+    /// 실제로 적힌 것을 보려는 것. 그렇게 못 열면 보통 읽기로 읽고 direct=false.
+    /// </summary>
+    private static (uint Crc, long Length, bool Direct) CrcOfFile(string path, byte[] raw, int off, int chunk)
+    {
+        try
+        {
+            var (crc, length) = CrcRead(path, raw, off, chunk, (FileOptions)0x20000000);
+            return (crc, length, true);
+        }
+        catch (Exception ex) when (ex is not DriveNotFoundException)
+        {
+            var (crc, length) = CrcRead(path, raw, off, chunk, FileOptions.SequentialScan);
+            return (crc, length, false);
+        }
+    }
+
+    /// <summary>카드에 쓸 파일을 연다 — 폴더가 없으면 만들고, 잠깐 잡혀 있으면(백신·탐색기) 몇 번 다시 연다.</summary>
+    private static FileStream OpenCardFileForWrite(string dest, CancellationToken ct)
+    {
+        var dir = Path.GetDirectoryName(dest);
+        if (!string.IsNullOrEmpty(dir))
+        {
+            Directory.CreateDirectory(dir);
+        }
+        for (var attempt = 1; ; attempt++)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                return new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.WriteThrough);
+            }
+            catch (IOException) when (attempt < 3 && !(dir != null && !Directory.Exists(dir)))
+            {
+                Thread.Sleep(500 * attempt);
+            }
+        }
     }
 
     private static uint[] MakeCrcTable()
@@ -1481,8 +1521,8 @@ public partial class DriveFileInstallService
                     }
                     else
                     {
-                        await using var src = await resp!.Content.ReadAsStreamAsync(ct);
-                        await using var dst = new FileStream(tempFile, FileMode.Create, FileAccess.Write,
+                        using var src = await resp!.Content.ReadAsStreamAsync(ct);
+                        using var dst = new FileStream(tempFile, FileMode.Create, FileAccess.Write,
                             FileShare.None, 65536, true);
                         var buf = new byte[65536];
                         long have = 0;
@@ -1529,7 +1569,7 @@ public partial class DriveFileInstallService
                 var isZip = fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
                 if (!isZip)
                 {
-                    await using var head = File.OpenRead(tempFile);
+                    using var head = File.OpenRead(tempFile);
                     isZip = head.ReadByte() == 'P' && head.ReadByte() == 'K';
                 }
                 downloadDone = true;

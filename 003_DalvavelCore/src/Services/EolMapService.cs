@@ -29,11 +29,11 @@ public sealed class EolMapService
         // Starts at zero so every total stays 0 when a query returns no row.
         var sum = new UsageSummary(0, 0, 0, 0, 0, 0);
 
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
 
         // Newest events come first, and TOP cuts the list at top rows.
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             $"SELECT TOP {top} e.at, e.branch_id, ISNULL(b.branch_name,'') AS bname, " +
             "       ISNULL(e.target,'') AS target, ISNULL(e.detail,'') AS detail, e.ok " +
             "FROM branch_event e LEFT JOIN branchplus2 b ON b.id = e.branch_id " +
@@ -42,7 +42,7 @@ public sealed class EolMapService
         {
             cmd.Parameters.AddWithValue("@k", "eol_map");
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 var bname = r.GetString(2);
@@ -56,7 +56,7 @@ public sealed class EolMapService
 
         // SUM over no rows gives NULL, so ISNULL turns each count into 0. The patterns are tested
         // separately, so one event can add to more than one count.
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT COUNT(*), " +
             "       ISNULL(SUM(CASE WHEN detail LIKE N'설치 창%' THEN 1 ELSE 0 END),0), " +
             "       ISNULL(SUM(CASE WHEN detail LIKE N'%취소%'   THEN 1 ELSE 0 END),0), " +
@@ -66,7 +66,7 @@ public sealed class EolMapService
         {
             cmd.Parameters.AddWithValue("@k", "eol_map");
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 // LegacyInstalls stays 0 here and is set by the next query.
@@ -76,13 +76,13 @@ public sealed class EolMapService
 
         // 구모델(구글) 설치 = 맵핑 첨부 제거 대상. AHK와 같은 판정:
         // product_2012.company='google' 모델과 일치하면 구모델 — 새모델(HiP3)은 이 경로를 타지 않는다(파일명 분기).
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT COUNT(*) FROM branch_event e " +
             "JOIN (SELECT DISTINCT model FROM product_2012 WHERE company='google') g ON g.model = e.target " +
             "WHERE e.kind = 'install' AND e.at >= DATEADD(day, -@d, SYSDATETIME())" + TestAccounts.NotIn("e.branch_id"), conn))
         {
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
             {
                 // "with" keeps the other totals and replaces only this one.
@@ -91,7 +91,7 @@ public sealed class EolMapService
         }
 
         // DB 제품정보에 없는 모델(맵핑 자료실/파일명 기준) — 제품정보 등록 대상 목록
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT ISNULL(target,''), COUNT(*), COUNT(DISTINCT branch_id), MAX(at) " +
             "FROM branch_event WHERE kind = @k AND detail LIKE N'자료실에 파일 없음%' " +
             "  AND at >= DATEADD(day, -@d, SYSDATETIME()) " + TestAccounts.NotIn("branch_id") + " GROUP BY ISNULL(target,'') " +
@@ -99,7 +99,7 @@ public sealed class EolMapService
         {
             cmd.Parameters.AddWithValue("@k", "eol_map");
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 missing.Add(new MissingRow(r.GetString(0), r.GetInt32(1), r.GetInt32(2), r.GetDateTime(3)));
@@ -114,11 +114,11 @@ public sealed class EolMapService
     {
         try
         {
-            await using var conn = new SqlConnection(_connectionString);
+            using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
             // Counts trimmed memory values, so " 64" and "64" count once, and blank or "0" never
             // counts.
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT COUNT(DISTINCT LTRIM(RTRIM(memory))) FROM product_2012 WHERE company='google' " +
                 "AND ISNULL(LTRIM(RTRIM(memory)),'') NOT IN ('','0')", conn);
             return (int)(await cmd.ExecuteScalarAsync() ?? 0);

@@ -32,14 +32,14 @@ public sealed class FeatureUsageService
     public async Task<(List<Row> Rows, Totals Totals)> MenuAsync(int days)
     {
         var rows = new List<Row>();
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
 
         int login = await LoginShopsAsync(conn, days);
 
         // ISNULL turns a missing target into '', so GetString never meets DBNull and all such
         // events fall into one row, shown as "(이름 없음)".
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT ISNULL(target, '') AS t, COUNT(DISTINCT branch_id) AS shops, COUNT(*) AS hits "
             + "FROM branch_event "
             + "WHERE kind = 'menu_open' AND at >= DATEADD(day, -@d, SYSDATETIME()) "
@@ -49,7 +49,7 @@ public sealed class FeatureUsageService
             // The window runs back @d whole days from the SQL Server's current time, not from
             // midnight. With 0 days almost nothing is counted.
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 int shops = r.GetInt32(1);
@@ -62,7 +62,7 @@ public sealed class FeatureUsageService
         }
 
         int used = 0;
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT COUNT(DISTINCT branch_id) FROM branch_event "
             + "WHERE kind = 'menu_open' AND at >= DATEADD(day, -@d, SYSDATETIME()) "
             + "  AND branch_id NOT IN (" + OurIds + ")", conn))
@@ -75,7 +75,7 @@ public sealed class FeatureUsageService
         // This counts shops with at least one menu_open whose target is not 메인메뉴. A null target
         // counts as '' and so is included.
         int homeOnly = 0;
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT COUNT(DISTINCT branch_id) FROM branch_event "
             + "WHERE kind = 'menu_open' AND ISNULL(target, '') <> N'메인메뉴' "
             + "  AND at >= DATEADD(day, -@d, SYSDATETIME()) "
@@ -92,7 +92,7 @@ public sealed class FeatureUsageService
     public async Task<List<Row>> BlackboxAsync(int days)
     {
         var rows = new List<Row>();
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
 
         // SQL CASE takes the first WHEN that matches, so a detail fitting several patterns is
@@ -119,10 +119,10 @@ public sealed class FeatureUsageService
             + "  WHEN detail LIKE N'블랙박스로 보임%'          THEN N'1) 카드를 알아봄(안내 뜸)' "
             + "  ELSE N'그 밖' END ORDER BY 1";
 
-        await using var cmd = new SqlCommand(sql, conn);
+        using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@d", days);
         var raw = new List<(string Step, int Shops, int Hits)>();
-        await using (var r = await cmd.ExecuteReaderAsync())
+        using (var r = await cmd.ExecuteReaderAsync())
         {
             while (await r.ReadAsync())
             {
@@ -151,19 +151,19 @@ public sealed class FeatureUsageService
     public async Task<(List<Row> Rows, int LoginShops)> InaviChoiceAsync(int days)
     {
         var raw = new List<(string Name, int Shops, int Hits)>();
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
 
         int login = await LoginShopsAsync(conn, days);
 
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT ISNULL(detail, '') AS d, COUNT(DISTINCT branch_id) AS shops, COUNT(*) AS hits "
             + "FROM branch_event WHERE kind = 'eol_choice' AND at >= DATEADD(day, -@d, SYSDATETIME()) "
             + "  AND branch_id NOT IN (" + OurIds + ") "
             + "GROUP BY ISNULL(detail, '') ORDER BY COUNT(*) DESC", conn))
         {
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 raw.Add((r.GetString(0), r.GetInt32(1), r.GetInt32(2)));
@@ -190,19 +190,19 @@ public sealed class FeatureUsageService
     public async Task<List<Row>> KindsAsync(int days)
     {
         var rows = new List<Row>();
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
 
         int login = await LoginShopsAsync(conn, days);
 
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT kind, COUNT(DISTINCT branch_id) AS shops, COUNT(*) AS hits "
             + "FROM branch_event "
             + "WHERE at >= DATEADD(day, -@d, SYSDATETIME()) "
             + "  AND branch_id NOT IN (" + OurIds + ") "
             + "GROUP BY kind ORDER BY COUNT(DISTINCT branch_id) DESC", conn);
         cmd.Parameters.AddWithValue("@d", days);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             string kind = r.GetString(0);
@@ -226,7 +226,7 @@ public sealed class FeatureUsageService
     /// </summary>
     private static async Task<int> LoginShopsAsync(SqlConnection conn, int days)
     {
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT COUNT(DISTINCT branch_id) FROM branch_event "
             + "WHERE kind = 'login' AND at >= DATEADD(day, -@d, SYSDATETIME()) "
             + "  AND branch_id NOT IN (" + OurIds + ")", conn);

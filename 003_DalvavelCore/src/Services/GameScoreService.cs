@@ -44,9 +44,9 @@ public sealed class GameScoreService
         // other failure just returns false.
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "INSERT INTO dalvavel_game_score (game, branch_id, branch_name, score, wave) " +
                 "VALUES (@g, @b, @n, @s, @w)", conn) { CommandTimeout = 10 };
             // Values are cut to the column widths (32, 50 and 100) so long input is shortened
@@ -77,13 +77,13 @@ public sealed class GameScoreService
         Mine? me = null;
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
 
             // 지점별 최고 1건
             async Task Load(List<Row> into, string where)
             {
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     $"SELECT TOP (@top) branch_id, branch_name, score, wave, played_at FROM (" +
                     $"  SELECT branch_id, branch_name, score, wave, played_at, " +
                     $"         ROW_NUMBER() OVER (PARTITION BY branch_id ORDER BY score DESC, played_at ASC) rn " +
@@ -91,7 +91,7 @@ public sealed class GameScoreService
                     $"ORDER BY score DESC, played_at ASC", conn) { CommandTimeout = 10 };
                 cmd.Parameters.AddWithValue("@top", top);
                 cmd.Parameters.AddWithValue("@g", game);
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     into.Add(new Row(r.GetString(0), r.GetString(1), r.GetInt32(2),
                                      r.GetInt32(3), r.GetDateTime(4)));
@@ -106,14 +106,14 @@ public sealed class GameScoreService
             // 내 지점 best + 전체 순위 + 플레이 수
             if (!string.IsNullOrWhiteSpace(branchId))
             {
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     "SELECT ISNULL(MAX(score),0), COUNT(*) FROM dalvavel_game_score WHERE game=@g AND branch_id=@b;" +
                     "SELECT TOP 1 wave FROM dalvavel_game_score WHERE game=@g AND branch_id=@b ORDER BY score DESC, played_at ASC;" +
                     "SELECT COUNT(*) FROM (SELECT branch_id, MAX(score) s FROM dalvavel_game_score WHERE game=@g GROUP BY branch_id) x " +
                     "WHERE x.s > (SELECT ISNULL(MAX(score),0) FROM dalvavel_game_score WHERE game=@g AND branch_id=@b)", conn) { CommandTimeout = 10 };
                 cmd.Parameters.AddWithValue("@g", game);
                 cmd.Parameters.AddWithValue("@b", branchId);
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 int best = 0, plays = 0, wave = 0, higher = 0;
                 if (await r.ReadAsync()) { best = r.GetInt32(0); plays = r.GetInt32(1); }
                 // The three result sets come back in statement order, so the reads must follow

@@ -53,18 +53,18 @@ CREATE TABLE dalvavel_gs_action (
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = @"IF NOT EXISTS (SELECT 1 FROM dalvavel_gs_wallet WHERE branch_id=@b) INSERT INTO dalvavel_gs_wallet (branch_id, branch_name) VALUES (@b, @n);
 DECLARE @g INT = 0;
 UPDATE dalvavel_gs_wallet SET money = money + @d, last_grant = CAST(GETDATE() AS date), branch_name=@n, updated_at=GETDATE(), @g = 1
  WHERE branch_id=@b AND (last_grant IS NULL OR last_grant < CAST(GETDATE() AS date));
 SELECT money, @g, wins, losses, draws FROM dalvavel_gs_wallet WHERE branch_id=@b";
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             cmd.Parameters.AddWithValue("@n", Cut(name, PerPointPvp));
             cmd.Parameters.AddWithValue("@d", Daily);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             TableMissing = false;
             return new Wallet(r.GetInt32(0), r.GetInt32(1) == 1, r.GetInt32(2), r.GetInt32(3), r.GetInt32(4));
@@ -83,9 +83,9 @@ SELECT money, @g, wins, losses, draws FROM dalvavel_gs_wallet WHERE branch_id=@b
 SELECT money FROM dalvavel_gs_wallet WHERE branch_id=@b";
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             cmd.Parameters.AddWithValue("@o", outcome);
             cmd.Parameters.AddWithValue("@a", amount);
@@ -100,19 +100,19 @@ SELECT money FROM dalvavel_gs_wallet WHERE branch_id=@b";
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             int seed = Random.Shared.Next(1, int.MaxValue);
             const string take = @"UPDATE TOP (1) dalvavel_gs_room SET guest_id=@b, guest_name=@n, status=1, guest_seen=GETDATE(), seed=@s
  OUTPUT inserted.room_id, inserted.host_id, inserted.host_name
  WHERE status=0 AND host_id<>@b AND host_seen > DATEADD(second, -15, GETDATE())";
-            await using (var cmd = new SqlCommand(take, conn))
+            using (var cmd = new SqlCommand(take, conn))
             {
                 cmd.CommandTimeout = 10;
                 cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
                 cmd.Parameters.AddWithValue("@n", Cut(name, PerPointPvp));
                 cmd.Parameters.AddWithValue("@s", seed);
-                await using var r = await cmd.ExecuteReaderAsync();
+                using var r = await cmd.ExecuteReaderAsync();
                 if (await r.ReadAsync())
                 {
                     TableMissing = false;
@@ -121,7 +121,7 @@ SELECT money FROM dalvavel_gs_wallet WHERE branch_id=@b";
             }
             const string host = @"UPDATE dalvavel_gs_room SET status=3 WHERE host_id=@b AND status=0;
 INSERT INTO dalvavel_gs_room (host_id, host_name, per_point) OUTPUT inserted.room_id VALUES (@b, @n, @p)";
-            await using (var cmd = new SqlCommand(host, conn))
+            using (var cmd = new SqlCommand(host, conn))
             {
                 cmd.CommandTimeout = 10;
                 cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
@@ -141,11 +141,11 @@ INSERT INTO dalvavel_gs_room (host_id, host_name, per_point) OUTPUT inserted.roo
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = @"UPDATE dalvavel_gs_room SET status=3 WHERE host_id=@b AND status IN (0,1);
 INSERT INTO dalvavel_gs_room (host_id, host_name, per_point) OUTPUT inserted.room_id VALUES (@b, @n, @p)";
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             cmd.Parameters.AddWithValue("@n", Cut(name, PerPointPvp));
             cmd.Parameters.AddWithValue("@p", PerPointPvp);
@@ -161,14 +161,14 @@ INSERT INTO dalvavel_gs_room (host_id, host_name, per_point) OUTPUT inserted.roo
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = @"UPDATE dalvavel_gs_room SET host_seen=GETDATE() WHERE room_id=@r AND host_id=@b;
 SELECT status, seed, ISNULL(guest_id,''), ISNULL(guest_name,'') FROM dalvavel_gs_room WHERE room_id=@r";
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             return new WaitResult(r.GetByte(0), r.GetInt32(1), r.GetString(2), r.GetString(3));
         }
@@ -180,9 +180,9 @@ SELECT status, seed, ISNULL(guest_id,''), ISNULL(guest_name,'') FROM dalvavel_gs
         const string sql = "UPDATE dalvavel_gs_room SET status=3 WHERE room_id=@r AND (host_id=@b OR guest_id=@b) AND status IN (0,1)";
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             await cmd.ExecuteNonQueryAsync();
@@ -195,14 +195,14 @@ SELECT status, seed, ISNULL(guest_id,''), ISNULL(guest_name,'') FROM dalvavel_gs
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = @"UPDATE dalvavel_gs_room SET guest_seen=GETDATE() WHERE room_id=@r AND guest_id=@b;
 SELECT status, host_name FROM dalvavel_gs_room WHERE room_id=@r";
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(guestId, PerPointCpu));
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             return (r.GetByte(0), r.GetString(1));
         }
@@ -214,10 +214,10 @@ SELECT status, host_name FROM dalvavel_gs_room WHERE room_id=@r";
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = "UPDATE dalvavel_gs_room SET status=4, host_seen=GETDATE() WHERE room_id=@r AND host_id=@b AND status=1";
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(hostId, PerPointCpu));
             return await cmd.ExecuteNonQueryAsync() == 1;
@@ -231,9 +231,9 @@ SELECT status, host_name FROM dalvavel_gs_room WHERE room_id=@r";
         const string sql = @"INSERT INTO dalvavel_gs_action (room_id, seq, by_seat, json) VALUES (@r, @s, @by, @j)";
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@s", seq);
             cmd.Parameters.AddWithValue("@by", (byte)seat);
@@ -255,13 +255,13 @@ SELECT seq, by_seat, json FROM dalvavel_gs_action WHERE room_id=@r AND seq>@s OR
 SELECT status, DATEDIFF(second, CASE WHEN host_id=@b THEN guest_seen ELSE host_seen END, GETDATE()), result FROM dalvavel_gs_room WHERE room_id=@r";
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             cmd.Parameters.AddWithValue("@s", since);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             var acts = new List<Act>();
             while (await r.ReadAsync()) acts.Add(new Act(r.GetInt32(0), r.GetByte(1), r.GetString(2)));
             int status = 0, ago = 0; string? result = null;
@@ -283,18 +283,18 @@ SELECT status, DATEDIFF(second, CASE WHEN host_id=@b THEN guest_seen ELSE host_s
         amount = Math.Clamp(amount, 0, MaxAmount);
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var tx = conn.BeginTransaction();
+            using var tx = conn.BeginTransaction();
             string json = $"{{\"w\":{winnerSeat},\"p\":{points},\"a\":{amount},\"r\":\"{Cut(reason, 20).Replace("\"", "")}\"}}";
             const string mark = @"UPDATE dalvavel_gs_room SET status=2, result=@j OUTPUT inserted.host_id, inserted.guest_id
  WHERE room_id=@r AND status=4 AND (host_id=@b OR guest_id=@b)";
-            await using var m = new SqlCommand(mark, conn, tx) { CommandTimeout = 10 };
+            using var m = new SqlCommand(mark, conn, tx) { CommandTimeout = 10 };
             m.Parameters.AddWithValue("@r", room);
             m.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             m.Parameters.AddWithValue("@j", json);
             string? host = null, guest = null;
-            await using (var r = await m.ExecuteReaderAsync())
+            using (var r = await m.ExecuteReaderAsync())
                 if (await r.ReadAsync()) { host = r.GetString(0); guest = r.IsDBNull(1) ? null : r.GetString(1); }
             if (host == null || guest == null) { tx.Rollback(); return (false, await MoneyAsync(id)); }   // 이미 정산됐거나 진행 중인 방이 아님
 
@@ -307,14 +307,14 @@ IF @paid IS NULL SET @paid = 0;
 UPDATE dalvavel_gs_wallet SET money = money - @paid, losses = losses + 1, updated_at=GETDATE() WHERE branch_id=@l;
 IF NOT EXISTS (SELECT 1 FROM dalvavel_gs_wallet WHERE branch_id=@w) INSERT INTO dalvavel_gs_wallet (branch_id) VALUES (@w);
 UPDATE dalvavel_gs_wallet SET money = money + @paid, wins = wins + 1, updated_at=GETDATE() WHERE branch_id=@w;";
-                await using var cmd = new SqlCommand(pay, conn, tx) { CommandTimeout = 10 };
+                using var cmd = new SqlCommand(pay, conn, tx) { CommandTimeout = 10 };
                 cmd.Parameters.AddWithValue("@a", amount); cmd.Parameters.AddWithValue("@l", loss); cmd.Parameters.AddWithValue("@w", win);
                 await cmd.ExecuteNonQueryAsync();
             }
             else
             {
                 const string d = "UPDATE dalvavel_gs_wallet SET draws = draws + 1, updated_at=GETDATE() WHERE branch_id IN (@h, @g)";
-                await using var cmd = new SqlCommand(d, conn, tx) { CommandTimeout = 10 };
+                using var cmd = new SqlCommand(d, conn, tx) { CommandTimeout = 10 };
                 cmd.Parameters.AddWithValue("@h", host); cmd.Parameters.AddWithValue("@g", guest);
                 await cmd.ExecuteNonQueryAsync();
             }
@@ -328,9 +328,9 @@ UPDATE dalvavel_gs_wallet SET money = money + @paid, wins = wins + 1, updated_at
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT money FROM dalvavel_gs_wallet WHERE branch_id=@b", conn); cmd.CommandTimeout = 10;
+            using var cmd = new SqlCommand("SELECT money FROM dalvavel_gs_wallet WHERE branch_id=@b", conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@b", Cut(id, PerPointCpu));
             return await cmd.ExecuteScalarAsync() is int m ? m : -1;
         }
@@ -342,12 +342,12 @@ UPDATE dalvavel_gs_wallet SET money = money + @paid, wins = wins + 1, updated_at
         var list = new List<RankRow>();
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT TOP (@t) branch_id, branch_name, money, wins, losses FROM dalvavel_gs_wallet WHERE wins+losses+draws > 0 ORDER BY money DESC, wins DESC", conn);
+            using var cmd = new SqlCommand("SELECT TOP (@t) branch_id, branch_name, money, wins, losses FROM dalvavel_gs_wallet WHERE wins+losses+draws > 0 ORDER BY money DESC, wins DESC", conn);
             cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@t", top);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add(new RankRow(r.GetString(0), r.GetString(1), r.GetInt32(2), r.GetInt32(3), r.GetInt32(4)));
             TableMissing = false;
         }

@@ -19,7 +19,7 @@ public static class InaviAuthProtocolFix
     private const string KeyPath = @"Software\Classes\twauthmanager";
     private const string Title = "URL:Thinkware Auth Manager Protocol";
 
-    public enum Result { NoManager, AlreadyOk, Created, Repaired, Failed }
+    public enum Result { NoManager, AlreadyOk, Created, Repaired, Failed, Ok, AlreadyTrusted }
 
     /// <summary>아이나비 매니저가 이 PC 에 설치돼 있을 때만 심습니다 — 빈 기계에는 안 건드림.</summary>
     public static (Result result, string note) EnsureRegistered(Action<string>? log = null)

@@ -37,11 +37,11 @@ public class LibraryService
         var list = new List<(string, string, string)>();
         try
         {
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
             // Ties on sort_order are broken by key so the order is stable.
-            await using var cmd = new SqlCommand("SELECT cat_key, label, ISNULL(icon,'') FROM dalvavel_library_category WHERE is_active=1 ORDER BY sort_order, cat_key", conn);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var cmd = new SqlCommand("SELECT cat_key, label, ISNULL(icon,'') FROM dalvavel_library_category WHERE is_active=1 ORDER BY sort_order, cat_key", conn);
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add((r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), r.IsDBNull(2) ? "" : r.GetString(2)));
         }
@@ -72,10 +72,10 @@ public class LibraryService
     public async Task<List<CategoryRow>> ListCategoriesAsync()
     {
         var list = new List<CategoryRow>();
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand("SELECT cat_key, label, ISNULL(icon,''), sort_order, is_active FROM dalvavel_library_category ORDER BY sort_order, cat_key", conn);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var cmd = new SqlCommand("SELECT cat_key, label, ISNULL(icon,''), sort_order, is_active FROM dalvavel_library_category ORDER BY sort_order, cat_key", conn);
+        using var r = await cmd.ExecuteReaderAsync();
         // A null is_active reads as inactive. sort_order is assumed non-null, since
         // Convert.ToInt32 cannot take DBNull.
         while (await r.ReadAsync())
@@ -88,14 +88,14 @@ public class LibraryService
     /// <summary>추가(새 키) 또는 수정(기존 키) — MERGE.</summary>
     public async Task UpsertCategoryAsync(string key, string label, string? icon, int sortOrder, bool active)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
         // MERGE on cat_key makes this an insert for a new key and an update for an existing one. A
         // null icon is stored as NULL, and readers turn it into "" through ISNULL.
         const string sql = @"MERGE dalvavel_library_category AS t USING (SELECT @k AS cat_key) AS s ON t.cat_key=s.cat_key
 WHEN MATCHED THEN UPDATE SET label=@l, icon=@i, sort_order=@o, is_active=@a
 WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@k,@l,@i,@o,@a);";
-        await using var cmd = new SqlCommand(sql, conn);
+        using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@k", key);
         cmd.Parameters.AddWithValue("@l", label ?? "");
         cmd.Parameters.AddWithValue("@i", (object?)icon ?? DBNull.Value);
@@ -110,7 +110,7 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
     /// <summary>사용중인 항목이 있으면 그 개수 반환(>0) — 미사용이면 삭제 후 0 반환.</summary>
     public async Task<int> DeleteCategoryAsync(string key)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
         using var chk = new SqlCommand("SELECT COUNT(*) FROM dalvavel_library WHERE category=@k", conn);
         chk.Parameters.AddWithValue("@k", key);
@@ -140,7 +140,7 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
     public async Task<List<LibraryItem>> ListAsync(bool activeOnly, string? category = null, string? keyword = null)
     {
         var list = new List<LibraryItem>();
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
         // 1=1 lets each optional filter be appended with AND.
         var where = " WHERE 1=1";
@@ -150,7 +150,7 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
         if (!string.IsNullOrWhiteSpace(category)) where += " AND category=@cat";
         if (!string.IsNullOrWhiteSpace(keyword)) where += " AND (title LIKE @kw OR content LIKE @kw OR vendor LIKE @kw)";
         // Pinned items come first, then higher sort_order, then newest. inx is the final tiebreak.
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT inx, category, title, vendor, file_url, file_name, file_size," +
             "        is_active, is_pinned, views, writer, reg_date FROM dalvavel_library" + where +
             " ORDER BY is_pinned DESC, sort_order DESC, reg_date DESC, inx DESC", conn);
@@ -159,7 +159,7 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
         // vendor.
         if (!string.IsNullOrWhiteSpace(keyword)) cmd.Parameters.AddWithValue("@kw", "%" + keyword.Trim() + "%");
 
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             // content is not selected here, so Content is null in list results and only GetAsync
@@ -185,13 +185,13 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
 
     public async Task<LibraryItem?> GetAsync(int inx)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT inx, category, title, content, vendor, file_url, file_name, file_size," +
             "        is_active, is_pinned, views, writer, reg_date FROM dalvavel_library WHERE inx=@inx", conn);
         cmd.Parameters.AddWithValue("@inx", inx);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         // An unknown inx returns null.
         if (!await r.ReadAsync()) return null;
         return new LibraryItem(
@@ -216,11 +216,11 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
         // because of the counter.
         try
         {
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
             // The increment happens inside one UPDATE, so concurrent views are not lost to a
             // read-then-write.
-            await using var cmd = new SqlCommand("UPDATE dalvavel_library SET views=views+1 WHERE inx=@inx", conn);
+            using var cmd = new SqlCommand("UPDATE dalvavel_library SET views=views+1 WHERE inx=@inx", conn);
             cmd.Parameters.AddWithValue("@inx", inx);
             await cmd.ExecuteNonQueryAsync();
         }
@@ -231,11 +231,11 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
     public async Task<int> InsertAsync(string category, string title, string? content, string? vendor,
         string? fileUrl, string? fileName, long? fileSize, bool active, bool pinned, string? writer)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
         // OUTPUT INSERTED.inx returns the generated key in the same round trip. reg_date comes
         // from the server clock.
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             @"INSERT INTO dalvavel_library (category, title, content, vendor, file_url, file_name, file_size,
  is_active, is_pinned, writer, reg_date) OUTPUT INSERTED.inx VALUES
 (@cat, @title, @content, @vendor, @url, @fname, @fsize, @active, @pin, @writer, SYSDATETIME())", conn);
@@ -260,9 +260,9 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
     public async Task UpdateAsync(int inx, string category, string title, string? content, string? vendor,
         string? fileUrl, string? fileName, long? fileSize, bool active, bool pinned)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             @"UPDATE dalvavel_library SET category=@cat, title=@title, content=@content, vendor=@vendor,
  file_url=@url, file_name=@fname, file_size=@fsize, is_active=@active, is_pinned=@pin WHERE inx=@inx", conn);
         cmd.Parameters.AddWithValue("@cat", category ?? "etc");
@@ -280,9 +280,9 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
 
     public async Task SetActiveAsync(int inx, bool active)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand("UPDATE dalvavel_library SET is_active=@a WHERE inx=@inx", conn);
+        using var cmd = new SqlCommand("UPDATE dalvavel_library SET is_active=@a WHERE inx=@inx", conn);
         cmd.Parameters.AddWithValue("@a", active);
         cmd.Parameters.AddWithValue("@inx", inx);
         await cmd.ExecuteNonQueryAsync();
@@ -290,9 +290,9 @@ WHEN NOT MATCHED THEN INSERT (cat_key,label,icon,sort_order,is_active) VALUES (@
 
     public async Task DeleteAsync(int inx)
     {
-        await using var conn = new SqlConnection(ConnectionString);
+        using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand("DELETE FROM dalvavel_library WHERE inx=@inx", conn);
+        using var cmd = new SqlCommand("DELETE FROM dalvavel_library WHERE inx=@inx", conn);
         cmd.Parameters.AddWithValue("@inx", inx);
         await cmd.ExecuteNonQueryAsync();
     }

@@ -117,16 +117,16 @@ namespace Dalvavel.Core.Services
                 var branch = BranchEventService.BranchId ?? "";
                 var pc = BranchEventService.PcGuid ?? "";
                 var list = new List<Rule>();
-                await using var conn = new SqlConnection(ConnStr);
+                using var conn = new SqlConnection(ConnStr);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     "IF OBJECT_ID('dbo.telemetry_rule') IS NOT NULL SELECT id, name, pattern, daily_cap FROM dbo.telemetry_rule WHERE enabled = 1 AND (until_at IS NULL OR until_at > GETDATE())" +
                     "   AND (branch_id IS NULL OR branch_id = '' OR branch_id = @b)" +
                     "   AND (pc_guid IS NULL OR pc_guid = '' OR @g LIKE pc_guid + '%')", conn)
                 { CommandTimeout = 15 };
                 cmd.Parameters.AddWithValue("@b", branch);
                 cmd.Parameters.AddWithValue("@g", pc);
-                await using var rd = await cmd.ExecuteReaderAsync();
+                using var rd = await cmd.ExecuteReaderAsync();
                 while (await rd.ReadAsync())
                 {
                     var pat = rd.IsDBNull(2) ? "" : rd.GetString(2).Trim();

@@ -21,15 +21,15 @@ public sealed class MarketService
         if (ForceSamples) { UsingSamples = true; list = Samples(); }
         else try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT TOP 5000 p.inx, p.category, p.title, ISNULL(p.price,0), p.price_type, ISNULL(p.cond,''), ISNULL(p.body,''), " +
                 " p.branch_id, ISNULL(p.shop_name,''), ISNULL(p.region,''), ISNULL(p.phone,''), p.status, p.views, p.created_at, " +
                 " (SELECT COUNT(*) FROM dalvavel_market_photo f WHERE f.post_inx=p.inx) " +
                 "FROM dalvavel_market p WHERE p.deleted=0 ORDER BY p.created_at DESC", conn);
             cmd.CommandTimeout = 20;
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(new MarketPost
                 {
@@ -69,15 +69,15 @@ public sealed class MarketService
         if (UsingSamples || ids.Count == 0) return map;
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             // The list is built from int values, so it holds only digits and commas.
             var csv = string.Join(",", ids.Select(i => i.ToString()));
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT f.post_inx, f.thumb FROM dalvavel_market_photo f WHERE f.post_inx IN (" + csv + ") " +
                 "AND f.seq = (SELECT MIN(seq) FROM dalvavel_market_photo g WHERE g.post_inx=f.post_inx)", conn);
             cmd.CommandTimeout = 20;
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 map[r.GetInt32(0)] = (byte[])r[1];
         }
@@ -92,11 +92,11 @@ public sealed class MarketService
         if (UsingSamples) return list;
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT img FROM dalvavel_market_photo WHERE post_inx=@i ORDER BY seq", conn);
+            using var cmd = new SqlCommand("SELECT img FROM dalvavel_market_photo WHERE post_inx=@i ORDER BY seq", conn);
             cmd.Parameters.AddWithValue("@i", postId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) list.Add((byte[])r[0]);
         }
         catch { }
@@ -106,12 +106,12 @@ public sealed class MarketService
     /// <summary>글 저장 + 사진 (원본+썸네일)</summary>
     public async Task<int> InsertAsync(MarketPost p, IReadOnlyList<(byte[] Img, byte[] Thumb)> photos)
     {
-        await using var conn = new SqlConnection(_cs);
+        using var conn = new SqlConnection(_cs);
         await conn.OpenAsync();
         // If a photo insert throws, Commit is never reached. Disposing the transaction then rolls
         // back the post row too.
-        await using var tx = conn.BeginTransaction();
-        await using var cmd = new SqlCommand(
+        using var tx = conn.BeginTransaction();
+        using var cmd = new SqlCommand(
             "INSERT INTO dalvavel_market (category,title,price,price_type,cond,body,branch_id,shop_name,region,phone,status,views,created_at,deleted) " +
             "OUTPUT INSERTED.inx VALUES (@c,@t,@p,@pt,@cd,@b,@br,@sn,@rg,@ph,0,0,GETDATE(),0)", conn, tx);
         cmd.Parameters.AddWithValue("@c", p.Category); cmd.Parameters.AddWithValue("@t", p.Title);
@@ -122,7 +122,7 @@ public sealed class MarketService
         var id = (int)(await cmd.ExecuteScalarAsync())!;
         for (int i = 0; i < photos.Count; i++)
         {
-            await using var pc = new SqlCommand(
+            using var pc = new SqlCommand(
                 "INSERT INTO dalvavel_market_photo (post_inx,seq,img,thumb) VALUES (@i,@s,@img,@th)", conn, tx);
             // Seq follows the list order from 0, which makes the first photo the thumbnail.
             pc.Parameters.AddWithValue("@i", id); pc.Parameters.AddWithValue("@s", (byte)i);
@@ -138,11 +138,11 @@ public sealed class MarketService
     public async Task<bool> SetStatusAsync(int id, string branchId, int status, bool admin = false)
     {
         if (UsingSamples) return false;
-        await using var conn = new SqlConnection(_cs);
+        using var conn = new SqlConnection(_cs);
         await conn.OpenAsync();
         // A non-admin call matches only the caller's own branch. False means no row matched,
         // either because the id is unknown or the post belongs to another branch.
-        await using var cmd = new SqlCommand("UPDATE dalvavel_market SET status=@s, updated_at=GETDATE() WHERE inx=@i AND (branch_id=@b OR @a=1)", conn);
+        using var cmd = new SqlCommand("UPDATE dalvavel_market SET status=@s, updated_at=GETDATE() WHERE inx=@i AND (branch_id=@b OR @a=1)", conn);
         cmd.Parameters.AddWithValue("@s", (byte)status); cmd.Parameters.AddWithValue("@i", id); cmd.Parameters.AddWithValue("@b", branchId); cmd.Parameters.AddWithValue("@a", admin ? 1 : 0);
         return await cmd.ExecuteNonQueryAsync() > 0;
     }
@@ -151,9 +151,9 @@ public sealed class MarketService
     public async Task<bool> DeleteAsync(int id, string branchId, bool admin = false)
     {
         if (UsingSamples) return false;
-        await using var conn = new SqlConnection(_cs);
+        using var conn = new SqlConnection(_cs);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand("UPDATE dalvavel_market SET deleted=1, updated_at=GETDATE() WHERE inx=@i AND (branch_id=@b OR @a=1)", conn);
+        using var cmd = new SqlCommand("UPDATE dalvavel_market SET deleted=1, updated_at=GETDATE() WHERE inx=@i AND (branch_id=@b OR @a=1)", conn);
         cmd.Parameters.AddWithValue("@i", id); cmd.Parameters.AddWithValue("@b", branchId); cmd.Parameters.AddWithValue("@a", admin ? 1 : 0);
         return await cmd.ExecuteNonQueryAsync() > 0;
     }
@@ -162,10 +162,10 @@ public sealed class MarketService
     public async Task<bool> UpdateAsync(MarketPost p, string branchId, bool admin, IReadOnlyList<(byte[] Img, byte[] Thumb)>? photos)
     {
         if (UsingSamples) return false;
-        await using var conn = new SqlConnection(_cs);
+        using var conn = new SqlConnection(_cs);
         await conn.OpenAsync();
-        await using var tx = conn.BeginTransaction();
-        await using var cmd = new SqlCommand(
+        using var tx = conn.BeginTransaction();
+        using var cmd = new SqlCommand(
             "UPDATE dalvavel_market SET category=@c, title=@t, price=@p, price_type=@pt, cond=@cd, body=@b, region=@rg, phone=@ph, updated_at=GETDATE() " +
             "WHERE inx=@i AND deleted=0 AND (branch_id=@br OR @a=1)", conn, tx);
         cmd.Parameters.AddWithValue("@c", p.Category); cmd.Parameters.AddWithValue("@t", p.Title);
@@ -181,11 +181,11 @@ public sealed class MarketService
         {
             // Deleting all photos before reinserting them restarts seq at 0. The thumbnail query
             // then picks the first new photo.
-            await using var del = new SqlCommand("DELETE FROM dalvavel_market_photo WHERE post_inx=@i", conn, tx);
+            using var del = new SqlCommand("DELETE FROM dalvavel_market_photo WHERE post_inx=@i", conn, tx);
             del.Parameters.AddWithValue("@i", p.Id); await del.ExecuteNonQueryAsync();
             for (int i = 0; i < photos.Count; i++)
             {
-                await using var pc = new SqlCommand("INSERT INTO dalvavel_market_photo (post_inx,seq,img,thumb) VALUES (@i,@s,@img,@th)", conn, tx);
+                using var pc = new SqlCommand("INSERT INTO dalvavel_market_photo (post_inx,seq,img,thumb) VALUES (@i,@s,@img,@th)", conn, tx);
                 pc.Parameters.AddWithValue("@i", p.Id); pc.Parameters.AddWithValue("@s", (byte)i);
                 pc.Parameters.Add("@img", System.Data.SqlDbType.VarBinary, -1).Value = photos[i].Img;
                 pc.Parameters.Add("@th", System.Data.SqlDbType.VarBinary, -1).Value = photos[i].Thumb;
@@ -201,10 +201,10 @@ public sealed class MarketService
         if (UsingSamples) return;
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             // Failures are ignored, and every call adds one view with no ownership check.
-            await using var cmd = new SqlCommand("UPDATE dalvavel_market SET views=views+1 WHERE inx=@i", conn);
+            using var cmd = new SqlCommand("UPDATE dalvavel_market SET views=views+1 WHERE inx=@i", conn);
             cmd.Parameters.AddWithValue("@i", id);
             await cmd.ExecuteNonQueryAsync();
         }
@@ -216,12 +216,12 @@ public sealed class MarketService
     {
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT TOP 1 LTRIM(RTRIM(ISNULL(branch_cellphone,''))), LTRIM(RTRIM(ISNULL(branch_phone,''))), LTRIM(RTRIM(ISNULL(branch_addr,''))) FROM branchplus2 WHERE id=@i", conn);
+            using var cmd = new SqlCommand("SELECT TOP 1 LTRIM(RTRIM(ISNULL(branch_cellphone,''))), LTRIM(RTRIM(ISNULL(branch_phone,''))), LTRIM(RTRIM(ISNULL(branch_addr,''))) FROM branchplus2 WHERE id=@i", conn);
             cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@i", branchId);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             // An unknown branch returns the same empty pair as a failure.
             if (!await r.ReadAsync()) return ("", "");
             var cell = r.GetString(0); var tel = r.GetString(1); var addr = r.GetString(2);
@@ -271,9 +271,9 @@ public sealed class MarketService
         if (UsingSamples || string.IsNullOrEmpty(branchId)) return true;   // 샘플·오류 시 true
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT TOP 1 1 FROM dalvavel_market WHERE branch_id=@b", conn);
+            using var cmd = new SqlCommand("SELECT TOP 1 1 FROM dalvavel_market WHERE branch_id=@b", conn);
             cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@b", branchId);
             return await cmd.ExecuteScalarAsync() != null;
@@ -288,9 +288,9 @@ public sealed class MarketService
         if (ForceSamples) return DateTime.Now.AddMinutes(-3);
         try
         {
-            await using var conn = new SqlConnection(_cs);
+            using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("SELECT MAX(created_at) FROM dalvavel_market WHERE deleted=0", conn);
+            using var cmd = new SqlCommand("SELECT MAX(created_at) FROM dalvavel_market WHERE deleted=0", conn);
             cmd.CommandTimeout = 10;
             // MAX over no rows yields DBNull, which the pattern turns into null.
             return await cmd.ExecuteScalarAsync() is DateTime d ? d : null;

@@ -159,7 +159,7 @@ public static class OemSiteCatalog
         var bytes = Convert.FromBase64String(Regex.Replace(raw, @"[\\\s]", ""));
         // Bytes 0–7 are the marker, 8–15 the salt, and the ciphertext starts at 16.
         if (Encoding.ASCII.GetString(bytes, 0, 8) != "Salted__") return "";
-        var salt = bytes[8..16];
+        var salt = bytes.AsSpan(8, 8).ToArray();
         var pass = Encoding.UTF8.GetBytes(Key);
         var derived = new List<byte>();
         byte[] prev = [];

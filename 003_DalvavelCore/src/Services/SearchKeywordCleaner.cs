@@ -48,7 +48,7 @@ public static class SearchKeywordCleaner
         Add(clean); Add(StripNoise(clean));
 
         // 조각 후보: 영숫자 조각(연도 제외)을 먼저, 그다음 한글 조각을 넣는다.
-        var chunks = ChunkRx.Matches(original).Select(m => m.Value).ToList();
+        var chunks = ChunkRx.Matches(original).Cast<Match>().Select(m => m.Value).ToList();
         // Chunks come from the raw keyword, so years are still present and filtered below. A
         // single chunk would only repeat the keyword.
         if (chunks.Count >= 2)

@@ -55,12 +55,12 @@ public sealed class TmapAutoService
     {
         // ① 우리에게 적혀 있는 것
         var ours = new List<(int Idx, string Model, string Url)>();
-        await using (var conn = new SqlConnection(_connectionString))
+        using (var conn = new SqlConnection(_connectionString))
         {
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT idx, model, apppath FROM product_2012 WHERE apppath LIKE 'http%tmapmobility%' OR apppath LIKE 'http%tmapnavicdn%' ORDER BY idx", conn);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 ours.Add((r.GetInt32(0), r.IsDBNull(1) ? "" : r.GetString(1), r.GetString(2).Trim()));
             // apppath 앞뒤 공백은 떼어 냅니다.
@@ -150,11 +150,11 @@ public sealed class TmapAutoService
     {
         var rows = new List<UsageRow>();
         var sum = new UsageSummary(0, 0, 0);
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
         // This list does not exclude test accounts; only the summary query below does, so the
         // totals can differ from the rows shown.
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             $"SELECT TOP {top} e.at, e.branch_id, ISNULL(b.branch_name,'') AS bname, " +
             $"       ISNULL(e.target,'') AS target, ISNULL(e.detail,'') AS detail, e.ok " +
             $"FROM branch_event e LEFT JOIN branchplus2 b ON b.id = e.branch_id " +
@@ -163,7 +163,7 @@ public sealed class TmapAutoService
         {
             cmd.Parameters.AddWithValue("@k", "tmap_auto");
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
                 // 매장은 "이름 (코드)" — 테스트 같은 이름이 되돌아와도 코드로 구분되게.
@@ -171,13 +171,13 @@ public sealed class TmapAutoService
                 rows.Add(new UsageRow(r.GetDateTime(0), branch, r.GetString(3), r.GetString(4), r.GetBoolean(5)));
             }
         }
-        await using (var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT COUNT(*), ISNULL(SUM(CASE WHEN ok=1 THEN 1 ELSE 0 END),0), COUNT(DISTINCT branch_id) " +
             "FROM branch_event WHERE kind = @k AND at >= DATEADD(day, -@d, SYSDATETIME())" + TestAccounts.NotIn("branch_id"), conn))
         {
             cmd.Parameters.AddWithValue("@k", "tmap_auto");
             cmd.Parameters.AddWithValue("@d", days);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync())
                 sum = new UsageSummary(r.GetInt32(0), r.GetInt32(1), r.GetInt32(2));
         }
@@ -189,9 +189,9 @@ public sealed class TmapAutoService
     {
         // Invalid input returns silently, and the caller gets no signal that nothing was written.
         if (idx <= 0 || string.IsNullOrWhiteSpace(url)) return;
-        await using var conn = new SqlConnection(_connectionString);
+        using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        await using var cmd = new SqlCommand("UPDATE product_2012 SET apppath = @u WHERE idx = @i", conn);
+        using var cmd = new SqlCommand("UPDATE product_2012 SET apppath = @u WHERE idx = @i", conn);
         // The URL is trimmed on write, just as CheckAsync trims apppath on read.
         cmd.Parameters.AddWithValue("@u", url.Trim());
         cmd.Parameters.AddWithValue("@i", idx);

@@ -16,13 +16,13 @@ public sealed class WatchStatusService
     public async Task<List<Row>> ListAsync()
     {
         var rows = new List<Row>();
-        await using var cn = new SqlConnection(_connectionString);
+        using var cn = new SqlConnection(_connectionString);
         await cn.OpenAsync();
         // ISNULL turns missing text into empty strings so GetString does not throw, and only
         // log_at stays nullable. A NULL name, alive or updated_at still throws.
-        await using var cmd = new SqlCommand(
+        using var cmd = new SqlCommand(
             "SELECT name, alive, ISNULL(log_name,''), log_at, ISNULL(last_line,''), ISNULL(problem,''), updated_at FROM dbo.watch_status ORDER BY name", cn);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             rows.Add(new Row(r.GetString(0), r.GetBoolean(1), r.GetString(2), r.IsDBNull(3) ? null : r.GetDateTime(3),
                              r.GetString(4), r.GetString(5), r.GetDateTime(6)));

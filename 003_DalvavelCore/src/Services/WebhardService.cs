@@ -73,19 +73,19 @@ namespace Dalvavel.Core.Services
             string? branchId = null, int max = 300)
         {
             var list = new List<WebhardItem>();
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
             var where = " WHERE 1=1";
             if (activeOnly) where += " AND is_active=1";
             if (!string.IsNullOrWhiteSpace(branchId)) where += " AND branch_id=@bid";
             if (!string.IsNullOrWhiteSpace(keyword)) where += " AND (title LIKE @kw OR content LIKE @kw OR file_name LIKE @kw OR branch_name LIKE @kw)";
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT TOP " + max + " inx, branch_id, branch_name, title, file_url, file_name, " +
                 "       file_size, downloads, is_active, reg_date FROM dalvavel_webhard" + where +
                 " ORDER BY reg_date DESC, inx DESC", conn);
             if (!string.IsNullOrWhiteSpace(branchId)) cmd.Parameters.AddWithValue("@bid", branchId.Trim());
             if (!string.IsNullOrWhiteSpace(keyword)) cmd.Parameters.AddWithValue("@kw", "%" + keyword.Trim() + "%");
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 list.Add(new WebhardItem(
                     Convert.ToInt32(r.GetValue(0)),
@@ -105,13 +105,13 @@ namespace Dalvavel.Core.Services
         /// <summary>웹하드 한 건 상세(설명 content 포함) — 목록(ListAsync)은 content 를 안 내려줘요.</summary>
         public async Task<WebhardItem?> GetAsync(int inx)
         {
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "SELECT inx, branch_id, branch_name, title, content, file_url, file_name," +
                 "        file_size, downloads, is_active, reg_date FROM dalvavel_webhard WHERE inx=@inx", conn);
             cmd.Parameters.AddWithValue("@inx", inx);
-            await using var r = await cmd.ExecuteReaderAsync();
+            using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             return new WebhardItem(
                 Convert.ToInt32(r.GetValue(0)),
@@ -132,9 +132,9 @@ namespace Dalvavel.Core.Services
         {
             try
             {
-                await using var conn = new SqlConnection(ConnectionString);
+                using var conn = new SqlConnection(ConnectionString);
                 await conn.OpenAsync();
-                await using var cmd = new SqlCommand(
+                using var cmd = new SqlCommand(
                     "UPDATE dalvavel_webhard SET downloads = downloads + 1 WHERE inx=@inx", conn);
                 cmd.Parameters.AddWithValue("@inx", inx);
                 await cmd.ExecuteNonQueryAsync();
@@ -174,7 +174,7 @@ namespace Dalvavel.Core.Services
             var started = DateTime.UtcNow;
             long sentThisRun = 0;
 
-            await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
             fs.Seek(offset, SeekOrigin.Begin);
 
             var buf = new byte[ChunkBytes];
@@ -299,9 +299,9 @@ namespace Dalvavel.Core.Services
         public async Task<int> InsertAsync(string branchId, string? branchName, string title,
             string? content, string? fileUrl, string? fileName, long? fileSize)
         {
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand(
+            using var cmd = new SqlCommand(
                 "INSERT INTO dalvavel_webhard (branch_id, branch_name, title, content, " +
                 "        file_url, file_name, file_size, downloads, is_active, reg_date) " +
                 "OUTPUT INSERTED.inx VALUES (@bid, @bname, @title, @content, @url, @fname, @fsize, 0, 1, GETDATE())", conn);
@@ -318,9 +318,9 @@ namespace Dalvavel.Core.Services
         /// <summary>공개 여부(is_active) 설정.</summary>
         public async Task SetActiveAsync(int inx, bool active)
         {
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("UPDATE dalvavel_webhard SET is_active=@a WHERE inx=@inx", conn);
+            using var cmd = new SqlCommand("UPDATE dalvavel_webhard SET is_active=@a WHERE inx=@inx", conn);
             cmd.Parameters.AddWithValue("@a", active);
             cmd.Parameters.AddWithValue("@inx", inx);
             await cmd.ExecuteNonQueryAsync();
@@ -329,9 +329,9 @@ namespace Dalvavel.Core.Services
         public async Task DeleteAsync(int inx)
         {
             // 실제 파일은 안 지운다 — DB 행만 삭제.
-            await using var conn = new SqlConnection(ConnectionString);
+            using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
-            await using var cmd = new SqlCommand("DELETE FROM dalvavel_webhard WHERE inx=@inx", conn);
+            using var cmd = new SqlCommand("DELETE FROM dalvavel_webhard WHERE inx=@inx", conn);
             cmd.Parameters.AddWithValue("@inx", inx);
             await cmd.ExecuteNonQueryAsync();
         }

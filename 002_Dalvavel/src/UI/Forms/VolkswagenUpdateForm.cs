@@ -377,8 +377,8 @@ public sealed class VolkswagenUpdateForm : Form
         bool append = have > 0 && resp.StatusCode == HttpStatusCode.PartialContent;
         if (!append) have = 0;
         long total = want > 0 ? want : have + (resp.Content.Headers.ContentLength ?? 0);
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = new FileStream(dest, append ? FileMode.Append : FileMode.Create,
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using var dst = new FileStream(dest, append ? FileMode.Append : FileMode.Create,
                                        FileAccess.Write, FileShare.Read, 1 << 20);
         var buf = new byte[1 << 20];
         long done = have, mark = have;
