@@ -1,0 +1,293 @@
+-- Dalvavel 서버 DB (SQL Server). One CREATE TABLE per table; each issue adds its own at the end.
+
+-- issue 4: branch accounts, login, PC/IP binding, OTP, Q&A, schedule, event log, models
+
+-- 지사(가맹점) 계정. id = 로그인 아이디. onoff: 'on' | 'off'(정지) | 'info'(branch_info 공지 표시).
+-- branch_pass 는 옛 평문 비밀번호, pass_hash 가 있으면 그쪽으로 확인한다(새로 쓰는 비밀번호는 모두 해시).
+CREATE TABLE branchplus2 (
+  id               VARCHAR(50)    NOT NULL PRIMARY KEY,
+  branch_pass      NVARCHAR(100)  NULL,
+  pass_hash        VARCHAR(200)   NULL,
+  branch_name      NVARCHAR(100)  NULL,
+  branch_ad        VARCHAR(20)    NULL,
+  branch_grant     VARCHAR(30)    NULL,
+  branch_cellphone VARCHAR(30)    NULL,
+  branch_phone     VARCHAR(30)    NULL,
+  branch_addr      NVARCHAR(200)  NULL,
+  branch_president NVARCHAR(50)   NULL,
+  branch_bizno     VARCHAR(20)    NULL,
+  branch_email     VARCHAR(100)   NULL,
+  branch_birth     VARCHAR(20)    NULL,
+  branch_biztype   NVARCHAR(50)   NULL,
+  branch_account   NVARCHAR(100)  NULL,
+  pw_question      NVARCHAR(100)  NULL,
+  pw_answer        NVARCHAR(100)  NULL,
+  auth_code        VARCHAR(30)    NULL,
+  onoff            VARCHAR(10)    NULL,
+  signup_state     VARCHAR(10)    NULL,     -- 'wait' = 가입 승인 대기
+  branch_info      NVARCHAR(2000) NULL,
+  branch_mac       VARCHAR(100)   NULL,     -- 인증 PC MAC ('1' = 로그인 제한 지점)
+  branch_mac2      VARCHAR(400)   NULL,     -- 추가 MAC, 쉼표로 구분
+  branch_pcguid    VARCHAR(64)    NULL,
+  branch_ip2       VARCHAR(50)    NULL,     -- 인증 공인 IP
+  reset_lock       VARCHAR(10)    NULL,     -- 인증 초기화: '' 누구나 | 'lot' 등록 IP 에서만 | 'block' 관리자만
+  login_fails      INT            NOT NULL DEFAULT 0,   -- 마지막 로그인(또는 잠금 풀기) 뒤 연속으로 틀린 횟수
+  branch_ver       VARCHAR(40)    NULL,
+  cms              NVARCHAR(20)   NULL,
+  cms_info         VARCHAR(20)    NULL,
+  due_months       INT            NULL,
+  due_note         NVARCHAR(200)  NULL,
+  regdate          DATETIME       NULL
+);
+
+-- 통합 로그. branch_id 는 로그인 전이면 '(로그인전)'.
+CREATE TABLE branch_event (
+  id        BIGINT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME2      NOT NULL DEFAULT SYSDATETIME(),
+  branch_id VARCHAR(50)    NOT NULL,
+  kind      VARCHAR(40)    NOT NULL,
+  target    NVARCHAR(300)  NULL,
+  detail    NVARCHAR(MAX)  NULL,
+  ok        BIT            NOT NULL,
+  app_ver   VARCHAR(40)    NULL,
+  pc_guid   VARCHAR(64)    NULL
+);
+
+-- 로그인 실패 기록 (관리 화면 '로그인 실패' 목록)
+CREATE TABLE login_fail_log (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  login_id  VARCHAR(50)    NULL,
+  reason    NVARCHAR(100)  NULL,
+  public_ip VARCHAR(50)    NULL,
+  local_ip  VARCHAR(50)    NULL,
+  mac       VARCHAR(100)   NULL
+);
+
+-- 사용기간 만료(PC 차단) MAC 목록
+CREATE TABLE branch_cut (
+  idx    INT IDENTITY(1,1) PRIMARY KEY,
+  [date] DATETIME       NOT NULL DEFAULT GETDATE(),
+  name   NVARCHAR(100)  NULL,
+  id     VARCHAR(50)    NULL,
+  mac    VARCHAR(100)   NOT NULL,
+  ip     VARCHAR(50)    NULL,
+  etc    NVARCHAR(200)  NULL
+);
+
+-- 인증 PC/IP 초기화 기록 (하루 2회 한도의 근거)
+CREATE TABLE pc_reset_log (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id VARCHAR(50)    NOT NULL,
+  by_admin  BIT            NOT NULL DEFAULT 0,
+  ip        VARCHAR(50)    NULL,
+  old_mac   VARCHAR(100)   NULL,
+  old_ip    VARCHAR(50)    NULL
+);
+
+-- 보낸 인증번호 (본인 확인이 서버에서도 서도록)
+CREATE TABLE verify_code (
+  idx     INT IDENTITY(1,1) PRIMARY KEY,
+  at      DATETIME       NOT NULL DEFAULT GETDATE(),
+  target  VARCHAR(100)   NOT NULL,
+  code    VARCHAR(10)    NOT NULL,
+  purpose VARCHAR(30)    NOT NULL,
+  used_at DATETIME       NULL
+);
+
+-- 인증번호 발송·확인 전수 기록
+CREATE TABLE verify_log (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id VARCHAR(50)    NULL,
+  target    VARCHAR(100)   NULL,
+  channel   VARCHAR(10)    NULL,
+  purpose   VARCHAR(30)    NULL,
+  result    VARCHAR(20)    NULL
+);
+
+-- 1:1 문의. state: '' 접수 | 관리자가 정하는 처리 상태
+CREATE TABLE branch_qna (
+  inx         INT IDENTITY(1,1) PRIMARY KEY,
+  reg_date    DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id   VARCHAR(50)    NULL,
+  branch_name NVARCHAR(100)  NULL,
+  category    NVARCHAR(30)   NULL,
+  cellphone   VARCHAR(30)    NULL,
+  phone       VARCHAR(30)    NULL,
+  email       VARCHAR(100)   NULL,
+  memo        NVARCHAR(MAX)  NULL,
+  auto_answer NVARCHAR(MAX)  NULL,
+  answer      NVARCHAR(MAX)  NULL,
+  answer_at   DATETIME       NULL,
+  answer_by   VARCHAR(50)    NULL,
+  read_at     DATETIME       NULL,
+  state       NVARCHAR(20)   NULL
+);
+
+-- 서버 설정 (가입 자동승인 코드, 메일·문자 발송 설정 …)
+CREATE TABLE app_settings (
+  name  VARCHAR(50)    NOT NULL PRIMARY KEY,
+  value NVARCHAR(400)  NULL
+);
+
+-- 대리점(소속) 연락처
+CREATE TABLE branch_dealer (
+  branch_ad   VARCHAR(20)    NOT NULL PRIMARY KEY,
+  dealer_name NVARCHAR(100)  NULL,
+  email       VARCHAR(100)   NULL,
+  tel         VARCHAR(30)    NULL
+);
+
+-- 지점 변경(양도) 신청. state: 'wait' | 'done'
+CREATE TABLE branch_change_request (
+  idx           INT IDENTITY(1,1) PRIMARY KEY,
+  req_at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id     VARCHAR(50)    NOT NULL,
+  old_name      NVARCHAR(100)  NULL,  new_name      NVARCHAR(100)  NULL,
+  old_president NVARCHAR(50)   NULL,  new_president NVARCHAR(50)   NULL,
+  old_bizno     VARCHAR(20)    NULL,  new_bizno     VARCHAR(20)    NULL,
+  old_cell      VARCHAR(30)    NULL,  new_cell      VARCHAR(30)    NULL,
+  old_phone     VARCHAR(30)    NULL,  new_phone     VARCHAR(30)    NULL,
+  old_email     VARCHAR(100)   NULL,  new_email     VARCHAR(100)   NULL,
+  old_addr      NVARCHAR(200)  NULL,  new_addr      NVARCHAR(200)  NULL,
+  old_birth     VARCHAR(20)    NULL,  new_birth     VARCHAR(20)    NULL,
+  old_biztype   NVARCHAR(50)   NULL,  new_biztype   NVARCHAR(50)   NULL,
+  old_account   NVARCHAR(100)  NULL,  new_account   NVARCHAR(100)  NULL,
+  state         VARCHAR(10)    NOT NULL DEFAULT 'wait',
+  done_at       DATETIME       NULL
+);
+
+-- PC 등록부 (로그인한 PC 마다 한 줄)
+CREATE TABLE branch_pc (
+  branch_id  VARCHAR(50)    NOT NULL,
+  pc_guid    VARCHAR(64)    NOT NULL,
+  host_name  NVARCHAR(100)  NULL,
+  mac        VARCHAR(100)   NULL,
+  app_ver    VARCHAR(40)    NULL,
+  public_ip  VARCHAR(50)    NULL,
+  first_seen DATETIME       NOT NULL DEFAULT GETDATE(),
+  last_seen  DATETIME       NOT NULL DEFAULT GETDATE(),
+  PRIMARY KEY (branch_id, pc_guid)
+);
+
+-- 정지·해지 예약. action: '정지' | '해지'. due 날까지 쓰고 다음 날 막힌다.
+CREATE TABLE branch_schedule (
+  branch_id  VARCHAR(50)    NOT NULL PRIMARY KEY,
+  action     NVARCHAR(10)   NOT NULL,
+  due        DATE           NOT NULL,
+  note       NVARCHAR(200)  NULL,
+  set_by     VARCHAR(50)    NULL,
+  set_at     DATETIME       NOT NULL DEFAULT GETDATE(),
+  applied_at DATETIME       NULL
+);
+
+-- 휴대폰 OTP (TOTP, RFC 6238). last_step = 마지막으로 받은 30초 칸(같은 코드 재사용 막음)
+CREATE TABLE otp_account (
+  id         VARCHAR(50)    NOT NULL PRIMARY KEY,
+  secret     VARCHAR(100)   NULL,
+  enabled    BIT            NOT NULL DEFAULT 0,
+  last_step  BIGINT         NOT NULL DEFAULT -1,
+  updated_at DATETIME       NULL
+);
+CREATE TABLE otp_backup (
+  id        VARCHAR(50)    NOT NULL,
+  code_hash VARCHAR(64)    NOT NULL,
+  used_at   DATETIME       NULL
+);
+-- "이 PC 는 30일 동안 묻지 않기". place: 'app' | 'admin'
+CREATE TABLE otp_device (
+  place    VARCHAR(10)    NOT NULL,
+  id       VARCHAR(50)    NOT NULL,
+  pc_guid  VARCHAR(64)    NOT NULL,
+  until_at DATETIME       NOT NULL
+);
+-- 관리 동작 기록 (otp_on/off, login_unlock, pw_reset, qa_notify, legacy_swept …)
+CREATE TABLE admin_log (
+  idx    INT IDENTITY(1,1) PRIMARY KEY,
+  at     DATETIME       NOT NULL DEFAULT GETDATE(),
+  place  VARCHAR(10)    NULL,
+  actor  VARCHAR(50)    NULL,
+  action VARCHAR(30)    NULL,
+  target NVARCHAR(100)  NULL,
+  detail NVARCHAR(400)  NULL
+);
+
+-- 모델 대장. OemCardRowService 의 열 그대로.
+CREATE TABLE product_2012 (
+  idx          INT IDENTITY(1,1) PRIMARY KEY,
+  model_gubun  NVARCHAR(50)   NULL,
+  model_index  NVARCHAR(50)   NULL,
+  model_system NVARCHAR(50)   NULL,
+  model        NVARCHAR(300)  NULL,
+  capacity     NVARCHAR(50)   NULL,
+  path         NVARCHAR(300)  NULL,
+  site         NVARCHAR(300)  NULL,
+  company      NVARCHAR(50)   NULL,
+  memory       NVARCHAR(50)   NULL,
+  memoryver    NVARCHAR(300)  NULL,
+  apppath      NVARCHAR(500)  NULL,
+  etc          NVARCHAR(MAX)  NULL,
+  f_name       NVARCHAR(300)  NULL,
+  m_image      NVARCHAR(300)  NULL,
+  system       NVARCHAR(50)   NULL,
+  reg_id       NVARCHAR(100)  NULL,
+  reg_info     NVARCHAR(300)  NULL,
+  reg_info2013 NVARCHAR(300)  NULL,
+  f_namec      NVARCHAR(300)  NULL,
+  [date]       DATETIME       NULL,
+  down01       NVARCHAR(300)  NULL,
+  down02       NVARCHAR(300)  NULL,
+  down03       NVARCHAR(300)  NULL,
+  down04       NVARCHAR(300)  NULL
+);
+-- 설치한 모델 이력, 대장에 없는 메모리 제보
+CREATE TABLE model_history (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  model     NVARCHAR(300)  NULL,
+  memoryver NVARCHAR(300)  NULL
+);
+CREATE TABLE unknown_memory (
+  idx         INT IDENTITY(1,1) PRIMARY KEY,
+  at          DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_name NVARCHAR(100)  NULL,
+  detail      NVARCHAR(MAX)  NULL
+);
+
+-- 아이나비3D 기기 대장 (memoryver = 카드 UID 줄 + '.ver', reg_id = 아이나비 계정)
+CREATE TABLE product_2012_3d (
+  idx        INT IDENTITY(1,1) PRIMARY KEY,
+  model      NVARCHAR(300)  NULL,
+  memoryver  NVARCHAR(300)  NOT NULL,
+  code       NVARCHAR(50)   NULL,
+  reg_id     NVARCHAR(100)  NULL,
+  reg_pw     NVARCHAR(100)  NULL,
+  offer      NVARCHAR(100)  NULL,
+  serial     NVARCHAR(100)  NULL,
+  shop_name  NVARCHAR(100)  NULL,
+  shop_phone VARCHAR(30)    NULL,
+  reg_date   DATETIME       NOT NULL DEFAULT GETDATE()
+);
+-- 대장에서 지운 줄 보관함
+CREATE TABLE product_2012_3d_del (
+  idx        INT IDENTITY(1,1) PRIMARY KEY,
+  model      NVARCHAR(300)  NULL,
+  memoryver  NVARCHAR(300)  NULL,
+  code       NVARCHAR(50)   NULL,
+  reg_id     NVARCHAR(100)  NULL,
+  serial     NVARCHAR(100)  NULL,
+  shop_name  NVARCHAR(100)  NULL,
+  reg_date   DATETIME       NULL,
+  deleted_at DATETIME       NOT NULL DEFAULT GETDATE(),
+  reason     NVARCHAR(300)  NULL
+);
+
+-- 제조사 사이트 로그인 계정 (본사 공용 계정). vendor_id = product_2012.reg_id
+CREATE TABLE vendor_account (
+  vendor_id   NVARCHAR(100)  NOT NULL PRIMARY KEY,
+  vendor_pw   NVARCHAR(100)  NULL,
+  category    VARCHAR(30)    NULL,
+  branch_name NVARCHAR(100)  NULL
+);
