@@ -28,4 +28,16 @@ internal static class Net48Shims
     {
         public void Write(ReadOnlySpan<byte> bytes) => writer.Write(bytes.ToArray());
     }
+
+    extension(Microsoft.Data.SqlClient.SqlConnection conn)
+    {
+        /// <summary>BeginTransactionAsync of .NET 8's DbConnection (net48's SqlClient has only the sync call).</summary>
+        public Task<System.Data.Common.DbTransaction> BeginTransactionAsync() => Task.FromResult<System.Data.Common.DbTransaction>(conn.BeginTransaction());
+    }
+
+    extension(Microsoft.Data.SqlClient.SqlTransaction tx)
+    {
+        public Task CommitAsync() { tx.Commit(); return Task.CompletedTask; }
+        public Task RollbackAsync() { tx.Rollback(); return Task.CompletedTask; }
+    }
 }
