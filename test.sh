@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds everything and runs the tests, with the stand-ins of stubs/ running for them.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+bash stubs/start.sh
+trap 'bash stubs/stop.sh' EXIT
+dotnet build Dalvavel.sln -v q -nologo
+dotnet test tests/Dalvavel.Tests --no-build -nologo
