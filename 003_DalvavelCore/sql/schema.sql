@@ -1,4 +1,8 @@
--- Dalvavel 서버 DB (SQL Server). One CREATE TABLE per table; each issue adds its own at the end.
+-- issue 6: app options (update versions, auto-free mode)
+CREATE TABLE app_option (
+    name   VARCHAR(60)   NOT NULL PRIMARY KEY,  -- app_version_live, app_version_test, app_required, app_startup_only, autofree_mode
+    value  NVARCHAR(200) NULL
+);
 
 -- issue 4: branch accounts, login, PC/IP binding, OTP, Q&A, schedule, event log, models
 
