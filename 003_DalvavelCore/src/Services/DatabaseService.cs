@@ -818,7 +818,7 @@ public class DatabaseService
         var list = new List<string>();
         using var conn = await OpenAsync();
         using var cmd = new SqlCommand(
-            "SELECT DISTINCT TOP (@max) model FROM product_2012 WHERE model LIKE @k AND ISNULL(model_system,'') <> 'hide' ORDER BY model", conn);
+            "SELECT TOP (@max) model FROM product_2012 WHERE model LIKE @k AND ISNULL(model_system,'') <> 'hide' GROUP BY model ORDER BY model", conn);
         cmd.Parameters.AddWithValue("@max", max);
         cmd.Parameters.AddWithValue("@k", pattern);
         using var r = await cmd.ExecuteReaderAsync();
