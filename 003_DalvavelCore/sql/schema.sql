@@ -1,112 +1,149 @@
 -- Stand-in schema (T-SQL, one CREATE TABLE per table).
 
--- from issue 4 (to drop at merge): account tables as issue 5 reads them
+-- from issue 4 (to drop at merge)
 CREATE TABLE branchplus2 (
   id               VARCHAR(50)    NOT NULL PRIMARY KEY,
-  branch_pass      NVARCHAR(200)  NULL,
+  branch_pass      NVARCHAR(100)  NULL,
+  pass_hash        VARCHAR(200)   NULL,
   branch_name      NVARCHAR(100)  NULL,
   branch_ad        VARCHAR(20)    NULL,
+  branch_grant     VARCHAR(30)    NULL,
   branch_cellphone VARCHAR(30)    NULL,
   branch_phone     VARCHAR(30)    NULL,
   branch_addr      NVARCHAR(200)  NULL,
   branch_president NVARCHAR(50)   NULL,
-  branch_email     NVARCHAR(100)  NULL,
   branch_bizno     VARCHAR(20)    NULL,
+  branch_email     VARCHAR(100)   NULL,
   branch_birth     VARCHAR(20)    NULL,
-  branch_biztype   NVARCHAR(100)  NULL,
+  branch_biztype   NVARCHAR(50)   NULL,
   branch_account   NVARCHAR(100)  NULL,
-  branch_regdate   DATETIME       NULL,
-  branch_grant     VARCHAR(30)    NULL,
+  pw_question      NVARCHAR(100)  NULL,
+  pw_answer        NVARCHAR(100)  NULL,
+  auth_code        VARCHAR(30)    NULL,
   onoff            VARCHAR(10)    NULL,
+  signup_state     VARCHAR(10)    NULL,     -- 'wait' = 가입 승인 대기
   branch_info      NVARCHAR(2000) NULL,
-  signup_state     VARCHAR(10)    NULL,
-  branch_mac       VARCHAR(100)   NULL,
-  branch_mac2      VARCHAR(500)   NULL,
+  branch_mac       VARCHAR(100)   NULL,     -- 인증 PC MAC ('1' = 로그인 제한 지점)
+  branch_mac2      VARCHAR(400)   NULL,     -- 추가 MAC, 쉼표로 구분
   branch_pcguid    VARCHAR(64)    NULL,
-  branch_ip2       VARCHAR(50)    NULL,
+  branch_ip2       VARCHAR(50)    NULL,     -- 인증 공인 IP
+  reset_lock       VARCHAR(10)    NULL,     -- 인증 초기화: '' 누구나 | 'lot' 등록 IP 에서만 | 'block' 관리자만
+  login_fails      INT            NOT NULL DEFAULT 0,   -- 마지막 로그인(또는 잠금 풀기) 뒤 연속으로 틀린 횟수
   branch_ver       VARCHAR(40)    NULL,
   cms              NVARCHAR(20)   NULL,
   cms_info         VARCHAR(20)    NULL,
   due_months       INT            NULL,
-  due_note         NVARCHAR(200)  NULL
+  due_note         NVARCHAR(200)  NULL,
+  regdate          DATETIME       NULL
 );
 
 -- from issue 4 (to drop at merge)
 CREATE TABLE branch_event (
-  id        BIGINT IDENTITY PRIMARY KEY,
-  at        DATETIME2     NOT NULL DEFAULT SYSDATETIME(),
-  branch_id VARCHAR(50)   NOT NULL,
-  kind      VARCHAR(40)   NOT NULL,
-  target    NVARCHAR(300) NULL,
-  detail    NVARCHAR(MAX) NULL,
-  ok        BIT           NOT NULL,
-  app_ver   VARCHAR(40)   NULL,
-  pc_guid   VARCHAR(64)   NULL,
-  inferred  BIT           NULL
+  id        BIGINT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME2      NOT NULL DEFAULT SYSDATETIME(),
+  branch_id VARCHAR(50)    NOT NULL,
+  kind      VARCHAR(40)    NOT NULL,
+  target    NVARCHAR(300)  NULL,
+  detail    NVARCHAR(MAX)  NULL,
+  ok        BIT            NOT NULL,
+  app_ver   VARCHAR(40)    NULL,
+  pc_guid   VARCHAR(64)    NULL
 );
 
 -- from issue 4 (to drop at merge)
+CREATE TABLE login_fail_log (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  login_id  VARCHAR(50)    NULL,
+  reason    NVARCHAR(100)  NULL,
+  public_ip VARCHAR(50)    NULL,
+  local_ip  VARCHAR(50)    NULL,
+  mac       VARCHAR(100)   NULL
+);
+
+-- from issue 4 (to drop at merge)
+CREATE TABLE branch_cut (
+  idx    INT IDENTITY(1,1) PRIMARY KEY,
+  [date] DATETIME       NOT NULL DEFAULT GETDATE(),
+  name   NVARCHAR(100)  NULL,
+  id     VARCHAR(50)    NULL,
+  mac    VARCHAR(100)   NOT NULL,
+  ip     VARCHAR(50)    NULL,
+  etc    NVARCHAR(200)  NULL
+);
+
+-- from issue 4 (to drop at merge)
+CREATE TABLE pc_reset_log (
+  idx       INT IDENTITY(1,1) PRIMARY KEY,
+  at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id VARCHAR(50)    NOT NULL,
+  by_admin  BIT            NOT NULL DEFAULT 0,
+  ip        VARCHAR(50)    NULL,
+  old_mac   VARCHAR(100)   NULL,
+  old_ip    VARCHAR(50)    NULL
+);
+
+-- from issue 4 (to drop at merge)
+CREATE TABLE branch_qna (
+  inx         INT IDENTITY(1,1) PRIMARY KEY,
+  reg_date    DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id   VARCHAR(50)    NULL,
+  branch_name NVARCHAR(100)  NULL,
+  category    NVARCHAR(30)   NULL,
+  cellphone   VARCHAR(30)    NULL,
+  phone       VARCHAR(30)    NULL,
+  email       VARCHAR(100)   NULL,
+  memo        NVARCHAR(MAX)  NULL,
+  auto_answer NVARCHAR(MAX)  NULL,
+  answer      NVARCHAR(MAX)  NULL,
+  answer_at   DATETIME       NULL,
+  answer_by   VARCHAR(50)    NULL,
+  read_at     DATETIME       NULL,
+  state       NVARCHAR(20)   NULL
+);
+
+-- from issue 4 (to drop at merge)
+CREATE TABLE branch_change_request (
+  idx           INT IDENTITY(1,1) PRIMARY KEY,
+  req_at        DATETIME       NOT NULL DEFAULT GETDATE(),
+  branch_id     VARCHAR(50)    NOT NULL,
+  old_name      NVARCHAR(100)  NULL,  new_name      NVARCHAR(100)  NULL,
+  old_president NVARCHAR(50)   NULL,  new_president NVARCHAR(50)   NULL,
+  old_bizno     VARCHAR(20)    NULL,  new_bizno     VARCHAR(20)    NULL,
+  old_cell      VARCHAR(30)    NULL,  new_cell      VARCHAR(30)    NULL,
+  old_phone     VARCHAR(30)    NULL,  new_phone     VARCHAR(30)    NULL,
+  old_email     VARCHAR(100)   NULL,  new_email     VARCHAR(100)   NULL,
+  old_addr      NVARCHAR(200)  NULL,  new_addr      NVARCHAR(200)  NULL,
+  old_birth     VARCHAR(20)    NULL,  new_birth     VARCHAR(20)    NULL,
+  old_biztype   NVARCHAR(50)   NULL,  new_biztype   NVARCHAR(50)   NULL,
+  old_account   NVARCHAR(100)  NULL,  new_account   NVARCHAR(100)  NULL,
+  state         VARCHAR(10)    NOT NULL DEFAULT 'wait',
+  done_at       DATETIME       NULL
+);
+
+-- from issue 4 (to drop at merge)
+CREATE TABLE branch_pc (
+  branch_id  VARCHAR(50)    NOT NULL,
+  pc_guid    VARCHAR(64)    NOT NULL,
+  host_name  NVARCHAR(100)  NULL,
+  mac        VARCHAR(100)   NULL,
+  app_ver    VARCHAR(40)    NULL,
+  public_ip  VARCHAR(50)    NULL,
+  first_seen DATETIME       NOT NULL DEFAULT GETDATE(),
+  last_seen  DATETIME       NOT NULL DEFAULT GETDATE(),
+  PRIMARY KEY (branch_id, pc_guid)
+);
+-- from the first commit's tables (to drop at merge)
 CREATE TABLE branch_presence (
   branch_id VARCHAR(50) PRIMARY KEY, branch_name NVARCHAR(50), host_name NVARCHAR(50), ip_addr VARCHAR(50),
   app_ver VARCHAR(50), busy BIT NULL, last_seen DATETIME NOT NULL, cmd VARCHAR(50) NULL, cmd_at DATETIME NULL
 );
 
--- from issue 4 (to drop at merge)
+-- from the first commit's tables (to drop at merge)
 CREATE TABLE branch_presence_pc (
   branch_id VARCHAR(50) NOT NULL, pc_guid VARCHAR(64) NOT NULL, host_name NVARCHAR(50), ip_addr VARCHAR(50),
   app_ver VARCHAR(50), busy BIT NULL, last_seen DATETIME NOT NULL, cmd VARCHAR(50) NULL, cmd_at DATETIME NULL,
   PRIMARY KEY (branch_id, pc_guid)
-);
-
--- from issue 4 (to drop at merge): 1:1 inquiries
-CREATE TABLE qna (
-  inx         INT IDENTITY PRIMARY KEY,
-  branch_id   VARCHAR(50)    NULL,
-  branch_name NVARCHAR(100)  NULL,
-  cellphone   VARCHAR(30)    NULL,
-  phone       VARCHAR(30)    NULL,
-  email       NVARCHAR(100)  NULL,
-  memo        NVARCHAR(MAX)  NULL,
-  category    NVARCHAR(20)   NULL,
-  auto_answer NVARCHAR(MAX)  NULL,
-  reg_date    DATETIME       NOT NULL DEFAULT GETDATE(),
-  state       NVARCHAR(10)   NULL,
-  answer      NVARCHAR(MAX)  NULL,
-  answer_at   DATETIME       NULL,
-  answer_by   VARCHAR(50)    NULL,
-  read_at     DATETIME       NULL
-);
-
--- from issue 4 (to drop at merge): MAC block list
-CREATE TABLE mac_cut (
-  idx         INT IDENTITY PRIMARY KEY,
-  reg_date    DATETIME       NOT NULL DEFAULT GETDATE(),
-  branch_name NVARCHAR(100)  NULL,
-  branch_id   VARCHAR(50)    NULL,
-  mac         VARCHAR(100)   NULL,
-  ip          VARCHAR(50)    NULL,
-  etc         NVARCHAR(200)  NULL
-);
-
--- from issue 4 (to drop at merge): login failures
-CREATE TABLE login_fail (
-  idx        INT IDENTITY PRIMARY KEY,
-  at         DATETIME      NOT NULL DEFAULT GETDATE(),
-  reason     NVARCHAR(100) NULL,
-  entered_id VARCHAR(50)   NULL,
-  public_ip  VARCHAR(50)   NULL,
-  local_ip   VARCHAR(50)   NULL,
-  mac        VARCHAR(100)  NULL
-);
-
--- from issue 4 (to drop at merge): PC/IP reset requests
-CREATE TABLE pc_reset_log (
-  idx       INT IDENTITY PRIMARY KEY,
-  at        DATETIME      NOT NULL DEFAULT GETDATE(),
-  branch_id VARCHAR(50)   NULL,
-  ip        VARCHAR(50)   NULL,
-  target    NVARCHAR(100) NULL,
-  result    NVARCHAR(50)  NULL
 );
 
 -- from the first commit's tables (to drop at merge): map download log
@@ -118,13 +155,12 @@ CREATE TABLE branch_monitor_2012 (
 );
 
 -- issue 5: admin and customer data services
--- 지점 변경 이력 (정보 수정·명의변경 신청). done_at NULL + kind '명의변경' = 서류 확인 대기.
+-- 관리자가 바꾼 지점 이력 (정보수정 · 사용정지 · 사용재개). 명의변경 신청은 branch_change_request.
 CREATE TABLE branch_history (
   idx           INT IDENTITY PRIMARY KEY,
   branch_id     VARCHAR(50)    NOT NULL,
   kind          NVARCHAR(20)   NOT NULL,
   at            DATETIME       NOT NULL DEFAULT GETDATE(),
-  done_at       DATETIME       NULL,
   memo          NVARCHAR(500)  NULL,
   old_name      NVARCHAR(100)  NULL,
   new_name      NVARCHAR(100)  NULL,
@@ -134,34 +170,47 @@ CREATE TABLE branch_history (
   new_bizno     VARCHAR(20)    NULL,
   old_cell      VARCHAR(30)    NULL,
   old_phone     VARCHAR(30)    NULL,
-  old_email     NVARCHAR(100)  NULL,
+  old_email     VARCHAR(100)   NULL,
   old_addr      NVARCHAR(200)  NULL,
   old_account   NVARCHAR(100)  NULL,
-  old_biztype   NVARCHAR(100)  NULL,
+  old_biztype   NVARCHAR(50)   NULL,
   old_birth     VARCHAR(20)    NULL
 );
 
--- 해지 보관함: branchplus2 에서 옮겨 둔 행
+-- 해지 보관함: branchplus2 에서 옮겨 둔 행 (같은 칸 + 보관한 때·사람·까닭)
 CREATE TABLE branch_retired (
   id               VARCHAR(50)    NOT NULL PRIMARY KEY,
-  branch_pass      NVARCHAR(200)  NULL,
+  branch_pass      NVARCHAR(100)  NULL,
+  pass_hash        VARCHAR(200)   NULL,
   branch_name      NVARCHAR(100)  NULL,
   branch_ad        VARCHAR(20)    NULL,
+  branch_grant     VARCHAR(30)    NULL,
   branch_cellphone VARCHAR(30)    NULL,
   branch_phone     VARCHAR(30)    NULL,
   branch_addr      NVARCHAR(200)  NULL,
   branch_president NVARCHAR(50)   NULL,
-  branch_email     NVARCHAR(100)  NULL,
   branch_bizno     VARCHAR(20)    NULL,
+  branch_email     VARCHAR(100)   NULL,
   branch_birth     VARCHAR(20)    NULL,
-  branch_biztype   NVARCHAR(100)  NULL,
+  branch_biztype   NVARCHAR(50)   NULL,
   branch_account   NVARCHAR(100)  NULL,
-  branch_regdate   DATETIME       NULL,
-  branch_grant     VARCHAR(30)    NULL,
+  pw_question      NVARCHAR(100)  NULL,
+  pw_answer        NVARCHAR(100)  NULL,
+  auth_code        VARCHAR(30)    NULL,
   onoff            VARCHAR(10)    NULL,
+  signup_state     VARCHAR(10)    NULL,
   branch_info      NVARCHAR(2000) NULL,
+  branch_mac       VARCHAR(100)   NULL,
+  branch_mac2      VARCHAR(400)   NULL,
+  branch_pcguid    VARCHAR(64)    NULL,
+  branch_ip2       VARCHAR(50)    NULL,
+  reset_lock       VARCHAR(10)    NULL,
+  branch_ver       VARCHAR(40)    NULL,
   cms              NVARCHAR(20)   NULL,
   cms_info         VARCHAR(20)    NULL,
+  due_months       INT            NULL,
+  due_note         NVARCHAR(200)  NULL,
+  regdate          DATETIME       NULL,
   retired_at       DATETIME       NOT NULL,
   retired_by       VARCHAR(50)    NULL,
   retire_reason    NVARCHAR(200)  NULL

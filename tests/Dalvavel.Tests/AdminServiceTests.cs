@@ -26,7 +26,7 @@ internal static class Seed
     {
         string id = NewId();
         Exec("INSERT INTO branchplus2 (id, branch_name, branch_ad, branch_president, branch_cellphone, branch_grant, onoff, signup_state, " +
-             "branch_mac, branch_ip2, branch_regdate, cms, cms_info, due_months) " +
+             "branch_mac, branch_ip2, regdate, cms, cms_info, due_months) " +
              "VALUES (@id, @n, @ad, N'홍길동', '010-1111-2222', @g, @o, @s, '48-21-0B-33-72-6E', '203.0.113.5', GETDATE(), N'미확정', '33000', 0)",
              ("@id", id), ("@n", name ?? "지점 " + id), ("@ad", ad), ("@g", grant), ("@o", onoff), ("@s", state));
         return id;
@@ -103,17 +103,19 @@ public class AdminBranchServiceTests
     }
 
     [Fact]
-    public async Task OwnershipMarkInTheNameIsFinishedByStrippingIt()
+    public async Task OwnershipChangeRequestIsShownAndFinished()
     {
-        string id = Seed.Branch(name: "새상호 [구:옛상호]");
-        var row = await RowAsync(id);
-        Assert.True(AdminBranchService.NeedsOwnershipFinish(row));
+        string id = Seed.Branch(name: "새상호");
+        Seed.Exec("INSERT INTO branch_change_request (req_at, branch_id, old_name, new_name, old_president, new_president, state) " +
+                  "VALUES (GETDATE(), @id, N'옛상호', N'새상호', N'홍길동', N'홍길동', 'wait')", ("@id", id));
+        Assert.True(AdminBranchService.NeedsOwnershipFinish(await RowAsync(id)));
         Assert.Contains(await _svc.GetPendingOwnershipChangesAsync(), b => b.Id == id);
-        Assert.Contains(("지점명", "옛상호", "새상호"), await _svc.GetOwnershipDiffAsync(id));
+        Assert.Equal(new[] { ("지점명", "옛상호", "새상호") }, await _svc.GetOwnershipDiffAsync(id));
 
         Assert.True(await _svc.CompleteOwnershipChangeAsync(id));
-        Assert.Equal("새상호", (await RowAsync(id)).BranchName);
         Assert.DoesNotContain(await _svc.GetPendingOwnershipChangesAsync(), b => b.Id == id);
+        var last = (await _svc.GetHistoryAsync(id, 1)).Single();
+        Assert.Equal(("명의변경", "옛상호"), (last.Kind, last.OldName));
     }
 
     [Fact]
@@ -154,12 +156,14 @@ public class AdminBranchServiceTests
     }
 
     [Fact]
-    public void DeleteGuardAndNoticeMarks()
+    public void DeleteGuardOwnershipMarkAndNoticeMarks()
     {
         var me = new AdminBranchService.BranchRow { Id = "me", Grant = "branch" };
         Assert.NotNull(AdminBranchService.WhyCannotDelete(me, "ME"));
         Assert.NotNull(AdminBranchService.WhyCannotDelete(new AdminBranchService.BranchRow { Id = "x", Grant = " SuperAdmin " }, "me"));
         Assert.Null(AdminBranchService.WhyCannotDelete(new AdminBranchService.BranchRow { Id = "x", Grant = "admin" }, "me"));
+        Assert.True(AdminBranchService.NeedsOwnershipFinish(new AdminBranchService.BranchRow { BranchName = "새상호 [구:옛상호]" }));
+        Assert.Equal(("새상호", "옛상호"), (AdminBranchService.NewNameOf("새상호 [구:옛상호]"), AdminBranchService.OldNameOf("새상호 [구:옛상호]")));
 
         Assert.True(AdminBranchService.IsOncePerDayNotice(" [안내] 받으세요 www.example.com/a."));
         Assert.Equal("받으세요", AdminBranchService.StripNoticeMark("[안내] [안내] 받으세요"));
@@ -179,7 +183,7 @@ public class AdminMiscServiceTests
     {
         string id = Seed.NewId();
         for (int i = 0; i < 2; i++)
-            Seed.Exec("INSERT INTO login_fail (at, reason, entered_id, public_ip, local_ip, mac) VALUES (GETDATE(), N'비밀번호 틀림', @id, '203.0.113.9', '10.0.0.2', '')", ("@id", id));
+            Seed.Exec("INSERT INTO login_fail_log (at, reason, login_id, public_ip, local_ip, mac) VALUES (GETDATE(), N'비밀번호 틀림', @id, '203.0.113.9', '10.0.0.2', '')", ("@id", id));
         var spec = AdminMiscService.Logs.First(l => l.Key == "loginfail");
 
         var rows = await _svc.ListAsync(spec, 7, id, 1000);
@@ -196,7 +200,7 @@ public class AdminMiscServiceTests
     public async Task AnsweringACancelRequestClosesIt()
     {
         string id = Seed.Branch();
-        Seed.Exec("INSERT INTO qna (branch_id, branch_name, cellphone, email, memo, category, reg_date, state) VALUES (@id, N'해지 지점', '01011112222', 'a@example.com', N'그만 씁니다', N'해지요청', GETDATE(), N'접수')", ("@id", id));
+        Seed.Exec("INSERT INTO branch_qna (branch_id, branch_name, cellphone, email, memo, category, reg_date, state) VALUES (@id, N'해지 지점', '01011112222', 'a@example.com', N'그만 씁니다', N'해지요청', GETDATE(), N'접수')", ("@id", id));
         Assert.Equal("해지", (await _svc.GetCancelRequestKeysAsync())[id]);
 
         var q = (await _svc.ListQaAsync(id, true, 0)).Single();

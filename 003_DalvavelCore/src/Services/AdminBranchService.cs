@@ -83,15 +83,15 @@ public class AdminBranchService
         public string Addr { get; init; } = "";
         public string BizNo { get; init; } = "";
         public string Email { get; init; } = "";
-        /// <summary>명의변경 신청이 접수돼 서류 확인을 기다린다 (branch_history).</summary>
+        /// <summary>명의변경 신청이 접수돼 서류 확인을 기다린다 (branch_change_request 'wait').</summary>
         public bool OwnershipPending { get; init; }
     }
 
     const string RowColumns =
-        "b.id, b.branch_name, b.branch_regdate, b.branch_president, b.branch_cellphone, b.branch_phone, b.onoff, " +
+        "b.id, b.branch_name, b.regdate, b.branch_president, b.branch_cellphone, b.branch_phone, b.onoff, " +
         "b.branch_grant, b.branch_mac, b.branch_ip2, b.branch_ver, b.cms, b.cms_info, b.due_months, b.due_note, " +
-        "b.branch_info, b.branch_pass, b.signup_state, b.branch_addr, b.branch_bizno, b.branch_email, " +
-        "(SELECT COUNT(*) FROM branch_history h WHERE h.branch_id = b.id AND h.kind = N'명의변경' AND h.done_at IS NULL)";
+        "b.branch_info, b.pass_hash, b.signup_state, b.branch_addr, b.branch_bizno, b.branch_email, " +
+        "(SELECT COUNT(*) FROM branch_change_request q WHERE q.branch_id = b.id AND q.state = 'wait')";
 
     static BranchRow ReadRow(SqlDataReader r)
     {
@@ -106,7 +106,7 @@ public class AdminBranchService
             Info = info,
             // BranchAccount.HasNotice 와 같은 규칙: onoff 'info' + 비어 있지 않고 "0" 이 아닌 글
             HasNotice = onoff.Equals("info", StringComparison.OrdinalIgnoreCase) && info.Length > 0 && info != "0",
-            HasPasswordHash = LooksHashed(Str(r, 16)),
+            HasPasswordHash = Str(r, 16).Length > 0,
             IsPendingApproval = state.Equals("wait", StringComparison.OrdinalIgnoreCase),
             IsCmsPending = state.Equals("cms", StringComparison.OrdinalIgnoreCase),
             Addr = Str(r, 18), BizNo = Str(r, 19), Email = Str(r, 20),
@@ -114,10 +114,7 @@ public class AdminBranchService
         };
     }
 
-    // 해시는 길다(40자 이상) — 평문 비밀번호는 그보다 짧다.
-    static bool LooksHashed(string pw) => pw.Length >= 40;
-
-    async Task<List<BranchRow>> ListWhereAsync(string where, Action<SqlCommand>? bind, int max, string order = " ORDER BY b.branch_regdate DESC, b.id")
+    async Task<List<BranchRow>> ListWhereAsync(string where, Action<SqlCommand>? bind, int max, string order = " ORDER BY b.regdate DESC, b.id")
     {
         var list = new List<BranchRow>();
         using var conn = new SqlConnection(ConnectionString);
@@ -217,7 +214,7 @@ public class AdminBranchService
     public Task<List<BranchRow>> GetJoinedThisMonthAsync(int monthsBack)
     {
         var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-monthsBack);
-        return ListWhereAsync(" AND b.branch_regdate >= @from AND b.branch_regdate < @to", cmd =>
+        return ListWhereAsync(" AND b.regdate >= @from AND b.regdate < @to", cmd =>
         {
             cmd.Parameters.AddWithValue("@from", first);
             cmd.Parameters.AddWithValue("@to", first.AddMonths(1));
@@ -441,7 +438,7 @@ public class AdminBranchService
         await conn.OpenAsync();
         using var cmd = new SqlCommand(
             "SELECT b.id, b.branch_name, b.branch_president, b.branch_phone, b.branch_cellphone, b.branch_email, b.branch_addr, " +
-            "b.branch_bizno, b.branch_biztype, b.branch_birth, b.branch_account, b.branch_regdate, b.branch_ad, b.cms, b.cms_info, " +
+            "b.branch_bizno, b.branch_biztype, b.branch_birth, b.branch_account, b.regdate, b.branch_ad, b.cms, b.cms_info, " +
             "b.due_months, b.due_note FROM branchplus2 b WHERE b.id = @id" + ScopeAnd(), conn);
         cmd.Parameters.AddWithValue("@id", id ?? "");
         BindScope(cmd);
@@ -466,7 +463,7 @@ public class AdminBranchService
         using var cmd = new SqlCommand(
             "UPDATE branchplus2 SET branch_name=@name, branch_president=@pres, branch_phone=@phone, branch_cellphone=@cell, " +
             "branch_email=@email, branch_addr=@addr, branch_bizno=@biz, branch_biztype=@btype, branch_birth=@birth, " +
-            "branch_account=@acct, branch_regdate=@reg, cms=@cms, cms_info=@fee, due_months=@dm, due_note=@dn" +
+            "branch_account=@acct, regdate=@reg, cms=@cms, cms_info=@fee, due_months=@dm, due_note=@dn" +
             (IsScoped ? "" : ", branch_ad=@ad") + " WHERE id=@id" + ScopeAnd("branch_ad"), conn);
         cmd.Parameters.AddWithValue("@name", d.BranchName.Trim());
         cmd.Parameters.AddWithValue("@pres", d.President.Trim());
@@ -497,17 +494,17 @@ public class AdminBranchService
         diff("계좌", old.BankAccount, d.BankAccount); diff("업태/종목", old.BusinessType, d.BusinessType);
         diff("생년월일", old.BirthDate, d.BirthDate);
         if (changes.Count > 0)
-            await AddHistoryAsync(conn, d.Id, "정보수정", string.Join(", ", changes) + " 수정 (" + _myId + ")", old, d.BranchName, d.President, d.BusinessNumber, done: true);
+            await AddHistoryAsync(conn, d.Id, "정보수정", string.Join(", ", changes) + " 수정 (" + _myId + ")", old, d.BranchName, d.President, d.BusinessNumber);
         return true;
     }
 
     static async Task AddHistoryAsync(SqlConnection conn, string id, string kind, string memo, BranchDetail old,
-        string newName, string newPres, string newBiz, bool done)
+        string newName, string newPres, string newBiz)
     {
         using var h = new SqlCommand(
-            "INSERT INTO branch_history (branch_id, kind, at, done_at, memo, old_name, new_name, old_president, new_president, " +
+            "INSERT INTO branch_history (branch_id, kind, at, memo, old_name, new_name, old_president, new_president, " +
             "old_bizno, new_bizno, old_cell, old_phone, old_email, old_addr, old_account, old_biztype, old_birth) " +
-            "VALUES (@id, @kind, GETDATE(), " + (done ? "GETDATE()" : "NULL") + ", @memo, @on, @nn, @op, @np, @ob, @nb, @oc, @oph, @oe, @oa, @oacc, @obt, @obi)", conn);
+            "VALUES (@id, @kind, GETDATE(), @memo, @on, @nn, @op, @np, @ob, @nb, @oc, @oph, @oe, @oa, @oacc, @obt, @obi)", conn);
         h.Parameters.AddWithValue("@id", id);
         h.Parameters.AddWithValue("@kind", kind);
         h.Parameters.AddWithValue("@memo", memo);
@@ -618,8 +615,9 @@ public class AdminBranchService
 
     // 보관함과 본 목록이 같이 가진 칸 — 옮길 때 이 칸들을 그대로 옮긴다
     const string RetireColumns =
-        "id, branch_pass, branch_name, branch_ad, branch_cellphone, branch_phone, branch_addr, branch_president, branch_email, " +
-        "branch_bizno, branch_birth, branch_biztype, branch_account, branch_regdate, branch_grant, onoff, branch_info, cms, cms_info";
+        "id, branch_pass, pass_hash, branch_name, branch_ad, branch_grant, branch_cellphone, branch_phone, branch_addr, branch_president, " +
+        "branch_bizno, branch_email, branch_birth, branch_biztype, branch_account, pw_question, pw_answer, auth_code, onoff, signup_state, " +
+        "branch_info, branch_mac, branch_mac2, branch_pcguid, branch_ip2, reset_lock, branch_ver, cms, cms_info, due_months, due_note, regdate";
 
     /// <summary>해지 보관 — 본 목록에서 보관함(branch_retired)으로 옮긴다.</summary>
     public async Task<bool> RetireBranchAsync(string id, string by, string reason)
@@ -701,7 +699,7 @@ public class AdminBranchService
         cmd.Parameters.AddWithValue("@id", id);
         BindScope(cmd);
         if (await cmd.ExecuteNonQueryAsync() == 0) return false;
-        await AddHistoryAsync(conn, id, enable ? "사용재개" : "사용정지", by ?? _myId, old, old.BranchName, old.President, old.BusinessNumber, done: true);
+        await AddHistoryAsync(conn, id, enable ? "사용재개" : "사용정지", by ?? _myId, old, old.BranchName, old.President, old.BusinessNumber);
         return true;
     }
 
@@ -732,7 +730,11 @@ public class AdminBranchService
     {
         using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        using var cmd = new SqlCommand("UPDATE branchplus2 SET branch_mac='', branch_mac2='', branch_pcguid='', branch_ip2='' WHERE id=@id" + ScopeAnd("branch_ad"), conn);
+        // 초기화 기록(관리자가 한 것)에 옛 MAC·IP 를 남기고 지운다
+        using var cmd = new SqlCommand(
+            "INSERT INTO pc_reset_log (at, branch_id, by_admin, ip, old_mac, old_ip) " +
+            "SELECT GETDATE(), id, 1, '', branch_mac, branch_ip2 FROM branchplus2 WHERE id=@id" + ScopeAnd("branch_ad") + "; " +
+            "UPDATE branchplus2 SET branch_mac='', branch_mac2='', branch_pcguid='', branch_ip2='' WHERE id=@id" + ScopeAnd("branch_ad"), conn);
         cmd.Parameters.AddWithValue("@id", id ?? "");
         BindScope(cmd);
         return await cmd.ExecuteNonQueryAsync() > 0;
@@ -857,35 +859,64 @@ public class AdminBranchService
         public string OldBirth { get; init; } = "";
     }
 
-    /// <summary>최근 n건 (최신순).</summary>
+    /// <summary>
+    /// 최근 n건 (최신순) — 관리자 수정·정지 이력(branch_history)과 명의변경 신청(branch_change_request)을 합친다.
+    /// </summary>
     public async Task<List<HistoryRow>> GetHistoryAsync(string id, int n)
     {
-        var list = new List<HistoryRow>();
+        var list = new List<(DateTime At, HistoryRow Row)>();
         using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        using var cmd = new SqlCommand(
+        using (var cmd = new SqlCommand(
             "SELECT kind, at, memo, old_name, new_name, old_president, new_president, old_bizno, new_bizno, old_cell, old_phone, " +
             "old_email, old_addr, old_account, old_biztype, old_birth FROM branch_history WHERE branch_id=@id" +
-            ScopeIds("branch_id") + " ORDER BY at DESC, idx DESC", conn);
-        cmd.Parameters.AddWithValue("@id", id ?? "");
-        BindScope(cmd);
-        using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync() && list.Count < n)
+            ScopeIds("branch_id") + " ORDER BY at DESC, idx DESC", conn))
         {
-            string on = Str(r, 3), nn = Str(r, 4), op = Str(r, 5), np = Str(r, 6);
-            var parts = new List<string>();
-            if (on != nn) parts.Add(on + " → " + nn);
-            if (op != np) parts.Add(op + " → " + np);
-            list.Add(new HistoryRow
+            cmd.Parameters.AddWithValue("@id", id ?? "");
+            BindScope(cmd);
+            using var r = await cmd.ExecuteReaderAsync();
+            while (await r.ReadAsync() && list.Count < n)
             {
-                Kind = Str(r, 0), When = Convert.ToDateTime(r.GetValue(1)).ToString("yyyy-MM-dd HH:mm"), Memo = Str(r, 2),
-                Summary = parts.Count > 0 ? string.Join(" · ", parts) : Str(r, 2),
-                OldName = on, NewName = nn, OldPresident = op, NewPresident = np, OldBizNo = Str(r, 7), NewBizNo = Str(r, 8),
-                OldCell = Str(r, 9), OldPhone = Str(r, 10), OldEmail = Str(r, 11), OldAddr = Str(r, 12),
-                OldAccount = Str(r, 13), OldBizType = Str(r, 14), OldBirth = Str(r, 15),
-            });
+                var at = Convert.ToDateTime(r.GetValue(1));
+                list.Add((at, History(Str(r, 0), at, Str(r, 2), r, 3)));
+            }
         }
-        return list;
+        using (var cmd = new SqlCommand(
+            "SELECT state, req_at, done_at, old_name, new_name, old_president, new_president, old_bizno, new_bizno, old_cell, old_phone, " +
+            "old_email, old_addr, old_account, old_biztype, old_birth FROM branch_change_request WHERE branch_id=@id" +
+            ScopeIds("branch_id") + " ORDER BY req_at DESC, idx DESC", conn))
+        {
+            cmd.Parameters.AddWithValue("@id", id ?? "");
+            BindScope(cmd);
+            using var r = await cmd.ExecuteReaderAsync();
+            int taken = 0;
+            while (await r.ReadAsync() && taken++ < n)
+            {
+                bool wait = Str(r, 0) == "wait";
+                var at = r.IsDBNull(2) ? Convert.ToDateTime(r.GetValue(1)) : Convert.ToDateTime(r.GetValue(2));
+                list.Add((at, History("명의변경", at, wait ? "서류 확인 대기" : "완료", r, 3)));
+            }
+        }
+        return list.OrderByDescending(x => x.At).Take(n).Select(x => x.Row).ToList();
+    }
+
+    // from 부터 old_name, new_name, old_president, new_president, old_bizno, new_bizno, old_cell, old_phone,
+    // old_email, old_addr, old_account, old_biztype, old_birth 순서
+    static HistoryRow History(string kind, DateTime at, string memo, SqlDataReader r, int from)
+    {
+        string on = Str(r, from), nn = Str(r, from + 1), op = Str(r, from + 2), np = Str(r, from + 3);
+        var parts = new List<string>();
+        if (on != nn) parts.Add(on + " → " + nn);
+        if (op != np) parts.Add(op + " → " + np);
+        return new HistoryRow
+        {
+            Kind = kind, When = at.ToString("yyyy-MM-dd HH:mm"), Memo = memo,
+            Summary = parts.Count > 0 ? string.Join(" · ", parts) : memo,
+            OldName = on, NewName = nn, OldPresident = op, NewPresident = np,
+            OldBizNo = Str(r, from + 4), NewBizNo = Str(r, from + 5), OldCell = Str(r, from + 6), OldPhone = Str(r, from + 7),
+            OldEmail = Str(r, from + 8), OldAddr = Str(r, from + 9), OldAccount = Str(r, from + 10),
+            OldBizType = Str(r, from + 11), OldBirth = Str(r, from + 12),
+        };
     }
 
     // 예전 방식: 이름 뒤에 " [구:옛이름]" 을 붙여 두었다
@@ -909,7 +940,7 @@ public class AdminBranchService
         return (end < 0 ? s.Substring(at + OldMark.Length) : s.Substring(at + OldMark.Length, end - at - OldMark.Length)).Trim();
     }
 
-    /// <summary>명의변경 서류 확인이 남았다 — 신청 접수 표시 또는 이름의 [구:] 표시.</summary>
+    /// <summary>명의변경 서류 확인이 남았다 — 신청 접수('wait') 또는 이름의 [구:] 표시.</summary>
     public static bool NeedsOwnershipFinish(BranchRow b) =>
         b.OwnershipPending || OldNameOf(b.BranchName).Length > 0 || OldNameOf(b.President).Length > 0;
 
@@ -917,36 +948,43 @@ public class AdminBranchService
     public async Task<List<BranchRow>> GetPendingOwnershipChangesAsync()
     {
         var rows = await ListWhereAsync(
-            " AND (EXISTS (SELECT 1 FROM branch_history h WHERE h.branch_id = b.id AND h.kind = N'명의변경' AND h.done_at IS NULL)" +
+            " AND (EXISTS (SELECT 1 FROM branch_change_request q WHERE q.branch_id = b.id AND q.state = 'wait')" +
             " OR b.branch_name LIKE @mark OR b.branch_president LIKE @mark)",
             cmd => cmd.Parameters.AddWithValue("@mark", "%구:%"), 0);
         return rows.Where(NeedsOwnershipFinish).ToList();
     }
 
-    /// <summary>신청 전(이력)과 지금 값이 다른 칸 — (칸, 옛 값, 새 값).</summary>
+    /// <summary>접수된 신청에서 바뀌는 칸 — (칸, 옛 값, 새 값). 신청이 없으면 이름의 [구:] 표시로.</summary>
     public async Task<List<(string Label, string Old, string New)>> GetOwnershipDiffAsync(string id)
     {
         var diff = new List<(string Label, string Old, string New)>();
-        var now = await GetDetailAsync(id);
-        if (now is null) return diff;
-        var last = (await GetHistoryAsync(id, 20)).FirstOrDefault(h => h.Kind == "명의변경");
-        if (last is null)
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using (var cmd = new SqlCommand(
+            "SELECT old_name, new_name, old_president, new_president, old_bizno, new_bizno, old_cell, new_cell, old_phone, new_phone, " +
+            "old_email, new_email, old_addr, new_addr, old_account, new_account, old_biztype, new_biztype, old_birth, new_birth " +
+            "FROM branch_change_request WHERE branch_id=@id AND state='wait'" + ScopeIds("branch_id") + " ORDER BY req_at DESC", conn))
         {
-            // 예전 방식 — 이름에만 남은 옛 정보
-            if (OldNameOf(now.BranchName).Length > 0) diff.Add(("지점명", OldNameOf(now.BranchName), NewNameOf(now.BranchName)));
-            if (OldNameOf(now.President).Length > 0) diff.Add(("대표자", OldNameOf(now.President), NewNameOf(now.President)));
-            return diff;
+            cmd.Parameters.AddWithValue("@id", id ?? "");
+            BindScope(cmd);
+            using var r = await cmd.ExecuteReaderAsync();
+            if (await r.ReadAsync())
+            {
+                string[] labels = { "지점명", "대표자", "사업자번호", "휴대폰", "전화", "이메일", "주소", "출금계좌", "업태/종목", "생년월일" };
+                for (int i = 0; i < labels.Length; i++)
+                    if (Str(r, i * 2) != Str(r, i * 2 + 1)) diff.Add((labels[i], Str(r, i * 2), Str(r, i * 2 + 1)));
+                return diff;
+            }
         }
-        void add(string label, string old, string cur) { if (old.Trim() != cur.Trim()) diff.Add((label, old, cur)); }
-        add("지점명", last.OldName, NewNameOf(now.BranchName)); add("대표자", last.OldPresident, NewNameOf(now.President));
-        add("사업자번호", last.OldBizNo, now.BusinessNumber); add("휴대폰", last.OldCell, now.CellPhone);
-        add("전화", last.OldPhone, now.Phone); add("이메일", last.OldEmail, now.Email); add("주소", last.OldAddr, now.Address);
-        add("출금계좌", last.OldAccount, now.BankAccount); add("업태/종목", last.OldBizType, now.BusinessType);
-        add("생년월일", last.OldBirth, now.BirthDate);
+        // 예전 방식 — 이름에만 남은 옛 정보
+        var now = await GetDetailAsync(id ?? "");
+        if (now is null) return diff;
+        if (OldNameOf(now.BranchName).Length > 0) diff.Add(("지점명", OldNameOf(now.BranchName), NewNameOf(now.BranchName)));
+        if (OldNameOf(now.President).Length > 0) diff.Add(("대표자", OldNameOf(now.President), NewNameOf(now.President)));
         return diff;
     }
 
-    /// <summary>명의변경 완료 — 이름의 [구:] 표시를 떼고 신청 접수 표시를 지운다.</summary>
+    /// <summary>명의변경 완료 — 이름의 [구:] 표시를 떼고 신청을 완료('done')로 둔다.</summary>
     public async Task<bool> CompleteOwnershipChangeAsync(string id)
     {
         var d = await GetDetailAsync(id);
@@ -955,7 +993,7 @@ public class AdminBranchService
         await conn.OpenAsync();
         using var cmd = new SqlCommand(
             "UPDATE branchplus2 SET branch_name=@n, branch_president=@p WHERE id=@id; " +
-            "UPDATE branch_history SET done_at=GETDATE() WHERE branch_id=@id AND kind=N'명의변경' AND done_at IS NULL", conn);
+            "UPDATE branch_change_request SET state='done', done_at=GETDATE() WHERE branch_id=@id AND state='wait'", conn);
         cmd.Parameters.AddWithValue("@n", NewNameOf(d.BranchName));
         cmd.Parameters.AddWithValue("@p", NewNameOf(d.President));
         cmd.Parameters.AddWithValue("@id", id);

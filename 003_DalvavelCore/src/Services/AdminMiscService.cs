@@ -38,31 +38,30 @@ public class AdminMiscService
         internal string[] SearchIn { get; init; }
         /// <summary>대리점 범위를 거는 지점 아이디 칸.</summary>
         internal string BranchColumn { get; init; }
-        internal string? Where { get; init; }
     }
 
     public static readonly List<LogSpec> Logs = new()
     {
         new LogSpec("loginfail", "로그인 실패", "🚫", "비밀번호를 틀리거나 막힌 PC 로 들어오려 한 기록입니다. 같은 아이디가 연속 5번 틀리면 잠깁니다.",
-            new[] { ("번호", 70), ("일시", 150), ("사유", 200), ("공인 IP", 130), ("내부 IP", 130), ("MAC", 150), ("아이디", 130) }, "entered_id")
+            new[] { ("번호", 70), ("일시", 150), ("사유", 200), ("공인 IP", 130), ("내부 IP", 130), ("MAC", 150), ("아이디", 130) }, "login_id")
         {
-            Table = "login_fail", DateColumn = "at", BranchColumn = "entered_id",
-            Select = new[] { "idx", "at", "reason", "public_ip", "local_ip", "mac", "entered_id" },
-            SearchIn = new[] { "reason", "public_ip", "local_ip", "mac", "entered_id" },
+            Table = "login_fail_log", DateColumn = "at", BranchColumn = "login_id",
+            Select = new[] { "idx", "at", "reason", "public_ip", "local_ip", "mac", "login_id" },
+            SearchIn = new[] { "reason", "public_ip", "local_ip", "mac", "login_id" },
         },
-        new LogSpec("reset", "인증 PC 초기화", "♻️", "매장이 스스로 인증 PC·IP 를 초기화한 기록입니다 (하루 2번까지).",
-            new[] { ("번호", 70), ("일시", 150), ("IP", 130), ("대상", 200), ("결과", 120), ("아이디", 130) }, "branch_id")
+        new LogSpec("reset", "인증 PC 초기화", "♻️", "인증 PC·IP 를 초기화한 기록입니다 (매장이 스스로 하는 것은 하루 2번까지).",
+            new[] { ("번호", 70), ("일시", 150), ("누가", 80), ("IP", 130), ("옛 MAC", 150), ("옛 IP", 130), ("아이디", 130) }, "branch_id")
         {
             Table = "pc_reset_log", DateColumn = "at", BranchColumn = "branch_id",
-            Select = new[] { "idx", "at", "ip", "target", "result", "branch_id" },
-            SearchIn = new[] { "ip", "target", "result", "branch_id" },
+            Select = new[] { "idx", "at", "CASE WHEN by_admin = 1 THEN N'관리자' ELSE N'매장' END", "ip", "old_mac", "old_ip", "branch_id" },
+            SearchIn = new[] { "ip", "old_mac", "old_ip", "branch_id" },
         },
-        new LogSpec("request", "명의변경 신청", "📝", "매장이 보낸 명의변경 신청입니다.",
-            new[] { ("번호", 70), ("일시", 150), ("옛 지점명", 180), ("새 지점명", 180), ("메모", 240), ("아이디", 130) }, null)
+        new LogSpec("request", "명의변경 신청", "📝", "매장이 보낸 명의변경 신청입니다 (wait = 서류 확인 대기).",
+            new[] { ("번호", 70), ("일시", 150), ("옛 지점명", 180), ("새 지점명", 180), ("상태", 80), ("아이디", 130) }, null)
         {
-            Table = "branch_history", DateColumn = "at", BranchColumn = "branch_id", Where = "kind = N'명의변경'",
-            Select = new[] { "idx", "at", "old_name", "new_name", "memo", "branch_id" },
-            SearchIn = new[] { "old_name", "new_name", "memo", "branch_id" },
+            Table = "branch_change_request", DateColumn = "req_at", BranchColumn = "branch_id",
+            Select = new[] { "idx", "req_at", "old_name", "new_name", "state", "branch_id" },
+            SearchIn = new[] { "old_name", "new_name", "branch_id" },
         },
     };
 
@@ -81,7 +80,6 @@ public class AdminMiscService
     string LogWhere(LogSpec spec, int days, string key, SqlCommand cmd)
     {
         string w = " WHERE 1=1";
-        if (spec.Where is not null) w += " AND " + spec.Where;
         if (days > 0)
         {
             w += $" AND {spec.DateColumn} >= @since";
@@ -155,10 +153,10 @@ public class AdminMiscService
     public async Task<int> DeleteAsync(LogSpec spec, List<string[]> picked)
     {
         var ids = picked.Select(p => p.Length > 0 && int.TryParse(p[0], out var n) ? n : -1).Where(n => n >= 0).Distinct().ToList();
-        return await DeleteIdxAsync(spec.Table, "idx", ids, spec.BranchColumn, spec.Where);
+        return await DeleteIdxAsync(spec.Table, "idx", ids, spec.BranchColumn);
     }
 
-    async Task<int> DeleteIdxAsync(string table, string idxColumn, List<int> ids, string branchColumn, string? where = null)
+    async Task<int> DeleteIdxAsync(string table, string idxColumn, List<int> ids, string branchColumn)
     {
         if (ids.Count == 0) return 0;
         using var conn = new SqlConnection(ConnectionString);
@@ -172,7 +170,7 @@ public class AdminMiscService
         }
         BindScope(cmd);
         cmd.CommandText = "DELETE FROM " + table + " WHERE " + idxColumn + " IN (" + string.Join(",", names) + ")" +
-                          (where is null ? "" : " AND " + where) + ScopeIds(branchColumn);
+                          ScopeIds(branchColumn);
         return await cmd.ExecuteNonQueryAsync();
     }
 
@@ -225,7 +223,7 @@ public class AdminMiscService
         string kw = (text ?? "").Trim();
         using var cmd = new SqlCommand(
             "SELECT q.inx, q.reg_date, q.branch_id, q.branch_name, b.branch_ad, q.category, q.cellphone, q.phone, q.email, q.memo, " +
-            "q.answer, q.answer_at, q.answer_by, q.read_at, q.state FROM qna q LEFT JOIN branchplus2 b ON b.id = q.branch_id WHERE 1=1" +
+            "q.answer, q.answer_at, q.answer_by, q.read_at, q.state FROM branch_qna q LEFT JOIN branchplus2 b ON b.id = q.branch_id WHERE 1=1" +
             (hideOld ? " AND q.reg_date >= @old" : "") +
             (kw.Length > 0 ? " AND (q.branch_name LIKE @kw OR q.branch_id LIKE @kw OR q.memo LIKE @kw OR q.cellphone LIKE @kw OR q.phone LIKE @kw OR q.email LIKE @kw OR q.answer LIKE @kw)" : "") +
             (IsScoped ? " AND ISNULL(b.branch_ad,'') = @__ad" : "") +
@@ -254,7 +252,7 @@ public class AdminMiscService
         using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
         using var cmd = new SqlCommand(
-            "UPDATE qna SET answer=@a, answer_at=GETDATE(), answer_by=@by, read_at=NULL, state=N'완료' WHERE inx=@inx" + ScopeIds("branch_id"), conn);
+            "UPDATE branch_qna SET answer=@a, answer_at=GETDATE(), answer_by=@by, read_at=NULL, state=N'완료' WHERE inx=@inx" + ScopeIds("branch_id"), conn);
         cmd.Parameters.AddWithValue("@a", text ?? "");
         cmd.Parameters.AddWithValue("@by", myId ?? "");
         cmd.Parameters.AddWithValue("@inx", inx);
@@ -267,14 +265,15 @@ public class AdminMiscService
         if (Array.IndexOf(QaStates, state) < 0) return false;
         using var conn = new SqlConnection(ConnectionString);
         await conn.OpenAsync();
-        using var cmd = new SqlCommand("UPDATE qna SET state=@s WHERE inx=@inx" + ScopeIds("branch_id"), conn);
-        cmd.Parameters.AddWithValue("@s", state);
+        using var cmd = new SqlCommand("UPDATE branch_qna SET state=@s WHERE inx=@inx" + ScopeIds("branch_id"), conn);
+        // 접수는 빈 값으로 둔다
+        cmd.Parameters.AddWithValue("@s", state == QaStates[0] ? "" : state);
         cmd.Parameters.AddWithValue("@inx", inx);
         BindScope(cmd);
         return await cmd.ExecuteNonQueryAsync() > 0;
     }
 
-    public Task<int> DeleteQaAsync(List<int> inxs) => DeleteIdxAsync("qna", "inx", inxs, "branch_id");
+    public Task<int> DeleteQaAsync(List<int> inxs) => DeleteIdxAsync("branch_qna", "inx", inxs, "branch_id");
 
     /// <summary>아직 끝나지 않은 해지·정지 요청 — 지점 아이디(없으면 지점명) → "해지" / "정지".</summary>
     public async Task<Dictionary<string, string>> GetCancelRequestKeysAsync()
@@ -285,7 +284,7 @@ public class AdminMiscService
             using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
             using var cmd = new SqlCommand(
-                "SELECT q.branch_id, q.branch_name, q.category FROM qna q LEFT JOIN branchplus2 b ON b.id = q.branch_id " +
+                "SELECT q.branch_id, q.branch_name, q.category FROM branch_qna q LEFT JOIN branchplus2 b ON b.id = q.branch_id " +
                 "WHERE q.category IN (N'해지요청', N'정지요청') AND ISNULL(q.state,'') <> N'완료'" +
                 (IsScoped ? " AND ISNULL(b.branch_ad,'') = @__ad" : "") + " ORDER BY q.reg_date", conn);
             BindScope(cmd);
@@ -321,9 +320,9 @@ public class AdminMiscService
         await conn.OpenAsync();
         string kw = (text ?? "").Trim();
         using var cmd = new SqlCommand(
-            "SELECT idx, reg_date, branch_name, branch_id, mac, ip, etc FROM mac_cut" +
-            (kw.Length > 0 ? " WHERE branch_name LIKE @kw OR branch_id LIKE @kw OR mac LIKE @kw OR ip LIKE @kw OR etc LIKE @kw" : "") +
-            " ORDER BY reg_date DESC, idx DESC", conn);
+            "SELECT idx, [date], name, id, mac, ip, etc FROM branch_cut" +
+            (kw.Length > 0 ? " WHERE name LIKE @kw OR id LIKE @kw OR mac LIKE @kw OR ip LIKE @kw OR etc LIKE @kw" : "") +
+            " ORDER BY [date] DESC, idx DESC", conn);
         cmd.Parameters.AddWithValue("@kw", "%" + kw + "%");
         using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync() && list.Count < max)
@@ -355,8 +354,8 @@ public class AdminMiscService
         foreach (var mac in list)
         {
             using var cmd = new SqlCommand(
-                "IF NOT EXISTS (SELECT 1 FROM mac_cut WHERE mac=@mac AND (@mac <> '' OR branch_id=@id)) " +
-                "INSERT INTO mac_cut (reg_date, branch_name, branch_id, mac, ip, etc) VALUES (GETDATE(), @name, @id, @mac, @ip, @etc)", conn);
+                "IF NOT EXISTS (SELECT 1 FROM branch_cut WHERE mac=@mac AND (@mac <> '' OR id=@id)) " +
+                "INSERT INTO branch_cut ([date], name, id, mac, ip, etc) VALUES (GETDATE(), @name, @id, @mac, @ip, @etc)", conn);
             cmd.Parameters.AddWithValue("@name", (name ?? "").Trim());
             cmd.Parameters.AddWithValue("@id", uid);
             cmd.Parameters.AddWithValue("@mac", mac);
@@ -367,12 +366,12 @@ public class AdminMiscService
         return n;
     }
 
-    public Task<int> DeleteCutAsync(List<int> idxs) => DeleteIdxAsync("mac_cut", "idx", idxs, "branch_id");
+    public Task<int> DeleteCutAsync(List<int> idxs) => DeleteIdxAsync("branch_cut", "idx", idxs, "id");
 
     /// <summary>지점이 쓰는 MAC 하나 — 어디서 찾았나, 몇 지점이 쓰나, 이미 막혔나.</summary>
     public sealed record BranchMac(string Mac, string Source, int SharedWith, bool AlreadyBlocked);
 
-    /// <summary>지점 아이디로 그 지점이 쓴 MAC 을 모은다 (인증 MAC·추가 MAC·다운 기록).</summary>
+    /// <summary>지점 아이디로 그 지점이 쓴 MAC 을 모은다 (인증 MAC·추가 MAC·PC 등록부·다운 기록).</summary>
     public async Task<(string branchName, List<BranchMac> list)> LookupBranchMacsAsync(string uid)
     {
         var found = new List<(string Mac, string Source)>();
@@ -390,6 +389,13 @@ public class AdminMiscService
                 foreach (var m in S(r, 2).Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)) found.Add((m, "추가 MAC"));
             }
         }
+        using (var cmd = new SqlCommand("SELECT DISTINCT mac FROM branch_pc WHERE branch_id=@id AND ISNULL(mac,'') <> ''", conn))
+        {
+            cmd.Parameters.AddWithValue("@id", (uid ?? "").Trim());
+            using var r = await cmd.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+                foreach (var m in S(r, 0).Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)) found.Add((m, "PC 등록부"));
+        }
         using (var cmd = new SqlCommand("SELECT DISTINCT branch_mac FROM branch_monitor_2012 WHERE branch_id=@id AND ISNULL(branch_mac,'') <> ''", conn))
         {
             cmd.Parameters.AddWithValue("@id", (uid ?? "").Trim());
@@ -404,10 +410,11 @@ public class AdminMiscService
             string mac = g.Key;
             // 같은 MAC 을 쓰는 지점 수 (인증 MAC·다운 기록 어느 쪽이든)
             using var shared = new SqlCommand(
-                "SELECT COUNT(*) FROM (SELECT id AS b FROM branchplus2 WHERE branch_mac=@m UNION SELECT branch_id FROM branch_monitor_2012 WHERE branch_mac=@m) x", conn);
+                "SELECT COUNT(*) FROM (SELECT id AS b FROM branchplus2 WHERE branch_mac=@m UNION SELECT branch_id FROM branch_pc WHERE mac=@m " +
+                "UNION SELECT branch_id FROM branch_monitor_2012 WHERE branch_mac=@m) x", conn);
             shared.Parameters.AddWithValue("@m", mac);
             int sharedWith = Convert.ToInt32(await shared.ExecuteScalarAsync());
-            using var cut = new SqlCommand("SELECT COUNT(*) FROM mac_cut WHERE mac=@m", conn);
+            using var cut = new SqlCommand("SELECT COUNT(*) FROM branch_cut WHERE mac=@m", conn);
             cut.Parameters.AddWithValue("@m", mac);
             bool blocked = Convert.ToInt32(await cut.ExecuteScalarAsync()) > 0;
             list.Add(new BranchMac(mac, string.Join(" · ", g.Select(x => x.Source).Distinct()), Math.Max(1, sharedWith), blocked));
