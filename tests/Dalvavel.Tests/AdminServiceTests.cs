@@ -132,15 +132,18 @@ public class AdminBranchServiceTests
     public async Task TheLastActiveSuperadminIsNotDemoted()
     {
         string a = Seed.Branch(grant: "superadmin");
-        Seed.Branch(grant: "superadmin", onoff: "off");     // 정지된 관리자는 세지 않는다
+        string off = Seed.Branch(grant: "superadmin", onoff: "off");     // 정지된 관리자는 세지 않는다
         int active = await _svc.CountSuperadminsAsync();
+        Assert.Equal(AdminBranchService.GrantResult.Ok, await _svc.SetGrantAsync(off, "branch"));
 
-        var result = await _svc.SetGrantAsync(a, "branch");
-        // 다른 정지되지 않은 superadmin 이 없으면 내리지 못한다
-        Assert.Equal(active <= 1 ? AdminBranchService.GrantResult.LastSuperadmin : AdminBranchService.GrantResult.Ok, result);
-        if (result == AdminBranchService.GrantResult.Ok)
-            Assert.Equal(AdminBranchService.GrantResult.Ok, await _svc.SetGrantAsync(a, "superadmin"));
-        Assert.Equal("superadmin", (await RowAsync(a)).Grant);
+        try
+        {
+            // 다른 정지되지 않은 superadmin 이 없으면 내리지 못한다 (있으면 내려진다)
+            var result = await _svc.SetGrantAsync(a, "branch");
+            Assert.Equal(active <= 1 ? AdminBranchService.GrantResult.LastSuperadmin : AdminBranchService.GrantResult.Ok, result);
+            Assert.Equal(active <= 1 ? "superadmin" : "branch", (await RowAsync(a)).Grant);
+        }
+        finally { Seed.Exec("UPDATE branchplus2 SET onoff='off' WHERE id=@id", ("@id", a)); }   // 다음 실행의 셈에 끼지 않게
     }
 
     [Fact]

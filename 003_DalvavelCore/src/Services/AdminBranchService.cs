@@ -140,7 +140,9 @@ public class AdminBranchService
         if (kw.Length == 0)
             return limit <= 0 ? new List<BranchRow>() : await ListWhereAsync("", null, limit);
 
-        string digits = new string(kw.Where(char.IsLetterOrDigit).ToArray());
+        // 전화·MAC 은 구분 기호를 빼고 견준다
+        string digits = new string(kw.Where(char.IsDigit).ToArray());
+        string alnum = new string(kw.Where(char.IsLetterOrDigit).ToArray());
         string where;
         Func<BranchRow, bool>? keep = null;
         switch (key)
@@ -153,7 +155,7 @@ public class AdminBranchService
                 where = " AND (REPLACE(ISNULL(b.branch_cellphone,''),'-','') LIKE @tel OR REPLACE(ISNULL(b.branch_phone,''),'-','') LIKE @tel)";
                 break;
             case "__mac":
-                where = " AND REPLACE(REPLACE(ISNULL(b.branch_mac,''),'-',''),':','') LIKE @tel";
+                where = " AND REPLACE(REPLACE(ISNULL(b.branch_mac,''),'-',''),':','') LIKE @mac";
                 break;
             case "__grant":
                 where = " AND b.branch_grant LIKE @kw";
@@ -182,7 +184,8 @@ public class AdminBranchService
         var rows = await ListWhereAsync(where, cmd =>
         {
             cmd.Parameters.AddWithValue("@kw", "%" + kw + "%");
-            cmd.Parameters.AddWithValue("@tel", "%" + digits + "%");
+            cmd.Parameters.AddWithValue("@tel", "%" + (digits.Length > 0 ? digits : kw) + "%");
+            cmd.Parameters.AddWithValue("@mac", "%" + alnum + "%");
             cmd.Parameters.AddWithValue("@due", int.TryParse(kw, out var m) ? m : 0);
         }, keep is null ? limit : 0);
         if (keep is not null) rows = rows.Where(keep).Take(limit <= 0 ? int.MaxValue : limit).ToList();
@@ -553,7 +556,7 @@ public class AdminBranchService
             await conn.OpenAsync();
             using var cmd = new SqlCommand(
                 "SELECT e.at, ISNULL(p.host_name, e.pc_guid), e.target, e.detail, e.app_ver, e.ok FROM branch_event e " +
-                "LEFT JOIN branch_presence_pc p ON p.branch_id = e.branch_id AND p.pc_guid = e.pc_guid " +
+                "LEFT JOIN branch_pc p ON p.branch_id = e.branch_id AND p.pc_guid = e.pc_guid " +
                 "WHERE e.branch_id = @id AND e.kind = 'install' AND e.at >= @since" + ScopeIds("e.branch_id") + " ORDER BY e.at DESC", conn);
             cmd.Parameters.AddWithValue("@id", id ?? "");
             cmd.Parameters.AddWithValue("@since", DateTime.Today.AddDays(-days));
@@ -772,9 +775,9 @@ public class AdminBranchService
         if (IsScoped && (!IsBranchGrade(cur) || !IsBranchGrade(want))) return GrantResult.NotAllowed;
 
         bool demote = cur.Equals("superadmin", StringComparison.OrdinalIgnoreCase) && !want.Equals("superadmin", StringComparison.OrdinalIgnoreCase);
-        // 내리는 것이면 다른 superadmin 이 남아 있을 때만 (한 문장으로 세고 바꾼다)
+        // 쓰고 있는 superadmin 을 내리는 것이면 다른 superadmin 이 남아 있을 때만 (한 문장으로 세고 바꾼다)
         using var cmd = new SqlCommand("UPDATE branchplus2 SET branch_grant=@g WHERE id=@id" +
-            (demote ? " AND (SELECT COUNT(*) FROM branchplus2 WHERE " + SuperadminWhere + ") > 1" : ""), conn);
+            (demote ? " AND (ISNULL(onoff,'') = 'off' OR (SELECT COUNT(*) FROM branchplus2 WHERE " + SuperadminWhere + ") > 1)" : ""), conn);
         cmd.Parameters.AddWithValue("@g", want);
         cmd.Parameters.AddWithValue("@id", id ?? "");
         if (await cmd.ExecuteNonQueryAsync() > 0) return GrantResult.Ok;

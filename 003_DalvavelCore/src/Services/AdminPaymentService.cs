@@ -58,9 +58,9 @@ public static class AdminPaymentService
             if (await up.ExecuteNonQueryAsync() == 0) return false;
         }
         using var cmd = new SqlCommand(
+            "UPDATE branch_payment_memo SET memo=@memo, updated_at=GETDATE(), updated_by=@by WHERE branch_id=@id; " +
             "IF NOT EXISTS (SELECT 1 FROM branch_payment_memo WHERE branch_id=@id) " +
-            "INSERT INTO branch_payment_memo (branch_id, memo, updated_at, updated_by) VALUES (@id, @memo, GETDATE(), @by) " +
-            "ELSE UPDATE branch_payment_memo SET memo=@memo, updated_at=GETDATE(), updated_by=@by WHERE branch_id=@id", conn);
+            "INSERT INTO branch_payment_memo (branch_id, memo, updated_at, updated_by) VALUES (@id, @memo, GETDATE(), @by)", conn);
         cmd.Parameters.AddWithValue("@id", id ?? "");
         cmd.Parameters.AddWithValue("@memo", (memo ?? "").Trim());
         cmd.Parameters.AddWithValue("@by", by ?? "");

@@ -46,9 +46,9 @@ public class UpdateRolloutService
             using var conn = new SqlConnection(ConnectionString);
             await conn.OpenAsync();
             using var cmd = new SqlCommand(
+                "UPDATE update_rollout SET only_list=@only, below_ver=@below, reason=@reason, changed_by=@by, updated_at=GETDATE() WHERE id = 1; " +
                 "IF NOT EXISTS (SELECT 1 FROM update_rollout WHERE id = 1) " +
-                "INSERT INTO update_rollout (id, only_list, below_ver, reason, changed_by, updated_at) VALUES (1, @only, @below, @reason, @by, GETDATE()) " +
-                "ELSE UPDATE update_rollout SET only_list=@only, below_ver=@below, reason=@reason, changed_by=@by, updated_at=GETDATE() WHERE id = 1", conn);
+                "INSERT INTO update_rollout (id, only_list, below_ver, reason, changed_by, updated_at) VALUES (1, @only, @below, @reason, @by, GETDATE())", conn);
             cmd.Parameters.AddWithValue("@only", (only ?? "").Trim());
             cmd.Parameters.AddWithValue("@below", (below ?? "").Trim());
             cmd.Parameters.AddWithValue("@reason", reason ?? "");
