@@ -1,0 +1,12 @@
+using SQLitePCL;
+Batteries_V2.Init();
+int rc = raw.sqlite3_open_v2(":memory:", out sqlite3 db, raw.SQLITE_OPEN_READWRITE | raw.SQLITE_OPEN_CREATE, null);
+raw.sqlite3_create_function(db, "getdate", 0, 0, null, (sqlite3_context ctx, object ud, sqlite3_value[] a) => raw.sqlite3_result_text(ctx, "2024-01-01"));
+raw.sqlite3_exec(db, "create table t(a INTEGER PRIMARY KEY AUTOINCREMENT, b TEXT, c DATETIME DEFAULT (getdate()))");
+rc = raw.sqlite3_prepare_v2(db, "insert into t(b) values (@x) returning a, b, c", out sqlite3_stmt st, out string tail);
+raw.sqlite3_bind_text(st, raw.sqlite3_bind_parameter_index(st, "@x"), "hi");
+while (raw.sqlite3_step(st) == raw.SQLITE_ROW) Console.WriteLine($"{raw.sqlite3_column_int64(st,0)} {raw.sqlite3_column_text(st,1).utf8_to_string()} {raw.sqlite3_column_text(st,2).utf8_to_string()} tbl={raw.sqlite3_column_table_name(st,0).utf8_to_string()}");
+raw.sqlite3_finalize(st);
+raw.sqlite3_prepare_v2(db, "select a, b as q, upper(b), (select max(a) from t) from t x", out st, out tail);
+for (int i = 0; i < raw.sqlite3_column_count(st); i++) Console.WriteLine($"{raw.sqlite3_column_name(st,i).utf8_to_string()} tbl={raw.sqlite3_column_table_name(st,i).utf8_to_string()} col={raw.sqlite3_column_origin_name(st,i).utf8_to_string()} decl={raw.sqlite3_column_decltype(st,i).utf8_to_string()}");
+Console.WriteLine(raw.sqlite3_libversion().utf8_to_string());
