@@ -219,7 +219,7 @@ public partial class MainForm
                         else
                         {
                             string guideUrl = NaviUpdateGuidePictureHelper.GetEffectiveWebPageUrl(
-                                Dalvavel.Core.Services.NaviUpdateGuidePictureHelper.GuideUrlUpdate);
+                                NaviUpdateGuidePictureHelper.GuideUrlUpdate);
                             if (this.InvokeRequired) UiPost(() => NaviUpdateGuidePictureHelper.ShowGuideWindow(this, guideUrl));
                             else NaviUpdateGuidePictureHelper.ShowGuideWindow(this, guideUrl);
                             await WaitInaviBackupUpdateProceedAsync(12);
