@@ -1,3 +1,264 @@
+-- Tables read or written by the Core services (003_DalvavelCore/src/Services), one CREATE TABLE each.
+-- Plain T-SQL for SQL Server; the stand-in (stubs/sqlserver) builds its database from this file.
+-- The connection strings name several databases (appdb, app_db, dalvavel24_tory, presence_db,
+-- mapstore, library_db, card_db, game_db, dalvavel_gostop, app_telemetry, watch_db); the same tables
+-- serve all of them. Issue 3 (tables of the Core services in src/Services) comes first; the sections
+-- of later issues follow. branchplus2, branch_event and product_2012, which those services use too,
+-- are defined in issue 4's section.
+
+-- ============ issue 3: downloads ============
+
+-- map download ("install monitor") log
+CREATE TABLE branch_monitor_2012 (
+  idx         INT IDENTITY(1,1) PRIMARY KEY,
+  [date]      DATETIME      NOT NULL DEFAULT GETDATE(),
+  branch_name NVARCHAR(100) NULL,
+  branch_id   VARCHAR(50)   NULL,
+  model       NVARCHAR(300) NULL,                         -- model name or a '*.ver' file name
+  memoryver   NVARCHAR(300) NULL,
+  branch_ver  VARCHAR(40)   NULL,
+  branch_ad   VARCHAR(20)   NULL,
+  branch_ip2  VARCHAR(50)   NULL,
+  branch_mac  VARCHAR(100)  NULL,
+  branch_host NVARCHAR(100) NULL
+);
+
+-- ============ notices ============
+
+CREATE TABLE broadcast_notice (
+  idx          INT IDENTITY(1,1) PRIMARY KEY,
+  title        NVARCHAR(200) NOT NULL,
+  body         NVARCHAR(MAX) NULL,
+  image        VARBINARY(MAX) NULL,                       -- DATALENGTH(image) read with GetInt64
+  img_name     NVARCHAR(260) NULL,
+  link         NVARCHAR(500) NULL,
+  target_ad    VARCHAR(20)   NULL,                        -- NULL / '' = all branches
+  start_at     DATETIME      NOT NULL,
+  end_at       DATETIME      NOT NULL,
+  once_per_day BIT           NOT NULL DEFAULT 0,
+  once_only    BIT           NOT NULL DEFAULT 0,
+  created_by   NVARCHAR(50)  NULL,
+  created_at   DATETIME      NOT NULL DEFAULT GETDATE(),
+  canceled_at  DATETIME      NULL,
+  urgent       BIT           NULL                         -- probed with COL_LENGTH
+);
+
+CREATE TABLE broadcast_read (
+  notice_idx INT         NOT NULL,
+  branch_id  VARCHAR(50) NOT NULL,
+  app_ver    VARCHAR(40) NULL,
+  at         DATETIME    NOT NULL DEFAULT GETDATE(),
+  PRIMARY KEY (notice_idx, branch_id)                     -- one row per notice and branch
+);
+
+-- boards: 'notice', 'navistory', 'fw_m', ...
+CREATE TABLE dalvavel_notice (
+  inx       INT IDENTITY(1,1) PRIMARY KEY,
+  board     VARCHAR(20)   NOT NULL DEFAULT 'notice',
+  title     NVARCHAR(200) NULL,
+  content   NVARCHAR(MAX) NULL,
+  writer    NVARCHAR(100) NULL,
+  reg_date  DATETIME      NULL DEFAULT GETDATE(),
+  views     INT           NOT NULL DEFAULT 0,
+  is_pinned BIT           NOT NULL DEFAULT 0
+);
+
+CREATE TABLE dalvavel_notice_comment (
+  inx        INT IDENTITY(1,1) PRIMARY KEY,
+  notice_inx INT           NOT NULL,
+  writer     NVARCHAR(100) NULL,
+  content    NVARCHAR(MAX) NULL,
+  reg_date   DATETIME      NULL DEFAULT GETDATE(),
+  parent_inx INT           NULL
+);
+CREATE INDEX IX_notice_comment_notice ON dalvavel_notice_comment (notice_inx);
+
+-- ============ market, webhard ============
+
+CREATE TABLE dalvavel_market (
+  inx        INT IDENTITY(1,1) PRIMARY KEY,
+  category   NVARCHAR(20)  NOT NULL,
+  title      NVARCHAR(200) NOT NULL,
+  price      INT           NULL,
+  price_type TINYINT       NOT NULL DEFAULT 0,
+  cond       NVARCHAR(20)  NULL,
+  body       NVARCHAR(MAX) NULL,
+  branch_id  VARCHAR(50)   NOT NULL,
+  shop_name  NVARCHAR(100) NULL,
+  region     NVARCHAR(50)  NULL,
+  phone      VARCHAR(30)   NULL,
+  status     TINYINT       NOT NULL DEFAULT 0,            -- 2 = sold
+  views      INT           NOT NULL DEFAULT 0,
+  created_at DATETIME      NOT NULL DEFAULT GETDATE(),
+  updated_at DATETIME      NULL,
+  deleted    BIT           NOT NULL DEFAULT 0
+);
+
+CREATE TABLE dalvavel_market_photo (
+  post_inx INT            NOT NULL,
+  seq      TINYINT        NOT NULL,
+  img      VARBINARY(MAX) NOT NULL,
+  thumb    VARBINARY(MAX) NOT NULL,
+  PRIMARY KEY (post_inx, seq)
+);
+
+CREATE TABLE dalvavel_webhard (
+  inx         INT IDENTITY(1,1) PRIMARY KEY,
+  branch_id   VARCHAR(50)   NOT NULL,
+  branch_name NVARCHAR(100) NULL,
+  title       NVARCHAR(200) NOT NULL,
+  content     NVARCHAR(MAX) NULL,
+  file_url    NVARCHAR(500) NULL,
+  file_name   NVARCHAR(260) NULL,
+  file_size   BIGINT        NULL,
+  downloads   INT           NOT NULL DEFAULT 0,
+  is_active   BIT           NOT NULL DEFAULT 1,
+  reg_date    DATETIME      NOT NULL DEFAULT GETDATE()
+);
+
+-- ============ presence (heartbeat every 60 s; online = last_seen within 3 minutes) ============
+
+CREATE TABLE branch_presence (
+  branch_id   VARCHAR(50)  NOT NULL PRIMARY KEY,
+  branch_name NVARCHAR(50) NULL,
+  host_name   NVARCHAR(50) NULL,
+  ip_addr     VARCHAR(50)  NULL,
+  app_ver     VARCHAR(50)  NULL,
+  busy        BIT          NULL,
+  last_seen   DATETIME     NOT NULL DEFAULT GETDATE(),
+  cmd         VARCHAR(50)  NULL,                          -- 'update' | 'update-test' | 'restart' | ''
+  cmd_at      DATETIME     NULL
+);
+
+CREATE TABLE branch_presence_pc (
+  branch_id VARCHAR(50)  NOT NULL,
+  pc_guid   VARCHAR(64)  NOT NULL,
+  host_name NVARCHAR(50) NULL,
+  ip_addr   VARCHAR(50)  NULL,
+  app_ver   VARCHAR(50)  NULL,
+  busy      BIT          NULL,
+  last_seen DATETIME     NOT NULL DEFAULT GETDATE(),
+  cmd       VARCHAR(50)  NULL,
+  cmd_at    DATETIME     NULL,
+  PRIMARY KEY (branch_id, pc_guid)
+);
+
+-- ============ library ============
+
+CREATE TABLE dalvavel_library (
+  inx        INT IDENTITY(1,1) PRIMARY KEY,
+  category   VARCHAR(20)   NULL,
+  title      NVARCHAR(200) NULL,
+  content    NVARCHAR(MAX) NULL,
+  vendor     NVARCHAR(100) NULL,
+  file_url   NVARCHAR(500) NULL,
+  file_name  NVARCHAR(260) NULL,
+  file_size  BIGINT        NULL,
+  is_active  BIT           NULL DEFAULT 1,
+  is_pinned  BIT           NULL DEFAULT 0,
+  views      INT           NOT NULL DEFAULT 0,
+  writer     NVARCHAR(100) NULL,
+  reg_date   DATETIME2     NULL DEFAULT SYSDATETIME(),
+  sort_order INT           NOT NULL DEFAULT 0
+);
+
+-- defaults when empty: oem, mapprog, firmware, format, blackbox, manual, etc (LibraryService)
+CREATE TABLE dalvavel_library_category (
+  cat_key    VARCHAR(20)  NOT NULL PRIMARY KEY,
+  label      NVARCHAR(50) NULL,
+  icon       NVARCHAR(10) NULL,                           -- an emoji
+  sort_order INT          NOT NULL DEFAULT 0,
+  is_active  BIT          NULL DEFAULT 1
+);
+
+-- ============ card learning ============
+
+CREATE TABLE card_learn (
+  at         DATETIME2     NOT NULL DEFAULT SYSDATETIME(),
+  branch_id  VARCHAR(50)   NOT NULL,
+  card_key   NVARCHAR(300) NOT NULL,
+  card_raw   NVARCHAR(300) NULL,
+  model_name NVARCHAR(300) NOT NULL,
+  app_ver    VARCHAR(40)   NOT NULL
+);
+CREATE INDEX IX_card_learn_key ON card_learn (card_key, model_name);
+
+CREATE TABLE card_map (
+  card_key   NVARCHAR(300) NOT NULL PRIMARY KEY,
+  model_name NVARCHAR(300) NOT NULL,
+  state      CHAR(1)       NOT NULL,                      -- 'a' approve | 'r' reject | other = hold
+  by_id      VARCHAR(50)   NOT NULL,
+  at         DATETIME2     NOT NULL DEFAULT SYSDATETIME(),
+  note       NVARCHAR(300) NULL
+);
+
+-- ============ games (DDL as in GameScoreService.CreateTableSql / GoStopService.CreateTableSql) ============
+
+CREATE TABLE dalvavel_game_score (
+  inx         INT IDENTITY(1,1) PRIMARY KEY,
+  game        VARCHAR(32)   NOT NULL,
+  branch_id   VARCHAR(50)   NOT NULL,
+  branch_name NVARCHAR(100) NOT NULL DEFAULT '',
+  score       INT           NOT NULL,
+  wave        INT           NOT NULL DEFAULT 0,
+  played_at   DATETIME      NOT NULL DEFAULT GETDATE()
+);
+CREATE INDEX IX_game_score ON dalvavel_game_score (game, score DESC);
+CREATE INDEX IX_game_score_branch ON dalvavel_game_score (game, branch_id);
+
+CREATE TABLE dalvavel_gs_wallet (
+  branch_id   VARCHAR(50)   NOT NULL PRIMARY KEY,
+  branch_name NVARCHAR(100) NOT NULL DEFAULT '',
+  money       INT           NOT NULL DEFAULT 0,
+  last_grant  DATE          NULL,
+  wins        INT NOT NULL DEFAULT 0, losses INT NOT NULL DEFAULT 0, draws INT NOT NULL DEFAULT 0,
+  updated_at  DATETIME      NOT NULL DEFAULT GETDATE()
+);
+
+CREATE TABLE dalvavel_gs_room (
+  room_id    INT IDENTITY(1,1) PRIMARY KEY,
+  host_id    VARCHAR(50)   NOT NULL, host_name  NVARCHAR(100) NOT NULL DEFAULT '',
+  guest_id   VARCHAR(50)   NULL,     guest_name NVARCHAR(100) NULL,
+  seed       INT           NOT NULL DEFAULT 0,
+  status     TINYINT       NOT NULL DEFAULT 0,            -- 0 wait, 1 guest seated, 2 done, 3 cancelled, 4 playing
+  per_point  INT           NOT NULL DEFAULT 100,
+  created_at DATETIME NOT NULL DEFAULT GETDATE(), host_seen DATETIME NOT NULL DEFAULT GETDATE(), guest_seen DATETIME NULL,
+  result     NVARCHAR(400) NULL
+);
+CREATE INDEX IX_gs_room_wait ON dalvavel_gs_room (status, host_seen);
+
+-- (room_id, seq) is the key: a move sent twice fails with 2627, which GoStopService reads as "already sent"
+CREATE TABLE dalvavel_gs_action (
+  room_id INT NOT NULL, seq INT NOT NULL, by_seat TINYINT NOT NULL, json NVARCHAR(400) NOT NULL,
+  at DATETIME NOT NULL DEFAULT GETDATE(),
+  PRIMARY KEY (room_id, seq)
+);
+
+-- ============ telemetry rules (app_telemetry) ============
+
+CREATE TABLE dbo.telemetry_rule (
+  id        INT IDENTITY(1,1) PRIMARY KEY,
+  name      NVARCHAR(100) NULL,
+  pattern   NVARCHAR(400) NULL,                           -- '*' = all, 're:<regex>', else substring
+  daily_cap INT           NULL,                           -- clamped 1..5000, default 30
+  enabled   BIT           NOT NULL DEFAULT 1,
+  until_at  DATETIME      NULL,
+  branch_id VARCHAR(50)   NULL,
+  pc_guid   VARCHAR(64)   NULL                            -- a prefix of the PC guid
+);
+
+-- ============ watcher status (watch_db) ============
+
+CREATE TABLE dbo.watch_status (
+  name       NVARCHAR(100) NOT NULL PRIMARY KEY,
+  alive      BIT           NOT NULL,
+  log_name   NVARCHAR(260) NULL,
+  log_at     DATETIME      NULL,
+  last_line  NVARCHAR(MAX) NULL,
+  problem    NVARCHAR(MAX) NULL,
+  updated_at DATETIME      NOT NULL DEFAULT GETDATE()
+);
+
 -- issue 6: app options (update versions, auto-free mode)
 CREATE TABLE app_option (
     name   VARCHAR(60)   NOT NULL PRIMARY KEY,  -- app_version_live, app_version_test, app_required, app_startup_only, autofree_mode
@@ -294,25 +555,6 @@ CREATE TABLE vendor_account (
   vendor_pw   NVARCHAR(100)  NULL,
   category    VARCHAR(30)    NULL,
   branch_name NVARCHAR(100)  NULL
--- from the first commit's tables (to drop at merge)
-CREATE TABLE branch_presence (
-  branch_id VARCHAR(50) PRIMARY KEY, branch_name NVARCHAR(50), host_name NVARCHAR(50), ip_addr VARCHAR(50),
-  app_ver VARCHAR(50), busy BIT NULL, last_seen DATETIME NOT NULL, cmd VARCHAR(50) NULL, cmd_at DATETIME NULL
-);
-
--- from the first commit's tables (to drop at merge)
-CREATE TABLE branch_presence_pc (
-  branch_id VARCHAR(50) NOT NULL, pc_guid VARCHAR(64) NOT NULL, host_name NVARCHAR(50), ip_addr VARCHAR(50),
-  app_ver VARCHAR(50), busy BIT NULL, last_seen DATETIME NOT NULL, cmd VARCHAR(50) NULL, cmd_at DATETIME NULL,
-  PRIMARY KEY (branch_id, pc_guid)
-);
-
--- from the first commit's tables (to drop at merge): map download log
-CREATE TABLE branch_monitor_2012 (
-  idx INT IDENTITY PRIMARY KEY, [date] DATETIME NOT NULL,
-  branch_name NVARCHAR(100) NULL, branch_id VARCHAR(50) NULL, model NVARCHAR(300) NULL, memoryver NVARCHAR(300) NULL,
-  branch_ver VARCHAR(40) NULL, branch_ad VARCHAR(20) NULL, branch_ip2 VARCHAR(50) NULL, branch_mac VARCHAR(100) NULL,
-  branch_host NVARCHAR(100) NULL
 );
 
 -- issue 5: admin and customer data services

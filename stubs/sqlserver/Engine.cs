@@ -142,10 +142,10 @@ sealed class Engine : IDisposable
         Exec("ROLLBACK");
     }
 
-    /// <summary>Connection reset from the pool: end an open transaction, forget session options.</summary>
-    public void Reset()
+    /// <summary>Connection reset from the pool: end an open transaction (unless kept), forget session options.</summary>
+    public void Reset(bool keepTransaction = false)
     {
-        if (tranCount > 0) { tranCount = 0; try { Exec("ROLLBACK"); } catch { } }
+        if (tranCount > 0 && !keepTransaction) { tranCount = 0; try { Exec("ROLLBACK"); } catch { } }
         xactAbort = false; nocount = false;
     }
 
@@ -156,6 +156,7 @@ sealed class Engine : IDisposable
         output = o;
         vars = new Dictionary<string, Var>(parameters, StringComparer.OrdinalIgnoreCase);
         identity = null;
+        rowcount = 0;
         List<Stmt> stmts;
         try { stmts = Parser.Parse(sql); }
         catch (SqlError e) { o.Error(e); o.Done(0, null, true); return; }
@@ -166,10 +167,18 @@ sealed class Engine : IDisposable
             {
                 o.Error(e);
                 o.Done(0, null, true);
-                if (xactAbort && tranCount > 0) Reset();
-                return;
+                if (xactAbort) { AbortTransaction(); return; }
+                // as in SQL Server: key, NULL and conversion errors end the statement, others the batch
+                if (e.Number is not (2627 or 2601 or 515 or 245 or 241)) return;
             }
         }
+    }
+
+    void AbortTransaction()
+    {
+        if (tranCount == 0) return;
+        tranCount = 0;
+        try { Exec("ROLLBACK"); } catch (SqlError) { }
     }
 
     void Execute(Stmt st)
@@ -185,7 +194,7 @@ sealed class Engine : IDisposable
                 try { Execute(tr.Body); }
                 catch (SqlError)
                 {
-                    if (xactAbort && tranCount > 0) Reset();
+                    if (xactAbort) AbortTransaction();
                     Execute(tr.Catch);
                 }
                 break;
@@ -272,12 +281,10 @@ sealed class Engine : IDisposable
 
     void Insert(List<Tok> t)
     {
-        int i = 1;
-        if (i < t.Count && t[i].W("INTO")) i++;
-        string target = t[i].V;
+        if (!t[1].W("INTO")) t.Insert(1, Tok.Word("INTO"));
+        string target = t[2].V;
         var output = CutOutput(ref t, "VALUES", "SELECT", "DEFAULT");
         var scope = Sql.ScopeOf(t, Cat, VarType, target);
-        if (i + 1 < t.Count && t[1].W("INTO") == false) t.Insert(1, Tok.Word("INTO"));
         Sql.MarkConcat(t, scope);
         var body = new List<Tok>(t);
         if (output != null) { body.Add(Tok.Word("RETURNING")); body.AddRange(Returning(output)); }
@@ -782,5 +789,234 @@ static class Values
             else if (ty.K == SK.Guid) { if (!(v is string g && System.Guid.TryParse(g, out _))) return false; }
         }
         return true;
+    }
+}
+
+/// <summary>The T-SQL functions SQLite lacks, registered on each connection, and date helpers.</summary>
+static class Functions
+{
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<(string, string), Regex> LikeCache = new();
+    static readonly string[] DateFormats =
+    { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss.FFFFFFF",
+      "yyyy-MM-ddTHH:mm:ss", "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy/MM/dd", "yyyy/MM/dd HH:mm:ss", "yyyy.MM.dd" };
+
+    public static string FormatDate(DateTime d, bool dateOnly = false) =>
+        dateOnly ? d.ToString("yyyy-MM-dd", Inv) : d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", Inv);
+
+    public static DateTime? ToDate(object? v)
+    {
+        switch (v)
+        {
+            case string s:
+                return DateTime.TryParseExact(s.Trim(), DateFormats, Inv, DateTimeStyles.AllowWhiteSpaces, out var d) ? d
+                     : DateTime.TryParse(s, Inv, DateTimeStyles.None, out d) ? d : null;
+            case long l: return new DateTime(1900, 1, 1).AddDays(l);
+            case double x: return new DateTime(1900, 1, 1).AddDays(x);
+            default: return null;
+        }
+    }
+
+    static object? Arg(sqlite3_value v) => raw.sqlite3_value_type(v) switch
+    {
+        raw.SQLITE_INTEGER => raw.sqlite3_value_int64(v),
+        raw.SQLITE_FLOAT => raw.sqlite3_value_double(v),
+        raw.SQLITE_TEXT => raw.sqlite3_value_text(v).utf8_to_string(),
+        raw.SQLITE_BLOB => raw.sqlite3_value_blob(v).ToArray(),
+        _ => null,
+    };
+
+    static void Result(sqlite3_context ctx, object? r)
+    {
+        switch (r)
+        {
+            case null: raw.sqlite3_result_null(ctx); break;
+            case long l: raw.sqlite3_result_int64(ctx, l); break;
+            case int i: raw.sqlite3_result_int64(ctx, i); break;
+            case double d: raw.sqlite3_result_double(ctx, d); break;
+            case byte[] b: raw.sqlite3_result_blob(ctx, b); break;
+            default: raw.sqlite3_result_text(ctx, Convert.ToString(r, Inv)); break;
+        }
+    }
+
+    static void Fn(sqlite3 db, string name, int n, Func<object?[], object?> f, bool deterministic = true)
+    {
+        int rc = raw.sqlite3_create_function(db, name, n, raw.SQLITE_UTF8 | (deterministic ? raw.SQLITE_DETERMINISTIC : 0), null,
+            (sqlite3_context ctx, object _, sqlite3_value[] args) =>
+            {
+                try { Result(ctx, f(args.Select(Arg).ToArray())); }
+                catch (Exception e) { raw.sqlite3_result_error(ctx, name + ": " + e.Message); }
+            });
+        if (rc != raw.SQLITE_OK) throw new Exception("cannot register " + name);
+    }
+
+    static DateTime Ms(DateTime d) => new(d.Ticks - d.Ticks % TimeSpan.TicksPerMillisecond, d.Kind);
+
+    public static void Register(sqlite3 db)
+    {
+        Fn(db, "getdate", 0, _ => FormatDate(Ms(DateTime.Now)), false);
+        Fn(db, "getutcdate", 0, _ => FormatDate(Ms(DateTime.UtcNow)), false);
+        Fn(db, "sysdatetime", 0, _ => FormatDate(DateTime.Now), false);
+        Fn(db, "sysutcdatetime", 0, _ => FormatDate(DateTime.UtcNow), false);
+        Fn(db, "newid", 0, _ => Guid.NewGuid().ToString().ToUpperInvariant(), false);
+        Fn(db, "dateadd", 3, a => DateAdd(a[0] as string ?? "", a[1], a[2]));
+        Fn(db, "datediff", 3, a => DateDiff(a[0] as string ?? "", a[1], a[2]));
+        Fn(db, "todate", 1, a => a[0] == null ? null : ToDate(a[0]) is DateTime d ? FormatDate(d, true) : throw Conv(a[0], "date"));
+        Fn(db, "todatetime", 1, a => a[0] == null ? null : ToDate(a[0]) is DateTime d ? FormatDate(d) : throw Conv(a[0], "datetime"));
+        Fn(db, "fmtdate", 2, a => FmtDate(a[0], a[1] is long s ? (int)s : 0));
+        Fn(db, "tsql_str", 1, a => Str(a[0]));
+        Fn(db, "tsql_format", 2, a => a[0] == null || a[1] == null ? null
+            : ToDateStrict(a[0]) is DateTime d ? d.ToString((string)a[1]!, Inv)
+            : a[0] is long l ? l.ToString((string)a[1]!, Inv) : a[0] is double x ? x.ToString((string)a[1]!, Inv) : Str(a[0]));
+        Fn(db, "tsql_right", 2, a => a[0] == null || a[1] == null ? null : Str(a[0]) is string s ? s.Substring(Math.Max(0, s.Length - (int)Convert.ToInt64(a[1], Inv))) : null);
+        Fn(db, "charindex", 2, a => CharIndex(a[0], a[1], 1));
+        Fn(db, "charindex", 3, a => CharIndex(a[0], a[1], a[2] is long s ? s : 1));
+        Fn(db, "datalength", 1, a => a[0] switch { null => null, byte[] b => (long)b.Length, string s => (long)Encoding.Unicode.GetByteCount(s), long => 8L, double => 8L, _ => null });
+        // X LIKE Y [ESCAPE Z] calls like(Y, X[, Z]): T-SQL patterns, case-insensitive as under a CI collation
+        Fn(db, "like", 2, a => Like(a[0], a[1], null));
+        Fn(db, "like", 3, a => Like(a[0], a[1], a[2] as string));
+    }
+
+    static SqlError Conv(object? v, string to) => new(241, $"Conversion failed when converting date and/or time from character string '{v}' to {to}.");
+
+    static DateTime? ToDateStrict(object? v) => v is string ? ToDate(v) : null;
+
+    static string? Str(object? v) => v switch
+    {
+        null => null,
+        string s => s,
+        long l => l.ToString(Inv),
+        double d => d.ToString("0.############", Inv),
+        byte[] b => Encoding.UTF8.GetString(b),
+        _ => Convert.ToString(v, Inv),
+    };
+
+    static object? CharIndex(object? find, object? within, long start)
+    {
+        if (find == null || within == null) return null;
+        string f = Str(find)!, w = Str(within)!;
+        int from = (int)Math.Max(0, start - 1);
+        if (from > w.Length) return 0L;
+        int i = w.IndexOf(f, from, StringComparison.OrdinalIgnoreCase);
+        return (long)(i + 1);
+    }
+
+    static object? Like(object? pattern, object? value, string? escape)
+    {
+        if (pattern == null || value == null) return null;
+        string p = Str(pattern)!, v = Str(value)!;
+        var re = LikeCache.GetOrAdd((p, escape ?? ""), k => new Regex(LikeRegex(k.Item1, k.Item2), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant));
+        return re.IsMatch(v) ? 1L : 0L;
+    }
+
+    static string LikeRegex(string p, string esc)
+    {
+        var sb = new StringBuilder("^");
+        for (int i = 0; i < p.Length; i++)
+        {
+            char c = p[i];
+            if (esc.Length == 1 && c == esc[0] && i + 1 < p.Length) { sb.Append(Regex.Escape(p[++i].ToString())); continue; }
+            if (c == '%') { sb.Append(".*"); continue; }
+            if (c == '_') { sb.Append('.'); continue; }
+            if (c == '[')
+            {
+                int close = p.IndexOf(']', i + 2 <= p.Length ? i + 2 : i + 1);
+                if (close > i)
+                {
+                    string inner = p.Substring(i + 1, close - i - 1);
+                    bool neg = inner.StartsWith('^') && inner.Length > 1;
+                    if (neg) inner = inner[1..];
+                    var cls = new StringBuilder(neg ? "[^" : "[");
+                    foreach (char ch in inner) cls.Append(ch == '-' ? "-" : Regex.Escape(ch.ToString()).Replace("]", "\\]"));
+                    sb.Append(cls).Append(']');
+                    i = close;
+                    continue;
+                }
+            }
+            sb.Append(Regex.Escape(c.ToString()));
+        }
+        return sb.Append('$').ToString();
+    }
+
+    static string? FmtDate(object? v, int style)
+    {
+        if (v == null) return null;
+        if (ToDateStrict(v) is not DateTime d) return Str(v);
+        string f = style switch
+        {
+            20 or 120 => "yyyy-MM-dd HH:mm:ss",
+            21 or 25 or 121 => "yyyy-MM-dd HH:mm:ss.fff",
+            126 or 127 => "yyyy-MM-ddTHH:mm:ss.fff",
+            23 => "yyyy-MM-dd",
+            112 => "yyyyMMdd",
+            8 or 108 => "HH:mm:ss",
+            102 => "yyyy.MM.dd",
+            111 => "yyyy/MM/dd",
+            101 => "MM/dd/yyyy",
+            103 => "dd/MM/yyyy",
+            _ => "MMM d yyyy h:mmtt",
+        };
+        return d.ToString(f, Inv);
+    }
+
+    static string Unit(string u) => u.ToLowerInvariant() switch
+    {
+        "year" or "yy" or "yyyy" => "year",
+        "quarter" or "qq" or "q" => "quarter",
+        "month" or "mm" or "m" => "month",
+        "dayofyear" or "dy" or "y" or "day" or "dd" or "d" or "weekday" or "dw" or "w" => "day",
+        "week" or "wk" or "ww" => "week",
+        "hour" or "hh" => "hour",
+        "minute" or "mi" or "n" => "minute",
+        "second" or "ss" or "s" => "second",
+        "millisecond" or "ms" => "millisecond",
+        "microsecond" or "mcs" => "microsecond",
+        "nanosecond" or "ns" => "nanosecond",
+        _ => throw new Exception("'" + u + "' is not a recognized dateadd option."),
+    };
+
+    static object? DateAdd(string unit, object? n, object? d)
+    {
+        if (n == null || d == null) return null;
+        var date = ToDate(d) ?? throw Conv(d, "datetime");
+        long k = n switch { long l => l, double x => (long)x, string s => long.Parse(s, Inv), _ => 0 };
+        DateTime r = Unit(unit) switch
+        {
+            "year" => date.AddYears((int)k),
+            "quarter" => date.AddMonths((int)k * 3),
+            "month" => date.AddMonths((int)k),
+            "week" => date.AddDays(k * 7),
+            "day" => date.AddDays(k),
+            "hour" => date.AddHours(k),
+            "minute" => date.AddMinutes(k),
+            "second" => date.AddSeconds(k),
+            "millisecond" => date.AddMilliseconds(k),
+            "microsecond" => date.AddTicks(k * 10),
+            _ => date.AddTicks(k / 100),
+        };
+        bool dateOnly = d is string s2 && s2.Trim().Length == 10;
+        return FormatDate(r, dateOnly);
+    }
+
+    static object? DateDiff(string unit, object? a, object? b)
+    {
+        if (a == null || b == null) return null;
+        var x = ToDate(a) ?? throw Conv(a, "datetime");
+        var y = ToDate(b) ?? throw Conv(b, "datetime");
+        long Floor(DateTime t, long per) => t.Ticks / per;
+        return Unit(unit) switch
+        {
+            "year" => (long)(y.Year - x.Year),
+            "quarter" => (long)((y.Year - x.Year) * 4 + (y.Month - 1) / 3 - (x.Month - 1) / 3),
+            "month" => (long)((y.Year - x.Year) * 12 + y.Month - x.Month),
+            "week" => (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).Days / 7),
+            "day" => (long)(y.Date - x.Date).Days,
+            "hour" => Floor(y, TimeSpan.TicksPerHour) - Floor(x, TimeSpan.TicksPerHour),
+            "minute" => Floor(y, TimeSpan.TicksPerMinute) - Floor(x, TimeSpan.TicksPerMinute),
+            "second" => Floor(y, TimeSpan.TicksPerSecond) - Floor(x, TimeSpan.TicksPerSecond),
+            "millisecond" => Floor(y, TimeSpan.TicksPerMillisecond) - Floor(x, TimeSpan.TicksPerMillisecond),
+            "microsecond" => Floor(y, 10) - Floor(x, 10),
+            _ => (y.Ticks - x.Ticks) * 100,
+        };
     }
 }

@@ -284,7 +284,7 @@ sealed class Parser
         if (k.W("IF"))
         {
             p++;
-            var st = new IfStmt { Cond = Until(false) };
+            var st = new IfStmt { Cond = Until() };
             if (st.Cond.Count == 0 || p >= t.Count) throw SqlError.Syntax("IF");
             st.Then = Statement();
             int save = p;
@@ -296,7 +296,7 @@ sealed class Parser
         if (k.W("DECLARE"))
         {
             p++;
-            var toks = Until(false);
+            var toks = Until();
             var d = new DeclareStmt();
             foreach (var part in Sql.SplitCommas(toks))
             {
@@ -316,10 +316,10 @@ sealed class Parser
             {
                 string name = t[p + 1].V;
                 p += 3;
-                return new SetVarStmt { Name = name, Expr = Until(false) };
+                return new SetVarStmt { Name = name, Expr = Until() };
             }
             p++;
-            return new OptionStmt { T = Until(false) };
+            return new OptionStmt { T = Until() };
         }
         if (k.W("ELSE") || k.W("END")) throw SqlError.Syntax(k.V);
         return Dml();
@@ -348,7 +348,7 @@ sealed class Parser
     }
 
     /// <summary>Tokens up to the end of an IF condition / DECLARE / SET: the next statement at depth 0, or ';'.</summary>
-    List<Tok> Until(bool _)
+    List<Tok> Until()
     {
         var list = new List<Tok>();
         int depth = 0, caseDepth = 0;
@@ -816,7 +816,7 @@ static partial class Sql
     /// <summary>T-SQL's + on strings becomes ||, decided by the operand types.</summary>
     public static void MarkConcat(List<Tok> t, Scope s)
     {
-        int segStart = 0, depth = 0;
+        int segStart = 0;
         var stack = new Stack<int>();
         for (int i = 0; i <= t.Count; i++)
         {
@@ -827,8 +827,7 @@ static partial class Sql
                             || (t[i].K == TK.Word && Boundary.Contains(t[i].V));
             if (!boundary) continue;
             ConcatSegment(t, segStart, i, s);
-            if (close) segStart = stack.Count > 0 ? stack.Pop() : 0; else segStart = i + 1;
-            _ = depth;
+            segStart = close ? (stack.Count > 0 ? stack.Pop() : 0) : i + 1;
         }
     }
 
@@ -992,4 +991,21 @@ static partial class Sql
             t = o;
         }
     }
+}
+
+static partial class Sql
+{
+    public static SqlError SyntaxAt(List<Tok> t) => SqlError.Syntax(t.Count > 0 ? t[0].V : "");
+
+    /// <summary>In a MERGE: s.col (the USING source) becomes the source's expression for col.</summary>
+    public static List<Tok> ReplaceSource(List<Tok> t, string alias, List<Item> source) =>
+        ReplaceQualified(t, alias, col =>
+        {
+            var it = source.FirstOrDefault(x => string.Equals(x.Name, col, StringComparison.OrdinalIgnoreCase))
+                     ?? throw new SqlError(207, "Invalid column name '" + col + "'.");
+            var r = new List<Tok> { Tok.Sym("(") };
+            r.AddRange(it.Expr);
+            r.Add(Tok.Sym(")"));
+            return r;
+        });
 }

@@ -1,13 +1,13 @@
 #!/usr/bin/env bash
 # Starts the web stand-in (server.py) in the background on 127.0.0.1: HTTP :80, HTTPS :443.
 # Makes the try data first (make_data.py). The certificate for the names of hosts.txt comes from
-# WEB_CERT/WEB_KEY (default .certs/web.crt/.key, made by setup-local.sh or the shared CA script);
-# without one only HTTP runs. /etc/hosts must already point the names of hosts.txt at 127.0.0.1.
+# WEB_CERT/WEB_KEY (default server.crt/.key of stubs/sqlserver/certs.sh, which names every host);
+# without one only HTTP runs. /etc/hosts must already point the names of stubs/hosts.txt at 127.0.0.1.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 data="${WEB_DATA:-$here/data}"
-cert="${WEB_CERT:-$here/.certs/web.crt}"
-key="${WEB_KEY:-$here/.certs/web.key}"
+cert="${WEB_CERT:-${DALVAVEL_STUBS:-$HOME/.dalvavel-stubs}/server.crt}"
+key="${WEB_KEY:-${DALVAVEL_STUBS:-$HOME/.dalvavel-stubs}/server.key}"
 mkdir -p "$here/.run"
 ping() { python3 - <<'PY'
 import urllib.request, sys

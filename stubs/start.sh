@@ -1,0 +1,32 @@
+#!/usr/bin/env bash
+# Starts the stand-ins of stubs/ for tries and tests: the SQL Server stand-in (127.0.0.1:1433),
+# the mail host stand-in (127.0.0.1:2525) and the web stand-in (127.0.0.1:80/443). Before that it
+# points the host names of stubs/hosts.txt at 127.0.0.1 and makes and trusts the local CA and the
+# certificate for them (needs root). State, certificates, the database and received mail live in
+# $DALVAVEL_STUBS (default $HOME/.dalvavel-stubs), outside git. Safe to run again.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+state=${DALVAVEL_STUBS:-$HOME/.dalvavel-stubs}
+mkdir -p "$state/run"
+bash "$here/hosts.sh"
+if [ ! -s "$state/server.crt" ] || [ "$here/hosts.txt" -nt "$state/server.crt" ]; then
+  bash "$here/sqlserver/certs.sh" "$state"
+fi
+
+up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+wait_up() { for _ in $(seq 1 150); do up "$1" && return 0; sleep 0.2; done; echo "stand-in on port $1 did not start; see $state/run" >&2; return 1; }
+
+if ! up 1433; then
+  dotnet build "$here/sqlserver/SqlServerStub.csproj" -v q -nologo >/dev/null
+  nohup dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" \
+    "$here/../003_DalvavelCore/sql/schema.sql" --certs "$state" >"$state/run/sql.log" 2>&1 &
+  echo $! >"$state/run/sql.pid"
+fi
+if ! up 2525; then
+  nohup python3 "$here/smtp/smtp_stub.py" --port 2525 --dir "$state/mail" >"$state/run/smtp.log" 2>&1 &
+  echo $! >"$state/run/smtp.pid"
+fi
+WEB_CERT="$state/server.crt" WEB_KEY="$state/server.key" bash "$here/web/start.sh" >/dev/null
+wait_up 1433
+wait_up 2525
+echo "stand-ins running: SQL Server :1433, mail :2525, web :80/:443"
