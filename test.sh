@@ -6,4 +6,5 @@ export MONO_IOMAP=all
 bash stubs/start.sh
 trap 'bash stubs/stop.sh' EXIT
 dotnet build Dalvavel.sln -v q -nologo
-dotnet test tests/Dalvavel.Tests --no-build -nologo
+dotnet test tests/Dalvavel.Tests --no-build -nologo | tee /tmp/dalvavel-test.log
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' /tmp/dalvavel-test.log
