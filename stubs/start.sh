@@ -28,5 +28,8 @@ if ! up 2525; then
 fi
 WEB_CERT="$state/server.crt" WEB_KEY="$state/server.key" bash "$here/web/start.sh" >/dev/null
 wait_up 1433
+# The try seed (one agency-admin account, a few models; sqlserver/seed.sql), loaded again at each start.
+dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" "$here/../003_DalvavelCore/sql/schema.sql" \
+  --seed "$here/sqlserver/seed.sql" >>"$state/run/sql.log" 2>&1 || echo "try seed not loaded; see $state/run/sql.log" >&2
 wait_up 2525
 echo "stand-ins running: SQL Server :1433, mail :2525, web :80/:443"

@@ -3,6 +3,7 @@
 // SQLite database (every database name the clients ask for maps to the same tables).
 //
 //   dotnet run --project stubs/sqlserver -- <db-folder> <schema.sql> [--port 1433] [--certs DIR]
+//   dotnet run --project stubs/sqlserver -- <db-folder> <schema.sql> --seed FILE   (runs FILE's T-SQL on the database, then exits)
 //
 // The database file is <db-folder>/sqlserver-stub.db. It is created, or brought up to date, from
 // schema.sql whenever that file is newer than the database (new tables and new columns are added,
@@ -18,16 +19,18 @@ using SqlServerStub;
 
 var rest = new List<string>();
 int port = 1433;
+string? seed = null;
 string certDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dalvavel-stubs");
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
     else if (args[i] == "--certs" && i + 1 < args.Length) certDir = args[++i];
+    else if (args[i] == "--seed" && i + 1 < args.Length) seed = args[++i];
     else rest.Add(args[i]);
 }
 if (rest.Count != 2)
 {
-    Console.Error.WriteLine("usage: SqlServerStub <db-folder> <schema.sql> [--port 1433] [--certs DIR]");
+    Console.Error.WriteLine("usage: SqlServerStub <db-folder> <schema.sql> [--port 1433] [--certs DIR] [--seed FILE]");
     return 2;
 }
 
@@ -48,6 +51,13 @@ using (var setup = new Engine(dbPath))
         File.SetLastWriteTimeUtc(dbPath, DateTime.UtcNow);
     }
     Console.WriteLine($"database {dbPath}: {Engine.Cat.Tables.Count} tables");
+    if (seed != null)
+    {
+        var o = new SeedOut();
+        setup.Run(File.ReadAllText(seed), new(), o);
+        Console.WriteLine($"seed {seed}: {o.Errors} error(s)");
+        return o.Errors == 0 ? 0 : 1;
+    }
 }
 
 X509Certificate2? cert = null;
@@ -102,4 +112,13 @@ static void ServeCrl(byte[] crl)
             catch (IOException) { }
         }
     }) { IsBackground = true, Name = "crl" }.Start();
+}
+
+// Prints the errors of a --seed run.
+sealed class SeedOut : IOut
+{
+    public int Errors;
+    public void Result(Column[] cols, List<object?[]> rows) { }
+    public void Done(ushort curCmd, long? count, bool error = false) { }
+    public void Error(SqlError e) { Errors++; Console.Error.WriteLine("seed: " + e.Message); }
 }
