@@ -1,4 +1,3 @@
-using ApplicationFormViewer;
 using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using Dalvavel.UI.Forms;

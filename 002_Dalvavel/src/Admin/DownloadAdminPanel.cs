@@ -59,7 +59,7 @@ public sealed class DownloadAdminPanel : Panel
         Controls.Add(UiStyle.RoundField(_cmbView, new Point(S(222), S(6)), new Size(S(110), S(34))));
 
         Controls.Add(Cap("검색", S(346), S(12)));
-        FillCombo(_cmbField, AdminDownloadService.SearchFields.Select(f => f.Label), 0);
+        FillCombo(_cmbField, AdminDownloadService.SearchFields.Select(f => f.Name), 0);
         Controls.Add(UiStyle.RoundField(_cmbField, new Point(S(388), S(6)), new Size(S(130), S(34))));
 
         _txtSearch.Font = new Font("맑은 고딕", 10.5f);
@@ -461,7 +461,7 @@ public sealed class DownloadAdminPanel : Panel
         // earlier loads read the old values, and the generation check lets the final LoadAsync
         // win. If the label is not found, index -1 clears the combo and LoadAsync falls back to
         // "지점명".
-        _cmbField.SelectedIndex = Array.FindIndex(AdminDownloadService.SearchFields, f => f.Label == label);
+        _cmbField.SelectedIndex = Array.FindIndex(AdminDownloadService.SearchFields, f => f.Name == label);
         _cmbView.SelectedIndex = 0;
         _txtSearch.Text = bid;
         _typeTimer.Stop();

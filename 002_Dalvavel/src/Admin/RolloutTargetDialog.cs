@@ -31,10 +31,10 @@ internal static class RolloutTargetDialog
         // The saved list mixes channel IDs and store IDs in one comma string. Entries matching a
         // channel ID, ignoring case, go back into the checkboxes; everything else goes into the
         // free-text box. A store ID spelled like a channel ID is therefore shown as that channel.
-        var pickedChannels = (cur.only ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+        var pickedChannels = (cur.only ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)
                              .Where(p => Channels.Any(c => c.Id.Equals(p, System.StringComparison.OrdinalIgnoreCase)))
                              .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
-        var pickedIds = (cur.only ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+        var pickedIds = (cur.only ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)
                         .Where(p => !pickedChannels.Contains(p)).ToList();
         var counts = await rollout.CountByChannelAsync();
 
@@ -148,7 +148,7 @@ internal static class RolloutTargetDialog
         ok.Click += async (_, _) =>
         {
             var parts = boxes.Where(b => b.box.Checked).Select(b => b.id).ToList();
-            parts.AddRange(txtIds.Text.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries));
+            parts.AddRange(txtIds.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0));
             // Checked channel IDs come before typed IDs, so a duplicate keeps the channel
             // spelling. Duplicates are removed ignoring case.
             string only = string.Join(",", parts.Distinct(System.StringComparer.OrdinalIgnoreCase));

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-namespace Dalvavel.UI;
+namespace Dalvavel;
 
 /// <summary>
 /// .NET 8 members the UI code uses that .NET Framework 4.8 lacks, as C# 14 extension members so the

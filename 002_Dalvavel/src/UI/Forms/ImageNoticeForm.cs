@@ -1,4 +1,3 @@
-using Dalvavel.UI.Util;
 
 namespace Dalvavel.UI.Forms;
 

@@ -1,5 +1,4 @@
 using Dalvavel.Core.Services;
-using Dalvavel.UI.Util;
 
 namespace Dalvavel.UI.Forms;
 

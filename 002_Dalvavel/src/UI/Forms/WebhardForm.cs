@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Dalvavel.Core.Services;
-using Timer = System.Windows.Forms.Timer;
 
 namespace Dalvavel.UI.Forms;
 
