@@ -19,7 +19,7 @@ public static class ToastChrome
     /// </summary>
     public static int Apply(Form form, string title, string subtitle, Tone tone, Func<float>? remaining = null)
     {
-        int S(int v) => (int)(v * form.DeviceDpi / 96f);
+        int S(int v) => (int)(v * UiStyle.DpiOf(form) / 96f);
         form.FormBorderStyle = FormBorderStyle.None;
         form.Text = title;
         var (a, b) = Colors(tone);

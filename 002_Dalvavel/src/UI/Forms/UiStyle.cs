@@ -62,7 +62,25 @@ public static class UiStyle
     }
 
     // 96 DPI 기준 값을 컨트롤의 DPI 로.
-    private static int Sc(Control c, int v) => (int)(v * c.DeviceDpi / 96f);
+    private static int Sc(Control c, int v) => (int)(v * DpiOf(c) / 96f);
+
+    private static bool _noDeviceDpi;
+
+    /// <summary>컨트롤의 DPI(Control.DeviceDpi). 그 속성이 없는 WinForms(Mono)에서는 화면 DPI.</summary>
+    internal static int DpiOf(Control c)
+    {
+        if (!_noDeviceDpi)
+        {
+            try { return DeviceDpiOf(c); }
+            catch (MissingMethodException) { _noDeviceDpi = true; }
+        }
+        try { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)g.DpiX; }
+        catch (Exception) { return 96; }
+    }
+
+    // 따로 둔 메서드 — 속성이 없으면 이 메서드를 부를 때 MissingMethodException 이 난다.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static int DeviceDpiOf(Control c) => c.DeviceDpi;
 
     // ── 모양 ──
 
@@ -282,7 +300,7 @@ public static class UiStyle
                 using (var br = new SolidBrush(_kind == Kind.Close ? Color.FromArgb(200, Danger) : Color.FromArgb(50, 255, 255, 255)))
                     g.FillEllipse(br, circle);
             var fore = _circle && _hot && _kind == Kind.Close ? Color.White : ForeColor;
-            using var pen = new Pen(fore, Math.Max(1.4f, DeviceDpi / 64f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+            using var pen = new Pen(fore, Math.Max(1.4f, DpiOf(this) / 64f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
             float cx = Width / 2f, cy = Height / 2f, k = d * 0.18f;
             switch (_kind)
             {
@@ -596,7 +614,7 @@ public static class UiStyle
     private static void PaintBandArt(Graphics g, Control band, string icon, int rightReserve = 0)
     {
         if (string.IsNullOrEmpty(icon) || band.Height < 24) return;
-        using var f = new Font("Segoe UI Emoji", Math.Max(12f, band.Height * 0.55f * 72f / band.DeviceDpi));
+        using var f = new Font("Segoe UI Emoji", Math.Max(12f, band.Height * 0.55f * 72f / DpiOf(band)));
         var sz = TextRenderer.MeasureText(icon, f);
         int x = band.Width - rightReserve - sz.Width - Sc(band, 90);
         TextRenderer.DrawText(g, icon, f, new Point(Math.Max(0, x), (band.Height - sz.Height) / 2), Color.FromArgb(70, 255, 255, 255), TextFormatFlags.NoPadding);
@@ -748,13 +766,27 @@ public static class UiStyle
         }
     }
 
+    // 컨트롤 자신의 Visible 값 — Control.Visible 은 부모가 아직 안 보이면 false 라 감쌀 때 쓸 수 없다.
+    private static bool OwnVisible(Control c)
+    {
+        try
+        {
+            var net = typeof(Control).GetMethod("GetState", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(int) }, null);
+            if (net != null) return (bool)net.Invoke(c, new object[] { 0x2 });          // .NET Framework: STATE_VISIBLE
+            var mono = typeof(Control).GetField("is_visible", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (mono != null) return (bool)mono.GetValue(c);                            // Mono
+        }
+        catch (Exception) { }
+        return c.Parent == null ? c.Visible : true;
+    }
+
     // 칸 하나를 둥근 바탕에 넣는다.
     private static FieldHolder Wrap(Control field, Rectangle bounds, Color fill, int radius, string? icon, int padY)
     {
         var holder = new FieldHolder
         {
             Bounds = bounds, Radius = radius, Icon = icon, PadY = padY, Fill = fill,
-            Anchor = field.Anchor, TabIndex = field.TabIndex, Visible = field.Visible,
+            Anchor = field.Anchor, TabIndex = field.TabIndex, Visible = OwnVisible(field),
         };
         field.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         field.Dock = DockStyle.None;
@@ -826,7 +858,7 @@ public static class UiStyle
     {
         var bounds = inner.Bounds;
         var fill = fieldFill ?? Color.White;
-        var card = new FieldHolder { Bounds = bounds, Radius = radius, Fill = fill, Anchor = inner.Anchor, Visible = inner.Visible, CardPad = Math.Max(0, pad) };
+        var card = new FieldHolder { Bounds = bounds, Radius = radius, Fill = fill, Anchor = inner.Anchor, Visible = OwnVisible(inner), CardPad = Math.Max(0, pad) };
         inner.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         inner.Dock = DockStyle.None;
         switch (inner)
@@ -947,7 +979,7 @@ public static class UiStyle
             var g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             float w = eye.Width, h = eye.Height;
-            using var pen = new Pen(shown ? Accent : SoftText, Math.Max(1.3f, eye.DeviceDpi / 72f));
+            using var pen = new Pen(shown ? Accent : SoftText, Math.Max(1.3f, DpiOf(eye) / 72f));
             g.DrawEllipse(pen, w * 0.15f, h * 0.3f, w * 0.7f, h * 0.4f);
             using (var br = new SolidBrush(pen.Color)) g.FillEllipse(br, w * 0.4f, h * 0.4f, w * 0.2f, h * 0.2f);
             if (!shown) g.DrawLine(pen, w * 0.2f, h * 0.8f, w * 0.8f, h * 0.2f);
