@@ -6,6 +6,11 @@ namespace Dalvavel.Admin;
 /// </summary>
 public sealed class OwnershipDiffBar : Control
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     private static readonly Color Fill = Color.FromArgb(255, 248, 232);
     private static readonly Color Edge = Color.FromArgb(240, 200, 120);
     private static readonly Color Ink = Color.FromArgb(26, 43, 76);
@@ -14,7 +19,7 @@ public sealed class OwnershipDiffBar : Control
 
     private List<(string Label, string Old, string New)> _rows = new();
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * Dpi / 96f);
 
     public OwnershipDiffBar()
     {

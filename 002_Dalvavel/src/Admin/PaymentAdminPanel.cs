@@ -8,6 +8,11 @@ namespace Dalvavel.Admin;
 /// </summary>
 public sealed class PaymentAdminPanel : Panel
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     private static readonly Color Sub = Color.FromArgb(110, 120, 135);
     private static readonly Color Accent = Color.FromArgb(0, 112, 192);
     private static readonly Color Danger = Color.FromArgb(214, 60, 50);
@@ -22,7 +27,7 @@ public sealed class PaymentAdminPanel : Panel
     private List<AdminPaymentService.PaymentRow> _rows = new();
     private int _generation;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * Dpi / 96f);
 
     public PaymentAdminPanel(string scopeAd)
     {

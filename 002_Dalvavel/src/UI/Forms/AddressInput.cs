@@ -7,13 +7,18 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class AddressInput : Panel
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     readonly TextBox _zip = new() { ReadOnly = true, TabStop = false, BorderStyle = BorderStyle.FixedSingle, TextAlign = HorizontalAlignment.Center };
     readonly Button _find = new() { Text = "🔍 주소 검색", FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
     readonly TextBox _road = new() { BorderStyle = BorderStyle.FixedSingle, MaxLength = 200 };
     readonly Label _detailLab = new() { Text = "상세", AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
     readonly TextBox _detail = new() { BorderStyle = BorderStyle.FixedSingle, MaxLength = 100 };
 
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * Dpi / 96f);
 
     /// <summary>두 줄 높이.</summary>
     public int PreferredHeight => S(74);

@@ -9,6 +9,11 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class DiskPlatterArt : Control
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     /// <summary>비울 수 있는 몫 하나 — 이름, 양, 단추 색.</summary>
     public sealed class Slice
     {
@@ -45,7 +50,7 @@ public sealed class DiskPlatterArt : Control
         Invalidate();
     }
 
-    private int S(float v) => (int)(v * DeviceDpi / 96f);
+    private int S(float v) => (int)(v * Dpi / 96f);
 
     private static string Gb(long b)
         => b >= 1024L * 1024 * 1024 * 1024 ? $"{(double)b / (1024L * 1024 * 1024 * 1024):0.0}TB"

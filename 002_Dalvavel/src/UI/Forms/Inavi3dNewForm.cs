@@ -19,13 +19,17 @@ public static class Inavi3dNewForm
         public bool Remember { get; init; }
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     private static readonly Color Accent = Color.FromArgb(0, 112, 192);
     private static readonly Color Navy = Color.FromArgb(28, 40, 58);
     private static readonly Color Soft = Color.FromArgb(120, 130, 145);
 
     public static Result? ShowFor(IWin32Window owner, string shopName, string cardUid, string savedId, string savedPw)
     {
-        int dpi = (owner as Control)?.DeviceDpi ?? 96;
+        int dpi = 96;
+        try { if (owner is Control oc) dpi = DpiOf(oc); } catch (MissingMethodException) { }   // DeviceDpi 가 없는 WinForms(Mono 6.8)
         int Sc(int v) => (int)(v * dpi / 96f);
 
         using var dlg = new Form

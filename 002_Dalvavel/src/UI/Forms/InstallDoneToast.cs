@@ -9,6 +9,11 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class InstallDoneToast : Form
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     /// <summary>알림 아래 도움말 한 칸. Action 이면 손님이 할 일이 있다는 뜻(주황), 아니면 참고(파랑).</summary>
     public sealed class Tip
     {
@@ -38,7 +43,7 @@ public sealed class InstallDoneToast : Form
     private readonly Timer _fade = new() { Interval = 30 };
     private bool _closing;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * Dpi / 96f);
 
     public InstallDoneToast(string title, string? model, List<(string Icon, string Key, string Val)> rows, Tip? tip)
     {

@@ -5,6 +5,11 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class NoticeEditForm : Form
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     private static readonly Color Accent = Color.FromArgb(0, 112, 192);
     private static readonly Color TitleInk = Color.FromArgb(24, 34, 52);
     private static readonly Color MetaGray = Color.FromArgb(128, 138, 154);
@@ -19,7 +24,7 @@ public sealed class NoticeEditForm : Form
     public string? NoticeContent => _content.Text;
     public bool Pinned => _pin.Checked;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * Dpi / 96f);
 
     /// <summary>inx 가 null 이면 새 글, 아니면 그 글을 고친다.</summary>
     public NoticeEditForm(int? inx, string? title, string? content, bool pinned)

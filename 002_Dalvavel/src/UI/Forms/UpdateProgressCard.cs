@@ -11,6 +11,11 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class UpdateProgressCard : Form
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     private static readonly Color Cyan = Color.FromArgb(34, 211, 238);
     private static readonly Color Blue = Color.FromArgb(59, 130, 246);
     private static readonly Color Violet = Color.FromArgb(167, 139, 250);
@@ -69,7 +74,7 @@ public sealed class UpdateProgressCard : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        float dpi = DeviceDpi / 96f;
+        float dpi = Dpi / 96f;
         int w = (int)(BaseW * dpi), h = (int)(300 * dpi);
         Size = new Size(w, h);
         using (var path = Rounded(new RectangleF(0, 0, w, h), 20 * dpi))
@@ -99,7 +104,7 @@ public sealed class UpdateProgressCard : Form
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-        float dpi = DeviceDpi / 96f;
+        float dpi = Dpi / 96f;
         float t = (float)_clock.Elapsed.TotalSeconds;
 
         using (var bg = new LinearGradientBrush(new Rectangle(0, 0, Width, Height),

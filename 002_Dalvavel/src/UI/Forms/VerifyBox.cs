@@ -10,6 +10,11 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class VerifyBox : Panel
 {
+    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
+    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DpiOf(Control c) => c.DeviceDpi;
+
     const int ValidMinutes = 10;
     static readonly Color Ink = Color.FromArgb(50, 55, 65);
     static readonly Color Sub = Color.FromArgb(120, 130, 145);
@@ -33,6 +38,7 @@ public sealed class VerifyBox : Panel
     TextBox? _own;                 // 이어 준 칸이 없을 때 쓰는 제 입력칸
     Control? _mailBox, _phoneBox;  // 이어 준 칸
     int _labelW;
+    bool _hasLabel, _hasHint, _hasPick;   // Visible 은 부모가 보이기 전엔 false 라 따로 든다
 
     string? _sentCode, _sentTarget;
     DateTime _expire;
@@ -55,7 +61,7 @@ public sealed class VerifyBox : Panel
     bool Sms => Channel != FormMailService.CodeChannel.Email;
 
     /// <summary>줄 모양이면 한 줄(+안내 한 줄), 제 칸을 가지면 세 줄.</summary>
-    public int PreferredHeight => Linked ? S(30) + (_hint.Visible ? S(24) : 0) : S(112);
+    public int PreferredHeight => Linked ? S(30) + (_hasHint ? S(24) : 0) : S(112);
 
     /// <summary>번호를 받아 맞게 넣었고 아직 유효하다.</summary>
     public bool IsVerified => _sentCode != null && DateTime.Now <= _expire
@@ -64,7 +70,7 @@ public sealed class VerifyBox : Panel
 
     public bool Verified => IsVerified;
 
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * Dpi / 96f);
 
     public VerifyBox(FormMailService mail, DatabaseService db, FormMailService.CodePurpose purpose, string? loginId = null, bool required = false)
     {
@@ -153,9 +159,9 @@ public sealed class VerifyBox : Panel
     {
         _label.Text = label ?? "";
         _label.ForeColor = Ink;
-        _label.Visible = _label.Text.Length > 0;
+        _label.Visible = _hasLabel = _label.Text.Length > 0;
         _hint.Text = hint ?? "";
-        _hint.Visible = _hint.Text.Length > 0;
+        _hint.Visible = _hasHint = _hint.Text.Length > 0;
         if (_own != null) { Controls.Remove(_own); _own.Dispose(); _own = null; }
         LayoutParts();
     }
@@ -189,7 +195,7 @@ public sealed class VerifyBox : Panel
         try { sms = await _mail.IsSmsAvailableAsync(); } catch { sms = false; }
         if (IsDisposed || !sms) return;
         _pick.Text = Sms ? "📱 휴대폰" : "✉ 이메일";
-        _pick.Visible = true;
+        _pick.Visible = _hasPick = true;
         LayoutParts();
     }
 
@@ -289,18 +295,18 @@ public sealed class VerifyBox : Panel
         int w = ClientSize.Width;
         if (w <= 0) return;
         int rowH = S(30), ctlH = S(28), gap = S(6), sendW = S(88), stateW = S(76), pickW = S(76);
-        if (Linked || _own == null && _label.Visible)
+        if (Linked || (_own == null && _hasLabel))
         {
             // 한 줄: [이름][수단][인증 요청][번호][표시]
             int x = 0;
-            if (_label.Visible) { _label.SetBounds(0, 0, _labelW, rowH); x = _labelW; }
-            if (_pick.Visible) { _pick.SetBounds(x, (rowH - ctlH) / 2, pickW, ctlH); x += pickW + gap; }
+            if (_hasLabel) { _label.SetBounds(0, 0, _labelW, rowH); x = _labelW; }
+            if (_hasPick) { _pick.SetBounds(x, (rowH - ctlH) / 2, pickW, ctlH); x += pickW + gap; }
             _send.SetBounds(x, (rowH - ctlH) / 2, sendW, ctlH);
             x += sendW + gap;
             int codeW = Math.Max(S(60), w - x - stateW - gap);
             _code.SetBounds(x, (rowH - _code.Height) / 2, codeW, _code.Height);
             _state.SetBounds(x + codeW + gap, 0, stateW, rowH);
-            if (_hint.Visible) _hint.SetBounds(x, rowH + S(2), Math.Max(S(60), w - x), S(20));
+            if (_hasHint) _hint.SetBounds(x, rowH + S(2), Math.Max(S(60), w - x), S(20));
             return;
         }
 
@@ -311,18 +317,18 @@ public sealed class VerifyBox : Panel
             _own.TextChanged += (_, _) => UpdateState();
             Controls.Add(_own);
             _label.ForeColor = Color.FromArgb(30, 86, 160);
-            _label.Visible = true;
+            _label.Visible = _hasLabel = true;
         }
         _label.Text = (Sms ? "📱 휴대폰 인증" : "📧 이메일 인증") + "  -  인증번호를 받은 뒤 입력해야 진행됩니다";
         int pad = S(10);
-        _label.SetBounds(pad, S(6), w - pad * 2 - (_pick.Visible ? pickW + gap : 0), S(24));
-        if (_pick.Visible) _pick.SetBounds(w - pad - pickW, S(4), pickW, ctlH);
+        _label.SetBounds(pad, S(6), w - pad * 2 - (_hasPick ? pickW + gap : 0), S(24));
+        if (_hasPick) _pick.SetBounds(w - pad - pickW, S(4), pickW, ctlH);
         int row1 = S(38), row2 = S(74);
         int boxW = Math.Max(S(80), w - pad * 2 - sendW - gap);
         _own.SetBounds(pad, row1 + (rowH - _own.Height) / 2, boxW, _own.Height);
         _send.SetBounds(pad + boxW + gap, row1 + (rowH - ctlH) / 2, sendW, ctlH);
         _code.SetBounds(pad, row2 + (rowH - _code.Height) / 2, boxW, _code.Height);
         _state.SetBounds(pad + boxW + gap, row2, sendW, rowH);
-        _hint.Visible = false;
+        _hint.Visible = _hasHint = false;
     }
 }
