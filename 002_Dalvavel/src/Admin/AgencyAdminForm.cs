@@ -80,5 +80,5 @@ public sealed class AgencyAdminForm : Form
     /// <summary>
     /// Scales 96-DPI pixels, so S(1280) = 1920 at 144 DPI.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 }

@@ -21,7 +21,7 @@ public sealed class ApplicationFormViewer : Form
     private readonly string _saveName;
     private Bitmap? _rendered;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public ApplicationFormViewer(string title, Image template, List<Field> fields, string saveName)
     {

@@ -2549,7 +2549,7 @@ public sealed class BranchAdminPanel : Panel
     /// <summary>
     /// Scales 96-dpi design pixels to the current DPI. Example: at 144 dpi, S(84) gives 126.
     /// </summary>
-    int S(int v) => (int)(v * DeviceDpi / 96.0f);
+    int S(int v) => (int)(v * this.CurrentDpi / 96.0f);
 
     /// <summary>필터(특수 보기) 버튼 줄의 세로 자리.</summary>
     int FilterRowY => S(46);

@@ -17,7 +17,7 @@ internal static class BranchEditDialog
         AdminBranchService.InstallSummary? sum = null)
     {
         // 크기는 모두 DPI 배율을 탑니다.
-        int lfm(int v) => (int)(v * owner.DeviceDpi / 96f);
+        int lfm(int v) => (int)(v * owner.CurrentDpi / 96f);
 
         int W = lfm(760);
         // The width is 0 without a recent list, so the dialog is then only the field area wide.

@@ -10,7 +10,7 @@ internal sealed class BranchHistoryDialog : Form
     /// Converts a size designed at 96 DPI to the current DPI. For example, at 144 DPI S(900) gives
     /// 1350.
     /// </summary>
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);
     readonly ListBox _list = new();
     readonly Panel _detail = new();
     List<AdminBranchService.HistoryRow> _rows = new();

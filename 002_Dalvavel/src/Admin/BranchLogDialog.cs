@@ -9,7 +9,7 @@ internal sealed class BranchLogDialog : Form
 {
     readonly string _branchId;
     readonly string _branchName;
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     readonly ListBox _list = new();
     readonly TextBox _detail = new();

@@ -18,7 +18,7 @@ public sealed class BroadcastNoticePanel : Panel
     /// <summary>
     /// Converts 96-DPI design pixels to this control's DPI, e.g. at 144 DPI S(40) = 60.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private readonly Button _btnNew, _btnRefresh, _btnStop, _btnReaders, _btnDelete;
     private readonly DataGridView _grid = new();
@@ -298,7 +298,7 @@ public sealed class BroadcastNoticePanel : Panel
         var owner = FindForm();
         if (owner == null) return;
         // Scales by the owner form's DPI, because the dialog is sized for that form.
-        int D(int v) => (int)(v * owner.DeviceDpi / 96f);
+        int D(int v) => (int)(v * owner.CurrentDpi / 96f);
         // 표로 본다 — 다이얼로그의 안내 표시 방식을 그대로 쓰지 않고 지점별 표로 나타낸다.
         var map = await _svc.ReadersAsync(n.Idx, 3000);
         var dlg = UiStyle.MakeCardDialog(new Size(D(560), D(560)));

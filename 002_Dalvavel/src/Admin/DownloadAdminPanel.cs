@@ -35,7 +35,7 @@ public sealed class DownloadAdminPanel : Panel
     /// <summary>
     /// Scales a 96-DPI design size to the current DPI, truncating. At 144 DPI, S(100) is 150.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     /// <summary>
     /// No selection (-1) counts as the log view.

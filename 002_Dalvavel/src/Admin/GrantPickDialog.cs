@@ -8,7 +8,7 @@ internal static class GrantPickDialog
     private static string[] Agencies => AgencyAdminForm.Agencies;
 
     /// <summary>deviceDpi 만큼 스케일.</summary>
-    private static int S(Control c, int v) => (int)(v * c.DeviceDpi / 96f);
+    private static int S(Control c, int v) => (int)(v * c.CurrentDpi / 96f);
 
     /// <summary>취소하면 null 반환.</summary>
     public static Task<string> AskAsync(Form owner, string branchName, string current, string branchAd = "")

@@ -144,7 +144,7 @@ public sealed class LogListPanel : Panel
     /// <summary>
     /// Scales a size given at 96 DPI to this control's DPI, truncating; at 144 DPI, S(28) = 42.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private void BuildColumns()
     {

@@ -18,7 +18,7 @@ internal static class MacBlockAddDialog
 {
     public static Task<(string name, string userId, List<string> macs, string ip, string etc)?> AskAsync(Form owner, AdminMiscService svc)
     {
-        int S(int v) => (int)(v * owner.DeviceDpi / 96f);
+        int S(int v) => (int)(v * owner.CurrentDpi / 96f);
         var dlg = UiStyle.MakeCardDialog(new Size(S(560), S(640)));
         int y = UiStyle.AddCardBand(dlg, "⛔", "차단 추가", UiStyle.Danger);
 

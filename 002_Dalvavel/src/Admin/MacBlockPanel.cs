@@ -112,7 +112,7 @@ public sealed class MacBlockPanel : Panel
         HandleCreated += async (_, _) => await LoadAsync();
     }
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private void LayoutButtons()
     {

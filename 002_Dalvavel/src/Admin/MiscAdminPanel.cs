@@ -16,7 +16,7 @@ namespace Dalvavel.Admin
         /// Converts a size designed at 96 DPI to the control's current DPI. For example, S(182) is
         /// 273 at 144 DPI.
         /// </summary>
-        private int S(int v) { return (int)(v * DeviceDpi / 96f); }
+        private int S(int v) { return (int)(v * this.CurrentDpi / 96f); }
 
         readonly AdminMiscService _svc;
         readonly Panel _menu, _host;
@@ -217,7 +217,7 @@ namespace Dalvavel.Admin
     {
         public static Task<string> AskAsync(Form owner, string branchName, string current, (DateTime At, string By)? lastAck = null)
         {
-            int S(int v) { return (int)(v * owner.DeviceDpi / 96f); }
+            int S(int v) { return (int)(v * owner.CurrentDpi / 96f); }
             var dlg = UiStyle.MakeCardDialog(new Size(S(600), S(512) + (lastAck.HasValue ? S(22) : 0)));
             int y = UiStyle.AddCardBand(dlg, "📢", "개별 공지", UiStyle.Warning);
             dlg.Controls.Add(new Label { Text = branchName, Location = new Point(S(26), y + S(14)), AutoSize = true, Font = new Font("맑은 고딕", 11f, FontStyle.Bold), ForeColor = UiStyle.TitleNavy, BackColor = Color.White });

@@ -26,7 +26,7 @@ public sealed class OtpSetupPanel : UserControl
     private readonly string _place;   // 보기 이력·"기억" 표를 어느 쪽 것으로 할지 ("admin"/"app")
 
     // ① 단위 픽셀로 두면 125% 비율에서 열쇠 두 줄·안내 줄이 겹쳤다(카드 불가침률 #3).
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
     private readonly OtpAccountService _otp = new();
     private readonly DatabaseService _db = new();
 

@@ -13,7 +13,7 @@ internal static class PaymentEditDialog
     {
         (string cms, string fee, string memo)? result = null;
 
-        int S(int v) => (int)(v * owner.DeviceDpi / 96f);
+        int S(int v) => (int)(v * owner.CurrentDpi / 96f);
 
         var dlg = MakeCardDialog(new Size(S(560), S(420)));
         int y = AddCardBand(dlg, "💳", "결제 정보 수정", Accent);

@@ -32,7 +32,7 @@ internal static class PickPcDialog
         // A null list or a single-PC list returns Whole without showing anything.
         if (pcs == null || pcs.Count <= 1) return Whole;          // 한 대면 물을 것이 없다(취소와 구별)
 
-        var dpi = (owner as System.Windows.Forms.Control)?.DeviceDpi ?? 96;
+        var dpi = (owner as System.Windows.Forms.Control)?.CurrentDpi ?? 96;
         // Scales 96-dpi pixels: at 144 dpi, I(52) = 78.
         int I(int v) => (int)(v * dpi / 96f);
         var rowH = I(52);

@@ -18,7 +18,7 @@ public sealed class QaAdminPanel : Panel
     private readonly AdminMiscService _svc;
 
     /// <summary>이걸 쓰는 화면의 DPI 배율을 반영한 px.</summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
     private readonly FormMailService _mail = new();
 
     private readonly TextBox _txtSearch = new();

@@ -21,7 +21,7 @@ internal static class RolloutTargetDialog
         System.Windows.Forms.Form owner, string myId, AdminBranchService svc)
     {
         // Layout numbers are in 96-DPI pixels. At 144 DPI, S(620) gives 930.
-        int S(int value) => (int)(value * owner.DeviceDpi / 96f);
+        int S(int value) => (int)(value * owner.CurrentDpi / 96f);
 
         // Scoped administrators are turned away because the target list applies to every store.
         if (svc.IsScoped) { UiStyle.ShowNotice(owner, "🔒", "본사에서만 쓸 수 있습니다", "업데이트 대상은 전 매장에 걸리는 설정이라 본사에서만 바꿉니다.", UiStyle.Warning); return; }

@@ -170,5 +170,5 @@ public sealed class ScheduleDialog : Form
         save.Location = new Point(rx - save.Width, btnTop);
     }
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 }

@@ -291,7 +291,7 @@ namespace Dalvavel.UI
         /// <summary>
         /// At 144 DPI, Sc(100) = 150. The fraction is truncated.
         /// </summary>
-        private int Sc(int v) => (int)(v * DeviceDpi / 96f);  // DPI 배율 적용
+        private int Sc(int v) => (int)(v * this.CurrentDpi / 96f);  // DPI 배율 적용
 
         // 카드 안 내용을 가운데 정렬 + 카드 크기 변경 시 자동 재정렬
         private void CenterCardContents(System.Windows.Forms.Panel card, int contentH, int contentW = 0) {

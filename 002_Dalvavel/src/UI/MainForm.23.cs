@@ -108,7 +108,7 @@ public partial class MainForm : Form, IMessageFilter
             // Content width is minContent scaled by DPI and capped at the panel width. For
             // example, minContent 520 at 144 DPI gives 780 px, and in a 1000 px panel it is
             // centred at left 110.
-            int w = Math.Min(r.Width, (int)(minContent * DeviceDpi / 96f));
+            int w = Math.Min(r.Width, (int)(minContent * this.CurrentDpi / 96f));
             host.Bounds = new Rectangle(r.Left + (r.Width - w) / 2, r.Top, w, r.Height);
         }
 
@@ -461,7 +461,7 @@ public partial class MainForm : Form, IMessageFilter
     /// </summary>
     private Panel BuildSignupPanel()
     {
-        float f = DeviceDpi / 96f;
+        float f = this.CurrentDpi / 96f;
         var fontLabel = new Font("맑은 고딕", 9f, FontStyle.Regular);
         var fontBox   = new Font("맑은 고딕", 9f, FontStyle.Regular);
         Panel panel = MakeOverlayPanel();

@@ -187,7 +187,7 @@ namespace Dalvavel.UI
         ///  @return (카드 창, 안내문 라벨). 실패해도 업무는 계속한다.</summary>
         private (Form?, Label?) ShowVerifyingCard()
         {
-            int S(int v) => (int)(v * DeviceDpi / 96f);
+            int S(int v) => (int)(v * this.CurrentDpi / 96f);
             try
             {
                 var d = UiStyle.MakeCardDialog(new Size(S(460), S(190)));

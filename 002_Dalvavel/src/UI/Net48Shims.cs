@@ -45,6 +45,12 @@ internal static class Net48Shims
         catch (Exception) { }
     }
 
+    extension(Control control)
+    {
+        /// <summary>Control.DeviceDpi, which Mono's WinForms lacks: there the screen's DPI (UiStyle.DpiOf).</summary>
+        public int CurrentDpi => Dalvavel.UI.Forms.UiStyle.DpiOf(control);
+    }
+
     extension(nint)
     {
         /// <summary>nint.Zero (net48 의 IntPtr 에는 숫자형 nint 의 정적 멤버가 없다).</summary>

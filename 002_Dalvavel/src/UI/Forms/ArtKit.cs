@@ -33,7 +33,7 @@ internal abstract class ArtControl : Control
     // 우리가 직접 그리는 선·호·간격은 따라가지 않아요(PerMonitorV2 + AutoScaleMode.Dpi 조합에서
     // 특히) — 이걸 안 곱하면 125%/150%/200% 화면에서 그림만 실제 좌표의 1배로 그대로 그려져
     // 컨트롤 영역보다 작게 보여요(눈금판이 한쪽으로 쏠리거나 아예 일부만 그려져 보이는 이유).
-    protected int S(float v) => (int)(v * DeviceDpi / 96f);
+    protected int S(float v) => (int)(v * this.CurrentDpi / 96f);
 
     // 동력 전달 - 부모 타이머가 부른다
     public void Step(float dt)

@@ -228,7 +228,7 @@ public sealed partial class BlackboxPlayerForm : Form
     /// <summary>
     /// Truncates, for example S(20) at 144 DPI is 30.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f); // DPI 보정
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f); // DPI 보정
     private Font? _tagF;
     // ---------- Win32 ----------
     private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lp);

@@ -41,7 +41,7 @@ public class BlackboxVideoForm : Form
     /// <summary>
     /// Scales a 96-DPI layout value to the form's DPI: at 144 DPI, S(100) is 150.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     /// <summary>
     /// Every string parameter but driveRoot may be null. Which buttons and menu items appear

@@ -80,7 +80,7 @@ public class CardDetectForm : Form
         base.OnLoad(e);
         // The layout scales from a 96 DPI base. At 144 DPI the factor is 1.5 and the width becomes
         // 900.
-        float dpi = DeviceDpi / 96f;
+        float dpi = this.CurrentDpi / 96f;
         int w = (int)(BaseW * dpi);
         using (var g = CreateGraphics()) using (var f = new Font("맑은 고딕", 13f, FontStyle.Bold))
             _modelH = MathF.Max(26f * dpi, g.MeasureString(_model, f, (int)(w - 72f * dpi)).Height);
@@ -121,7 +121,7 @@ public class CardDetectForm : Form
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-        float s = DeviceDpi / 96f, t = (float)_clock.Elapsed.TotalSeconds;
+        float s = this.CurrentDpi / 96f, t = (float)_clock.Elapsed.TotalSeconds;
         int w = Width, h = Height;
         float countdown = _mode == Mode.Auto ? MathF.Max(0f, CountdownSeconds - t) : 0f;
         // Ceiling makes the count read 5 at the start and 1 during the last second. For example,

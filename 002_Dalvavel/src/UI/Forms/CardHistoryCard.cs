@@ -118,7 +118,7 @@ public sealed class CardHistoryCard : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.CurrentDpi / 96f;
         var w = (int)(BaseW * dpi);
         using (var g = CreateGraphics())
         using (var f = new Font("맑은 고딕", 13f, FontStyle.Bold))
@@ -165,7 +165,7 @@ public sealed class CardHistoryCard : Form
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.CurrentDpi / 96f;
         var t = (float)_clock.Elapsed.TotalSeconds;
 
         using (var bg = new LinearGradientBrush(new Rectangle(0, 0, Width, Height),

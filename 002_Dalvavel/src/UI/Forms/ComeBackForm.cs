@@ -22,7 +22,7 @@ public sealed class ComeBackForm : Form
     /// Scales a layout value given at 96 DPI to the form's DPI. For example, at 144 DPI S(24) is
     /// 36.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public ComeBackForm(CustomerCrmService svc, Action<string> log, string? scopeAgency)
     {

@@ -21,7 +21,7 @@ public class CustomerDownloadForm : Form
     /// <summary>
     /// Same 96 DPI scaling as in ComeBackForm.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96.0);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96.0);
 
     public CustomerDownloadForm(CustomerCrmService svc, Action<string> log, string? scopeAgency)
     {

@@ -21,7 +21,7 @@ namespace Dalvavel.UI.Forms
         /// Scales a 96-DPI design size to the form's current DPI and truncates. At 144 DPI, S(520)
         /// gives 780; at 120 DPI, S(30) gives 37, not 37.5.
         /// </summary>
-        private int S(int v) => (int)(v * DeviceDpi / 96f);
+        private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
         public CustomerWelcomeForm(string shopName)
         {

@@ -118,7 +118,7 @@ namespace Dalvavel.UI.Forms
         public SafeRoadProgressForm()
         {
             // Scales 96-DPI layout values to the current DPI; at 144 DPI, S(480) is 720.
-            int S(int v) => (int)(v * this.DeviceDpi / 96f);
+            int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
             UiStyle.ApplyCardDialogStyle(this, new Size(S(480), S(176)));
             ControlBox = false;
@@ -269,7 +269,7 @@ namespace Dalvavel.UI.Forms
             HandleCreated += (s, e) => _pos = Checked ? 1f : 0f;
         }
 
-        private int S(float v) => (int)(v * DeviceDpi / 96f);
+        private int S(float v) => (int)(v * this.CurrentDpi / 96f);
 
         public override Size GetPreferredSize(Size proposed)
         {
@@ -388,7 +388,7 @@ namespace Dalvavel.UI.Forms
         }
         protected override void Dispose(bool disposing) { if (disposing) _tick.Dispose(); base.Dispose(disposing); }
 
-        private int S(float v) => (int)(v * DeviceDpi / 96f);
+        private int S(float v) => (int)(v * this.CurrentDpi / 96f);
 
         private void Sample()
         {

@@ -48,7 +48,7 @@ namespace Dalvavel.UI.Forms
         /// Unlike the form helpers, this rounds instead of truncating. At 120 DPI, S(9f) gives 11
         /// (from 11.25).
         /// </summary>
-        private int S(float v) => (int)Math.Round(v * DeviceDpi / 96f);
+        private int S(float v) => (int)Math.Round(v * this.CurrentDpi / 96f);
 
         /// <summary>
         /// ShowDialog 대신 비모달 드롭다운으로 달력을 띄운다.

@@ -12,7 +12,7 @@ namespace Dalvavel.UI.Forms
     /// </summary>
     public class DeletedCustomerForm : Form
     {
-        private int S(int v) => (int)(v * DeviceDpi / 96f);
+        private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
         private readonly CustomerCrmService _svc;
         private readonly Action<string> _log;

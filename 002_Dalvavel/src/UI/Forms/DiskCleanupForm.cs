@@ -45,7 +45,7 @@ namespace Dalvavel.UI.Forms
         /// position and size in the form goes through it, so the numbers written here stay in
         /// 96-DPI units.
         /// </summary>
-        int S(int v) => (int)(v * DeviceDpi / 96f);
+        int S(int v) => (int)(v * this.CurrentDpi / 96f);
         readonly SizeBar _barJunk, _barMine, _barInavi, _barOem, _barBus, _barScan;
         [DllImport("user32.dll")]
         static extern bool EnableWindow(IntPtr hWnd, bool enable);

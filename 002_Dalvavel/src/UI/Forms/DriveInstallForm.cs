@@ -39,7 +39,7 @@ public partial class DriveInstallForm : Form
     /// <summary>
     /// Scales a 96-DPI design value to the window's DPI. At 144 DPI, AD(640) is 960.
     /// </summary>
-    private int AD(int v) { return (int)(v * DeviceDpi / 96f); }
+    private int AD(int v) { return (int)(v * this.CurrentDpi / 96f); }
     private readonly ListBox _lstFiles;
     private readonly Label _lblEmpty;
     private readonly TextBox _txtLink;

@@ -127,7 +127,7 @@ public sealed class EmailAskCard : Form
         base.OnLoad(e);
         // The layout is in 96-DPI units and is scaled by hand, which is why AutoScaleMode is None.
         // At 144 DPI, 560×366 becomes 840×549.
-        float d = DeviceDpi / 96f;
+        float d = this.CurrentDpi / 96f;
         int w = (int)(BaseW * d), h = (int)(366 * d);
         Size = new Size(w, h);
         // Clips the window itself to the rounded shape, so the square corners are not shown.
@@ -167,7 +167,7 @@ public sealed class EmailAskCard : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-        float sc = DeviceDpi / 96f;
+        float sc = this.CurrentDpi / 96f;
         // Seconds since the card was built. Every animation below is a function of this value.
         float t = (float)_clock.Elapsed.TotalSeconds;
         int w = Width, h = Height;

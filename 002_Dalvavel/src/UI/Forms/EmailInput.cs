@@ -12,7 +12,7 @@ public sealed class EmailInput : Panel
     /// <summary>
     /// Converts 96-DPI design pixels to device pixels, truncating. At 120 DPI, S(30) = 37.
     /// </summary>
-    int S(int v) => (int)(v * DeviceDpi / 96f);   // 원고를 장치 px로
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);   // 원고를 장치 px로
     const int LocalPercent = 52;                          // 아이디 폭 비율
 
     readonly TextBox _local;

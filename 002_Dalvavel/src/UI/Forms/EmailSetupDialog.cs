@@ -8,7 +8,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 internal sealed class EmailSetupDialog : Form
 {
-    int S(int v) => (int)(v * DeviceDpi / 96f);   // 원고를 장치 px로
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);   // 원고를 장치 px로
 
     readonly EmailInput _mail;
     readonly VerifyBox _verify;

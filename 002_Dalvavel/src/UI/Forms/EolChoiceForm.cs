@@ -16,7 +16,7 @@ namespace Dalvavel.UI.Forms
         /// <summary>
         /// Truncates toward zero. At 144 DPI, 660 becomes 990.
         /// </summary>
-        private int ScaleDpi(int v) => (int)(v * DeviceDpi / 96f);
+        private int ScaleDpi(int v) => (int)(v * this.CurrentDpi / 96f);
 
         public EolChoiceForm(string modelName)
         {
@@ -140,7 +140,7 @@ namespace Dalvavel.UI.Forms
 
         void ShowRemain()
         {
-            int S(int v) => (int)(v * DeviceDpi / 96f);
+            int S(int v) => (int)(v * this.CurrentDpi / 96f);
             if (_countLabel == null) return;
             // Rounds the remaining ticks up to whole seconds: 80 to 71 ticks show 8, 70 shows 7,
             // and 1 shows 1. The label never reads 0 before the auto-pick closes the form.
@@ -179,7 +179,7 @@ namespace Dalvavel.UI.Forms
             string title, string desc, string badge)
         {
             bool hover = false;
-            int S(int v) => (int)(v * DeviceDpi / 96f);   // local DPI scale
+            int S(int v) => (int)(v * this.CurrentDpi / 96f);   // local DPI scale
             var card = new Panel { Location = at, Size = new Size(S(292), S(186)), BackColor = Color.White };
 
             card.Paint += (s, e) =>

@@ -61,7 +61,7 @@ public class FormatDriveForm : Form
     private string ChosenFileSystem => (_rbExfat != null && _rbExfat.Checked) ? "exFAT" : "FAT32";
 
     /// <summary>96dpi 기준 px를 현재 DPI로 — 고해상도(150/200%)에서 창·컨트롤이 콘텐츠보다 작게 그려지던 문제 수정.</summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public FormatDriveForm(DriveService driveService, Action<string> log, string? preselectLetter = null, bool preferExfat = false)
     {

@@ -24,7 +24,7 @@ namespace Dalvavel.UI.Forms
         /// Scales a layout value given at 96 DPI to the form's current DPI, truncating toward zero.
         /// At 144 DPI, Px(700) = 1050; at 120 DPI, Px(10) = 12.
         /// </summary>
-        private int Px(int v) => (int)(v * DeviceDpi / 96f);
+        private int Px(int v) => (int)(v * this.CurrentDpi / 96f);
 
         public GiniEolInstallForm(string modelName, string mapDate, string note, string driveText)
         {

@@ -72,7 +72,7 @@ public sealed class GuideCard : Form
         DoubleBuffered = true;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
         BackColor = Color.FromArgb(8, 15, 36);
-        // Scaling is done by hand with k = DeviceDpi / 96, so WinForms auto-scaling is turned off
+        // Scaling is done by hand with k = this.CurrentDpi / 96, so WinForms auto-scaling is turned off
         // to avoid scaling twice.
         AutoScaleMode = AutoScaleMode.None;
         Text = _title;
@@ -144,7 +144,7 @@ public sealed class GuideCard : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        float k = DeviceDpi / 96f;
+        float k = this.CurrentDpi / 96f;
         // 단계 문구 — 화면 DPI로 래핑 높이를 미리 구한다
         int w = (int)(BaseW * k);
         // This must equal the width the step text gets in OnPaint: (580 - 72 - 54) * k = 454 * k.
@@ -212,7 +212,7 @@ public sealed class GuideCard : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
 
-        float k = DeviceDpi / 96f;
+        float k = this.CurrentDpi / 96f;
         float t = (float)_clock.Elapsed.TotalSeconds;
         int W = Width, H = Height;
         Color accent = _warn ? Amber : Cyan;

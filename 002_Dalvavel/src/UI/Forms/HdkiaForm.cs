@@ -56,7 +56,7 @@ public class HdkiaForm : Form
     private static readonly System.Drawing.Image PageImage = LoadPageImage();
 
     // 폼 크기는 전달값(targetWidth)을 따르고, 전달값이 없으면 기본 타일 폭으로 계산한다.
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
     /// <summary>
     /// Each entry holds the grid row and column LayoutTiles places the tile at, independent of the
     /// image crop chosen by srcRow and srcCol.

@@ -102,7 +102,7 @@ public class HintBubble : Panel
         BackColor = System.Drawing.Color.White;
     }
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     /// <summary>본문 줄 수와 버튼 유무로 풍선의 높이를 계산한다(위치 계산용).</summary>
     public int PreferredHeight(int lineCount, bool withAction = false)

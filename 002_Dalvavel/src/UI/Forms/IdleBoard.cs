@@ -92,7 +92,7 @@ public sealed class IdleBoard : Control
     /// Scales design pixels at 96 DPI and truncates. Example: at 144 DPI, S(20) = 30 and S(2.5f) =
     /// 3.
     /// </summary>
-    int S(float v) => (int)(v * DeviceDpi / 96f);
+    int S(float v) => (int)(v * this.CurrentDpi / 96f);
     /// <summary>
     /// The timer runs only while visible, so animation and system sampling pause when the control
     /// is hidden.

@@ -21,7 +21,7 @@ public static class ImageNoticeForm
         dlg.TopMost = true;
 
         // DPI 배율. 폼이 인식한 값을 쓴다.
-        float sc = dlg.DeviceDpi / 96f;
+        float sc = dlg.CurrentDpi / 96f;
         int S(int v) => (int)(v * sc);
 
         // Only http or https links get an "open" button; any other link text is ignored.

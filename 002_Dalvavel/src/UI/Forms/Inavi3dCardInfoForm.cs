@@ -20,7 +20,7 @@ public class Inavi3dCardInfoForm : Form
     private int _remain = AutoCloseSeconds;
 
     /// <summary>기준 해상도(100%) 96 dpi를 현재 화면 배율로 환산</summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public Inavi3dCardInfoForm(string what, Inavi3dOwned dev)
     {

@@ -11,7 +11,7 @@ internal static class Inavi3dEditForm
     {
         newSerial = serial; newId = regId; newPw = "";
         // The owner's DPI is used when the owner is a Control; otherwise 96.
-        int dpi = (owner as Control)?.DeviceDpi ?? 96;
+        int dpi = (owner as Control)?.CurrentDpi ?? 96;
         int Sc(int v) => (int)(v * dpi / 96f);
 
         var dlg = UiStyle.MakeCardDialog(new(Sc(560), Sc(450)));

@@ -39,7 +39,7 @@ public class InaviWaitBanner : Form
     /// <summary>
     /// Scales a 96-DPI layout value to this form's DPI. For example, at 144 DPI S(384) = 576.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private readonly System.Windows.Forms.Timer _tick = new() { Interval = 40 };   // 펄스 애니메이션 (아이나비 창 옆으로 따라붙는다)
 

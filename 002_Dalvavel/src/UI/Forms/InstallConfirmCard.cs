@@ -50,7 +50,7 @@ public sealed class InstallConfirmCard : Form
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint |
                  ControlStyles.UserPaint, true);
         BackColor = Color.FromArgb(8, 15, 36);
-        // Automatic scaling is off because every size here is multiplied by DeviceDpi / 96 by
+        // Automatic scaling is off because every size here is multiplied by this.CurrentDpi / 96 by
         // hand. At 144 DPI the card is 840 pixels wide.
         AutoScaleMode = AutoScaleMode.None;
         Text = "설치 확인";
@@ -124,7 +124,7 @@ public sealed class InstallConfirmCard : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.CurrentDpi / 96f;
         int w = (int)(BaseW * dpi);
         using (var probe = CreateGraphics())
         using (var f = new Font("맑은 고딕", 13f, FontStyle.Bold))
@@ -165,7 +165,7 @@ public sealed class InstallConfirmCard : Form
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.CurrentDpi / 96f;
         var t = (float)_clock.Elapsed.TotalSeconds;
         int w = Width, h = Height;
         float remaining = Math.Max(0f, _seconds - t);

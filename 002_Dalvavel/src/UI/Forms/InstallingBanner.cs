@@ -39,8 +39,8 @@ public class InstallingBanner : Form
     /// <summary>
     /// Layout numbers are in 96-DPI units. At 144 DPI, S(62) becomes 93.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
-    private int S(float v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
+    private int S(float v) => (int)(v * this.CurrentDpi / 96f);
 
     public InstallingBanner(string modelName, System.Collections.Generic.List<(string Key, string Domain)> cardKeys,
         string how = "", bool? forceSmall = null, string portLine = "")

@@ -61,7 +61,7 @@ public class LibraryForm : Form
     /// <summary>
     /// The cast truncates: at 144 DPI, S(52) = 78 and S(5) = 7.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);   // 96DPI 기준 논리값 → 현재 DPI
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);   // 96DPI 기준 논리값 → 현재 DPI
 
     /// <summary>자료실 히어로 색(공용 스타일).</summary>
     private static (Color a, Color b) HeroColors => UiStyle.HeroApp;

@@ -19,7 +19,7 @@ sealed class MarketDetailForm : Form
     /// Converts a layout value designed at 96 DPI to this form's DPI. For example, at 144 DPI
     /// S(400) is 600.
     /// </summary>
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);
     public bool Changed { get; private set; }
     public MarketDetailForm(MarketPost p, MarketService svc, bool mine, string branch, bool admin = false)
     {

@@ -16,9 +16,9 @@ public sealed class MarketForm : Form
     public bool IsAdmin { get; set; }
 
     /// <summary>
-    /// This scales design pixels by DeviceDpi / 96. At 144 DPI, S(20) is 30.
+    /// This scales design pixels by this.CurrentDpi / 96. At 144 DPI, S(20) is 30.
     /// </summary>
-    int S(int v) => (int)(v * DeviceDpi / 96f);   // 125%·150% DPI에서 도구 란이 잘리지 않게
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);   // 125%·150% DPI에서 도구 란이 잘리지 않게
 
     public MarketForm(string branchId, string shopName, string region, string phone, bool embedded = false)
     {

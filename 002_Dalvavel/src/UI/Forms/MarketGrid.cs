@@ -8,7 +8,7 @@ namespace Dalvavel.UI.Forms;
 internal sealed class MarketGrid : Control
 {
     /// <summary>DPI 스케일 — 96dpi 기준</summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private List<MarketPost> _items = new();
     private readonly List<(Rectangle r, MarketPost it)> _rects = new();

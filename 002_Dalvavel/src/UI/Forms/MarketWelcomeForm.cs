@@ -8,7 +8,7 @@ namespace Dalvavel.UI.Forms;
 /// <summary>중고장터 환영창. 움직이는 일러스트 헤더, 인사말, 혜택 안내와 등록/둘러보기 버튼.</summary>
 internal sealed class MarketWelcomeForm : Form
 {
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     /// <summary>웰컴 일러스트 - 카테고리 타일이 은은하게 떠 있는 헤더.</summary>
     private readonly Panel _art = new();

@@ -37,7 +37,7 @@ internal sealed class MarketWriteForm : Form
     /// <summary>
     /// This scales a 96-DPI design value to the current DPI. At 144 DPI, S(30) = 45.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public MarketWriteForm(MarketService svc, string branch, string shop, string region, string phone)
     {

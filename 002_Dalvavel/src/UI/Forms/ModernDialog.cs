@@ -52,7 +52,7 @@ public sealed class ModernDialog : Form
         FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false; TopMost = true; KeyPreview = true;
         DoubleBuffered = true; SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
-        // Autoscaling is off because sizes are scaled by DeviceDpi by hand.
+        // Autoscaling is off because sizes are scaled by this.CurrentDpi by hand.
         BackColor = BgBottom; AutoScaleMode = AutoScaleMode.None; Font = UiStyle.BaseFont;
         Text = _title;
         _tick.Tick += (_, _) => Invalidate();
@@ -133,7 +133,7 @@ public sealed class ModernDialog : Form
     {
         base.OnLoad(e);
         // Everything is laid out in 96-DPI units times s. At 144 DPI, s = 1.5 and vpad = 54.
-        float s = DeviceDpi / 96f; int vpad = (int)(36 * s);
+        float s = this.CurrentDpi / 96f; int vpad = (int)(36 * s);
         int w; float msgW;
         using (var g = CreateGraphics())
         using (var fMsg = MsgFont())
@@ -201,7 +201,7 @@ public sealed class ModernDialog : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-        float s = DeviceDpi / 96f; float t = (float)_clock.Elapsed.TotalSeconds;
+        float s = this.CurrentDpi / 96f; float t = (float)_clock.Elapsed.TotalSeconds;
         int w = Width, h = Height; float pad = 36 * s;
 
         using (var bg = new LinearGradientBrush(new Rectangle(0, 0, w, h), BgTop, BgBottom, 90f)) g.FillRectangle(bg, 0, 0, w, h);

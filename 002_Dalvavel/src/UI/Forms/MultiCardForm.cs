@@ -73,7 +73,7 @@ public sealed class MultiCardForm : Form
         DoubleBuffered = true;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
         BackColor = Color.FromArgb(8, 15, 36);
-        // Scaling is done by hand with DeviceDpi / 96 in OnLoad and OnPaint, so automatic scaling
+        // Scaling is done by hand with this.CurrentDpi / 96 in OnLoad and OnPaint, so automatic scaling
         // is turned off to avoid scaling twice.
         AutoScaleMode = AutoScaleMode.None;
         Text = "메모리가 여러 개 꽂혀 있습니다";
@@ -124,7 +124,7 @@ public sealed class MultiCardForm : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.CurrentDpi / 96f;
         var w = (int)(BaseW * dpi);
         // 84 is RowH + RowGap, and it must change if either constant changes. 34 covers the status
         // line, 46 the close button and 24 the bottom margin. For 3 cards at 96 DPI the height is
@@ -299,7 +299,7 @@ public sealed class MultiCardForm : Form
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-        var s = DeviceDpi / 96f;
+        var s = this.CurrentDpi / 96f;
         var t = (float)_clock.Elapsed.TotalSeconds;
         var w = Width;
         var h = Height;

@@ -33,7 +33,7 @@ namespace Dalvavel.UI.Forms
             { _ = new BranchEventService().LogAsync("inavi3d_list", who, target, detail, ok); }
 
             // 폭은 띄우는(owner) 화면의 DPI를 따른다.
-            int dpi = (owner as Control)?.DeviceDpi ?? 96;
+            int dpi = (owner as Control)?.CurrentDpi ?? 96;
             // At 144 DPI, Ist(26) = 39 and Ist(960) = 1440.
             int Ist(int v) => (int)(v * dpi / 96f);
 
@@ -345,7 +345,7 @@ namespace Dalvavel.UI.Forms
         private static PickAction ShowPickCardClassic(Form owner, Inavi3dOwned r, bool canInstall)
         {
             // 폭은 owner 화면의 DPI를 따른다.
-            int dpi = owner.DeviceDpi;
+            int dpi = owner.CurrentDpi;
             int Ist(int v) => (int)(v * dpi / 96f);
 
             using var dlg = UiStyle.MakeCardDialog(new Size(Ist(700), Ist(260)));

@@ -42,7 +42,7 @@ public partial class NoticeBoardForm : Form
     private Button? _btnBack;
     private Panel? _toolbar;
     private Panel? _heroBand;
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private DataGridView _grid = null!;
     private WebBrowser _view = null!;
@@ -131,7 +131,7 @@ public partial class NoticeBoardForm : Form
             UiStyle.MakeHeroBand(_heroBand, _icon, sub, Theme1, Theme2, HeroChips);
         }
         // 창 크기는 띠 높이를 확정한 뒤 계산한다.
-        float zoom = DeviceDpi / 144f;
+        float zoom = this.CurrentDpi / 144f;
         ClientSize = new Size((int)(980 * zoom), (int)(680 * zoom) + _bandH);
         // 안쪽 패널은 도킹이 아니라 자리를 직접 잡는다 — 도킹하면 클라이언트 전체를 차지해
         // 띠에 그려 둔 배경을 가려 버리므로, 셸 안쪽 영역으로만 옮긴다.

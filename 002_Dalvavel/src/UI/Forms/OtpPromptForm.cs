@@ -22,7 +22,7 @@ public sealed class OtpPromptForm : Form
     /// Converts a 96-DPI layout value to the current DPI and truncates toward zero, so at 120 DPI
     /// S(430) gives 537, not 538.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public OtpPromptForm(string accountId, Icon? icon = null)
     {

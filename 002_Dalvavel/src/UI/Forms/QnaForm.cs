@@ -10,7 +10,7 @@ namespace Dalvavel.UI.Forms;
 public class QnaForm : Form
 {
     // 논리(96dpi) → 실제 DPI.
-    int S(int v) => (int)(v * DeviceDpi / 96f);
+    int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     readonly DatabaseService _db; readonly FormMailService _mail;
     readonly Action<string>? _log;
@@ -58,7 +58,7 @@ public class QnaForm : Form
         // The height is based on 144 dpi, not 96: 740*96/144 = 493 px plus the 52 px band at 96
         // dpi. The width set here is replaced once the list panel is built, so only the height
         // survives.
-        ClientSize = new Size(S(680), (int)(740f * DeviceDpi / 144f) + S(kickerPad));
+        ClientSize = new Size(S(680), (int)(740f * this.CurrentDpi / 144f) + S(kickerPad));
         ButtonTelemetry.HookAll(this, "1대1문의");
         Load += (s, e) => ApplyWindowRegion();
         // Selecting the first row also raises SelectionChanged. On this path _previewNoRead is

@@ -25,7 +25,7 @@ public sealed class RemoteConnectWindow : Form
     /// Layout numbers are 96-DPI pixels scaled to the monitor and truncated. At 144 DPI, S(16) =
     /// 24.
     /// </summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public RemoteConnectWindow(string grant = "")
     {

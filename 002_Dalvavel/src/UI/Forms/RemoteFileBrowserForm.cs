@@ -22,7 +22,7 @@ internal sealed class RemoteFileBrowserForm : Form
     private string _path = "";                    // 지금 보고 있는 폴더 — "" 이면 드라이브 목록
     private bool _busy;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     public RemoteFileBrowserForm(string title, Func<string, Task<byte[]>> list,
                                  Func<string, Task> fetch, Func<Task> askStaff)

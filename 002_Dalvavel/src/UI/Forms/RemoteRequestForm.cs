@@ -43,7 +43,7 @@ public class RemoteRequestForm : Form
     /// </summary>
     private (Control, int, int)[] _cardKidLefts = Array.Empty<(Control, int, int)>();
     // 카테고리 화면(인라인) 상단 히어로 띠 높이 — 원격 재배치는 '상단 본문'을 기준으로 해요.
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
     private int _bandH;
     private Panel? _art;
     public Action<Graphics, Size>? ArtPainter { get; set; }

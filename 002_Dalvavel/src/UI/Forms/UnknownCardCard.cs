@@ -56,7 +56,7 @@ public sealed class UnknownCardCard : Form
         DoubleBuffered = true;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
         BackColor = Color.FromArgb(8, 15, 36);
-        // Turned off because every size is scaled by hand from DeviceDpi. Auto scaling would scale
+        // Turned off because every size is scaled by hand from this.CurrentDpi. Auto scaling would scale
         // it twice.
         AutoScaleMode = AutoScaleMode.None;
         Text = "알아보지 못한 카드";
@@ -121,7 +121,7 @@ public sealed class UnknownCardCard : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        var scale = DeviceDpi / 96f;
+        var scale = this.CurrentDpi / 96f;
         var width = (int)(BaseW * scale);
         int height;
         using (var g = CreateGraphics())
@@ -171,7 +171,7 @@ public sealed class UnknownCardCard : Form
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-        var scale = DeviceDpi / 96f;
+        var scale = this.CurrentDpi / 96f;
         var t = (float)_clock.Elapsed.TotalSeconds;
         var w = Width;
         var h = Height;

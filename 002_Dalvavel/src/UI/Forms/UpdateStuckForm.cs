@@ -135,7 +135,7 @@ public sealed class UpdateStuckForm : Form
     private void MakeCard(Point at, Color accent, bool warn, string title, string body)
     {
         // Same formula as Cnz, so card sizes scale with the rest of the form.
-        int MyCnz(int v) => (int)(v * DeviceDpi / 96f);
+        int MyCnz(int v) => (int)(v * this.CurrentDpi / 96f);
         var card = new Panel
         {
             Location = at,
@@ -224,5 +224,5 @@ public sealed class UpdateStuckForm : Form
     /// Scales a length given at 96 DPI to the form's current DPI, truncating toward zero; at 144
     /// DPI, 680 becomes 1020.
     /// </summary>
-    private int Cnz(int v) => (int)(v * DeviceDpi / 96f);
+    private int Cnz(int v) => (int)(v * this.CurrentDpi / 96f);
 }

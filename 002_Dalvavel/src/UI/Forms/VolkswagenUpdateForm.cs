@@ -33,7 +33,7 @@ public sealed class VolkswagenUpdateForm : Form
     private bool _busy;
 
     /// <summary>96 DPI 기준 크기를 이 창의 DPI 에 맞춘다</summary>
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
 
     private static string WorkRoot
     {

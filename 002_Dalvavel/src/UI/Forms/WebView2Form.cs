@@ -13,7 +13,7 @@ public class WebView2Form : Form
     // 콘텐츠(웹 화면) 영역
     private const int ContentWidth = 1160;
     /// <summary>
-    /// The content area is 1160 × 740 at 150% DPI, scaled by DeviceDpi / 144 further down.
+    /// The content area is 1160 × 740 at 150% DPI, scaled by this.CurrentDpi / 144 further down.
     /// </summary>
     private const int ContentHeight = 740;
 
@@ -50,12 +50,12 @@ public class WebView2Form : Form
         {
             // 64 px at 96 DPI, scaled to the current DPI (96 px at 144 DPI). It is added to the
             // client height below so the web view keeps its full content height.
-            _noteHeight = (int)(64 * DeviceDpi / 96f);
+            _noteHeight = (int)(64 * this.CurrentDpi / 96f);
             var note = new Label
             {
                 Dock = DockStyle.Bottom, Text = footerNote, AutoSize = false,
                 Height = _noteHeight, TextAlign = ContentAlignment.MiddleLeft,
-                Padding = new Padding((int)(14 * DeviceDpi / 96f), 0, (int)(14 * DeviceDpi / 96f), 0),
+                Padding = new Padding((int)(14 * this.CurrentDpi / 96f), 0, (int)(14 * this.CurrentDpi / 96f), 0),
                 BackColor = Color.FromArgb(255, 248, 225),
                 ForeColor = Color.FromArgb(80, 60, 0),
                 Font = new Font(Font.FontFamily, 9.5f, FontStyle.Regular)
@@ -69,7 +69,7 @@ public class WebView2Form : Form
         int chromeH = UiStyle.ApplyCardChrome(this, "📁", title, showClose: closeButton);
 
         // 내용 영역 크기 = 가로 1160 / 세로 740 (DPI 비율 적용, 화면보다 크면 축소)
-        float s = DeviceDpi / 144f; // 기준 150% DPI 에서 1.0
+        float s = this.CurrentDpi / 144f; // 기준 150% DPI 에서 1.0
         var wa = UiStyle.AppWorkArea;
         // At 144 DPI the size is 1160 wide and 740 + chrome + note high, each capped to the work
         // area minus 40 px.

@@ -31,7 +31,7 @@ public class WebhardForm : Form
     public Action<Graphics, Size> ArtPainter { get; set; }
     public Control ArtSurface => _band;
 
-    private int S(int v) => (int)(v * DeviceDpi / 96f);
+    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
     private Panel _body, _hero, _drop;
     private Label _dropText, _sectionTitle;
     private FlowLayoutPanel _cards;
