@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Windows.Forms;
-using Dalvavel.UI.Support;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 

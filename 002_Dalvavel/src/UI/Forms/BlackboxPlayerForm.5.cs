@@ -1,7 +1,4 @@
 using System.Windows.Forms;
-using Dalvavel.Core.Models.Blackbox;
-using Dalvavel.Core.Services.Blackbox;
-using Dalvavel.UI.Services.Cloud;
 
 namespace Dalvavel.UI.Forms;
 

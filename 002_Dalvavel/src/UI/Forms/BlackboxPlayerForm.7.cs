@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Dalvavel.UI.Game;
 
 namespace Dalvavel.UI.Forms;
 

@@ -19,7 +19,6 @@ public sealed partial class BlackboxPlayerForm : Form
             : base("6bf52a52-394a-11d3-b153-00c04f79faa6") { }
         public object Player => GetOcx();
     }
-    private readonly System.Windows.Forms.Timer _tick;
 
     // 초 단위 재생 시간을 분:초(1시간 넘으면 시 포함)로 바꿉니다.
     private static string Mmss(double sec)

@@ -1,13 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Dalvavel.Core.Blackbox;
-using Dalvavel.Core.Logging;
-using Dalvavel.Core.Recording;
-using Dalvavel.Core.Runtime;
-using Dalvavel.Core.Scenario;
-using Dalvavel.UI.Desktop;
-using Dalvavel.UI.Properties;
-using Dalvavel.UI.Controls;
 
 namespace Dalvavel.UI.Forms
 {

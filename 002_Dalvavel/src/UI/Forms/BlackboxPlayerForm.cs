@@ -18,7 +18,6 @@ public sealed partial class BlackboxPlayerForm : Form
     private readonly Func<List<BlackboxVideoItem>, Task>? _backup;
     private Func<int, Task<(Clip Next, bool More, bool HasNewest)?>>? _navigate;
     private bool _navPrev, _navNext, _navBusy;
-    private object? _pFront, _pRear, _pC3, _pC4;
     /// <summary>
     /// The position follow runs four times a second.
     /// </summary>
@@ -29,7 +28,6 @@ public sealed partial class BlackboxPlayerForm : Form
     private readonly Button _btnPrev, _btnNext, _btnBackup, _btnF, _btnB, _btnBoth, _btn3, _btn4;
     private readonly Panel _bar;
     private readonly TableLayoutPanel _body;
-    private int _zoom; // 0 = 둘 다, 1 = 전방만, 2 = 후방만
     private readonly TrackBar _seek;
     private readonly Button _btnPlay;
     private bool _dragging, _syncing;
@@ -213,6 +211,67 @@ public sealed partial class BlackboxPlayerForm : Form
     /// </summary>
     private static void Diag(string s) { if (DiagPath != null) { try { File.AppendAllText(DiagPath, s + Environment.NewLine); } catch { } } }
 
+    /// <summary>
+    /// 창이 보인 뒤(호스트 핸들이 생긴 뒤) 플레이어를 꺼내 현재 클립을 재생하고 위치 따라가기를 켭니다.
+    /// ActiveX 를 만들지 못하면 플레이어는 null 로 남고, 재생 코드는 null 이면 아무것도 하지 않습니다.
+    /// </summary>
+    private void Start()
+    {
+        try
+        {
+            _pFront = _hFront.Player; _pRear = _hRear.Player; _pC3 = _hC3.Player; _pC4 = _hC4.Player;
+        }
+        catch (Exception ex) { Diag("플레이어 못 만듦: " + ex.Message); }
+        // WMP 자체 조작 막대는 숨긴다(재생·탐색은 아래 도구 막대가 한다).
+        foreach (var p in new[] { _pFront, _pRear, _pC3, _pC4 })
+            try { if (p != null) p.uiMode = "none"; } catch { }
+        if (_pFront == null) Diag("플레이어 없음 - 재생하지 않습니다");
+        LoadCurrent();
+        _tick.Start();
+    }
+
+    /// <summary>카메라 이름표: 누르면 그 카메라를 크게 띄운다(which = 보기 번호).</summary>
+    private Label Lab(string text, int which) => ZoomToggleLabel(text, which, _tagF!);
+
+    private const int GWL_STYLE = -16;
+    private const int WS_CHILD = 0x40000000, WS_POPUP = unchecked((int)0x80000000), WS_CAPTION = 0x00C00000, WS_THICKFRAME = 0x00040000;
+
+    /// <summary>
+    /// 플레이어가 창 밖에 따로 띄운 영상 창(우리 프로세스의 최상위 "ActiveMovie Window"/"UserData" 창)을
+    /// 전방·후방·3·4 칸 순서로 자식창으로 들여 칸에 맞춥니다. 이미 들인 창은 칸 크기만 다시 맞춥니다.
+    /// </summary>
+    private void AdoptStrayRenderers()
+    {
+        try
+        {
+            var hosts = new[] { _hFront, _hRear, _hC3, _hC4 };
+            uint me = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+            var stray = new List<IntPtr>();
+            EnumWindows((h, _) =>
+            {
+                GetWindowThreadProcessId(h, out uint pid);
+                if (pid != me || _adopted.Contains(h)) return true;
+                var sb = new System.Text.StringBuilder(64);
+                GetWindowText(h, sb, sb.Capacity);
+                string t = sb.ToString();
+                if (t.StartsWith("ActiveMovie", StringComparison.Ordinal) || t == "UserData") stray.Add(h);
+                return true;
+            }, IntPtr.Zero);
+            foreach (var h in stray)
+            {
+                if (_adopted.Count >= hosts.Length) break;
+                var host = hosts[_adopted.Count];
+                SetWindowLong(h, GWL_STYLE, (GetWindowLong(h, GWL_STYLE) | WS_CHILD) & ~(WS_POPUP | WS_CAPTION | WS_THICKFRAME));
+                SetParent(h, host.Handle);
+                _adopted.Add(h);
+                Diag($"입양 [{_adopted.Count - 1}] {h}");
+            }
+            for (int i = 0; i < _adopted.Count; i++)
+                MoveWindow(_adopted[i], 0, 0, hosts[i].ClientSize.Width, hosts[i].ClientSize.Height, true);
+        }
+        catch (Exception ex) { Diag("입양 실패: " + ex.Message); }
+    }
+
 
     // ---------- 전방·후방을 한 컨트롤 로직으로 묶는 보조 ----------
     private Clip Cur => _clips[_at];
@@ -231,7 +290,6 @@ public sealed partial class BlackboxPlayerForm : Form
     private int S(int v) => (int)(v * this.CurrentDpi / 96f); // DPI 보정
     private Font? _tagF;
     // ---------- Win32 ----------
-    private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lp);
     [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc cb, IntPtr lp);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint pid);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr hWnd, System.Text.StringBuilder sb, int max);
