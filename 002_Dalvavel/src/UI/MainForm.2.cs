@@ -495,18 +495,18 @@ namespace Dalvavel.UI
             var form = new BlackboxVideoForm($"{letter}:\\", brand, viewerExe, viewerUrl, downloadPage, installedExe,
                 msg => AppendLog(msg),
                 onFormat => OpenFormatWindow(onFormat, false),
-                onPlayback: (ok, detail) =>
+                recordPlay: (ok, detail) =>
                 {
                     if (_loginAccount != null)
                         _ = new BranchEventService().LogAsync("blackbox_play", _loginAccount.Id,
                             $"{letter}:", detail, ok);
                 },
-                onList: (ok, detail) =>
+                recordTracks: (ok, detail) =>
                 {
                     if (_loginAccount != null)
                         _ = new BranchEventService().LogAsync("bb_tracks", _loginAccount.Id, $"{letter}:", detail, ok);
                 },
-                loginId: _loginAccount?.Id);
+                branchId: _loginAccount?.Id);
             form.Show(this);
         }
 

@@ -193,14 +193,14 @@ public sealed partial class BlackboxPlayerForm : Form
     }
 
     /// <summary>부모 창을 소유자로 하여 창을 띄웁니다. 만들지 못하면 false.</summary>
-    public static bool TryOpen(Form owner, List<Clip> clips, int at, Func<List<BlackboxVideoItem>, Task>? backup = null, Action<string>? log = null, Func<int, Task<(Clip Next, bool More, bool HasNewest)?>>? navigate = null, bool navPrev = false, bool navNext = false)
+    public static bool TryOpen(Form owner, List<Clip> clips, int at, Func<List<BlackboxVideoItem>, Task>? backup = null, Action<string>? log = null, Func<int, Task<(Clip Next, bool More, bool HasNewest)?>>? navigate = null, bool hasPrev = false, bool hasNext = false)
     {
         var f = TryCreate(clips, at, backup, log);
         if (f == null) return false;
         // Navigation settings are set after TryCreate but before Show, so they are in place when
         // Shown runs Start.
         f._navigate = navigate;
-        f._navPrev = navPrev; f._navNext = navNext;
+        f._navPrev = hasPrev; f._navNext = hasNext;
         f.Show(owner);
         return true;
     }

@@ -984,7 +984,6 @@ public class BlackboxVideoForm : Form
         using var fb = new FolderBrowserDialog
         {
             Description = "영상을 저장할 폴더를 고르세요 (USB·PC 어디든)",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true
         };
         if (fb.ShowDialog(this) != DialogResult.OK)
