@@ -1,6 +1,8 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using Microsoft.Win32;
 using Dalvavel.Core.Models;
 
 namespace Dalvavel.Core.Services;
@@ -17,7 +19,7 @@ public class ExternalUpdaterService
     public static string LastKillSummary = "";
 
     // 갈래별 업데이터 프로세스 이름
-    static readonly string[] UpdaterProcesses =
+    internal static readonly string[] UpdaterProcesses =
     {
         "UpdateCenter",                                                   // 지니·맵피
         "INAVILAUNCHER", "INAVIMANAGER", "INAVIUpgradeManager", "INAVISelfUpgrader", "INAVIUsb", "IMDownloader", // 아이나비
@@ -276,5 +278,258 @@ public class ExternalUpdaterService
         }
         catch { }
         return (deleted, fixedLinks);
+    }
+
+    /// <summary>마지막으로 띄우려던 업데이터 실행 파일. 자리를 못 찾았으면 "".</summary>
+    public string LastLaunchTargetPath { get; private set; } = "";
+
+    /// <summary>마지막 띄우기의 윈도 오류 번호(0 = 없음. 2·3 파일·경로 없음, 193·216 깨짐, 225 백신, 1223 권한 창 취소).</summary>
+    public int LastLaunchWin32Error { get; private set; }
+
+    static readonly string[] OemProcesses = { "Navigation Updater", "NavigationUpdater", "NaU" };
+
+    static List<string> UnderFixedDrives(params string[] subDirs) =>
+        DriveService.LocalFixedDrives().SelectMany(d => subDirs.Select(s => Path.Combine(d.Name, s))).ToList();
+
+    /// <summary>갈래의 업데이터 — 실행 파일 이름, 찾을 자리, 프로세스 이름, 설치 목록(제거 표)에서 찾을 이름. 업데이터가 없는 갈래는 null.</summary>
+    public ExternalUpdaterInfo? GetUpdaterInfo(VendorCategory category)
+    {
+        switch (category)
+        {
+            case VendorCategory.GiniMappy:
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "UpdateCenter.exe",
+                    PreferNewestVersion = true,
+                    SearchDirectories = UnderFixedDrives(@"Program Files (x86)\HYUNDAI MNSOFT\Update Center", @"Program Files\HYUNDAI MNSOFT\Update Center",
+                        @"Program Files (x86)\Update Center", @"Program Files\Update Center"),
+                    ProcessNames = new List<string> { "UpdateCenter" },
+                    RegistryNames = new List<string> { "Update Center", "UpdateCenter" },
+                };
+            case VendorCategory.Inavi:
+            case VendorCategory.Inavi3d:
+            case VendorCategory.InaviLg:
+                // 런처는 띄우기 전에 새로 쓴 INaviLauncherConfig.ini(계정·카드)를 읽는다
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "INAVILAUNCHER.exe",
+                    SearchDirectories = InaviHomes(),
+                    ProcessNames = new List<string> { "INAVILAUNCHER", "INAVIMANAGER", "INAVIUpgradeManager", "INAVISelfUpgrader", "INAVIUsb", "IMDownloader" },
+                    RegistryNames = new List<string> { "아이나비 매니저" },
+                };
+            case VendorCategory.Atlan:
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "AtlanUpdateManager.exe",
+                    ProcessNames = new List<string> { "AtlanUpdateManager" },
+                    RegistryNames = new List<string> { "AtlanUpdateManager", "아틀란", "Atlan" },
+                };
+            case VendorCategory.FineDrive:
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "FineEzDownloader.exe",
+                    ProcessNames = new List<string> { "FineEzDownloader" },
+                    RegistryNames = new List<string> { "FineEzDownloader" },
+                };
+            case VendorCategory.Hyundai:
+            case VendorCategory.Kia:
+            case VendorCategory.Genesis:
+            case VendorCategory.HyundaiKia:
+            case VendorCategory.Oem:
+            case VendorCategory.HyundaiOem:
+            case VendorCategory.KiaOem:
+            case VendorCategory.OemHyundai:
+            case VendorCategory.OemGenesis:
+            case VendorCategory.OemKiaGenesis:
+            case VendorCategory.Agidriver:
+            case VendorCategory.GenuineHyundai:
+            case VendorCategory.GenuineKia:
+            case VendorCategory.GenuineGenesis:
+            case VendorCategory.GenuineMulti:
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "Navigation Updater.exe",
+                    ProcessNames = OemProcesses.ToList(),
+                    RegistryNames = new List<string> { "Navigation Updater" },
+                };
+            case VendorCategory.Commercial:
+                return new ExternalUpdaterInfo
+                {
+                    Category = category,
+                    ExecutableName = "SmartUpdatePartner.exe",
+                    FixedPathsOnly = true,
+                    SearchDirectories = UnderFixedDrives(@"Program Files (x86)\Smart Update Partner\Updater", @"Program Files\Smart Update Partner\Updater"),
+                    ProcessNames = new List<string> { "SmartUpdatePartner" },
+                };
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>
+    /// 업데이터 실행 파일의 자리. 찾을 자리 → (FixedPathsOnly 가 아니면) App Paths·설치 목록의 설치 자리 순으로 모아,
+    /// PreferNewestVersion 이면 파일 버전이 가장 높은 것, 아니면 처음 것. 없으면 "".
+    /// </summary>
+    string FindUpdaterExe(ExternalUpdaterInfo info)
+    {
+        var found = new List<string>();
+        void Add(string? path)
+        {
+            if (string.IsNullOrWhiteSpace(path)) return;
+            try
+            {
+                if (File.Exists(path) && !found.Contains(path!, StringComparer.OrdinalIgnoreCase)) found.Add(path!);
+            }
+            catch { }
+        }
+        foreach (var d in info.SearchDirectories) Add(Path.Combine(d, info.ExecutableName));
+        if (!info.FixedPathsOnly)
+        {
+            foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+                foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
+                {
+                    try
+                    {
+                        using var root = RegistryKey.OpenBaseKey(hive, view);
+                        using (var app = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + info.ExecutableName))
+                            Add(ExeOfCommand(app?.GetValue("") as string ?? ""));
+                        if (info.RegistryNames.Count == 0) continue;
+                        using var uninstall = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                        if (uninstall == null) continue;
+                        foreach (var sub in uninstall.GetSubKeyNames())
+                        {
+                            using var k = uninstall.OpenSubKey(sub);
+                            string name = k?.GetValue("DisplayName") as string ?? "";
+                            if (!info.RegistryNames.Any(n => name.IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+                            string loc = (k?.GetValue("InstallLocation") as string ?? "").Trim().Trim('"');
+                            if (loc.Length > 0) Add(Path.Combine(loc, info.ExecutableName));
+                            string icon = ExeOfCommand(k?.GetValue("DisplayIcon") as string ?? "");
+                            if (string.Equals(Path.GetFileName(icon), info.ExecutableName, StringComparison.OrdinalIgnoreCase)) Add(icon);
+                        }
+                    }
+                    catch { }
+                }
+        }
+        if (found.Count == 0) return "";
+        if (!info.PreferNewestVersion) return found[0];
+        return found.OrderByDescending(FileVersionOf).First();
+    }
+
+    static Version FileVersionOf(string path)
+    {
+        try
+        {
+            var fv = FileVersionInfo.GetVersionInfo(path);
+            return new Version(fv.FileMajorPart, fv.FileMinorPart, fv.FileBuildPart, fv.FilePrivatePart);
+        }
+        catch { return new Version(0, 0); }
+    }
+
+    /// <summary>명령줄·아이콘 값에서 실행 파일 경로만 뗀다 — "C:\a b\x.exe" "%1" → C:\a b\x.exe, C:\x.exe,0 → C:\x.exe. 못 떼면 "".</summary>
+    internal static string ExeOfCommand(string command)
+    {
+        string s = (command ?? "").Trim();
+        if (s.StartsWith("\""))
+        {
+            int end = s.IndexOf('"', 1);
+            return end > 1 ? s.Substring(1, end - 1) : "";
+        }
+        int exe = s.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        return exe > 0 ? s.Substring(0, exe + 4) : "";
+    }
+
+    /// <summary>딥링크(com.….update.nau://…)를 받는 프로그램 — 그 주소 이름에 등록된 열기 명령의 실행 파일. 없으면 "".</summary>
+    static string DeepLinkHandlerExe(string deepLink)
+    {
+        int at = deepLink.IndexOf("://", StringComparison.Ordinal);
+        if (at <= 0) return "";
+        try
+        {
+            using var k = Registry.ClassesRoot.OpenSubKey(deepLink.Substring(0, at) + @"\shell\open\command");
+            return ExeOfCommand(k?.GetValue("") as string ?? "");
+        }
+        catch { return ""; }
+    }
+
+    /// <summary>업데이터 실행 파일의 파일 버전(예: 3.2.1.0). 못 찾거나 못 읽으면 "".</summary>
+    public string GetUpdaterFileVersion(VendorCategory category)
+    {
+        var info = GetUpdaterInfo(category);
+        if (info == null) return "";
+        string exe = FindUpdaterExe(info);
+        if (exe.Length == 0) return "";
+        try { return (FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "").Trim(); }
+        catch { return ""; }
+    }
+
+    /// <summary>그 갈래의 업데이터 프로세스를 모두 닫고 닫은 수를 돌려준다.</summary>
+    public int KillUpdater(VendorCategory category)
+    {
+        var info = GetUpdaterInfo(category);
+        if (info == null) return 0;
+        int n = 0;
+        foreach (var name in info.ProcessNames)
+            foreach (var p in Process.GetProcessesByName(name))
+            {
+                try { p.Kill(); p.WaitForExit(3000); n++; } catch { }
+                finally { p.Dispose(); }
+            }
+        if (n > 0) Log($"[업데이터] {category} 업데이터 {n}개를 닫았습니다.");
+        return n;
+    }
+
+    /// <summary>
+    /// 그 갈래의 업데이터를 띄운다. 계정·대상 드라이브는 호출 쪽이 미리 레지스트리·INI 에 써 두므로
+    /// 프로그램에는 인자를 넘기지 않는다(어느 업데이터도 명령줄 인자를 코드에 남기지 않았다).
+    /// 딥링크가 있으면 그 주소를 열어(윈도가 등록된 업데이터를 부른다) 차종을 프로그램이 고르게 한다.
+    /// 띄우려던 자리는 LastLaunchTargetPath, 실패한 윈도 오류 번호는 LastLaunchWin32Error 에 남는다.
+    /// </summary>
+    public bool LaunchUpdaterProcess(VendorCategory category, string driveLetter, out string message,
+        string categoryName, string modelName, string company, string loginId, string loginPass, string deepLink)
+    {
+        LastLaunchTargetPath = "";
+        LastLaunchWin32Error = 0;
+        string who = string.IsNullOrWhiteSpace(categoryName) ? category.ToString() : categoryName;
+        var info = GetUpdaterInfo(category);
+        if (info == null)
+        {
+            message = who + " - 띄울 업데이터가 없는 갈래입니다.";
+            return false;
+        }
+        deepLink = (deepLink ?? "").Trim();
+        string exe = deepLink.Length > 0 ? DeepLinkHandlerExe(deepLink) : "";
+        if (exe.Length == 0) exe = FindUpdaterExe(info);
+        if (exe.Length == 0)
+        {
+            message = $"{who} 업데이터({info.ExecutableName})를 이 PC 에서 찾지 못했습니다.";
+            return false;
+        }
+        LastLaunchTargetPath = exe;
+        try
+        {
+            var psi = deepLink.Length > 0
+                ? new ProcessStartInfo(deepLink) { UseShellExecute = true }
+                : new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) ?? "" };
+            using (Process.Start(psi)) { }
+        }
+        catch (Win32Exception w)
+        {
+            LastLaunchWin32Error = w.NativeErrorCode;
+            message = $"{who} 업데이터를 띄우지 못했습니다: {exe} (오류 {w.NativeErrorCode} {w.Message})";
+            return false;
+        }
+        catch (Exception ex)
+        {
+            message = $"{who} 업데이터를 띄우지 못했습니다: {exe} ({ex.Message})";
+            return false;
+        }
+        message = $"{who} 업데이터를 띄웠습니다" + (deepLink.Length > 0 ? "(딥링크)" : "") + $": {exe}"
+                  + (string.IsNullOrWhiteSpace(modelName) ? "" : " · " + modelName);
+        return true;
     }
 }
