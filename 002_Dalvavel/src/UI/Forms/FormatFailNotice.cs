@@ -104,7 +104,7 @@ internal static class FormatFailNotice
                     "다른 메모리도 안 되면 리더기나 USB 자리를 바꿔 보세요.",
                     "지도는 멀쩡한 카드에 다시 넣으면 그대로 됩니다.",
                 },
-                showDetachWrap: true, artKind: GuideCard.CardArt.WriteBlocked);
+                cardArt: GuideCard.CardArt.WriteBlocked);
             return;
         }
 
@@ -135,7 +135,7 @@ internal static class FormatFailNotice
                     "새로 산 큰 카드면 가짜 용량일 수 있습니다. 산 곳에 문의하세요.",
                     "지도는 멀쩡한 카드에 다시 넣으면 그대로 됩니다.",
                 },
-                showDetachWrap: true, artKind: GuideCard.CardArt.WriteBlocked);
+                cardArt: GuideCard.CardArt.WriteBlocked);
             return;
         }
 
