@@ -87,6 +87,7 @@ public class BroadcastGameTests
         var seated = (await gs.WaitAsync(room, host))!;
         Assert.Equal((1, guest), (seated.Status, seated.OppId));
         Assert.True(await gs.AcceptAsync(room, host));
+        Assert.Equal((4, found.Seed), (await gs.GuestStatusAsync(room, guest))!.Value);   // the guest learns the room's seed
 
         Assert.True(await gs.ActAsync(room, 1, 0, "{\"c\":12}"));
         Assert.False(await gs.ActAsync(room, 1, 0, "{\"c\":12}"));   // 2627: already in

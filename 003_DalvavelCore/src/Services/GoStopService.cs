@@ -190,21 +190,21 @@ SELECT status, seed, ISNULL(guest_id,''), ISNULL(guest_name,'') FROM dalvavel_gs
         catch { }
     }
 
-    /// <summary>손님 쪽 상태 조회. 방장의 수락(상태 4)을 기다리는 동안 손님이 살아 있음을 알리고 (상태, 방장 이름)을 돌려준다. 읽기 실패는 null.</summary>
-    public async Task<(int Status, string Opp)?> GuestStatusAsync(int room, string guestId)
+    /// <summary>손님 쪽 상태 조회. 방장의 수락(상태 4)을 기다리는 동안 손님이 살아 있음을 알리고 (상태, 시드)를 돌려준다. 읽기 실패는 null.</summary>
+    public async Task<(int status, int seed)?> GuestStatusAsync(int room, string guestId)
     {
         try
         {
             using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
             const string sql = @"UPDATE dalvavel_gs_room SET guest_seen=GETDATE() WHERE room_id=@r AND guest_id=@b;
-SELECT status, host_name FROM dalvavel_gs_room WHERE room_id=@r";
+SELECT status, seed FROM dalvavel_gs_room WHERE room_id=@r";
             using var cmd = new SqlCommand(sql, conn); cmd.CommandTimeout = 10;
             cmd.Parameters.AddWithValue("@r", room);
             cmd.Parameters.AddWithValue("@b", Cut(guestId, PerPointCpu));
             using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
-            return (r.GetByte(0), r.GetString(1));
+            return (r.GetByte(0), r.GetInt32(1));
         }
         catch { return null; }
     }
