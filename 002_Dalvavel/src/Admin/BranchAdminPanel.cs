@@ -1284,7 +1284,7 @@ public sealed class BranchAdminPanel : Panel
                 return;
             }
             // Example: "a,b,c" shows as "a 외 2", and a single entry is shown as it is.
-            var ids = only.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var ids = only.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
             string shortText = ids.Length <= 1 ? only : $"{ids[0]} 외 {ids.Length - 1}";
             _btnRollout.Text = "🎯  대상: " + shortText;
             _btnRollout.ForeColor = BusyColor;

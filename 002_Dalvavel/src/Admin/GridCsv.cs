@@ -19,7 +19,7 @@ internal static class GridCsv
 
     /// <summary>기본 보이는 열 + extra(머리글, 셀계산) 추가 분.</summary>
     public static void Save(Form owner, DataGridView grid, string baseName,
-                            IReadOnlyList<(string header, Func<DataGridViewRow, string> value)>? extra = null)
+                            params (string header, Func<DataGridViewRow, string> value)[] extra)
     {
         // With no rows, warn and return before asking for a file.
         if (grid.Rows.Count == 0)
