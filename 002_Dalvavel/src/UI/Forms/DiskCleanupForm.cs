@@ -1,6 +1,4 @@
-using Dalvavel.Core.Database;
 using Dalvavel.Core.Models;
-using Dalvavel.Core.Repositories;
 using Dalvavel.Core.Services;
 using Microsoft.Win32;
 using System;
