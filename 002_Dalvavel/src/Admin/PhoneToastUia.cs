@@ -71,7 +71,7 @@ internal static class PhoneToastUia
     {
         if (_th != null) return;
         _stop = false;
-        _th = new Thread(Loop) { IsBackground = true, Name = "PhoneToastUia" };
+        _th = new Thread(() => { try { Loop(); } catch (Exception e) { PhoneCallWatcher.Log("창 읽기 못 함: " + e.Message); } }) { IsBackground = true, Name = "PhoneToastUia" };
         _th.SetApartmentState(ApartmentState.MTA); // UIA 는 MTA 스레드에서 부른다
         _th.Start();
     }
