@@ -295,7 +295,7 @@ public sealed class GameForm : Form
             {
                 var g = await _gostop.GuestStatusAsync(I("room"), _branchId);
                 msg = g is null ? new { t = "gs", req, op, ok = false }
-                    : (object)new { t = "gs", req, op, ok = true, status = g.Value.status, seed = g.Value.seed };
+                    : (object)new { t = "gs", req, op, ok = true, status = g.Value.Status, oppName = g.Value.Opp };
                 break;
             }
             case "act":
