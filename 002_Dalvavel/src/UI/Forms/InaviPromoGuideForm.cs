@@ -5,6 +5,7 @@ internal enum Inavi3dGuideChoice
     Later = 0,
     SafeRoadOnly = 1,
     Start = 2,
+    Skip = 3,
 }
 
 public enum InaviStage
