@@ -34,13 +34,13 @@ public static class AdminPcVerifyDialog
         int x = Sc(28), w = dlg.ClientSize.Width - x * 2;
         int y = UiStyle.AddCardBand(dlg, "🖥", "관리자 PC 확인", UiStyle.Accent) + Sc(18);
 
-        var lead = new Label
+        var lead = Fit(new Label
         {
             Text = account.DisplayName + " 관리자 계정으로 등록되지 않은 PC 에서 로그인합니다.\n"
                  + "등록된 이메일(" + Mask(email) + ")로 인증번호를 받아 넣으면 이 PC 를 등록합니다.",
             Font = new Font("맑은 고딕", 10f), ForeColor = UiStyle.TextBlack, BackColor = Color.White,
-            Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(w, 0),
-        };
+            Location = new Point(x, y), AutoSize = false, Size = new Size(w, 0),
+        });
         dlg.Controls.Add(lead);
         y = lead.Bottom + Sc(6);
         var ip = new Label
@@ -89,5 +89,12 @@ public static class AdminPcVerifyDialog
         string local = email.Substring(0, at);
         return (local.Length <= 2 ? local.Substring(0, Math.Min(1, local.Length)) : local.Substring(0, 2))
              + new string('*', Math.Max(1, local.Length - 2)) + email.Substring(at);
+    }
+
+    // 글 높이에 맞춘다 — 줄바꿈한 높이를 재서 정한다(AutoSize 로는 Mono 에서 줄바꿈한 줄이 잘린다).
+    private static Label Fit(Label l)
+    {
+        l.Height = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
+        return l;
     }
 }

@@ -16,13 +16,15 @@ public static class ClosingForNewVersionCard
             var dlg = UiStyle.MakeCardDialog(new Size(Sc(480), Sc(210)));
             dlg.TopMost = true;
             int y = UiStyle.AddCardBand(dlg, "🔄", "새 판으로 바꾸려고 닫습니다", UiStyle.Accent) + Sc(20);
-            dlg.Controls.Add(new Label
+            var text = new Label
             {
                 Text = "이 PC 는 v" + current + " 이고, 지금은 v" + required + " 이 필요합니다.\n\n"
                      + "프로그램을 잠시 뒤 닫습니다.\n다시 여시면 새 판으로 올라갑니다.",
                 Font = new Font("맑은 고딕", 10f), ForeColor = UiStyle.TextBlack, BackColor = Color.White,
                 Location = new Point(Sc(28), y), AutoSize = true,
-            });
+            };
+            dlg.Controls.Add(text);
+            dlg.ClientSize = new Size(dlg.ClientSize.Width, text.Bottom + Sc(28));
             if (owner != null && !UiStyle.OwnerGone(owner)) dlg.Show(owner); else dlg.Show();
             dlg.Refresh();
             return dlg;

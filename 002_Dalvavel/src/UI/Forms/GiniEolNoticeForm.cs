@@ -18,23 +18,23 @@ public sealed class GiniEolNoticeForm : Form
         int y = UiStyle.AddCardBand(this, "🗺", justInstalled ? "마지막 지도를 넣었습니다" : "지도가 이미 들어 있습니다", UiStyle.Success) + Px(18);
         int x = Px(28);
 
-        var model = new Label
+        var model = Fit(new Label
         {
             Text = (modelName ?? "").Trim(), Font = new Font("맑은 고딕", 10.5f, FontStyle.Bold), ForeColor = UiStyle.TitleNavy,
-            BackColor = Color.White, Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(Px(464), 0),
-        };
+            BackColor = Color.White, Location = new Point(x, y), AutoSize = false, Size = new Size(Px(464), 0),
+        });
         Controls.Add(model);
         y = model.Bottom + Px(12);
 
         string text = mapDate.Length > 0
             ? "이 메모리에는 마지막 지도(" + mapDate + ")가 들어 있습니다.\n더 새 지도는 나오지 않으니 그대로 쓰시면 됩니다."
             : "이 메모리에는 지도가 들어 있어 다시 넣지 않습니다.\n(마지막 지도인지는 확인하지 못했습니다)";
-        var body = new Label
+        var body = Fit(new Label
         {
             Text = text + "\n\n제조사가 이 모델의 지도 업그레이드를 끝냈습니다.",
             Font = new Font("맑은 고딕", 10f), ForeColor = UiStyle.TextBlack, BackColor = Color.White,
-            Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(Px(464), 0),
-        };
+            Location = new Point(x, y), AutoSize = false, Size = new Size(Px(464), 0),
+        });
         Controls.Add(body);
         y = body.Bottom + Px(20);
 
@@ -44,5 +44,12 @@ public sealed class GiniEolNoticeForm : Form
         Controls.Add(ok);
         AcceptButton = ok;
         ClientSize = new Size(ClientSize.Width, y + bh + Px(22));
+    }
+
+    // 글 높이에 맞춘다 — 줄바꿈한 높이를 재서 정한다(AutoSize 로는 Mono 에서 줄바꿈한 줄이 잘린다).
+    private static Label Fit(Label l)
+    {
+        l.Height = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
+        return l;
     }
 }

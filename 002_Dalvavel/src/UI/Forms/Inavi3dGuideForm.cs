@@ -27,12 +27,12 @@ internal static class Inavi3dGuideForm
         }
         Label Para(Panel p, string text, int y, bool bold = false)
         {
-            var l = new Label
+            var l = Fit(new Label
             {
                 Text = text, Font = new Font("맑은 고딕", bold ? 10.5f : 10f, bold ? FontStyle.Bold : FontStyle.Regular),
                 ForeColor = bold ? UiStyle.TitleNavy : UiStyle.TextBlack, BackColor = Color.White,
-                Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(w, 0),
-            };
+                Location = new Point(x, y), AutoSize = false, Size = new Size(w, 0),
+            });
             p.Controls.Add(l);
             return l;
         }
@@ -72,5 +72,12 @@ internal static class Inavi3dGuideForm
         go.Click += (_, _) => dlg.AcceptButton = start;
         if (owner != null && !UiStyle.OwnerGone(owner)) dlg.ShowDialog(owner); else dlg.ShowDialog();
         return choice;
+    }
+
+    // 글 높이에 맞춘다 — 줄바꿈한 높이를 재서 정한다(AutoSize 로는 Mono 에서 줄바꿈한 줄이 잘린다).
+    private static Label Fit(Label l)
+    {
+        l.Height = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
+        return l;
     }
 }

@@ -27,11 +27,11 @@ public static class Inavi3dPaidForm
         string model = (modelName ?? "").Trim();
         if (model.Length > 0)
         {
-            var m = new Label
+            var m = Fit(new Label
             {
                 Text = model, Font = new Font("맑은 고딕", 10.5f, FontStyle.Bold), ForeColor = UiStyle.TitleNavy,
-                BackColor = Color.White, Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(Sc(464), 0),
-            };
+                BackColor = Color.White, Location = new Point(x, y), AutoSize = false, Size = new Size(Sc(464), 0),
+            });
             dlg.Controls.Add(m);
             y = m.Bottom + Sc(12);
         }
@@ -43,11 +43,11 @@ public static class Inavi3dPaidForm
             : "이 계정의 업그레이드 이용권을 모두 썼습니다.\n"
               + "아이나비 창은 그대로 두었습니다.\n\n"
               + "아이나비 창에서 이용권을 구매하시면 이어서 업데이트할 수 있습니다.";
-        var body = new Label
+        var body = Fit(new Label
         {
             Text = text, Font = new Font("맑은 고딕", 10f), ForeColor = UiStyle.TextBlack, BackColor = Color.White,
-            Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(Sc(464), 0),
-        };
+            Location = new Point(x, y), AutoSize = false, Size = new Size(Sc(464), 0),
+        });
         dlg.Controls.Add(body);
         y = body.Bottom + Sc(20);
 
@@ -78,5 +78,12 @@ public static class Inavi3dPaidForm
         else if (owner == null) dlg.StartPosition = FormStartPosition.CenterScreen;
 
         if (owner != null && !UiStyle.OwnerGone(owner)) dlg.ShowDialog(owner); else dlg.ShowDialog();
+    }
+
+    // 글 높이에 맞춘다 — 줄바꿈한 높이를 재서 정한다(AutoSize 로는 Mono 에서 줄바꿈한 줄이 잘린다).
+    private static Label Fit(Label l)
+    {
+        l.Height = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
+        return l;
     }
 }

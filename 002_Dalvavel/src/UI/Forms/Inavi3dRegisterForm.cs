@@ -62,7 +62,8 @@ public sealed class Inavi3dRegisterForm : Form
         var err = new Label { Location = new Point(x, y), AutoSize = true, ForeColor = UiStyle.Danger, BackColor = Color.White, Font = new Font("맑은 고딕", 9f) };
         Controls.Add(err);
 
-        int bw = Px(140), bh = Px(42), by = ClientSize.Height - bh - Px(20);
+        int bw = Px(140), bh = Px(42), by = y + Px(30);
+        ClientSize = new Size(ClientSize.Width, by + bh + Px(22));
         var later = UiStyle.MakeSoftButton("나중에", new Point(ClientSize.Width - bw * 2 - x - Px(10), by), new Size(bw, bh));
         var ok = UiStyle.MakeCardButton("등  록", new Point(ClientSize.Width - bw - x, by), new Size(bw, bh), UiStyle.Accent);
         later.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };

@@ -25,23 +25,23 @@ public sealed class InaviNoUidForm : Form
         int y = UiStyle.AddCardBand(this, "🔎", "아이나비 기기 식별 파일이 없습니다", UiStyle.Warning) + Px(16);
         int x = Px(28), w = ClientSize.Width - x * 2;
 
-        var lead = new Label
+        var lead = Fit(new Label
         {
             Text = (isInavi3dCard ? "아이나비 3D" : "아이나비") + " 지도는 있는데 기기 식별 파일(Device.uid)이 없어 어떤 기기인지 알 수 없습니다.\n"
                  + "기기에 꽂아 한 번 켜면 다시 생깁니다. 지금 진행하시려면 기기에 적힌 모델명을 넣어 주세요.",
             Font = new Font("맑은 고딕", 10f), ForeColor = UiStyle.TextBlack, BackColor = Color.White,
-            Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(w, 0),
-        };
+            Location = new Point(x, y), AutoSize = false, Size = new Size(w, 0),
+        });
         Controls.Add(lead);
         y = lead.Bottom + Px(8);
         string hint = (cardHint ?? "").Trim();
         if (hint.Length > 0)
         {
-            var h = new Label
+            var h = Fit(new Label
             {
                 Text = "💬 카드에서 읽은 갈래: " + hint, Font = new Font("맑은 고딕", 9f), ForeColor = UiStyle.SoftText,
-                BackColor = Color.White, Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(w, 0),
-            };
+                BackColor = Color.White, Location = new Point(x, y), AutoSize = false, Size = new Size(w, 0),
+            });
             Controls.Add(h);
             y = h.Bottom + Px(6);
         }
@@ -94,5 +94,12 @@ public sealed class InaviNoUidForm : Form
         Choice = choice;
         TypedModel = (typed ?? "").Trim();
         Close();
+    }
+
+    // 글 높이에 맞춘다 — 줄바꿈한 높이를 재서 정한다(AutoSize 로는 Mono 에서 줄바꿈한 줄이 잘린다).
+    private static Label Fit(Label l)
+    {
+        l.Height = TextRenderer.MeasureText(l.Text, l.Font, new Size(l.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4;
+        return l;
     }
 }

@@ -45,7 +45,7 @@ public sealed class ProductMismatchToast : Form
     /// <summary>owner 가 있는 화면의 오른쪽 아래에 띄운다.</summary>
     public void ShowAtCorner(Form? owner)
     {
-        Size = new Size(S(420), S(186));
+        Size = new Size(S(420), S(172));
         var area = owner != null && !owner.IsDisposed ? Screen.FromControl(owner).WorkingArea
                  : Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
         Location = new Point(area.Right - Width - S(16), area.Bottom - Height - S(16));

@@ -49,7 +49,7 @@ public sealed class SlowCardToast : Form
     /// <summary>owner 가 있는 화면의 오른쪽 아래에 띄운다.</summary>
     public void ShowAtCorner(Form? owner)
     {
-        int w = S(440);
+        int w = S(470);
         int h = S(16) + S(30) + S(30) + S(8) + BodyHeight(w) + S(34);
         Size = new Size(w, h);
         var area = owner != null && !owner.IsDisposed ? Screen.FromControl(owner).WorkingArea
