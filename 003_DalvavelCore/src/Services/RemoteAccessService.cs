@@ -37,4 +37,53 @@ public class RemoteAccessService
             });
         return list;
     }
+    /// <summary>상시 접속을 켠다 — 지점의 접속코드를 등록(있으면 바꿈)하고 지금을 신호 시각으로 남긴다.</summary>
+    public async Task<bool> EnableAsync(string branchId, string branchName, string accessCode)
+    {
+        using var conn = new SqlConnection(_connectionString);
+        await conn.OpenAsync();
+        using var up = new SqlCommand(
+            "UPDATE remote_unattended SET branch_name = @name, access_code = @code, last_seen = GETDATE() WHERE branch_id = @id", conn);
+        up.Parameters.AddWithValue("@id", branchId);
+        up.Parameters.AddWithValue("@name", branchName ?? "");
+        up.Parameters.AddWithValue("@code", accessCode);
+        if (await up.ExecuteNonQueryAsync() > 0) return true;
+        using var ins = new SqlCommand(
+            "INSERT INTO remote_unattended (branch_id, branch_name, access_code, last_seen) VALUES (@id, @name, @code, GETDATE())", conn);
+        ins.Parameters.AddWithValue("@id", branchId);
+        ins.Parameters.AddWithValue("@name", branchName ?? "");
+        ins.Parameters.AddWithValue("@code", accessCode);
+        return await ins.ExecuteNonQueryAsync() > 0;
+    }
+
+    /// <summary>상시 접속을 끈다.</summary>
+    public async Task DisableAsync(string branchId)
+    {
+        using var conn = new SqlConnection(_connectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("DELETE FROM remote_unattended WHERE branch_id = @id", conn);
+        cmd.Parameters.AddWithValue("@id", branchId);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>등록된 접속코드 (상시 접속이 꺼져 있으면 null).</summary>
+    public async Task<string?> CodeOfAsync(string branchId)
+    {
+        using var conn = new SqlConnection(_connectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("SELECT access_code FROM remote_unattended WHERE branch_id = @id", conn);
+        cmd.Parameters.AddWithValue("@id", branchId);
+        var v = await cmd.ExecuteScalarAsync();
+        return v == null || v is DBNull ? null : v.ToString()!.Trim();
+    }
+
+    /// <summary>대기 중 신호 — last_seen 을 지금으로 (3분 안이면 대기 중으로 보인다).</summary>
+    public async Task TouchAsync(string branchId)
+    {
+        using var conn = new SqlConnection(_connectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("UPDATE remote_unattended SET last_seen = GETDATE() WHERE branch_id = @id", conn);
+        cmd.Parameters.AddWithValue("@id", branchId);
+        await cmd.ExecuteNonQueryAsync();
+    }
 }
