@@ -2,7 +2,7 @@
 # Stops the stand-ins that start.sh started.
 here=$(cd "$(dirname "$0")" && pwd)
 state=${DALVAVEL_STUBS:-$HOME/.dalvavel-stubs}
-for s in sql smtp; do
+for s in sql smtp relay; do
   [ -f "$state/run/$s.pid" ] && kill "$(cat "$state/run/$s.pid")" 2>/dev/null
   rm -f "$state/run/$s.pid"
 done
