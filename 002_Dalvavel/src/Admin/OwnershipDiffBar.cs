@@ -6,10 +6,7 @@ namespace Dalvavel.Admin;
 /// </summary>
 public sealed class OwnershipDiffBar : Control
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => Dalvavel.UI.Forms.UiStyle.DpiOr96(this);
 
     private static readonly Color Fill = Color.FromArgb(255, 248, 232);
     private static readonly Color Edge = Color.FromArgb(240, 200, 120);

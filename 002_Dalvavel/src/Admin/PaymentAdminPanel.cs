@@ -8,10 +8,7 @@ namespace Dalvavel.Admin;
 /// </summary>
 public sealed class PaymentAdminPanel : Panel
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => Dalvavel.UI.Forms.UiStyle.DpiOr96(this);
 
     private static readonly Color Sub = Color.FromArgb(110, 120, 135);
     private static readonly Color Accent = Color.FromArgb(0, 112, 192);

@@ -7,10 +7,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class AddressInput : Panel
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     readonly TextBox _zip = new() { ReadOnly = true, TabStop = false, BorderStyle = BorderStyle.FixedSingle, TextAlign = HorizontalAlignment.Center };
     readonly Button _find = new() { Text = "🔍 주소 검색", FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };

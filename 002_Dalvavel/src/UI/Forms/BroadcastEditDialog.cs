@@ -9,10 +9,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class BroadcastEditDialog : Form
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     private static readonly Color Accent = Color.FromArgb(0, 112, 192);
     private static readonly Color Navy = Color.FromArgb(26, 43, 76);

@@ -9,10 +9,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class DiskPlatterArt : Control
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     /// <summary>비울 수 있는 몫 하나 — 이름, 양, 단추 색.</summary>
     public sealed class Slice

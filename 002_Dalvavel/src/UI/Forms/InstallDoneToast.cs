@@ -1,5 +1,3 @@
-using System.Drawing.Drawing2D;
-
 namespace Dalvavel.UI.Forms;
 
 /// <summary>
@@ -7,12 +5,9 @@ namespace Dalvavel.UI.Forms;
 /// 있으면 아래에 도움말(Tip) 한 칸. 누르면 닫히고(ClosedByClick), 메모리를 빼면 부른 쪽이 CloseSoftly 로 치운다.
 /// 한 번에 하나만 — 새로 띄우면 먼젓것은 닫힌다.
 /// </summary>
-public sealed class InstallDoneToast : Form
+public sealed class InstallDoneToast : CornerToast
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     /// <summary>알림 아래 도움말 한 칸. Action 이면 손님이 할 일이 있다는 뜻(주황), 아니면 참고(파랑).</summary>
     public sealed class Tip
@@ -24,9 +19,6 @@ public sealed class InstallDoneToast : Form
     }
 
     private static readonly Color Green = Color.FromArgb(46, 160, 90);
-    private static readonly Color Navy = Color.FromArgb(26, 43, 76);
-    private static readonly Color Sub = Color.FromArgb(110, 120, 135);
-    private static readonly Color Edge = Color.FromArgb(205, 214, 228);
     private static readonly Color Amber = Color.FromArgb(230, 150, 20);
     private static readonly Color Blue = Color.FromArgb(26, 111, 209);
 
@@ -43,35 +35,20 @@ public sealed class InstallDoneToast : Form
     private readonly Timer _fade = new() { Interval = 30 };
     private bool _closing;
 
-    private int S(int v) => (int)(v * Dpi / 96f);
+    protected override int S(int v) => (int)(v * Dpi / 96f);
 
-    public InstallDoneToast(string title, string? model, List<(string Icon, string Key, string Val)> rows, Tip? tip)
+    public InstallDoneToast(string title, string? model, List<(string Icon, string Key, string Val)> rows, Tip? tip) : base(title ?? "")
     {
         _title = title ?? "";
         _model = (model ?? "").Trim();
         _rows = rows ?? new();
         _tip = tip;
 
-        Text = _title;
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        TopMost = true;
         DoubleBuffered = true;
-        BackColor = Color.White;
-        AutoScaleMode = AutoScaleMode.None;
         Cursor = Cursors.Hand;
-        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
 
         Click += (_, _) => { ClosedByClick = true; Close(); };
         _fade.Tick += (_, _) => FadeStep();
-    }
-
-    protected override bool ShowWithoutActivation => true;   // 하던 일을 빼앗지 않는다
-
-    protected override CreateParams CreateParams
-    {
-        get { var cp = base.CreateParams; cp.ClassStyle |= 0x00020000; return cp; }   // CS_DROPSHADOW
     }
 
     /// <summary>owner 가 있는 화면의 오른쪽 아래에 띄운다.</summary>
@@ -82,12 +59,7 @@ public sealed class InstallDoneToast : Form
         Current = this;
 
         int w = S(400);
-        Size = new Size(w, MeasureHeight(w));
-        var area = owner != null && !owner.IsDisposed ? Screen.FromControl(owner).WorkingArea
-                 : Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
-        Location = new Point(area.Right - Width - S(16), area.Bottom - Height - S(16));
-        using (var p = UpdateProgressCard.Rounded(new RectangleF(0, 0, Width, Height), S(14)))
-            Region = new Region(p);
+        PlaceAtCorner(owner, new Size(w, MeasureHeight(w)));
         Opacity = 0;
         Show();
         _fade.Start();
@@ -134,13 +106,7 @@ public sealed class InstallDoneToast : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        g.Clear(Color.White);
-        using (var p = UpdateProgressCard.Rounded(new RectangleF(.5f, .5f, Width - 1.5f, Height - 1.5f), S(14)))
-        using (var pen = new Pen(Edge, 1.2f))
-            g.DrawPath(pen, p);
-        using (var band = new SolidBrush(Green))
-            g.FillRectangle(band, 0, 0, S(6), Height);
+        PaintFrame(g, Green);
 
         int x = S(22), y = S(16), w = Width - x - S(18);
         using (var tf = new Font("맑은 고딕", 12f, FontStyle.Bold))
@@ -158,7 +124,7 @@ public sealed class InstallDoneToast : Form
         {
             TextRenderer.DrawText(g, icon, f, new Rectangle(x, y, S(24), S(22)), Navy, TextFormatFlags.NoPrefix);
             TextRenderer.DrawText(g, key, fb, new Rectangle(x + S(26), y, S(96), S(22)), Navy, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-            TextRenderer.DrawText(g, val, f, new Rectangle(x + S(124), y, w - S(124), S(22)), Color.FromArgb(60, 70, 85),
+            TextRenderer.DrawText(g, val, f, new Rectangle(x + S(124), y, w - S(124), S(22)), Ink,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             y += S(24);
         }
@@ -178,7 +144,7 @@ public sealed class InstallDoneToast : Form
             int ly = box.Y + S(28);
             foreach (var line in _tip.Lines)
             {
-                TextRenderer.DrawText(g, line ?? "", f, new Rectangle(box.X + S(14), ly, box.Width - S(24), S(20)), Color.FromArgb(60, 70, 85),
+                TextRenderer.DrawText(g, line ?? "", f, new Rectangle(box.X + S(14), ly, box.Width - S(24), S(20)), Ink,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 ly += S(20);
             }

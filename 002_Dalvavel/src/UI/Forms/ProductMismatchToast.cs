@@ -1,69 +1,35 @@
-using System.Drawing.Drawing2D;
-
 namespace Dalvavel.UI.Forms;
 
 /// <summary>
 /// 업데이터에 골라진 제품이 우리 모델과 다를 때 화면 오른쪽 아래에 뜨는 알림 —
 /// 맞는 제품(want)과 업데이터에 골라진 제품(actual)을 나란히 보이고, 업데이터에서 다시 고르게 한다. 누르면 닫힌다.
 /// </summary>
-public sealed class ProductMismatchToast : Form
+public sealed class ProductMismatchToast : CornerToast
 {
     private static readonly Color Red = Color.FromArgb(216, 67, 21);
-    private static readonly Color Navy = Color.FromArgb(26, 43, 76);
-    private static readonly Color Sub = Color.FromArgb(110, 120, 135);
-    private static readonly Color Ink = Color.FromArgb(60, 70, 85);
-    private static readonly Color Edge = Color.FromArgb(205, 214, 228);
 
     private readonly string _want;
     private readonly string _actual;
 
-    private int S(int v) => (int)(v * this.CurrentDpi / 96f);
-
-    public ProductMismatchToast(string? want, string actual)
+    public ProductMismatchToast(string? want, string actual) : base("업데이터의 제품이 다릅니다")
     {
         _want = (want ?? "").Trim();
         _actual = (actual ?? "").Trim();
-        Text = "업데이터의 제품이 다릅니다";
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        TopMost = true;
-        BackColor = Color.White;
-        AutoScaleMode = AutoScaleMode.None;
         Cursor = Cursors.Hand;
-        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
         Click += (_, _) => Close();
-    }
-
-    protected override bool ShowWithoutActivation => true;   // 하던 일을 빼앗지 않는다
-
-    protected override CreateParams CreateParams
-    {
-        get { var cp = base.CreateParams; cp.ClassStyle |= 0x00020000; return cp; }   // CS_DROPSHADOW
     }
 
     /// <summary>owner 가 있는 화면의 오른쪽 아래에 띄운다.</summary>
     public void ShowAtCorner(Form? owner)
     {
-        Size = new Size(S(420), S(172));
-        var area = owner != null && !owner.IsDisposed ? Screen.FromControl(owner).WorkingArea
-                 : Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
-        Location = new Point(area.Right - Width - S(16), area.Bottom - Height - S(16));
-        using (var p = UpdateProgressCard.Rounded(new RectangleF(0, 0, Width, Height), S(14)))
-            Region = new Region(p);
+        PlaceAtCorner(owner, new Size(S(420), S(172)));
         Show();
     }
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        g.Clear(Color.White);
-        using (var p = UpdateProgressCard.Rounded(new RectangleF(.5f, .5f, Width - 1.5f, Height - 1.5f), S(14)))
-        using (var pen = new Pen(Edge, 1.2f))
-            g.DrawPath(pen, p);
-        using (var band = new SolidBrush(Red))
-            g.FillRectangle(band, 0, 0, S(6), Height);
+        PaintFrame(g, Red);
 
         int x = S(22), y = S(16), w = Width - x - S(18);
         using (var tf = new Font("맑은 고딕", 11.5f, FontStyle.Bold))

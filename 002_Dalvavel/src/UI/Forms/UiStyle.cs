@@ -78,6 +78,12 @@ public static class UiStyle
         catch (Exception) { return 96; }
     }
 
+    /// <summary>컨트롤의 DPI(Control.DeviceDpi). 그 속성이 없는 WinForms(Mono 6.8)에서는 96으로 본다.</summary>
+    internal static int DpiOr96(Control c)
+    {
+        try { return DeviceDpiOf(c); } catch (MissingMethodException) { return 96; }
+    }
+
     // 따로 둔 메서드 — 속성이 없으면 이 메서드를 부를 때 MissingMethodException 이 난다.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static int DeviceDpiOf(Control c) => c.DeviceDpi;

@@ -11,10 +11,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class UpdateProgressCard : Form
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     private static readonly Color Cyan = Color.FromArgb(34, 211, 238);
     private static readonly Color Blue = Color.FromArgb(59, 130, 246);

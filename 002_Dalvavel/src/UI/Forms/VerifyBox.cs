@@ -10,10 +10,7 @@ namespace Dalvavel.UI.Forms;
 /// </summary>
 public sealed class VerifyBox : Panel
 {
-    // DeviceDpi 가 없는 WinForms(Mono 6.8)에서는 96으로 본다
-    int Dpi { get { try { return DpiOf(this); } catch (MissingMethodException) { return 96; } } }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int DpiOf(Control c) => c.DeviceDpi;
+    int Dpi => UiStyle.DpiOr96(this);
 
     const int ValidMinutes = 10;
     static readonly Color Ink = Color.FromArgb(50, 55, 65);
