@@ -53,18 +53,7 @@ public static class MarketArt
     }
 
     /// <summary>모서리가 둥근 사각형.</summary>
-    public static GraphicsPath RR(Rectangle r, int radius)
-    {
-        var p = new GraphicsPath();
-        int d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
-        if (d <= 1) { p.AddRectangle(r); return p; }
-        p.AddArc(r.X, r.Y, d, d, 180, 90);
-        p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        p.CloseFigure();
-        return p;
-    }
+    public static GraphicsPath RR(Rectangle r, int radius) => UiStyle.RoundedRect(r, radius);
 
     /// <summary>위 두 모서리만 둥근 사각형(카드 위쪽 사진 칸).</summary>
     public static GraphicsPath TopRounded(Rectangle r, int radius)

@@ -91,18 +91,7 @@ public static class UiStyle
     // ── 모양 ──
 
     /// <summary>둥근 사각형 경로. 반지름이 0 이하면 각진 사각형.</summary>
-    public static GraphicsPath RoundedRect(Rectangle r, int radius)
-    {
-        var p = new GraphicsPath();
-        int d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
-        if (d <= 0) { p.AddRectangle(r); return p; }
-        p.AddArc(r.X, r.Y, d, d, 180, 90);
-        p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        p.CloseFigure();
-        return p;
-    }
+    public static GraphicsPath RoundedRect(Rectangle r, int radius) => UpdateProgressCard.Rounded(r, radius);
 
     /// <summary>아래 두 모서리만 둥근 경로(위는 제목줄에 붙는다).</summary>
     public static GraphicsPath RoundedRectBottomOnly(Rectangle r, int radius)
