@@ -38,22 +38,7 @@ public sealed class BroadcastEditDialog : Form
     {
         string scope = (scopeAd ?? "").Trim();
         Text = "전체공지 쓰기";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        BackColor = Color.White;
-        Font = new Font("맑은 고딕", 9.5f);
-        ClientSize = new Size(S(620), S(600));
-
-        var band = new Panel { Dock = DockStyle.Top, Height = S(52), BackColor = Accent };
-        band.Controls.Add(new Label
-        {
-            Text = "📣  전체공지 쓰기" + (scope.Length > 0 ? $"  ({scope} 대리점)" : ""),
-            Font = new Font("맑은 고딕", 12f, FontStyle.Bold), ForeColor = Color.White, BackColor = Accent,
-            AutoSize = true, Location = new Point(S(20), S(14)),
-        });
-        Controls.Add(band);
+        UiStyle.ApplyEditDialog(this, "📣  전체공지 쓰기" + (scope.Length > 0 ? $"  ({scope} 대리점)" : ""), new Size(S(620), S(600)), S);
 
         int lx = S(24), fx = S(120), fw = ClientSize.Width - fx - S(24), y = S(70), rowH = S(40);
         void Lab(string t, int yy) => Controls.Add(new Label
@@ -140,12 +125,7 @@ public sealed class BroadcastEditDialog : Form
         Controls.Add(_err);
 
         int by = ClientSize.Height - S(58);
-        var ok = new Button
-        {
-            Text = "내보내기", Location = new Point(ClientSize.Width - S(24) - S(260), by), Size = new Size(S(126), S(40)),
-            FlatStyle = FlatStyle.Flat, BackColor = Accent, ForeColor = Color.White, Font = new Font("맑은 고딕", 10f, FontStyle.Bold),
-        };
-        ok.FlatAppearance.BorderSize = 0;
+        var ok = UiStyle.MakeFlatButton("내보내기", new Point(ClientSize.Width - S(24) - S(260), by), new Size(S(126), S(40)), Accent, Color.White);
         ok.Click += (_, _) =>
         {
             string title = _title.Text.Trim();
@@ -159,12 +139,7 @@ public sealed class BroadcastEditDialog : Form
             DialogResult = DialogResult.OK;
             Close();
         };
-        var cancel = new Button
-        {
-            Text = "취  소", Location = new Point(ClientSize.Width - S(24) - S(126), by), Size = new Size(S(126), S(40)),
-            FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(236, 239, 245), ForeColor = Navy, Font = new Font("맑은 고딕", 10f, FontStyle.Bold),
-        };
-        cancel.FlatAppearance.BorderSize = 0;
+        var cancel = UiStyle.MakeFlatButton("취  소", new Point(ClientSize.Width - S(24) - S(126), by), new Size(S(126), S(40)), Color.FromArgb(236, 239, 245), Navy);
         cancel.Click += (_, _) => { Result = null; Close(); };
         Controls.Add(ok); Controls.Add(cancel);
         CancelButton = cancel;

@@ -27,22 +27,7 @@ public sealed class NoticeEditForm : Form
     public NoticeEditForm(int? inx, string? title, string? content, bool pinned)
     {
         Text = inx is null ? "새 글 쓰기" : "글 고치기";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        BackColor = Color.White;
-        Font = new Font("맑은 고딕", 9.5f);
-        ClientSize = new Size(S(640), S(560));
-
-        var band = new Panel { Dock = DockStyle.Top, Height = S(52), BackColor = Accent };
-        band.Controls.Add(new Label
-        {
-            Text = (inx is null ? "📝  새 글 쓰기" : $"✏  글 고치기  #{inx}"),
-            Font = new Font("맑은 고딕", 12f, FontStyle.Bold), ForeColor = Color.White, BackColor = Accent,
-            AutoSize = true, Location = new Point(S(20), S(14)),
-        });
-        Controls.Add(band);
+        UiStyle.ApplyEditDialog(this, inx is null ? "📝  새 글 쓰기" : $"✏  글 고치기  #{inx}", new Size(S(640), S(560)), S);
 
         int x = S(24), w = ClientSize.Width - S(48), y = S(70);
         Controls.Add(new Label { Text = "제목", Location = new Point(x, y), AutoSize = true, Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold), ForeColor = TitleInk });
@@ -78,25 +63,15 @@ public sealed class NoticeEditForm : Form
         Controls.Add(_err);
 
         int by = ClientSize.Height - S(58);
-        var save = new Button
-        {
-            Text = "저  장", Location = new Point(ClientSize.Width - S(24) - S(260), by), Size = new Size(S(126), S(40)),
-            FlatStyle = FlatStyle.Flat, BackColor = Accent, ForeColor = Color.White, Font = new Font("맑은 고딕", 10f, FontStyle.Bold),
-        };
-        save.FlatAppearance.BorderSize = 0;
+        var save = UiStyle.MakeFlatButton("저  장", new Point(ClientSize.Width - S(24) - S(260), by), new Size(S(126), S(40)), Accent, Color.White);
         save.Click += (_, _) =>
         {
             if (NoticeTitle.Length == 0) { _err.Text = "제목을 넣어 주세요."; _title.Focus(); return; }
             DialogResult = DialogResult.OK;
             Close();
         };
-        var cancel = new Button
-        {
-            Text = "취  소", Location = new Point(ClientSize.Width - S(24) - S(126), by), Size = new Size(S(126), S(40)),
-            FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(236, 239, 245), ForeColor = MetaGray, Font = new Font("맑은 고딕", 10f, FontStyle.Bold),
-            DialogResult = DialogResult.Cancel,
-        };
-        cancel.FlatAppearance.BorderSize = 0;
+        var cancel = UiStyle.MakeFlatButton("취  소", new Point(ClientSize.Width - S(24) - S(126), by), new Size(S(126), S(40)), Color.FromArgb(236, 239, 245), MetaGray);
+        cancel.DialogResult = DialogResult.Cancel;
         Controls.Add(save);
         Controls.Add(cancel);
         CancelButton = cancel;

@@ -429,6 +429,36 @@ public static class UiStyle
         catch (Exception) { return null; }
     }
 
+    // ── 글 쓰기 창 ──
+
+    /// <summary>글 쓰기 창 — 흰 고정 대화상자, 위에 강조색 띠와 흰 굵은 band 글. s 는 창의 96 DPI 배율.</summary>
+    public static void ApplyEditDialog(Form f, string band, Size clientSize, Func<int, int> s)
+    {
+        f.FormBorderStyle = FormBorderStyle.FixedDialog;
+        f.StartPosition = FormStartPosition.CenterParent;
+        f.MaximizeBox = f.MinimizeBox = false;
+        f.ShowInTaskbar = false;
+        f.BackColor = Color.White;
+        f.Font = new Font("맑은 고딕", 9.5f);
+        f.ClientSize = clientSize;
+        var accent = Color.FromArgb(0, 112, 192);
+        var p = new Panel { Dock = DockStyle.Top, Height = s(52), BackColor = accent };
+        p.Controls.Add(new Label
+        {
+            Text = band, Font = new Font("맑은 고딕", 12f, FontStyle.Bold), ForeColor = Color.White, BackColor = accent,
+            AutoSize = true, Location = new Point(s(20), s(14)),
+        });
+        f.Controls.Add(p);
+    }
+
+    /// <summary>글 쓰기 창 아래의 평평한 단추(테두리 없음, 굵은 글자).</summary>
+    public static Button MakeFlatButton(string text, Point location, Size size, Color back, Color fore)
+    {
+        var b = new Button { Text = text, Location = location, Size = size, FlatStyle = FlatStyle.Flat, BackColor = back, ForeColor = fore, Font = new Font("맑은 고딕", 10f, FontStyle.Bold) };
+        b.FlatAppearance.BorderSize = 0;
+        return b;
+    }
+
     // ── 카드 창 ──
 
     /// <summary>창틀 없는 흰 카드 창으로 꾸민다 — 둥근 모서리, 가는 테두리, 바탕을 끌어 옮김.</summary>
