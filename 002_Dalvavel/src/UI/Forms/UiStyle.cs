@@ -78,6 +78,12 @@ public static class UiStyle
         catch (Exception) { return 96; }
     }
 
+    /// <summary>컨트롤의 DPI(Control.DeviceDpi). 그 속성이 없는 WinForms(Mono 6.8)에서는 96으로 본다.</summary>
+    internal static int DpiOr96(Control c)
+    {
+        try { return DeviceDpiOf(c); } catch (MissingMethodException) { return 96; }
+    }
+
     // 따로 둔 메서드 — 속성이 없으면 이 메서드를 부를 때 MissingMethodException 이 난다.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static int DeviceDpiOf(Control c) => c.DeviceDpi;
@@ -85,18 +91,7 @@ public static class UiStyle
     // ── 모양 ──
 
     /// <summary>둥근 사각형 경로. 반지름이 0 이하면 각진 사각형.</summary>
-    public static GraphicsPath RoundedRect(Rectangle r, int radius)
-    {
-        var p = new GraphicsPath();
-        int d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
-        if (d <= 0) { p.AddRectangle(r); return p; }
-        p.AddArc(r.X, r.Y, d, d, 180, 90);
-        p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        p.CloseFigure();
-        return p;
-    }
+    public static GraphicsPath RoundedRect(Rectangle r, int radius) => UpdateProgressCard.Rounded(r, radius);
 
     /// <summary>아래 두 모서리만 둥근 경로(위는 제목줄에 붙는다).</summary>
     public static GraphicsPath RoundedRectBottomOnly(Rectangle r, int radius)
@@ -432,6 +427,36 @@ public static class UiStyle
             return r.ReadToEnd();
         }
         catch (Exception) { return null; }
+    }
+
+    // ── 글 쓰기 창 ──
+
+    /// <summary>글 쓰기 창 — 흰 고정 대화상자, 위에 강조색 띠와 흰 굵은 band 글. s 는 창의 96 DPI 배율.</summary>
+    public static void ApplyEditDialog(Form f, string band, Size clientSize, Func<int, int> s)
+    {
+        f.FormBorderStyle = FormBorderStyle.FixedDialog;
+        f.StartPosition = FormStartPosition.CenterParent;
+        f.MaximizeBox = f.MinimizeBox = false;
+        f.ShowInTaskbar = false;
+        f.BackColor = Color.White;
+        f.Font = new Font("맑은 고딕", 9.5f);
+        f.ClientSize = clientSize;
+        var accent = Color.FromArgb(0, 112, 192);
+        var p = new Panel { Dock = DockStyle.Top, Height = s(52), BackColor = accent };
+        p.Controls.Add(new Label
+        {
+            Text = band, Font = new Font("맑은 고딕", 12f, FontStyle.Bold), ForeColor = Color.White, BackColor = accent,
+            AutoSize = true, Location = new Point(s(20), s(14)),
+        });
+        f.Controls.Add(p);
+    }
+
+    /// <summary>글 쓰기 창 아래의 평평한 단추(테두리 없음, 굵은 글자).</summary>
+    public static Button MakeFlatButton(string text, Point location, Size size, Color back, Color fore)
+    {
+        var b = new Button { Text = text, Location = location, Size = size, FlatStyle = FlatStyle.Flat, BackColor = back, ForeColor = fore, Font = new Font("맑은 고딕", 10f, FontStyle.Bold) };
+        b.FlatAppearance.BorderSize = 0;
+        return b;
     }
 
     // ── 카드 창 ──
