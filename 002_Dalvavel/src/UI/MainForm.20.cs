@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using Dalvavel.UI.Forms;
-using Dalvavel.UI.Resources;
 
 namespace Dalvavel.UI;
 

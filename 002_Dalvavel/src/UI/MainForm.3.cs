@@ -4,8 +4,6 @@ using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using WinFormsTimer = System.Windows.Forms.Timer;
 using Label = System.Windows.Forms.Label;
-using Dalvavel.Core.Localization;
-using Dalvavel.Core.Navigation;
 using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using MPanel = Dalvavel.UI.MPanel;

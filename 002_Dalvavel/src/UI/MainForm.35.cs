@@ -11,7 +11,6 @@ using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using Dalvavel.UI.Forms;
 using Dalvavel.UI.RemoteSupport;
-using Dalvavel.UI.Renderers;
 using Tlhelp32Native = Dalvavel.Core.Services.Tlhelp32Native;
 
 namespace Dalvavel.UI;

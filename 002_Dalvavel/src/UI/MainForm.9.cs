@@ -12,7 +12,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Automation;
-using Dalvavel.UI.Controls;
 using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using Dalvavel.UI.Forms;

@@ -7,7 +7,6 @@ using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
 using Dalvavel.Core.Utils;
 using Dalvavel.UI.Forms;
-using Dalvavel.UI.Native;
 using WinFormsTimer = System.Windows.Forms.Timer;
 using Microsoft.Win32;
 
