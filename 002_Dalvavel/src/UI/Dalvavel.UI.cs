@@ -358,7 +358,7 @@ namespace Dalvavel.UI
             {
                 // The main panel draws the art at normal size under the "main" key. The pre-login
                 // panel uses the enlarged form.
-                owner.DrawSideArt(e.Graphics, ((Control)art).ClientSize, enlarge: false, "main");
+                owner.DrawSideArt(e.Graphics, ((Control)art).ClientSize, showContact: false, "main");
             }
 
             // 타이머: 로그인 전(_preLoginArt) + 로그인 후(_overlayArts)와 외부 아트를 함께 애니메이션
@@ -472,7 +472,7 @@ namespace Dalvavel.UI
 
             internal void OnArtPaint(object s, PaintEventArgs e)
             {
-                owner.DrawSideArt(e.Graphics, ((Control)art).ClientSize, enlarge: true, "prelogin");
+                owner.DrawSideArt(e.Graphics, ((Control)art).ClientSize, showContact: true, "prelogin");
             }
 
             internal void OnArtResize(object s, EventArgs e)

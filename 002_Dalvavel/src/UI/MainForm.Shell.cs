@@ -8,6 +8,35 @@ public partial class MainForm
         public int fx0, th, chkW, chkTop, chkStep, btnW;
     }
 
-    // G1: 아직 채우지 않음 — 그룹 G1 이 진짜 동작으로 바꾼다.
-    public bool PreFilterMessage(ref Message m) => false;
+    public MainForm()
+    {
+        InitializeComponent();
+        ApplyAppIcon();
+        BuildTopNav();
+        ApplyModernStyle();     // 안에서 ApplyMenuIcons 도 부른다
+        HookCapsLockHint();
+        HookDisplayChanges();
+        StartDriveWatcher();
+
+        // 디자이너가 만든 컨트롤 ↔ 처리기
+        btnStartUpdate.Click += btnStartUpdate_Click;
+        btnFormatDrive.Click += btnFormatDrive_Click;
+        btnNavQna.Click += BtnQna_Click;
+        dgvModels.CellClick += dgvModels_CellClick;
+        txtLoginId.KeyDown += LoginField_KeyDown;
+        txtLoginPw.KeyDown += LoginField_KeyDown;
+
+        Load += async (_, _) => await OnFormLoadAsync();
+        FormClosing += OnFormClosingCleanup;
+
+        // 이 앱 창에 들어온 사람의 입력을 적는다(NoteOwnInput).
+        Application.AddMessageFilter(this);
+        FormClosed += (_, _) => Application.RemoveMessageFilter(this);
+    }
+
+    public bool PreFilterMessage(ref Message m)
+    {
+        NoteOwnInput(m.Msg, m.WParam);
+        return false;   // 메시지는 그대로 흘려보낸다
+    }
 }
