@@ -11,9 +11,10 @@ public partial class MainForm
     public MainForm()
     {
         InitializeComponent();
-        ApplyAppIcon();
+        // 순서: 스타일이 pnlTopNav 의 버튼을 직접 칠한 뒤에 BuildTopNav 가 버튼을 표로 옮긴다.
+        ApplyModernStyle();     // 안에서 ApplyMenuIcons·로그인 카드·소리 단추도 만든다
         BuildTopNav();
-        ApplyModernStyle();     // 안에서 ApplyMenuIcons 도 부른다
+        ApplyAppIcon();         // 안에서 BuildBrandMark(헤더 로고)
         HookCapsLockHint();
         HookDisplayChanges();
         StartDriveWatcher();
