@@ -262,50 +262,17 @@ public partial class MainForm
         return Task.CompletedTask;
     }
 
-    private void ReflectVendorManagerSetting(bool on, bool? prevBusyChecks)
-    {
-        // 범위가 끝나면 카드 읽는 중 표시를 들어가기 전 값으로 되돌린다.
-        _cardDetectBusy = prevBusyChecks ?? false;
-        if (!_cardDetectBusy) _cardDetectBusySince = DateTime.MinValue;
-    }
+    /// <summary>업데이트 관리기 설정을 범위 동안 바꾸는 규칙은 첫 커밋에 없다 — 되돌릴 것도 없다.</summary>
+    private void ReflectVendorManagerSetting(bool on, bool? prevBusyChecks) { }
 
-    private void ReflectVendorManagerSetting(bool on, out bool? prevBusyChecks)
-    {
-        prevBusyChecks = _cardDetectBusy;
-        if (!on) return;
-        _cardDetectBusy = true;
-        _cardDetectBusySince = DateTime.Now;
-    }
+    private void ReflectVendorManagerSetting(bool on, out bool? prevBusyChecks) => prevBusyChecks = null;
 
-    /// <summary>동기화 결과 파일(src 폴더의 sync_total*.txt)을 읽는다. 없으면 (false, "").</summary>
-    private static async Task<(bool Valid, string SyncTotal)> ReadSyncTotalAsync(string src)
-    {
-        try
-        {
-            if (!Directory.Exists(src)) return (false, "");
-            var file = Directory.GetFiles(src, "sync_total*.txt").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
-            if (file == null) return (false, "");
-            using var r = new StreamReader(file, Encoding.UTF8);
-            string text = await r.ReadToEndAsync();
-            return (text.Trim().Length > 0, text);
-        }
-        catch { return (false, ""); }
-    }
+    /// <summary>동기화 합계를 어디서 읽는지 첫 커밋에 없다 — 늘 "읽지 못함".</summary>
+    private static Task<(bool Valid, string SyncTotal)> ReadSyncTotalAsync(string src) =>
+        Task.FromResult((false, ""));
 
-    /// <summary>"이름,성공(1/0/빈칸),크기" 줄들을 읽는다. 읽을 줄이 없으면 null.</summary>
-    private Dictionary<string, (bool?, long)>? ParseSyncResultList(string syncTotal)
-    {
-        var map = new Dictionary<string, (bool?, long)>(StringComparer.OrdinalIgnoreCase);
-        foreach (var line in (syncTotal ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-        {
-            var p = line.Split(',');
-            if (p.Length < 1 || p[0].Trim().Length == 0) continue;
-            bool? ok = p.Length > 1 ? (p[1].Trim() == "1" ? true : p[1].Trim() == "0" ? false : null) : null;
-            long size = p.Length > 2 && long.TryParse(p[2].Trim(), out var n) ? n : 0;
-            map[p[0].Trim()] = (ok, size);
-        }
-        return map.Count > 0 ? map : null;
-    }
+    /// <summary>합계의 모양이 첫 커밋에 없다 — 읽을 줄 없음(null).</summary>
+    private Dictionary<string, (bool?, long)>? ParseSyncResultList(string syncTotal) => null;
 
     /// <summary>마지막 카드가 아직 준비돼 있는지 ms 안에 본다.</summary>
     private Task<bool> CheckCardPresenceForIfChip(int ms)
