@@ -177,7 +177,7 @@ public partial class MainForm
 
     private async void btnSearchModel_Click(object sender, EventArgs e)
     {
-        try { await PerformSearchAsync(); }
+        try { await PerformSearchAsync(showStatus: true); }
         catch (Exception ex) { AppendLog("[검색] 실패: " + ex.Message); }
     }
 
