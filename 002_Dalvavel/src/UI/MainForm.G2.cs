@@ -272,18 +272,19 @@ public partial class MainForm
         return b;
     }
 
-    /// <summary>가입 양식 입력 줄의 높이를 가장 높은 칸(은행 목록)에 맞춘다.</summary>
+    /// <summary>가입 양식 입력 줄(둥근 칸으로 감쌌으면 그 겉 칸)의 높이를 가장 높은 줄(은행 목록)에 맞춘다.</summary>
     private void SyncSignupRowsToMaxHeight()
     {
         if (_suBank == null) return;
-        var rows = new Control[] { _suId, _suPw, _suBranch, _suPresident, _suCell, _suPhone, _suAuth,
-                                   _suBizNo, _suBizType, _suBirth, _suAccount, _suBank };
-        int max = rows.Where(c => c != null).Max(c => c.Height);
-        foreach (TextBox t in rows.OfType<TextBox>())
+        Control[] rows = new Control[] { _suId, _suPw, _suBranch, _suPresident, _suCell, _suPhone, _suAuth,
+                                         _suBizNo, _suBizType, _suBirth, _suAccount, _suBank }
+            .Where(c => c != null).Select(LayoutOf).ToArray();
+        int max = rows.Max(c => c.Height);
+        foreach (Control row in rows)
         {
-            if (t.Height == max) continue;
-            t.AutoSize = false;
-            t.Height = max;
+            if (row.Height == max) continue;
+            if (row is TextBox t) t.AutoSize = false;   // 한 줄 글상자는 AutoSize 면 높이가 글꼴에 묶인다
+            row.Height = max;
         }
     }
 
