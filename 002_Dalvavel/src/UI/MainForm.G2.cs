@@ -76,7 +76,7 @@ public partial class MainForm
     private bool _safeRoadBusy;
     private bool _safeRoadHover;
     private bool _safeRoadNotify;
-    private readonly HashSet<string> _safeRoadOffered = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _safeRoadOffered = new();
 
     // ---- 검색칸 짚어 주기 · 화면 ----
     private const string SearchNudgeText = "기기에 적힌 모델명을 여기에 넣고 찾으세요";
