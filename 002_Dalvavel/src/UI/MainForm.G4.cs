@@ -78,8 +78,8 @@ public partial class MainForm
     private List<string> _unmatchedCardKeys = new();
     private bool _queryCovered;
 
-    /// <summary>설치·업데이터·카드 감지·포맷 중 하나라도 돌고 있으면 true.</summary>
-    private bool IsGlobalBusy => _installFlowBusy || _updaterRunning || _cardDetectBusy || DriveService.IsFormatting;
+    /// <summary>설치·업데이터·포맷 중 하나라도 돌고 있으면 true (카드 감지 흐름 안에서도 불리므로 감지 표시는 넣지 않는다).</summary>
+    private bool IsGlobalBusy => _installFlowBusy || _updaterRunning || DriveService.IsFormatting;
 
     // ---------- 로그 도우미 ----------
     private void LogOk(string message) => AppendLog("  ✔ " + message);
@@ -112,7 +112,7 @@ public partial class MainForm
     // 동글 유틸리티 — 그 프로그램 이름이 코드에 없어 닫을 대상을 알 수 없다.
     private void EnsureDongleUtilityClosed() { }
 
-    // 카드 확인 동안 자동 카드 조회를 덮어 둔다.
+    // 카드 확인 동안 자동 카드 조회를 덮어 둔다 — 이 표시를 읽는 조회 코드는 아직 없다.
     private void SuppressQueryForCover() => _queryCovered = true;
     private void RestoreQueryAfterCover() => _queryCovered = false;
 
@@ -440,10 +440,11 @@ public partial class MainForm
         if (b != null && !b.IsDisposed) b.Close();
     }
 
-    /// <summary>메뉴로 연 창들을 닫는다(except 는 남긴다).</summary>
+    /// <summary>메뉴로 연 칸 창과 보조 창들을 닫는다(except 는 남긴다).</summary>
     private void CloseAllMenuWindows(Form? except)
     {
-        foreach (var f in OwnedForms)
+        CloseTransientChildWindows();
+        foreach (Form f in _menuTabs.Values.ToList())
         {
             if (f == except || f.IsDisposed) continue;
             try { f.Close(); } catch { }

@@ -126,13 +126,13 @@ public partial class MainForm
                     bool awfulBySpread = false;
                     if (isTarget)
                     {
-                        awfulBySpread = (!overallIo.Ok && overallIo.AvgMs >= 250)
+                        awfulBySpread = (!overallIo.Ok && overallIo.Seconds * 1000 >= 250)
                                         || persist.OnCardWriteHangs;
                     }
                     else
                     {
                         persist = persist with { SafePersistHardFail = false, ReasonSafePersist = "" };
-                        awfulBySpread = !overallIo.Ok && overallIo.AvgMs >= 250;
+                        awfulBySpread = !overallIo.Ok && overallIo.Seconds * 1000 >= 250;
                     }
                     bool awfulByAny = awfulBySpeed || awfulByCounter || awfulBySpread;
                     var fmt = Dalvavel.Core.Services.SwitchScanService.Instance.FormatCardIo((int)dl);
