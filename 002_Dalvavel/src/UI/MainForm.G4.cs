@@ -68,12 +68,13 @@ public partial class MainForm
     private string _oemCopyText = "";
     private int _productWarnGen = -1;
     private bool _searchResetAfterStart;
-    private VendorCategory _sessionCategory = VendorCategory.Other;
     private string _sessionCommercialName = "";
     private string? _sessionModel;
     private NaviModelItem? _sessionModelItem;
     private List<(string Model, string Prod)> _sessionSiblings = new();
     private DateTime _sessionStartAt = DateTime.MinValue;
+    // 이번 실행의 제조사 갈래 — 세션 모델에서 읽는다.
+    private VendorCategory _sessionCategory => _sessionModelItem?.Category ?? VendorCategory.Other;
     private bool _slowCheckPaused;
     private List<string> _unmatchedCardKeys = new();
     private bool _queryCovered;
@@ -329,15 +330,12 @@ public partial class MainForm
     }
 
     private Task CheckDeepLinkLandingAsync(string oemExeForCheck, string who2, NaviModelItem startedModel, string deepExpect, DateTime launchedAtUtc) =>
-        OemDeepLinkCheck.WatchAsync(oemExeForCheck, launchedAtUtc, startedModel.ModelName, deepExpect, who2,
-            (what, detail, ok) => new BranchEventService().LogAsync("oem_deeplink_land", who2, what, detail, ok, null));
+        // 딥링크 출처는 여기로 넘어오지 않아 비워 둔다.
+        OemDeepLinkCheck.WatchAsync(oemExeForCheck, launchedAtUtc, startedModel.ModelName, deepExpect, "",
+            (what, detail, ok) => new BranchEventService().LogAsync("oem_deeplink_check", who2, what, detail, ok, null));
 
-    // 지니 공지창 지켜보기 — 그 창의 모습이 코드에 없어 더 새 시작이 없는지만 확인하고 끝낸다.
-    private Task WatchGiniNoticeAsync(string gAcc, string gModel, int mySeq)
-    {
-        if (mySeq != Volatile.Read(ref _giniNoticeWatchSeq)) return Task.CompletedTask;
-        return Task.CompletedTask;
-    }
+    // 지니 공지창 지켜보기 — 그 창의 모습이 코드에 없어 지켜볼 수 없다.
+    private Task WatchGiniNoticeAsync(string gAcc, string gModel, int mySeq) => Task.CompletedTask;
 
     // 제조사 업데이터 로그인·차종 자동화 — 코어에 자동화 길이 없어 하지 못함(false)으로 돌려준다.
     private Task<bool> RunVendorAutomationAsync(NaviModelItem startedModel, string loginId, string loginPass)
