@@ -678,6 +678,30 @@ public class DatabaseService
         await cmd.ExecuteNonQueryAsync();
     }
 
+    /// <summary>
+    /// 인증 PC 가 비어 있는 지점(새 지점·인증 초기화 뒤)에 이 PC 를 등록한다. 이미 다른 PC 가 있으면 false.
+    /// </summary>
+    public async Task<bool> RegisterMachineAsync(string id, string mac, string pcGuid, string ip)
+    {
+        using var conn = await OpenAsync();
+        using var cmd = new SqlCommand(
+            "UPDATE branchplus2 SET branch_mac = @m, branch_pcguid = @g, branch_ip2 = @ip " +
+            "WHERE id = @id AND ISNULL(branch_mac,'') = '' AND ISNULL(branch_mac2,'') = '' AND ISNULL(branch_pcguid,'') = ''", conn);
+        cmd.Parameters.AddWithValue("@id", (id ?? "").Trim());
+        cmd.Parameters.AddWithValue("@m", Cut(mac ?? "", 100));
+        cmd.Parameters.AddWithValue("@g", Cut(pcGuid ?? "", 64));
+        cmd.Parameters.AddWithValue("@ip", Cut(ip ?? "", 50));
+        return await cmd.ExecuteNonQueryAsync() > 0;
+    }
+
+    /// <summary>DB 서버가 보는 이 PC 의 주소(공인 IP). 못 읽으면 "".</summary>
+    public static async Task<string> GetClientAddressAsync()
+    {
+        using var conn = await OpenAsync();
+        using var cmd = new SqlCommand("SELECT CONVERT(varchar(50), CONNECTIONPROPERTY('client_net_address'))", conn);
+        return (await cmd.ExecuteScalarAsync())?.ToString()?.Trim() ?? "";
+    }
+
     // ════════════════════════════ 1:1 문의 ════════════════════════════
 
     public async Task InsertQnaAsync(string branchName, string cell, string phone, string email, string body, string branchId, string category, string autoAnswer)
