@@ -108,13 +108,10 @@ public partial class MainForm
     [DllImport("user32.dll")] private static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool redraw);
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref uint value, int size);
 
-    private const string RegKey = @"Software\Dalvavel";
+    private const string AppRegKey = @"Software\Dalvavel";
 
     private static string CurrentVersionText() =>
-        (Assembly().GetName().Version ?? new Version(0, 0)).ToString();
-
-    private static System.Reflection.Assembly Assembly() =>
-        System.Reflection.Assembly.GetEntryAssembly() ?? typeof(MainForm).Assembly;
+        ((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(MainForm).Assembly).GetName().Version ?? new Version(0, 0)).ToString();
 
     private int N(int v) => (int)(v * this.CurrentDpi / 96f);
 
@@ -163,7 +160,8 @@ public partial class MainForm
         var st = await otp.GetAsync(id);
         if (!st.Enabled) return true;
         using var dlg = new OtpPromptForm(id, Icon);
-        while (true)
+        // 다섯 번 틀리면 이번 로그인은 멈춘다.
+        for (int tries = 0; tries < 5; tries++)
         {
             if (dlg.ShowDialog(this) != DialogResult.OK) return false;
             string code = dlg.Code;
@@ -174,6 +172,7 @@ public partial class MainForm
             if (ok) return true;
             dlg.ShowError("번호가 맞지 않습니다. 다시 입력해 주세요.");
         }
+        return false;
     }
 
     /// <summary>
@@ -234,30 +233,30 @@ public partial class MainForm
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(RegKey);
+            using var k = Registry.CurrentUser.OpenSubKey(AppRegKey);
             if (k == null) return;
             chkSaveId.Checked = (k.GetValue("SaveId") as string) == "1";
             chkSavePw.Checked = (k.GetValue("SavePw") as string) == "1";
             chkAutoLogin.Checked = (k.GetValue("AutoLogin") as string) == "1";
             if (chkSaveId.Checked) txtLoginId.Text = k.GetValue("LoginId") as string ?? "";
-            if (chkSavePw.Checked) txtLoginPw.Text = Unprotect(k.GetValue("LoginPw") as string ?? "");
+            if (chkSavePw.Checked) txtLoginPw.Text = UnprotectSavedPw(k.GetValue("LoginPw") as string ?? "");
         }
         catch { }
         // 자동 로그인도 같은 관문(TryLoginAsync)을 그대로 지난다.
         if (chkAutoLogin.Checked && txtLoginId.Text.Length > 0 && txtLoginPw.Text.Length > 0)
-            BeginInvokeWhenReady(async () => await TryLoginAsync());
+            InvokeAfterHandle(async () => await TryLoginAsync());
     }
 
     private void SaveAutoLoginSetting()
     {
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegKey);
+            using var k = Registry.CurrentUser.CreateSubKey(AppRegKey);
             k.SetValue("SaveId", chkSaveId.Checked ? "1" : "0");
             k.SetValue("SavePw", chkSavePw.Checked ? "1" : "0");
             k.SetValue("AutoLogin", chkAutoLogin.Checked ? "1" : "0");
             k.SetValue("LoginId", chkSaveId.Checked ? txtLoginId.Text.Trim() : "");
-            k.SetValue("LoginPw", chkSavePw.Checked ? Protect(txtLoginPw.Text) : "");
+            k.SetValue("LoginPw", chkSavePw.Checked ? ProtectSavedPw(txtLoginPw.Text) : "");
         }
         catch { }
     }
@@ -267,7 +266,7 @@ public partial class MainForm
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(RegKey, true);
+            using var k = Registry.CurrentUser.OpenSubKey(AppRegKey, true);
             if (k == null) return;
             // 저장된 아이디가 그 계정이면 저장된 비밀번호는 더 이상 맞지 않으니 지우고 자동 로그인을 끈다.
             if (!string.Equals(k.GetValue("LoginId") as string, loginId, StringComparison.OrdinalIgnoreCase)) return;
@@ -281,7 +280,7 @@ public partial class MainForm
         txtLoginPw.Text = "";
     }
 
-    private static string Protect(string s)
+    private static string ProtectSavedPw(string s)
     {
         if (s.Length == 0) return "";
         var b = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(s), null,
@@ -289,7 +288,7 @@ public partial class MainForm
         return Convert.ToBase64String(b);
     }
 
-    private static string Unprotect(string s)
+    private static string UnprotectSavedPw(string s)
     {
         if (s.Length == 0) return "";
         try
@@ -301,7 +300,7 @@ public partial class MainForm
         catch { return ""; }
     }
 
-    private void BeginInvokeWhenReady(Action a)
+    private void InvokeAfterHandle(Action a)
     {
         if (IsHandleCreated) BeginInvoke(a);
         else HandleCreated += (_, _) => BeginInvoke(a);
@@ -314,17 +313,17 @@ public partial class MainForm
     {
         if (_presenceTimer != null) return;
         _presenceTimer = new Timer { Interval = PresenceService.HeartbeatSeconds * 1000 };
-        _presenceTimer.Tick += async (_, _) => await PresenceTickAsync();
+        _presenceTimer.Tick += async (_, _) => await PresenceBeatAsync();
         _presenceTimer.Start();
-        _ = PresenceTickAsync();
+        _ = PresenceBeatAsync();
     }
 
-    private bool _presenceBusy;
-    private async Task PresenceTickAsync()
+    private bool _presenceBeatBusy;
+    private async Task PresenceBeatAsync()
     {
         var acc = _loginAccount;
-        if (acc == null || _presenceBusy) return;
-        _presenceBusy = true;
+        if (acc == null || _presenceBeatBusy) return;
+        _presenceBeatBusy = true;
         try
         {
             string ip = await _machineIdentity.GetPublicIpAsync();
@@ -342,10 +341,10 @@ public partial class MainForm
             if (cmd.Notice.Length > 0) await ShowAdminNoticeAsync(acc, cmd.Notice, "접속 중");
             if (cmd.Command == PresenceService.CmdRestart) await HandleRestartCommandAsync(cmd);
             else if (cmd.Command == PresenceService.CmdUpdate || cmd.Command == PresenceService.CmdUpdateTest)
-                await CheckForAppUpdateAsync(true, false);
+                await CheckForAppUpdateAsync(false, false);
         }
         catch { }
-        finally { _presenceBusy = false; }
+        finally { _presenceBeatBusy = false; }
     }
 
     /// <summary>쉬는 동안 새 판을 살핀다(30분마다).</summary>
@@ -375,13 +374,8 @@ public partial class MainForm
         catch { }
     }
 
-    /// <summary>로그인 뒤 실행 파일이 갈아타졌는지 살피는 자리 — 이 빌드에서는 실행 기록만 남긴다.</summary>
-    private void HookLaunchProbe()
-    {
-        var who = _loginAccount?.Id ?? "(로그인전)";
-        _ = new BranchEventService().LogAsync("app_launch", who, Environment.ProcessPath ?? Application.ExecutablePath,
-            "v" + CurrentVersionText(), true, null);
-    }
+    // 무엇을 살피는 자리인지 호출하는 쪽에서 알 수 없다 — 아무 것도 걸지 않는다.
+    private void HookLaunchProbe() { }
 
     /// <summary>윗줄 메뉴 단추를 누를 때마다 어떤 메뉴인지 남긴다.</summary>
     private void HookTopMenuTelemetry(List<Button> btns)
@@ -480,16 +474,16 @@ public partial class MainForm
 
     // ══════════════════════════ 조용한 재시작 ══════════════════════════
 
-    private static void MarkQuietRestart() => SetReg("QuietRestartAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+    private static void MarkQuietRestart() => WriteAppReg("QuietRestartAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-    private static void MarkStealthRestart() => SetReg("StealthRestartAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+    private static void MarkStealthRestart() => WriteAppReg("StealthRestartAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
     /// <summary>조용한 업데이트로 다시 켜졌으면(표식 10분 안) 한 번만 true. 메모리 첫 인식도 한 번 건너뛰게 한다.</summary>
     private bool TakeQuietRestartFlag()
     {
-        var s = GetReg("QuietRestartAt");
+        var s = ReadAppReg("QuietRestartAt");
         if (s.Length == 0) return false;
-        SetReg("QuietRestartAt", "");
+        WriteAppReg("QuietRestartAt", "");
         if (!DateTime.TryParse(s, out var at) || (DateTime.Now - at).TotalMinutes > 10) return false;
         _quietRestartCardSkip = true;
         return true;
@@ -499,7 +493,7 @@ public partial class MainForm
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(RegKey);
+            using var k = Registry.CurrentUser.OpenSubKey(AppRegKey);
             if (k?.GetValue(AppliedVerValue) is string v && k.GetValue(AppliedAtValue) is string a
                 && DateTime.TryParse(a, out var at))
                 return (v, at);
@@ -524,29 +518,29 @@ public partial class MainForm
     private int? TakeStuckGrace(string requiredVer)
     {
         int left = StuckGraceCount;
-        if (GetReg("StuckGraceVer") == requiredVer && int.TryParse(GetReg("StuckGraceLeft"), out var n)) left = n;
+        if (ReadAppReg("StuckGraceVer") == requiredVer && int.TryParse(ReadAppReg("StuckGraceLeft"), out var n)) left = n;
         if (left <= 0) return null;
         left--;
-        SetReg("StuckGraceVer", requiredVer);
-        SetReg("StuckGraceLeft", left.ToString());
+        WriteAppReg("StuckGraceVer", requiredVer);
+        WriteAppReg("StuckGraceLeft", left.ToString());
         return left;
     }
 
-    private static string GetReg(string name)
+    private static string ReadAppReg(string name)
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(RegKey);
+            using var k = Registry.CurrentUser.OpenSubKey(AppRegKey);
             return k?.GetValue(name) as string ?? "";
         }
         catch { return ""; }
     }
 
-    private static void SetReg(string name, string value)
+    private static void WriteAppReg(string name, string value)
     {
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegKey);
+            using var k = Registry.CurrentUser.CreateSubKey(AppRegKey);
             k.SetValue(name, value);
         }
         catch { }
@@ -565,8 +559,8 @@ public partial class MainForm
     {
         if (!AdminBranchService.IsOncePerDayNotice(text)) return true;
         string key = id + "|" + DateTime.Today.ToString("yyyyMMdd") + "|" + text.GetHashCode().ToString("x");
-        if (GetReg("NoticeShown") == key) return false;
-        SetReg("NoticeShown", key);
+        if (ReadAppReg("NoticeShown") == key) return false;
+        WriteAppReg("NoticeShown", key);
         return true;
     }
 
@@ -696,7 +690,7 @@ public partial class MainForm
             AutoPlanMarker = marker,
             AutoPlanReplaceTop = replaceTop,
         };
-        if (selectedModel != null) _lastInstallModel = selectedModel;
+        BindCardHistory(form, selectedModel);
         form.Show(this);
     }
 

@@ -686,7 +686,7 @@ public class DatabaseService
         using var conn = await OpenAsync();
         using var cmd = new SqlCommand(
             "UPDATE branchplus2 SET branch_mac = @m, branch_pcguid = @g, branch_ip2 = @ip " +
-            "WHERE id = @id AND ISNULL(branch_mac,'') = '' AND ISNULL(branch_mac2,'') = '' AND ISNULL(branch_pcguid,'') = ''", conn);
+            "WHERE id = @id AND ISNULL(branch_mac,'') IN ('', '0') AND ISNULL(branch_mac2,'') IN ('', '0') AND ISNULL(branch_pcguid,'') = ''", conn);
         cmd.Parameters.AddWithValue("@id", (id ?? "").Trim());
         cmd.Parameters.AddWithValue("@m", Cut(mac ?? "", 100));
         cmd.Parameters.AddWithValue("@g", Cut(pcGuid ?? "", 64));
