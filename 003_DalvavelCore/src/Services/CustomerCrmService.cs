@@ -186,6 +186,106 @@ public class CustomerCrmService
             : (false, "되살리지 못했습니다.");
     }
 
+    /// <summary>고객 찾기 — 이름·전화·차종·메모에 text 가 든 고객 (최근 등록 순, max 명까지). text 가 비면 모두.</summary>
+    public async Task<List<CrmCustomer>> SearchCustomersAsync(string? scopeAgency, string text, int max)
+    {
+        string t = (text ?? "").Trim();
+        var list = await CustomersAsync(
+            (scopeAgency is null ? "" : " AND agency=@a") +
+            (t.Length == 0 ? "" : " AND (cu_name LIKE @t OR cu_phone LIKE @t OR cu_car_kind LIKE @t OR cu_memo LIKE @t)"),
+            cmd =>
+            {
+                cmd.Parameters.AddWithValue("@a", scopeAgency ?? "");
+                cmd.Parameters.AddWithValue("@t", "%" + t + "%");
+            });
+        list.Reverse();
+        return list.Take(max <= 0 ? int.MaxValue : max).ToList();
+    }
+
+    /// <summary>고객 저장 — Idx 가 0 이면 agency 고객으로 새로 넣고, 아니면 고친다 (scope 가 있으면 그 대리점 고객만).</summary>
+    public async Task<bool> SaveCustomerAsync(CrmCustomer c, string agency, string? scopeAgency)
+    {
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand(c.Idx == 0
+            ? "INSERT INTO crm_customer (agency, order_type, cu_mng, cu_mng_name, cu_name, cu_phone, cu_email, cu_zip, cu_addr1, cu_addr2, cu_birth, cu_birth_type, " +
+              "cu_car_kind, cu_navi_com, cu_navi_model, cu_navi_map, cu_cost, cu_price, cash_type, credit_type, cst_type, cu_memo, cu_date) VALUES " +
+              "(@agency, @ot, @mng, @mngn, @name, @phone, @email, @zip, @a1, @a2, @birth, @bt, @car, @ncom, @nmodel, @map, @cost, @price, @cash, @credit, @cst, @memo, @date)"
+            : "UPDATE crm_customer SET order_type=@ot, cu_mng=@mng, cu_mng_name=@mngn, cu_name=@name, cu_phone=@phone, cu_email=@email, cu_zip=@zip, " +
+              "cu_addr1=@a1, cu_addr2=@a2, cu_birth=@birth, cu_birth_type=@bt, cu_car_kind=@car, cu_navi_com=@ncom, cu_navi_model=@nmodel, cu_navi_map=@map, " +
+              "cu_cost=@cost, cu_price=@price, cash_type=@cash, credit_type=@credit, cst_type=@cst, cu_memo=@memo, cu_date=@date WHERE idx=@i" +
+              (scopeAgency is null ? "" : " AND agency=@scope"), conn);
+        cmd.Parameters.AddWithValue("@agency", agency ?? "");
+        cmd.Parameters.AddWithValue("@scope", scopeAgency ?? "");
+        cmd.Parameters.AddWithValue("@i", c.Idx);
+        cmd.Parameters.AddWithValue("@ot", c.OrderType);
+        cmd.Parameters.AddWithValue("@mng", c.CuMng);
+        cmd.Parameters.AddWithValue("@mngn", c.CuMngName ?? "");
+        cmd.Parameters.AddWithValue("@name", c.CuName ?? "");
+        cmd.Parameters.AddWithValue("@phone", c.CuPhone ?? "");
+        cmd.Parameters.AddWithValue("@email", c.CuEmail ?? "");
+        cmd.Parameters.AddWithValue("@zip", c.CuZip ?? "");
+        cmd.Parameters.AddWithValue("@a1", c.CuAddr1 ?? "");
+        cmd.Parameters.AddWithValue("@a2", c.CuAddr2 ?? "");
+        cmd.Parameters.AddWithValue("@birth", c.CuBirth ?? "");
+        cmd.Parameters.AddWithValue("@bt", c.CuBirthType);
+        cmd.Parameters.AddWithValue("@car", c.CuCarKind ?? "");
+        cmd.Parameters.AddWithValue("@ncom", c.CuNaviCom ?? "");
+        cmd.Parameters.AddWithValue("@nmodel", c.CuNaviModel ?? "");
+        cmd.Parameters.AddWithValue("@map", c.CuNaviMap);
+        cmd.Parameters.AddWithValue("@cost", c.CuCost);
+        cmd.Parameters.AddWithValue("@price", c.CuPrice);
+        cmd.Parameters.AddWithValue("@cash", c.CashType);
+        cmd.Parameters.AddWithValue("@credit", c.CreditType);
+        cmd.Parameters.AddWithValue("@cst", c.CstType);
+        cmd.Parameters.AddWithValue("@memo", c.CuMemo ?? "");
+        cmd.Parameters.AddWithValue("@date", c.CuDate ?? "");
+        return await cmd.ExecuteNonQueryAsync() > 0;
+    }
+
+    /// <summary>고객을 지운다 — 보관함(crm_customer_deleted)에 옮겨 두고 목록에서 뺀다. scope 가 있으면 그 대리점 고객만.</summary>
+    public async Task<bool> DeleteCustomerAsync(int idx, string actor, string? scopeAgency)
+    {
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        string own = scopeAgency is null ? "" : " AND agency=@a";
+        using var cmd = new SqlCommand(
+            "INSERT INTO crm_customer_deleted (del_at, del_by, idx, " + CopyColumns + ") SELECT GETDATE(), @by, idx, " + CopyColumns +
+            " FROM crm_customer WHERE idx=@i" + own + "; DELETE FROM crm_customer WHERE idx=@i" + own, conn);
+        cmd.Parameters.AddWithValue("@i", idx);
+        cmd.Parameters.AddWithValue("@by", actor ?? "");
+        cmd.Parameters.AddWithValue("@a", scopeAgency ?? "");
+        return await cmd.ExecuteNonQueryAsync() > 0;
+    }
+
+    /// <summary>관리 등급 한 줄 (crm_admin).</summary>
+    public sealed record AdminRow(int Idx, string AdminId, string Agency, int Grade, DateTime RegDate);
+
+    /// <summary>관리 등급 목록 (등급 높은 순).</summary>
+    public async Task<List<AdminRow>> ListAdminsAsync()
+    {
+        var list = new List<AdminRow>();
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("SELECT idx, admin_id, agency, grade, reg_date FROM crm_admin ORDER BY grade DESC, agency, admin_id", conn);
+        using var r = await cmd.ExecuteReaderAsync();
+        while (await r.ReadAsync())
+            list.Add(new AdminRow(I(r, 0), S(r, 1), S(r, 2), I(r, 3), r.IsDBNull(4) ? DateTime.MinValue : Convert.ToDateTime(r.GetValue(4))));
+        return list;
+    }
+
+    /// <summary>관리 등급·대리점을 고친다.</summary>
+    public async Task<bool> SetAdminAsync(int idx, int grade, string agency)
+    {
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("UPDATE crm_admin SET grade=@g, agency=@a WHERE idx=@i", conn);
+        cmd.Parameters.AddWithValue("@g", grade);
+        cmd.Parameters.AddWithValue("@a", agency ?? "");
+        cmd.Parameters.AddWithValue("@i", idx);
+        return await cmd.ExecuteNonQueryAsync() > 0;
+    }
+
     static readonly (int Code, string Label)[] Maps = { (0, ""), (1, "최신"), (2, "구버전") };
 
     /// <summary>지도(cu_navi_map) 코드 → 글.</summary>
