@@ -56,21 +56,21 @@ public class CustomerForm : Form
         top.Controls.Add(add);
 
         // 도구줄: 고치기·지우기, 올리기·받기, 다시 올 손님, 지운 고객 (+ 창 전체로 떴을 때 관리 단추)
-        var tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = S(50), BackColor = UiStyle.Page, Padding = new Padding(S(12), S(7), 0, 0) };
+        var tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = S(50), WrapContents = false, BackColor = UiStyle.Page, Padding = new Padding(S(12), S(7), 0, 0) };
         Button Tool(string t, Action a, Color? c = null)
         {
-            var b = c is null ? UiStyle.MakeSoftButton(t, Point.Empty, new Size(S(128), S(34)))
-                              : UiStyle.MakeCardButton(t, Point.Empty, new Size(S(128), S(34)), c.Value);
-            b.Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold);
-            b.Margin = new Padding(0, 0, S(8), 0);
+            var b = c is null ? UiStyle.MakeSoftButton(t, Point.Empty, new Size(S(104), S(34)))
+                              : UiStyle.MakeCardButton(t, Point.Empty, new Size(S(104), S(34)), c.Value);
+            b.Font = new Font("맑은 고딕", 9f, FontStyle.Bold);
+            b.Margin = new Padding(0, 0, S(6), 0);
             b.Click += (_, _) => a();
             tools.Controls.Add(b);
             return b;
         }
         Tool("✏ 고치기", () => { if (Selected() is { } c) EditCustomer(c); });
         Tool("🗑 지우기", () => { if (Selected() is { } c) _ = DeleteAsync(c); });
-        Tool("⬆ 고객 올리기", StartUpload);
-        Tool("⬇ 고객 받기", () => ShowTool(new CustomerDownloadForm(_svc, _log, _scope)));
+        Tool("⬆ 올리기", StartUpload);
+        Tool("⬇ 받기", () => ShowTool(new CustomerDownloadForm(_svc, _log, _scope)));
         Tool("📞 다시 올 손님", () => ShowTool(new ComeBackForm(_svc, _log, _scope)));
         Tool("🗂 지운 고객", () => ShowTool(new DeletedCustomerForm(_svc, _log, _scope!, ActorName)));
         // 창 전체를 덮을 때는 메인 창 메뉴가 가려지므로 관리 단추를 여기 둔다 (탭으로 뜰 때는 없음).
@@ -164,8 +164,9 @@ public class CustomerForm : Form
         int y = 16;
         TextBox Field(string label, string value, int x = 0, int w = 400, int h = 0)
         {
-            dlg.Controls.Add(new Label { Text = label, Location = new Point(S(20 + x), S(y + 4)), AutoSize = true, ForeColor = UiStyle.TextGray });
-            var t = new TextBox { Text = value, Location = new Point(S(120 + x), S(y)), Width = S(w), Multiline = h > 0, Height = h > 0 ? S(h) : 0,
+            // x 가 있으면 같은 줄 오른쪽 칸 (글 310, 칸 370).
+            dlg.Controls.Add(new Label { Text = label, Location = new Point(S(x == 0 ? 20 : 110 + x), S(y + 4)), AutoSize = true, ForeColor = UiStyle.TextGray });
+            var t = new TextBox { Text = value, Location = new Point(S(x == 0 ? 120 : 170 + x), S(y)), Width = S(w), Multiline = h > 0, Height = h > 0 ? S(h) : 0,
                                   ScrollBars = h > 0 ? ScrollBars.Vertical : ScrollBars.None };
             dlg.Controls.Add(t);
             return t;
@@ -179,15 +180,15 @@ public class CustomerForm : Form
             dlg.Controls.Add(cb);
             return cb;
         }
-        var name = Field("고객명", c.CuName, w: 180); var phone = Field("전화", c.CuPhone, 200, 120); y += 34;
+        var name = Field("고객명", c.CuName, w: 180); var phone = Field("전화", c.CuPhone, 200, 160); y += 34;
         var email = Field("이메일", c.CuEmail); y += 34;
         var addr1 = Field("주소", c.CuAddr1); y += 34;
         var addr2 = Field("상세주소", c.CuAddr2); y += 34;
-        var birth = Field("생년월일", c.CuBirth, w: 180); var car = Field("차종", c.CuCarKind, 200, 120); y += 34;
-        var ncom = Field("내비제조사", c.CuNaviCom, w: 180); var nmodel = Field("내비모델", c.CuNaviModel, 200, 120); y += 34;
+        var birth = Field("생년월일", c.CuBirth, w: 180); var car = Field("차종", c.CuCarKind, 200, 160); y += 34;
+        var ncom = Field("내비제조사", c.CuNaviCom, w: 180); var nmodel = Field("내비모델", c.CuNaviModel, 200, 160); y += 34;
         var order = Pick("구분", CustomerDownloadForm.OrderOf, 4, c.OrderType); y += 34;
         var cst = Pick("고객구분", CustomerDownloadForm.CstOf, 3, c.CstType); y += 34;
-        var cost = Field("원가", c.CuCost.ToString(), w: 180); var price = Field("판매가", c.CuPrice.ToString(), 200, 120); y += 34;
+        var cost = Field("원가", c.CuCost.ToString(), w: 180); var price = Field("판매가", c.CuPrice.ToString(), 200, 160); y += 34;
         var date = Field("등록일", c.CuDate, w: 180); y += 34;
         var memo = Field("설치내역", c.CuMemo, h: 70); y += 84;
 

@@ -31,7 +31,7 @@ public class CustomerUploadForm : Form
 
         var bold = new Font("맑은 고딕", 9.5f, FontStyle.Bold);
         Controls.Add(new Label { Text = "넣을 곳: " + _agency, Location = new Point(S(24), S(66)), AutoSize = true, Font = bold, ForeColor = Color.FromArgb(0, 90, 190), BackColor = Color.White });
-        _file = new Label { Text = "고객 파일(CSV)을 고르세요. [고객 받기] 로 받은 파일 모양입니다.", Location = new Point(S(24), S(100)), Size = new Size(S(330), S(40)), Font = new Font("맑은 고딕", 9f), ForeColor = Color.FromArgb(70, 80, 95), BackColor = Color.White };
+        _file = new Label { Text = "고객 파일(CSV)을 고르세요.\n[고객 받기] 로 받은 파일과 같은 모양입니다.", Location = new Point(S(24), S(100)), Size = new Size(S(330), S(40)), Font = new Font("맑은 고딕", 9f), ForeColor = Color.FromArgb(70, 80, 95), BackColor = Color.White };
         Controls.Add(_file);
         var pick = UiStyle.MakeSoftButton("📂 파일 고르기", new Point(S(364), S(96)), new Size(S(130), S(38)));
         pick.Click += (_, _) => PickFile();
