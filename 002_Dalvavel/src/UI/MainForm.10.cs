@@ -34,7 +34,7 @@ namespace Dalvavel.UI
             // The admin lookup below runs only when the form is first created.
             if (_menuTabs.TryGetValue(key, out var cached) && !cached.IsDisposed)
             {
-                OpenMenuTab(key, () => cached, toFront: false);
+                OpenMenuTab(key, () => cached, scaleContent: false);
                 if (cached is NoticeBoardForm nb0) nb0.ReloadListAsync();
                 return;
             }
@@ -71,7 +71,7 @@ namespace Dalvavel.UI
 
             OpenMenuTab(key, () => new NoticeBoardForm(
                 _noticeSvc, AppendLog, writer, board, title, icon,
-                canCreate, canModify, allowComment, showSearch, archive), toFront: false);
+                canCreate, canModify, allowComment, showSearch, archive), scaleContent: false);
         }
 
         private async Task ShowLibraryAsync(string? category = null)
@@ -81,7 +81,7 @@ namespace Dalvavel.UI
             // 이미 열린 자료실이 있으면 그 창을 다시 보여 준다 — 열 때마다 새로 만들지 않는다.
             if (_menuTabs.TryGetValue("library", out var cached) && !cached.IsDisposed)
             {
-                OpenMenuTab("library", () => cached, toFront: false);
+                OpenMenuTab("library", () => cached, scaleContent: false);
                 if (cached is LibraryForm lf0)
                 {
                     if (category != null) lf0.SelectCategory(category);
@@ -112,7 +112,7 @@ namespace Dalvavel.UI
                 var f = new LibraryForm(_librarySvc, AppendLog, isAdmin);
                 if (category != null) f.SelectCategory(category);
                 return f;
-            }, toFront: false);
+            }, scaleContent: false);
         }
 
         private async Task ShowCustomerWindowAsync()
@@ -130,7 +130,7 @@ namespace Dalvavel.UI
             // 이미 탭으로 열린 고객관리가 있으면 창을 새로 만들지 않고 그 탭으로 다시 보여 준다.
             if (_menuTabs.TryGetValue("customer", out var cachedCust) && !cachedCust.IsDisposed)
             {
-                OpenMenuTab("customer", () => cachedCust, toFront: false);
+                OpenMenuTab("customer", () => cachedCust, scaleContent: false);
                 return;
             }
 
@@ -209,7 +209,7 @@ namespace Dalvavel.UI
             {
                 // 탭(메뉴 옆)으로 띄운다.
                 shown = OpenMenuTab("customer", () => new CustomerForm(_crmService, AppendLog, scope,
-                                               admin.Idx, admin.Agency, admin.Grade), toFront: false)
+                                               admin.Idx, admin.Agency, admin.Grade), scaleContent: false)
                     as CustomerForm;
             }
 

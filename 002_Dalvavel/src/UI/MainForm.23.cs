@@ -664,7 +664,7 @@ public partial class MainForm : Form, IMessageFilter
                 _suCell.Text.Trim(), _suPhone.Text.Trim(),
                 _suAgreeTerms.Checked, _suAgreePrivacy.Checked, _suAgreeCms.Checked,
                 verified: _suVerifySms.Verified || _suVerifyMail.Verified,
-                email: _suEmail.Value,
+                email: _suEmail.Address,
                 bizType: _suBizType.Text.Trim(),
                 busiCode: null, busiName: null,
                 agreementText: null);

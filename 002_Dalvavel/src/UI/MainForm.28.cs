@@ -212,7 +212,7 @@ namespace Dalvavel.UI
         /// <summary>
         /// Vendor labels are the same strings as the vendor names in StartVendorDlSampler.
         /// </summary>
-        private static readonly (string Vendor, (string Host, int Port)[] Hosts)[] VendorServers =
+        private static readonly (string name, (string host, int port)[] ports)[] VendorServers =
         {
             ("순정", new[] { ("api.map-care.com", 443) }),
             ("지니", new[] { ("update.hyundai-autoever.com", 443) }),

@@ -20,7 +20,7 @@ public partial class MainForm : Form, IMessageFilter
                     await Task.Delay(1000);      // 붙자마자 갉지 않게 잠깐 비켜선다
                 bool busyNow = _cardDetectBusy || _updaterRunning || DriveService.IsFormatting;
                 if (!busyNow)
-                    try { busyNow = Invoke(() => _cardDetectBusy || _updaterRunning || DriveService.IsFormatting); } catch { busyNow = true; }
+                    try { busyNow = (bool)Invoke(() => _cardDetectBusy || _updaterRunning || DriveService.IsFormatting); } catch { busyNow = true; }
                 if (busyNow)
                     r.WriteNote = "카드 작업 중이라 쓰기 시험 건너뜀";
                 else

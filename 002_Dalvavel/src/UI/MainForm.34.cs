@@ -189,7 +189,7 @@ namespace Dalvavel.UI
 
                 // When a quiet update is not possible now, the reason is logged and reported, and
                 // the app stays open.
-                if (!CanUpdateQuietly(out string reason, requireIdentity: true))
+                if (!CanUpdateQuietly(out string reason))
                 {
                     AppendLog($"[새 판] v{required} 로 올라가려 했지만 지금은 지나갑니다 - {reason}.");
                     ReportQuietBlockIfBehind(reason);
@@ -254,7 +254,7 @@ namespace Dalvavel.UI
                     }
                 }
 
-                _registrySyncService.ClearGiniMappyCredentials(silent: true);
+                _registrySyncService.ClearGiniMappyCredentials();
                 AppendLog("[순정형지니] UpdateCenter 저장 계정을 지웠습니다.");
                 if (fixedModelCell != null && text.Length > 0)
                 {
@@ -320,7 +320,7 @@ namespace Dalvavel.UI
                 RecordInstallMonitor(new NaviModelItem
                 {
                     ModelName = label
-                }, success: false);
+                });
                 BeginUpdaterSession(VendorCategory.GiniMappy, text, matchedModel, false, null, "");
                 _ = Task.Run(() => WatchGiniUpdaterAsync(fixedModelCell, label, company));
             }

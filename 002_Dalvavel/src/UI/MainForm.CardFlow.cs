@@ -51,7 +51,7 @@ public partial class MainForm
         try { _automationService.OnSyncFail(); } catch { }
     }
 
-    private void BeginInaviCheck()
+    private void BeginInaviCheck(int chain = 0)
     {
         if (_shutdownCanceled)
         {
@@ -150,6 +150,14 @@ public partial class MainForm
     private bool IsVendorCheckInProgressAny()
     {
         return _stage == Stage.Checking;
+    }
+
+    /// <summary>동기화가 확인되면 같은 확인을 다음 고리(chain)로 이어 간다.</summary>
+    private void StartChain(CancellationToken ct, int chain)
+    {
+        if (ct.IsCancellationRequested || _shutdownCanceled) return;
+        AppendIaviLinkLog($"[동기화] 확인됨 - {chain}번째 고리를 이어 봅니다.");
+        UiPost(() => BeginInaviCheck(chain));
     }
 
     private void MaybeCheckInaviSync() => MaybeCheckInaviSync(true);

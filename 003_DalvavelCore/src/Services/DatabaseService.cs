@@ -35,7 +35,7 @@ public class DatabaseService
         public string? Name { get; set; }
         public string? MemoryVer { get; set; }
         public int Count { get; set; }
-        public DateTime? Last { get; set; }
+        public DateTime Last { get; set; }
     }
 
     /// <summary>인증 초기화 결과 — 화면에 그대로 보일 Message.</summary>
@@ -956,7 +956,7 @@ public class DatabaseService
             cmd.Parameters.AddWithValue("@d", days);
             using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
-                list.Add(new RecentModel { Name = r.GetString(0), Count = Convert.ToInt32(r.GetValue(1)), Last = r.IsDBNull(2) ? null : Convert.ToDateTime(r.GetValue(2)) });
+                list.Add(new RecentModel { Name = r.GetString(0), Count = Convert.ToInt32(r.GetValue(1)), Last = r.IsDBNull(2) ? DateTime.MinValue : Convert.ToDateTime(r.GetValue(2)) });
         }
         if (list.Count == 0) return list;
         var ps = string.Join(",", list.Select((_, i) => "@n" + i));

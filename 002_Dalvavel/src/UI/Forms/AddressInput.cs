@@ -33,6 +33,9 @@ public sealed class AddressInput : Panel
     /// <summary>검색으로 고른 우편번호(직접 썼으면 빈 값).</summary>
     public string Postcode => _zip.Text;
 
+    /// <summary>주소 목록이 펼쳐질 때 칸 아래로 더 쓸 수 있는 높이(화면이 정해 준다). 우편번호 찾기는 따로 뜨는 창이라 넘겨 두기만 한다.</summary>
+    public int DropdownExtraHeight { get; set; }
+
     public AddressInput(Font? font = null)
     {
         var f = font ?? new Font("맑은 고딕", 9f);

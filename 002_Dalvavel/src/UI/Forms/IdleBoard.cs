@@ -134,7 +134,7 @@ public sealed class IdleBoard : Control
     public bool NetMeasuring { get; set; }
     public long CardTotal { get; set; }
     public CardState Card { get; set; }
-    public enum CardState { None, Reading, Empty, Unknown, Present }
+    public enum CardState { None, Reading, Empty, Unknown, Present, MissingDb6, FailedOther }
     public bool CardSpeedMeasuring { get; set; }
     public PortHint Port { get; set; }
     /// <summary>자리 옮김 배너에 보여 줄 안내 종류</summary>
