@@ -985,6 +985,217 @@ public partial class DriveInstallForm : Form
         finally { _starting = false; }
     }
 
+    // 설치 한 번 — 메모리·파일 확인 → 자리 확인 → (고르면) 카드 백업 → 받기·풀기·넣기 → 카드 손질·표식 → 완료 알림.
+    private async Task StartCoreAsync()
+    {
+        if (_cmbDrives.SelectedItem is not string selected)
+        {
+            SettingsForm.ShowInfoCard(this, "⚠  메모리 없음", "설치할 메모리를 고르세요.\nSD/USB를 연결하면 자동으로 인식됩니다.", UiStyle.Warning);
+            return;
+        }
+        bool toHardDisk = selected == HardDiskItem;
+        // 정해진 순서가 있으면 그 순서대로, 없으면 고른 파일(링크) 하나.
+        bool planned = AutoPlan is { Count: > 0 };
+        var steps = planned ? AutoPlan!.ToList() : new List<(string graph, string search)> { (_txtLink.Text.Trim(), "") };
+        if (!planned && DriveFileInstallService.ExtractFileId(steps[0].graph) == null)
+        {
+            SettingsForm.ShowInfoCard(this, "⚠  파일을 고르세요", "설치할 파일을 검색해 목록에서 고르거나 링크를 넣어 주세요.", UiStyle.Warning);
+            return;
+        }
+        var model = AutoPlanTitle.Length > 0 ? AutoPlanTitle : _pickedName.Length > 0 ? _pickedName : steps[0].search;
+        var downloadDir = new AppSettingsService().Load().UsableDownloadPath;
+
+        char letter = toHardDisk ? '\0' : selected[0];
+        string root;
+        if (toHardDisk)
+        {
+            // 하드디스크로 받을 때는 받는 자리 아래 그 파일 이름의 폴더에 푼다.
+            var name = Path.GetFileNameWithoutExtension(planned ? steps[0].search : _pickedName);
+            name = string.Concat(name.Split(Path.GetInvalidFileNameChars())).Trim();
+            root = Path.Combine(downloadDir, name.Length > 0 ? name : "지도");
+            try { Directory.CreateDirectory(root); }
+            catch (Exception ex)
+            {
+                SettingsForm.ShowInfoCard(this, "⚠  저장 폴더를 만들지 못했습니다", root + "\n" + ex.Message, UiStyle.Danger);
+                return;
+            }
+        }
+        else root = selected.Substring(0, 2) + "\\";
+
+        // 자리가 모자랄 때 — 포맷하면 들어가는 카드면 포맷할지 묻는다(15분 안에 두 번째면 묻지 않고 카드를 바꾸라고 한다).
+        // true 면 그 카드를 포맷까지 마쳤다.
+        async Task<bool> RoomFailAsync(string why, bool formatFits)
+        {
+            int n = CountRoomFail(letter);
+            _log.Invoke($"[드라이브 설치] {letter}: 자리가 모자랍니다 ({n}번째): " + why.Replace("\n", " "));
+            if (!formatFits || n >= 2)
+            {
+                SettingsForm.ShowInfoCard(this, "⚠  메모리 공간이 모자랍니다",
+                    why + (n >= 2 ? $"\n\n이 메모리에서 {n}번째로 모자랍니다 - 더 큰 메모리로 바꿔 꽂고 다시 해 주세요." : ""), UiStyle.Warning);
+                return false;
+            }
+            if (!ShowConfirmCard("⚠  메모리 공간이 모자랍니다", Color.FromArgb(216, 67, 21),
+                    why + $"\n\n포맷하면 들어갑니다. [{letter}:] 메모리를 포맷하고 다시 넣을까요?\n메모리의 모든 데이터가 삭제되며 되돌릴 수 없습니다!",
+                    "💾 포맷하고 넣기", Color.FromArgb(216, 67, 21), "그만두기"))
+                return false;
+            return await FormatSelectedDriveAsync(true, letter);
+        }
+
+        // 여러 권으로 나뉜 자료는 크기를 알고 있으니 넣기 전에 자리를 본다.
+        long need = AutoPlanSplit ? AutoPlanSplitBytes.Sum() : 0;
+        if (!toHardDisk && need > 0)
+        {
+            long free = -1, size = 0;
+            try { var d = new DriveInfo(root); free = d.TotalFreeSpace; size = d.TotalSize; } catch { }
+            if (free >= 0 && free < need)
+            {
+                var why = $"메모리 공간이 모자랍니다 - 지도는 {need / 1024d / 1024d / 1024d:N1}GB 인데 남은 공간은 {free / 1024d / 1024d / 1024d:N1}GB 입니다.";
+                if (!await RoomFailAsync(why, size > need)) return;
+            }
+        }
+
+        // 덮어쓰기 전에 카드를 떠 둘지 묻는다 — 그만두기를 고르면 넣지 않는다.
+        if (!toHardDisk && !await AskAndBackupCardAsync(root, downloadDir))
+        {
+            _log.Invoke("[드라이브 설치] 매장이 설치를 그만두었습니다.");
+            return;
+        }
+        if (IsDisposed) return;
+
+        // 카드에 같은 이름이 있을 때: 맨 위 것을 갈아 끼우는 계획이면 지우고, 덮어쓰는 계획이면 그대로 덮고, 아니면 묻는다.
+        Func<string[], bool>? onConflict = toHardDisk || AutoPlanOverwrite ? null
+            : AutoPlanReplaceTop ? _ => true
+            : names => (bool)Invoke(new Func<bool>(() => ShowConfirmCard("⚠  이미 들어 있는 자료", UiStyle.TitleNavy,
+                "메모리에 같은 이름이 이미 있습니다.\n" + string.Join(", ", names.Take(5)) + (names.Length > 5 ? " …" : "") +
+                "\n\n지우고 새로 넣을까요?\n([그대로 덮기] 를 고르면 위에 덮어씁니다)",
+                "지우고 넣기", UiStyle.Danger, "그대로 덮기")));
+
+        _working = true;
+        _btnStart.Enabled = false;
+        _btnFormat.Enabled = false;
+        _btnSearch.Enabled = false;
+        _btnStop.Enabled = true;
+        _lnkRestore.Visible = false;
+        _lblIdleHint.Visible = false;
+        _lblStage.Visible = true;
+        _bar.Visible = true;
+        _bar.Style = ProgressBarStyle.Continuous;
+        _bar.Value = 0;
+        _lblEta.Text = "";
+        _cts?.Dispose();
+        _cts = new CancellationTokenSource();
+        var ct = _cts.Token;
+
+        int at = 0;
+        string stageKey = "";
+        var progress = new Progress<DriveFileInstallService.Progress>(p =>
+        {
+            if (IsDisposed) return;
+            // 단계가 바뀌면(숫자 앞 글이 달라지면) 그 단계에 머문 시간을 다시 잰다.
+            var key = p.Stage.Split(new[] { "..." }, 2, StringSplitOptions.None)[0];
+            if (_stageWatch == null || key != stageKey) { stageKey = key; _stageWatch = Stopwatch.StartNew(); }
+            _lastStage = p.Stage;
+            _lastPct = p.Percent;
+            _lblStage.Text = (steps.Count > 1 ? $"[{at + 1}/{steps.Count}] " : "") + p.Stage;
+            if (p.Percent < 0) _bar.Style = ProgressBarStyle.Marquee;
+            else
+            {
+                _bar.Style = ProgressBarStyle.Continuous;
+                _bar.Value = Math.Max(0, Math.Min(100, (int)p.Percent));
+            }
+            double sec = _stageWatch.Elapsed.TotalSeconds;
+            _lblEta.Text = p.Eta.Length > 0 ? p.Eta
+                : p.Percent > 0 && p.Percent < 100 && sec >= 3 ? FormatRemain(sec * (100 - p.Percent) / p.Percent) : "";
+        });
+
+        var total = Stopwatch.StartNew();
+        long bytes = 0;
+        double dlSec = 0;
+        bool streamed = false;
+        string verify = "";
+        bool ok = false;
+        string msg = "";
+        try
+        {
+            for (at = 0; at < steps.Count; at++)
+            {
+                var (graph, search) = steps[at];
+                // 넣는 동안 다음 조각을 미리 받아 둔다.
+                if (at + 1 < steps.Count) _service.StartPrefetch(steps[at + 1].search, downloadDir, _log, ct);
+                var what = search.Length > 0 ? search : _pickedName.Length > 0 ? _pickedName : graph;
+                _log.Invoke($"[드라이브 설치] {(steps.Count > 1 ? $"{at + 1}/{steps.Count} " : "")}{what} → {root}");
+                (ok, msg) = await _service.InstallToDriveAsync(graph, root, _log, progress, ct, downloadDir,
+                    onConflict, search.Length > 0 ? search : null);
+                if (!ok) break;
+                bytes += _service.LastBytes;
+                dlSec += _service.LastSeconds;
+                streamed |= _service.LastStreamed;
+                if (_service.LastVerify.Length > 0) verify = _service.LastVerify;
+                _log.Invoke("[드라이브 설치] " + msg.Replace("\n", " "));
+                OnFileInstalled?.Invoke(what, _service.LastSource ?? "", _service.LastBytes, _service.LastSeconds,
+                    _service.LastStreamed, _service.LastVerify);
+            }
+        }
+        catch (Exception ex)
+        {
+            ok = false;
+            msg = "처리 중 오류가 발생했습니다.\n" + ex.Message;
+        }
+        finally
+        {
+            _working = false;
+            _stageWatch = null;
+        }
+        if (IsDisposed) return;
+        _btnStart.Enabled = true;
+        _btnFormat.Enabled = true;
+        _btnSearch.Enabled = true;
+        _btnStop.Enabled = false;
+        _bar.Style = ProgressBarStyle.Continuous;
+        _lblEta.Text = "";
+
+        if (ok)
+        {
+            _bar.Value = 100;
+            if (toHardDisk)
+            {
+                _lblStage.Text = "✅ 다운로드 완료";
+                _log.Invoke("[드라이브 설치] 하드디스크에 받았습니다: " + root);
+                try { Process.Start("explorer.exe", "\"" + root + "\""); } catch { }
+                SettingsForm.ShowInfoCard(this, "✅  다운로드 완료", model + "\n\n" + root + " 에 받았습니다.", UiStyle.Success);
+                return;
+            }
+            if (AutoPlanGiniCardLayout) FixGiniCardLayout(root);
+            FixMappyVersionFile(root);
+            WriteCardMarker(root);
+            try { OnInstalledToCard?.Invoke(root); }
+            catch (Exception ex) { _log.Invoke("[드라이브 설치] 설치 뒤 기록 실패: " + ex.Message); }
+            _lblStage.Text = "✅ 설치 완료";
+            _log.Invoke($"[드라이브 설치] {model} → {root} 설치 완료 ({total.Elapsed.TotalSeconds:F0}초)");
+            RefreshRestoreHint();
+            ShowDoneToast(model, total.Elapsed, bytes, dlSec, verify, streamed);
+            return;
+        }
+
+        _bar.Value = 0;
+        if (ct.IsCancellationRequested)
+        {
+            _lblStage.Text = "설치를 중단했습니다";
+            _log.Invoke("[드라이브 설치] 중단: " + (CancelWhy.Length > 0 ? CancelWhy : msg.Replace("\n", " ")));
+            return;
+        }
+        _lblStage.Text = "⚠ 설치 실패";
+        _log.Invoke("[드라이브 설치] 실패: " + msg.Replace("\n", " "));
+        // 자리가 모자라 못 넣은 것 — 포맷하면 들어가면 포맷하고 처음부터 다시 넣는다.
+        if (!toHardDisk && msg.Contains("모자랍니다"))
+        {
+            if (await RoomFailAsync(msg, _service.LastFormatWouldFit) && !IsDisposed)
+                await StartCoreAsync();
+            return;
+        }
+        SettingsForm.ShowInfoCard(this, "⚠  설치 실패", msg, UiStyle.Danger);
+    }
+
     // 카드(드라이브 글자)별 자리 확인 실패 횟수 — 15분 안에 다시 실패하면 이어서 센다.
     private static readonly Dictionary<char, (int Count, DateTime At)> _roomFail = new();
 
