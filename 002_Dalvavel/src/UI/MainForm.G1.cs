@@ -33,6 +33,7 @@ public partial class MainForm
     private Control btnWinMin = null!;
     private Image? _noticeBgImg;
     private Panel _brandPanel = null!;
+    private LoginCardLayout? _cardLayout;   // 로그인 카드 안 배치(입력칸·체크·버튼)
     private int _brandInkLimit;
     private double _shineT;
     private Timer _shineTimer = null!;
@@ -397,6 +398,16 @@ public partial class MainForm
     {
         if (_preLoginArt != null && !_preLoginArt.IsDisposed)
             new PreLoginArtLayout { owner = this, art = _preLoginArt }.LayoutArt();
+        if (_loginCard is { IsDisposed: false } card)
+        {
+            // 카드 안 컨트롤은 디자이너의 헤더 좌표로 옮겨 와 있다: 카드 기준으로 다시 놓는다.
+            if (_cardLayout?.card != card)
+            {
+                _cardLayout = new LoginCardLayout { owner = this, card = card, sc = this.CurrentDpi / 96f };
+                card.Paint += _cardLayout.OnCardPaint;
+            }
+            _cardLayout.LayoutCard();
+        }
         ArrangePreLoginBar();
         ArrangeBottomBar();
     }

@@ -24,6 +24,7 @@ public partial class MainForm
         btnFormatDrive.Click += btnFormatDrive_Click;
         btnNavQna.Click += BtnQna_Click;
         dgvModels.CellClick += dgvModels_CellClick;
+        btnLogin.Click += async (_, _) => await TryLoginAsync();
         txtLoginId.KeyDown += LoginField_KeyDown;
         txtLoginPw.KeyDown += LoginField_KeyDown;
 
