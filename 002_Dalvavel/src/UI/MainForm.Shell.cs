@@ -23,6 +23,13 @@ public partial class MainForm
         btnStartUpdate.Click += btnStartUpdate_Click;
         btnFormatDrive.Click += btnFormatDrive_Click;
         btnNavQna.Click += BtnQna_Click;
+        btnNavInavi2D.Click += (_, _) => ShowRemoteWindow();
+        btnNavHdkia.Click += async (_, _) => await ShowLibraryAsync();
+        btnNavAtlan.Click += (_, _) => ShowWebhardWindow();
+        btnNavTmap.Click += async (_, _) => await ShowNativeBoardAsync("navistory", "게시판", "📝");
+        btnNavCustomer.Click += async (_, _) => await ShowCustomerWindowAsync();
+        btnNavNotice.Click += async (_, _) => await ShowNativeBoardAsync("notice", "공지사항", "📢");
+        btnNavReport.Click += (_, _) => ShowReportWindow();
         dgvModels.CellClick += dgvModels_CellClick;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
         txtLoginId.KeyDown += LoginField_KeyDown;
