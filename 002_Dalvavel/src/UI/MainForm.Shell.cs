@@ -31,6 +31,7 @@ public partial class MainForm
         btnNavNotice.Click += async (_, _) => await ShowNativeBoardAsync("notice", "공지사항", "📢");
         btnNavReport.Click += (_, _) => ShowReportWindow();
         dgvModels.CellClick += dgvModels_CellClick;
+        btnSearchModel.Click += btnSearchModel_Click;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
         txtLoginId.KeyDown += LoginField_KeyDown;
         txtLoginPw.KeyDown += LoginField_KeyDown;
