@@ -17,8 +17,8 @@ fi
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_up() { for _ in $(seq 1 150); do up "$1" && return 0; sleep 0.2; done; echo "stand-in on port $1 did not start; see $state/run" >&2; return 1; }
 
+[ -f "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" ] || dotnet build "$here/sqlserver/SqlServerStub.csproj" -v q -nologo >/dev/null
 if ! up 1433; then
-  dotnet build "$here/sqlserver/SqlServerStub.csproj" -v q -nologo >/dev/null
   nohup dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" \
     "$here/../003_DalvavelCore/sql/schema.sql" --certs "$state" >"$state/run/sql.log" 2>&1 &
   echo $! >"$state/run/sql.pid"
