@@ -223,41 +223,14 @@ public partial class MainForm
         Parent = parent
     };
 
-    private Button Btn(Panel parent, string text, int x, int y, int w, int h, Color back, float fontSize)
-    {
-        Button b = UiStyle.MakeCardButton(text, new Point(S(x), S(y)), new Size(S(w), S(h)), back);
-        b.Font = new Font("맑은 고딕", fontSize, FontStyle.Bold);
-        b.Parent = parent;
-        return b;
-    }
+    // 가입 화면 배치 도우미(SignupLayout)의 단추·카드 제목을 이 화면 배율로 쓴다.
+    private SignupLayout SignupParts() => new() { form = this, scale = this.CurrentDpi / 96f };
+
+    private Button Btn(Panel parent, string text, int x, int y, int w, int h, Color back, float fontSize) =>
+        SignupParts().MakeButton(parent, text, x, y, w, h, back, fontSize);
 
     /// <summary>카드 제목 — 아이콘 글꼴이 있으면 앞에 그림 글자</summary>
-    private void Persona(Panel card, char glyph, string text)
-    {
-        int textLeft = 20;
-        if (IconFontAvailable())
-        {
-            new PictureBox
-            {
-                Image = RenderGlyph(glyph, S(17), 0, UiStyle.Accent, null),
-                SizeMode = PictureBoxSizeMode.AutoSize,
-                Location = new Point(S(20), S(16)),
-                BackColor = Color.White,
-                Parent = card
-            };
-            textLeft = 45;
-        }
-        new Label
-        {
-            Text = text,
-            Location = new Point(S(textLeft), S(14)),
-            AutoSize = true,
-            Font = new Font("맑은 고딕", 10.5f, FontStyle.Bold),
-            ForeColor = UiStyle.TitleNavy,
-            BackColor = Color.White,
-            Parent = card
-        };
-    }
+    private void Persona(Panel card, char glyph, string text) => SignupParts().AddCardTitle(card, glyph, text);
 
     /// <summary>약관 전문 보기 단추 — 자리는 부르는 쪽이 약관 카드 기준으로 잡는다.</summary>
     private Button TermsButton(string caption, string resource, string title)
