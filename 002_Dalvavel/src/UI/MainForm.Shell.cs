@@ -33,9 +33,17 @@ public partial class MainForm
         dgvModels.CellClick += dgvModels_CellClick;
         btnSearchModel.Click += btnSearchModel_Click;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
+        // 로그인 전 서비스 줄: 신규신청서, PC 원격지원, 인증IP초기화, ID/PW 찾기, 1:1문의
+        btnSvcApply.Click += (_, _) => ShowSignupPanel();
+        btnSvcRemote.Click += (_, _) => ShowRemotePanel();
+        btnSvcIpReset.Click += (_, _) => ShowResetPanel();
+        btnSvcFindIdPw.Click += (_, _) => ShowFindPanel();
+        btnSvcAsk.Click += (_, _) => ShowQnaPanel();
         txtLoginId.KeyDown += LoginField_KeyDown;
         txtLoginPw.KeyDown += LoginField_KeyDown;
 
+        // 처음에는 로그인 전 화면(신청·원격지원·인증 초기화 줄)으로 시작한다.
+        Load += (_, _) => ApplyLoginState();
         Load += async (_, _) => await OnFormLoadAsync();
         FormClosing += OnFormClosingCleanup;
 

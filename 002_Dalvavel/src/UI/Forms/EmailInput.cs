@@ -60,8 +60,12 @@ public sealed class EmailInput : Panel
         };
         _domain.Items.AddRange(CommonDomains);
         // 비어 있을 때 보이는 안내 문구
+        // (Windows 밖 WinForms 에는 user32 SendMessage 가 없어 안내 문구 없이 둔다)
         _domain.HandleCreated += (_, _) =>
-            EmailInput.SendMessage(_domain.Handle, CB_SETCUEBANNER, IntPtr.Zero, "선택·입력");
+        {
+            try { EmailInput.SendMessage(_domain.Handle, CB_SETCUEBANNER, IntPtr.Zero, "선택·입력"); }
+            catch (EntryPointNotFoundException) { }
+        };
         // 두 칸 모두 둥근 칸으로 감쌈
         _localHost = UiStyle.RoundField(_local, Point.Empty, new Size(10, 10), null, fill ?? UiStyle.FieldFill, 9);
         _domainHost = UiStyle.RoundField(_domain, Point.Empty, new Size(10, 10), null, fill ?? UiStyle.FieldFill, 9);
