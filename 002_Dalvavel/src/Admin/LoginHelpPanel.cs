@@ -62,10 +62,8 @@ public sealed class LoginHelpPanel : Panel
 
         _grid.ReadOnly = true;
         _grid.AllowUserToAddRows = _grid.AllowUserToDeleteRows = false;
-        _grid.RowHeadersVisible = false;
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _grid.BackgroundColor = Color.White;
-        _grid.BorderStyle = BorderStyle.FixedSingle;
+        Dalvavel.UI.Forms.UiStyle.StyleGrid(_grid, S(28));   // 다른 관리 칸과 같은 표 모양
         foreach (var (header, width) in _spec.Columns)
             _grid.Columns[_grid.Columns.Add(header, header)].Width = S(width);
         Controls.Add(_grid);

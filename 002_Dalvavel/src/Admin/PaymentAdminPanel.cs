@@ -46,11 +46,9 @@ public sealed class PaymentAdminPanel : Panel
 
         _grid.ReadOnly = true;
         _grid.AllowUserToAddRows = _grid.AllowUserToDeleteRows = false;
-        _grid.RowHeadersVisible = false;
         _grid.MultiSelect = false;
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _grid.BackgroundColor = Color.White;
-        _grid.BorderStyle = BorderStyle.FixedSingle;
+        Dalvavel.UI.Forms.UiStyle.StyleGrid(_grid, S(28));   // 다른 관리 칸과 같은 표 모양
         _grid.Columns.Add("name", "지점명");
         _grid.Columns.Add("id", "아이디");
         _grid.Columns.Add("state", "상태");
