@@ -490,7 +490,6 @@ public partial class MainForm : Form, IMessageFilter
         // The ID box is 88 narrower than a full box to make room for the button. The button starts
         // at 24+100+162+12 = 298 and ends at 376, close to the right edge of a full-width box.
         var btnDupId = Btn(cardLeft, "중복확인", rowLab + labW + (xBox - 88) + 12, y - 1, 78, 28, UiStyle.SoftFill, 8.5f);
-        btnDupId.Click += async (_, _) => await CheckSignupDupAsync(true);
         y += step;
         Label(cardLeft, "패스워드", rowLab, y);
         _suPw = Box(cardLeft, rowLab + labW, y, xBox);
@@ -499,7 +498,6 @@ public partial class MainForm : Form, IMessageFilter
         Label(cardLeft, "가맹점이름", rowLab, y);
         _suBranch = Box(cardLeft, rowLab + labW, y, xBox - 88);
         var btnDupName = Btn(cardLeft, "중복확인", rowLab + labW + (xBox - 88) + 12, y - 1, 78, 28, UiStyle.SoftFill, 8.5f);
-        btnDupName.Click += async (_, _) => await CheckSignupDupAsync(false);
         y += step;
         Label(cardLeft, "대 표 자", rowLab, y);
         _suPresident = Box(cardLeft, rowLab + labW, y, xBox);
@@ -520,7 +518,6 @@ public partial class MainForm : Form, IMessageFilter
         y += step; smsRows.Add(Label(col2Top, "승인코드", 0, y));
         _suAuth  = Box(col2Top, labW, y, xBox); smsRows.Add(_suAuth);
         _suAuth.PlaceholderText = "없으면 비워두고 신청하세요";
-        bool smsRowHidden = false;
 
         // ── 오른쪽 칼럼 — 세금계산서 + 자동이체(CMS) ──
         Panel cardRight = Box(0, 214, 800, 204);
@@ -636,80 +633,23 @@ public partial class MainForm : Form, IMessageFilter
         var btnPrivacyFull = TermsButton("개인정보", "Dalvavel.UI.Resources.privacy.txt", "개인정보 수집 및 이용에 대한 안내");
 
         var btnSubmit = Btn(cardBottom, "입  력", 0, 0, 136, 40, UiStyle.Accent, 10f);
-        btnSubmit.Click += async (_, _) =>
-        {
-            // 입력 = 가입 신청 접수
-            if (!_suAgreeTerms.Checked || !_suAgreePrivacy.Checked || !_suAgreeCms.Checked)
-            {
-                UiStyle.ShowNotice(this, "⚠️", "회원가입",
-                    "회원가입을 하려면 세 가지 약관 모두에 동의해야 합니다.",
-                    Color.FromArgb(235, 150, 30), durationMs: 6000);
-                return;
-            }
-            // At most one verification channel may be completed. Neither is allowed, in which case
-            // the request is sent with verified false.
-            if (_suVerifySms.Verified && _suVerifyMail.Verified)
-            {
-                UiStyle.ShowNotice(this, "⚠️", "회원가입",
-                    "휴대폰과 메일 인증은 하나만 선택해 완료해 주세요.",
-                    Color.FromArgb(235, 150, 30), durationMs: 6000);
-                return;
-            }
-            // The password goes unchanged while every other text field is trimmed.
-            ProcessResult result = await _dbService.SubmitBranchSignupAsync(
-                _suId.Text.Trim(), _suPw.Text, _suBranch.Text.Trim(),
-                _suPresident.Text.Trim(), _suBizNo.Text.Trim(), null,
-                _suBank.Text.Trim(), _suAccount.Text.Trim(), _suBirth.Text.Trim(),
-                _suAddr.Address?.Trim() ?? "", _suAddr.DetailAddress?.Trim() ?? "",
-                _suCell.Text.Trim(), _suPhone.Text.Trim(),
-                _suAgreeTerms.Checked, _suAgreePrivacy.Checked, _suAgreeCms.Checked,
-                verified: _suVerifySms.Verified || _suVerifyMail.Verified,
-                email: _suEmail.Address,
-                bizType: _suBizType.Text.Trim(),
-                busiCode: null, busiName: null,
-                agreementText: null);
-            UiStyle.ShowNotice(this,
-                result.Success ? "✅" : "⚠️",
-                "회원가입",
-                result.Success
-                    ? $"가입 신청을 접수했습니다.\n관리자 승인 후 로그인하실 수 있습니다.\n아이디: {_suId.Text.Trim()}"
-                    : result.Message,
-                result.Success ? UiStyle.Success : Color.FromArgb(235, 150, 30), durationMs: result.Success ? 24000 : 6000);
-            // Inputs are cleared only on success, so a rejected request can be corrected and
-            // resent.
-            if (result.Success)
-            {
-                ClearSignupInputs();
-                HideSignupPanel();
-            }
-        };
         var btnCancel = Btn(cardBottom, "취  소", 0, 0, 136, 40, UiStyle.CancelGray, 10f);
-        btnCancel.Click += (_, _) => HideSignupPanel();
 
-        void LayoutBottom()
+        // 카드·둘째 칸·아래 줄 배치와 단추 처리는 SignupLayout 이 맡는다 — 창 크기가 바뀔 때마다 다시 놓는다.
+        var cq = new SignupLayout
         {
-            checkboxX = S(25);
-            foreach (CheckBox chk in new[] { _suAgreeTerms, _suAgreePrivacy, _suAgreeCms })
-            {
-                chk.Left = checkboxX;
-                // Checkboxes are bottom-aligned in the card with a 3 px overshoot. The buttons are
-                // right-aligned, with cancel 25 px from the edge and submit 8 px to its left.
-                chk.Top = cardBottom.ClientSize.Height - chk.Height + S(3);
-                checkboxX += chk.PreferredSize.Width + S(26);
-            }
-            btnSubmit.Top = btnCancel.Top = cardBottom.ClientSize.Height - btnSubmit.Height;
-            btnSubmit.Left = cardBottom.ClientSize.Width - btnSubmit.Width - S(25) - btnCancel.Width - S(8);
-            btnCancel.Left = cardBottom.ClientSize.Width - btnCancel.Width - S(25);
-            // The address dropdown grows with the host, but never below 120.
-            _suAddr.DropdownExtraHeight = Math.Max(S(120), host.ClientSize.Height - S(290));
-            btnTermsFull.Location   = new Point(S(25),  cardBottom.Top + S(15));
-            btnPrivacyFull.Location = new Point(S(103), cardBottom.Top + S(15));
-        }
-
-        // The bottom row and dropdown are recomputed on every host resize. The call after it does
-        // the first layout.
-        host.Resize += (_, _) => LayoutBottom();
-        LayoutBottom();
+            scale = f, host = host, form = this, fontLabel = fontLabel, fontBox = fontBox, col2Top = col2Top,
+            smsRows = smsRows, step = step, panel = panel, cardBottom = cardBottom, btnSubmit = btnSubmit,
+            cardLeft = cardLeft, cardRight = cardRight, col2Mid = col2Mid, btnDupId = btnDupId, btnDupName = btnDupName,
+            btnTermsFull = btnTermsFull, btnPrivacyFull = btnPrivacyFull, btnCancel = btnCancel
+        };
+        btnDupId.Click += cq.OnDupIdClick;
+        btnDupName.Click += cq.OnDupNameClick;
+        btnSubmit.Click += cq.OnSubmitClick;
+        btnCancel.Click += cq.OnCancelClick;
+        panel.VisibleChanged += cq.OnPanelVisibleChanged;
+        host.Resize += cq.OnHostResize;
+        cq.LayoutCards();
         return panel;
     }
 

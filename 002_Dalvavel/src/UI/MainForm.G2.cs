@@ -232,17 +232,12 @@ public partial class MainForm
     /// <summary>카드 제목 — 아이콘 글꼴이 있으면 앞에 그림 글자</summary>
     private void Persona(Panel card, char glyph, string text) => SignupParts().AddCardTitle(card, glyph, text);
 
-    /// <summary>약관 전문 보기 단추 — 자리는 부르는 쪽이 약관 카드 기준으로 잡는다.</summary>
+    /// <summary>약관 전문 보기 단추 — SignupLayout 의 것을 약관 카드(마지막 카드)에 단다. 자리는 LayoutCards 가 잡는다.</summary>
     private Button TermsButton(string caption, string resource, string title)
     {
-        Button b = UiStyle.MakeSoftButton("📄 전문", new Point(0, S(11)), new Size(S(58), S(26)));
-        b.Font = new Font("맑은 고딕", 8.5f, FontStyle.Bold);
-        b.AccessibleName = caption;
-        // 위치는 약관 카드의 Top 기준 — 카드와 같은 내용 영역에 두고 카드 위로 올린다.
-        b.Parent = _suLastCard?.Parent ?? SignupHost();
-        b.BringToFront();
-        b.Click += (_, _) => UiStyle.ShowTextDialog(this, title, UiStyle.ReadResourceText(resource));
-        return b;
+        SignupLayout parts = SignupParts();
+        parts.cardBottom = _suLastCard!;
+        return parts.MakeFullTextButton(caption, resource, title);
     }
 
     /// <summary>가입 양식 입력 줄(둥근 칸으로 감쌌으면 그 겉 칸)의 높이를 가장 높은 줄(은행 목록)에 맞춘다.</summary>
