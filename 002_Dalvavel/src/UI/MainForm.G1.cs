@@ -17,7 +17,7 @@ public partial class MainForm
     private const int VerifyBoxHeight = 86;
     private const int VerifyBoxTop = 160;
     private const int FirstRowTop = 76;
-    private const float PreLoginLeftRatio = 0.5938f;          // 본문 왼쪽 끝(창 폭 비율)
+    private const float PreLoginLeftRatio = 0.0273f;          // 본문 왼쪽 끝(창 폭 비율) — 그림 칸도 여기서(원격지원·문의 창과 같은 비율)
     private const float PreLoginRightRatio = 0.961f;          // 본문 오른쪽 끝(창 폭 비율)
     private const string IconFontName = "Segoe MDL2 Assets";  // OS 아이콘 글꼴
     private int BannerPadTop => Px(4);
