@@ -454,15 +454,7 @@ public partial class MainForm : Form, IMessageFilter
 			Button btnS1 = CardButton(card1, "🔍 아이디 찾기", 155, 294, 150, 34, BtnBlue, 9f);
 			btnS1.Click += async delegate
 			{
-				if (!RequireEmailVerified(_fiVerify, "아이디 찾기"))
-				{
-					return;
-				}
-				var ids = await _dbService.FindBranchIdsAsync(_fiPhone.Text, _fiPresident.Text);
-				if (ids.Count > 0)
-				{
-					MessageBox.Show(this, string.Join("\n", ids), "아이디 찾기 결과");
-				}
+				await SubmitFindIdAsync(btnS1);
 			};
 
 			Panel card2 = MakeCardOn(host, 460, 0, 450, 336);
@@ -517,15 +509,7 @@ public partial class MainForm : Form, IMessageFilter
 			Button btnS2 = CardButton(card2, "🔍 임시 비밀번호 받기", 145, 294, 170, 34, BtnBlue, 9f);
 			btnS2.Click += async delegate
 			{
-				if (!RequireEmailVerified(_fpVerify, "비밀번호 찾기"))
-				{
-					return;
-				}
-				string value7 = _fpId.Text.Trim();
-				if (value7 != "")
-				{
-					MessageBox.Show(this, await _dbService.FindEmailsByIdAsync(value7), "이메일 확인");
-				}
+				await SubmitFindPwAsync(btnS2);
 			};
 			UiStyle.RoundifyFields(card1, UiStyle.FieldFill);
 			UiStyle.RoundifyFields(card2, UiStyle.FieldFill);
