@@ -218,10 +218,10 @@ public partial class MainForm : Form, IMessageFilter
         _qaBody = new TextBox { Location = new Point(Sc(fieldX), Sc(rowTop)), Size = new Size(Sc(620), Sc(110)), Font = new Font("맑은 고딕", 9), BorderStyle = BorderStyle.FixedSingle, Multiline = true, ScrollBars = ScrollBars.Vertical, Parent = card };
         var btnSend = CardButton(card, "📨 요청사항 보내기", 564, 288, 170, 36, BtnBlue, 9f);
         btnSend.Click += async (_, _) => await SubmitQnaAsync(btnSend);
-        UiStyle.RoundifyFields(card, UiStyle.FieldFill); // ⑩: 문자 입력칸 모서리 둥글게 (아이디·지점 등)
         _qaBody.BackColor = UiStyle.FieldFill; // ④ 접힘 상자(크림 배경) 안에서 '내용' 입력칸이 일반 칸(흰색/회색)으로 보이던 것 → 상자 색으로
         var qaBodyHost = UiStyle.RoundCard(_qaBody, 10, 4, UiStyle.FieldFill); // ⑨⑪ 내용도 다른 칸과 같은 둥근 네모(④④: 상자 배경과 같은 색)
         card.Controls.Add(qaBodyHost);
+        UiStyle.RoundifyFields(card, UiStyle.FieldFill); // ⑩: 문자 입력칸 모서리 둥글게 (아이디·지점 등) — 내용 칸은 위에서 감싸 두어 건너뛴다
 
         // 크림 배경 안 둥근 입력칸 둘레 상처(어두운 빈 네모) — rectangle 컨트롤이 RoundifyFields로 새로 생겨서 카드에 글로우 등록 (UI1 ③)
         card.Resize += (_, _) => { if (card.IsHandleCreated) card.Invalidate(true); };

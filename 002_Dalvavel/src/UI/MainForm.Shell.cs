@@ -22,7 +22,7 @@ public partial class MainForm
         // 디자이너가 만든 컨트롤 ↔ 처리기
         btnStartUpdate.Click += btnStartUpdate_Click;
         btnFormatDrive.Click += btnFormatDrive_Click;
-        btnNavQna.Click += BtnQna_Click;
+        btnNavQna.Click += async (_, _) => await ShowQnaWindowAsync();
         btnNavInavi2D.Click += (_, _) => ShowRemoteWindow();
         btnNavHdkia.Click += async (_, _) => await ShowLibraryAsync();
         btnNavAtlan.Click += (_, _) => ShowWebhardWindow();
