@@ -23,6 +23,11 @@ public partial class MainForm
         btnStartUpdate.Click += btnStartUpdate_Click;
         btnFormatDrive.Click += btnFormatDrive_Click;
         btnNavQna.Click += async (_, _) => await ShowQnaWindowAsync();
+        btnNavInavi3D.Click += (_, _) =>
+        {
+            var acc = _loginAccount!;   // 메뉴 줄은 로그인 뒤에만 눌린다
+            new Forms.SettingsForm(acc.Id, acc.BranchName, _formMailService, _dbService, () => ShowBranchInfoWindow(false, acc.Id)).Show(this);
+        };
         btnNavInavi2D.Click += (_, _) => ShowRemoteWindow();
         btnNavHdkia.Click += async (_, _) => await ShowLibraryAsync();
         btnNavAtlan.Click += (_, _) => ShowWebhardWindow();
