@@ -366,9 +366,14 @@ namespace Dalvavel.UI
         btnSubmit.Left = btnCancel.Left - Px(14) - btnSubmit.Width;
         btnCancel.Top = btnSubmit.Top = (bottomHeight - btnSubmit.Height) / 2;
         // x includes the full-text buttons, so if the consent row would come within Px(12) of
-        // Submit, those buttons are hidden.
+        // Submit, those buttons are hidden and the boxes after them close up over their room.
         bool fits = x <= btnSubmit.Left - Px(12);
         btnTermsFull.Visible = btnPrivacyFull.Visible = fits;
+        if (!fits)
+        {
+          form._suAgreePrivacy.Left -= btnTermsFull.Width;
+          form._suAgreeCms.Left -= btnTermsFull.Width + btnPrivacyFull.Width;
+        }
       }
 
       internal void FitInput(Control input, int left, int width)
