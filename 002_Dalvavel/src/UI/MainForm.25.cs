@@ -17,6 +17,7 @@ public partial class MainForm : Form, IMessageFilter
             EnableDoubleBuffer(c);
 
         // Header: transparent bottom bar.
+        pnlHeader.Paint += DfHooks.PaintHeader;        // 헤더 바탕 그라데이션(소리 단추도 같은 결로 칠한다)
         pnlHeader.Paint += DrawHeaderHairline;
         foreach (Control hc in pnlHeader.Controls)
             if (hc is Label || hc is CheckBox)
@@ -24,6 +25,8 @@ public partial class MainForm : Form, IMessageFilter
 
         // 창 테두리 제거, 크기조절은 유지.
         FormBorderStyle = FormBorderStyle.None;
+        HandleCreated += DfHooks.ApplyRegionOnHandle;   // 창 모서리를 둥글게(최대화면 풀림)
+        Resize += DfHooks.ApplyRegionOnResize;
         Load += (_, _) => { };
         Resize += OuterFormResize;
         Resize += (_, _) => ReinstallDockIfNeeded();
@@ -33,6 +36,8 @@ public partial class MainForm : Form, IMessageFilter
         _stripH = Px(ResumeWaitSeconds);
         pnlTitleStrip = new Panel { Dock = DockStyle.Top, Height = _stripH, BackColor = UiNavyDeep };
         EnableDoubleBuffer(pnlTitleStrip);
+        DfHooks.titleStrip = pnlTitleStrip;
+        pnlTitleStrip.Paint += DfHooks.PaintTitleStrip;
         pnlTitleStrip.Paint += DrawTitleStripSeam;
         btnWinClose = UiStyle.MakeCircleCloseButton(this);
         btnWinMin = UiStyle.MakeCircleMinimizeButton(this);

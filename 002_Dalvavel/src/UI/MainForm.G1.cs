@@ -338,6 +338,13 @@ public partial class MainForm
         input.SizeChanged += w.OnInputSizeChanged;
         input.Enter += w.OnInputEnter;
         input.Leave += w.OnInputLeave;
+        // 목록 칸은 제 펼침 단추 자리에 둥근 칸 색의 꺾쇠 단추를 얹는다(누르면 목록이 펼쳐진다).
+        if (w.combo != null)
+        {
+            w.arrow = new Panel { Width = SystemInformation.VerticalScrollBarWidth, BackColor = wrap.BackColor, Cursor = Cursors.Hand, Parent = wrap };
+            w.arrow.Paint += w.OnArrowPaint;
+            w.arrow.Click += w.OnArrowClick;
+        }
         w.ApplyWrapRegion();
         w.LayoutInput();
         return wrap;
