@@ -30,6 +30,7 @@ public partial class MainForm
         btnNavCustomer.Click += async (_, _) => await ShowCustomerWindowAsync();
         btnNavNotice.Click += async (_, _) => await ShowNativeBoardAsync("notice", "공지사항", "📢");
         btnNavReport.Click += (_, _) => ShowReportWindow();
+        dgvModels.SelectionChanged += dgvModels_SelectionChanged;
         dgvModels.CellClick += dgvModels_CellClick;
         btnSearchModel.Click += btnSearchModel_Click;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
