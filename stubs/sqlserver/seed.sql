@@ -36,3 +36,16 @@ IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE memoryver = N'data_2024.mcd')
 IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[르노] QM6 순정 T-MAP')
   INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, apppath, model_system, [date])
   VALUES (N'르노', N'[르노] QM6 순정 T-MAP', N'티맵', N'QM6', N'', N'https://www.tmapmobility.com/support/auto/renault/s-link/update', N'', GETDATE());
+IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[폭스바겐] 티구안 순정 내비')
+  INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_system, [date])
+  VALUES (N'폭스바겐', N'[폭스바겐] 티구안 순정 내비', N'0', N'16GB', N'', N'', GETDATE());
+IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[쉐보레] 말리부 텔레나브')
+  INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_system, [date])
+  VALUES (N'쉐보레', N'[쉐보레] 말리부 텔레나브', N'0', N'8GB', N'', N'', GETDATE());
+IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[타타대우] 프리마 상용')
+  INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_system, [date])
+  VALUES (N'타타대우', N'[타타대우] 프리마 상용', N'tata', N'16GB', N'', N'', GETDATE());
+-- An ended Gini model whose final map the head office keeps on the mirrors (stubs/web: eol/gini-eol.txt).
+IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE memoryver = N'GNT-EOL-TRY')
+  INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_index, model_system, [date])
+  VALUES (N'지니', N'[지니] GNT 종료모델', N'지니', N'8GB', N'GNT-EOL-TRY', N'end', N'', GETDATE());
