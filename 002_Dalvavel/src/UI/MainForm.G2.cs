@@ -392,5 +392,5 @@ public partial class MainForm
     // ════════════════════════════════ 글상자 ═══
 
     /// <summary>둥근 칸으로 감싼 입력칸이면 그 겉 칸, 아니면 그 자신</summary>
-    private Control LayoutOf(Control field) => UiStyle.LayoutOf(field);
+    private Control LayoutOf(Control field) => _inputWrappers.TryGetValue(field, out var w) ? w : UiStyle.LayoutOf(field);
 }

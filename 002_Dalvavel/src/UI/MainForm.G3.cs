@@ -510,6 +510,23 @@ public partial class MainForm
             _ = new BranchEventService().LogAsync("install", _loginAccount.Id, "oem:" + key, ok ? "바로실행" : "바로실행 실패 " + msg, ok);
     }
 
+    /// <summary>[순정차량 바로실행] — 고른 타일을 그 브랜드의 업데이터(또는 그 차의 창)로.</summary>
+    private async Task OpenHdkiaAsync()
+    {
+        using var f = new HdkiaForm();
+        f.ShowDialog(this);
+        switch (f.Selected)
+        {
+            case HdkiaForm.PageAction.Hyundai: await LaunchOemBrandAsync(VendorCategory.Hyundai, "hdall", "현대자동차"); break;
+            case HdkiaForm.PageAction.Kia: await LaunchOemBrandAsync(VendorCategory.Kia, "kiaall", "기아자동차"); break;
+            case HdkiaForm.PageAction.Genesis: await LaunchOemBrandAsync(VendorCategory.Genesis, "genall", "제네시스"); break;
+            case HdkiaForm.PageAction.CommercialHyundai: LaunchCommercialUpdater(false, visible: true); break;
+            case HdkiaForm.PageAction.CommercialTata: LaunchCommercialUpdater(true, visible: true); break;
+            case HdkiaForm.PageAction.Volkswagen: OpenVolkswagen(""); break;
+            case HdkiaForm.PageAction.Chevrolet: OpenTelenavFromSearch(); break;
+        }
+    }
+
     #endregion
 
     #region 화면 도움

@@ -18,10 +18,21 @@ public partial class MainForm
         HookCapsLockHint();
         HookDisplayChanges();
         StartDriveWatcher();
+        // 드라이브 줄 오른쪽의 [아이나비 안전운전]·[블랙박스 영상] — 자리는 AlignDriveRow 가 잡는다.
+        BuildSafeRoadButton();
+        _btnBlackbox = Forms.UiStyle.MakeCardButton("🎬 블랙박스 영상", Point.Empty, new Size(Px(160), Px(36)), Color.FromArgb(228, 238, 250));
+        _btnBlackbox.Click += (_, _) => OpenBlackboxViewerFromMenu();
+        grpDriveInfo.Parent.Controls.Add(_btnBlackbox);
+        BarSkin.ApplyTo(_btnBlackbox);
 
         // 디자이너가 만든 컨트롤 ↔ 처리기
         btnStartUpdate.Click += btnStartUpdate_Click;
         btnFormatDrive.Click += btnFormatDrive_Click;
+        btnRefreshDrives2.Click += (_, _) => RefreshDrives();
+        btnRefreshDrives.Click += (_, _) => RedetectCurrentDrive();
+        btnHdkia.Click += async (_, _) => await OpenHdkiaAsync();
+        btnMyInavi3d.Click += (_, _) => Forms.MyInavi3dListForm.ShowFor(this, _loginAccount?.BranchName ?? "", AppendLog,
+            async d => { await ConfirmInstallFromMyInavi3dListAsync(d); return true; }, branchId: _loginAccount?.Id ?? "");
         btnNavQna.Click += BtnQna_Click;
         btnNavInavi2D.Click += (_, _) => ShowRemoteWindow();
         btnNavHdkia.Click += async (_, _) => await ShowLibraryAsync();
