@@ -106,7 +106,7 @@ public class BlackboxVideoForm : Form
         _grid = new DataGridView
         {
             Location = new Point(S(24), S(132)),
-            Size = new Size(S(908), S(390)),
+            Size = new Size(S(908), S(356)),
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
@@ -179,7 +179,7 @@ public class BlackboxVideoForm : Form
 
         _lblStatus = new Label
         {
-            Location = new Point(S(28), S(540)),
+            Location = new Point(S(28), S(492)),
             AutoSize = false,
             Font = uiFont,
             Size = new Size(S(300), S(34)),
@@ -233,13 +233,13 @@ public class BlackboxVideoForm : Form
 
         // Manufacturer viewer: run the installed one, otherwise offer its download.
         if (_installedViewer != null)
-            Btn("🖥  설치된 뷰어 실행", 150, UiStyle.CancelGray, RunInstalledViewer);
+            Btn("🖥  설치된 뷰어 실행", 134, UiStyle.CancelGray, RunInstalledViewer);
         else if (viewerUrl != null || viewerWebUrl != null)
-            Btn("⬇  전용 뷰어 받기", 150, UiStyle.CancelGray, OpenViewerUrl);
+            Btn("⬇  전용 뷰어 받기", 134, UiStyle.CancelGray, OpenViewerUrl);
 
         // Manufacturer viewer carried on the card itself.
         if (_viewerExe != null)
-            Btn("🎬  카드 뷰어 실행", 150, UiStyle.CancelGray, RunCardViewer);
+            Btn("🎬  카드 뷰어 실행", 134, UiStyle.CancelGray, RunCardViewer);
 
         UiStyle.ApplyCardChrome(this, "🎬",
             brand != null ? "블랙박스 영상 - " + brand : "블랙박스 영상",
