@@ -18,6 +18,12 @@ public partial class MainForm
         HookCapsLockHint();
         HookDisplayChanges();
         StartDriveWatcher();
+        // 드라이브 줄 오른쪽의 [아이나비 안전운전]·[블랙박스 영상] — 자리는 AlignDriveRow 가 잡는다.
+        BuildSafeRoadButton();
+        _btnBlackbox = Forms.UiStyle.MakeCardButton("🎬 블랙박스 영상", Point.Empty, new Size(Px(160), Px(36)), Color.FromArgb(228, 238, 250));
+        _btnBlackbox.Click += (_, _) => OpenBlackboxViewerFromMenu();
+        grpDriveInfo.Parent.Controls.Add(_btnBlackbox);
+        BarSkin.ApplyTo(_btnBlackbox);
 
         // 디자이너가 만든 컨트롤 ↔ 처리기
         btnStartUpdate.Click += btnStartUpdate_Click;
@@ -28,6 +34,11 @@ public partial class MainForm
             var acc = _loginAccount!;   // 메뉴 줄은 로그인 뒤에만 눌린다
             new Forms.SettingsForm(acc.Id, acc.BranchName, _formMailService, _dbService, () => ShowBranchInfoWindow(false, acc.Id)).Show(this);
         };
+        btnRefreshDrives2.Click += (_, _) => RefreshDrives();
+        btnRefreshDrives.Click += (_, _) => RedetectCurrentDrive();
+        btnHdkia.Click += async (_, _) => await OpenHdkiaAsync();
+        btnMyInavi3d.Click += (_, _) => Forms.MyInavi3dListForm.ShowFor(this, _loginAccount?.BranchName ?? "", AppendLog,
+            async d => { await ConfirmInstallFromMyInavi3dListAsync(d); return true; }, branchId: _loginAccount?.Id ?? "");
         btnNavInavi2D.Click += (_, _) => ShowRemoteWindow();
         btnNavHdkia.Click += async (_, _) => await ShowLibraryAsync();
         btnNavAtlan.Click += (_, _) => ShowWebhardWindow();
@@ -35,6 +46,7 @@ public partial class MainForm
         btnNavCustomer.Click += async (_, _) => await ShowCustomerWindowAsync();
         btnNavNotice.Click += async (_, _) => await ShowNativeBoardAsync("notice", "공지사항", "📢");
         btnNavReport.Click += (_, _) => ShowReportWindow();
+        dgvModels.SelectionChanged += dgvModels_SelectionChanged;
         dgvModels.CellClick += dgvModels_CellClick;
         btnSearchModel.Click += btnSearchModel_Click;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
