@@ -376,7 +376,7 @@ public sealed class MarketForm : Form
         if (IsDisposed || !Visible) return;
         MarkWelcome(key);                            // 띄우기 전에 기록한다(거절해도 다시는 자동으로 안 띄운다)
         using var w = new MarketWelcomeForm(_shopName);
-        if (w.ShowDialog(this) == DialogResult.OK) await WriteAsync();
+        if (w.ShowDialog(this) == DialogResult.Yes) await WriteAsync();
     }
 
     private static void MarkWelcome(string key)
