@@ -216,13 +216,15 @@ public partial class MainForm
     private void DrawMarketPill(Graphics g, Rectangle r) => DrawPill(g, r, "🛒 마켓", Color.FromArgb(232, 120, 82));
     private void DrawGamePill(Graphics g, Rectangle r) => DrawPill(g, r, "🎮 게임", Color.FromArgb(48, 124, 205));
 
-    private void ShowUsageGuide() => _ = OpenGuideFolderSafeAsync();
+    private void ShowUsageGuide() => NaviUpdateGuidePictureHelper.ShowGuideWindow(this,
+        NaviUpdateGuidePictureHelper.GetEffectiveWebPageUrl(NaviUpdateGuidePictureHelper.GuideUrlUpdate));
 
-    private void ShowMarket()
+    private async void ShowMarket()
     {
         if (_loginAccount == null) { AppendLog("[마켓] 로그인 뒤에 열 수 있습니다."); return; }
         var acc = _loginAccount;
-        OpenMenuTab("market", () => new MarketForm(acc.Id, acc.BranchName, "", ""), false);
+        var (phone, region) = await new Dalvavel.Core.Services.MarketService().ShopContactAsync(acc.Id);
+        OpenMenuTab("market", () => new MarketForm(acc.Id, acc.BranchName, region, phone), false);
     }
 
     private void ShowGames()

@@ -101,7 +101,8 @@ public class WebView2Form : Form
             catch (Exception)
             {
                 // WebView2 사용 불가 시 기본 브라우저로 자동 전환
-                try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); } catch { }
+                try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); }
+                catch { UiStyle.ShowNotice(Owner, "⚠\uFE0F", Text, "이 PC 에서는 페이지를 열 수 없습니다.\n아래 주소를 브라우저에 붙여 넣어 여세요.", UiStyle.Warning, copyText: _url); }
                 // The form closes even if launching the browser also failed.
                 Close();
             }
