@@ -172,7 +172,7 @@ public class RemoteRequestForm : Form
         {
             Text = "본사 접속 주소", Location = new Point(S(28), S(468)), AutoSize = true,
             Font = new Font("맑은 고딕", 8.5f), ForeColor = Color.FromArgb(150, 158, 172),
-            BackColor = BodyBack, Visible = needHost
+            BackColor = inline || pinToBody ? Color.White : BodyBack, Visible = needHost   // 인라인·카테고리 화면에서는 카드 위
         };
         Controls.Add(lblHost);
         _txtHost = new TextBox
@@ -201,6 +201,8 @@ public class RemoteRequestForm : Form
         Controls.Add(btnSaveHost);
 
         _endpointRow = new Control[] { lblHost, _txtHost, _txtPort, btnSaveHost };
+        // 카드 위로 올려요 — 인라인·카테고리 화면에서는 이 줄을 카드 안쪽에 놓아요.
+        foreach (var c in _endpointRow) c.BringToFront();
 
         // 화면(본문) 크기가 바뀔 때(최대화 등) 안내 문구·카드·워터마크를 다시 배치해요.
         Resize += (_, _) => LayoutContents();
@@ -403,6 +405,8 @@ public class RemoteRequestForm : Form
             _card.Size = new Size(regW, regH);
             foreach (var (k, kx, ky) in _cardKidLefts) k.Location = new Point(kx + kidX, ky + kidY);
             _card.Location = new Point(regL, x0);
+            // 카드가 본문 끝까지 차니, 본사 접속 주소 줄은 카드 안 내용 바로 아래에 둬요.
+            PlaceEndpointRow(regL + kidX + S(20), x0 + kidY + kidsBottom + S(12));
 
             using (GraphicsPath cardPath = UiStyle.RoundedRect(new Rectangle(0, 0, _card.Width, _card.Height), S(16)))
                 _card.Region = new Region(cardPath);
@@ -429,17 +433,21 @@ public class RemoteRequestForm : Form
             _watermark.Top = Math.Max(_card.Bottom + S(12), ch - _watermark.Height - S(16));
         }
 
+        PlaceEndpointRow(_card.Left, _card.Bottom + S(14));
+    }
+
+    private void PlaceEndpointRow(int left, int ey)
+    {
         // The array is empty until the constructor fills it, so index access waits for all four
         // controls.
         if (_endpointRow.Length == 4)
         {
             // These offsets match the constructor's absolute X positions minus the card's S(24)
             // left edge: 28→4, 128→104, 364→340, 430→406.
-            int ey = _card.Bottom + S(14);
-            _endpointRow[0].Location = new Point(_card.Left + S(4), ey + S(4));
-            _endpointRow[1].Location = new Point(_card.Left + S(104), ey);
-            _endpointRow[2].Location = new Point(_card.Left + S(340), ey);
-            _endpointRow[3].Location = new Point(_card.Left + S(406), ey - S(2));
+            _endpointRow[0].Location = new Point(left + S(4), ey + S(4));
+            _endpointRow[1].Location = new Point(left + S(104), ey);
+            _endpointRow[2].Location = new Point(left + S(340), ey);
+            _endpointRow[3].Location = new Point(left + S(406), ey - S(2));
         }
     }
 
