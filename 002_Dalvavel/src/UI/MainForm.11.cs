@@ -573,6 +573,25 @@ public partial class MainForm : Form, IMessageFilter
         return Dalvavel.UI.RemoteSupport.RemoteSupportAgent.IsSharing;
     }
 
+    // 원격지원 중 화면 오른쪽 아래 [원격지원 연결됨] 창 — 매장은 그 [원격 종료]로 세션을 끝낸다.
+    private Form? _remoteConnectedWin;
+
+    private void ShowRemoteConnectedWindow()
+    {
+        if (_remoteConnectedWin is { IsDisposed: false }) return;
+        var f = new Form { Font = Forms.UiStyle.BaseFont, BackColor = Color.White, TopMost = true, ShowInTaskbar = false,
+            StartPosition = FormStartPosition.Manual, ClientSize = new Size(Px(260), Px(124)) };
+        int top = Forms.UiStyle.ApplyCardChrome(f, "🖥", "원격지원 연결됨", showClose: false);
+        var end = Forms.UiStyle.MakeCardButton("원격 종료", new Point(Px(16), top + Px(14)),
+            new Size(f.ClientSize.Width - Px(32), Px(44)), Forms.UiStyle.Danger);
+        end.Click += async (_, _) => { end.Enabled = false; await Dalvavel.UI.RemoteSupport.RemoteSupportAgent.EndSessionAsync(); };
+        f.Controls.Add(end);
+        var wa = Forms.UiStyle.AppWorkArea;
+        f.Location = new Point(wa.Right - f.Width - Px(12), wa.Bottom - f.Height - Px(12));
+        _remoteConnectedWin = f;
+        f.Show();
+    }
+
     /// <summary>종료 작업은 하더라도 화면이 곧바로 닫히지 않도록 최소 대기 시간(ms)을 반환한다.</summary>
     private int ExitWaitMs => _exitWaitMs > 0 ? _exitWaitMs : ExitVoiceMs;
 

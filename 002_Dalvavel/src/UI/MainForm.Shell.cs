@@ -47,6 +47,13 @@ public partial class MainForm
         Load += async (_, _) => await OnFormLoadAsync();
         FormClosing += OnFormClosingCleanup;
 
+        // 원격지원: 상담원이 붙으면 [원격지원 연결됨] 창, 입력 막기에는 60초 안전장치.
+        RemoteSupport.RemoteSupportAgent.Started += _ => UiPost(ShowRemoteConnectedWindow);
+        RemoteSupport.RemoteSupportAgent.Ended += () => UiPost(() => _remoteConnectedWin?.Close());
+        _inputBlockGuard = new Timer { Interval = 60_000 };
+        _inputBlockGuard.Tick += InputBlockGuardTick;
+        RemoteSupport.InputBlocker.Changed += on => UiPost(() => { _inputBlockGuard.Stop(); if (on) _inputBlockGuard.Start(); });
+
         // 이 앱 창에 들어온 사람의 입력을 적는다(NoteOwnInput).
         Application.AddMessageFilter(this);
         FormClosed += (_, _) => Application.RemoveMessageFilter(this);

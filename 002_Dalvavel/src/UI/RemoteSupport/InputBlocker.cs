@@ -16,6 +16,9 @@ public static class InputBlocker
     /// <summary>지금 입력을 막고 있는지.</summary>
     public static bool IsBlocked { get; private set; }
 
+    /// <summary>막기를 켜거나 끈 뒤 (다른 스레드에서 올 수 있다).</summary>
+    public static event Action<bool>? Changed;
+
     public static void Set(bool on)
     {
         try
@@ -25,6 +28,7 @@ public static class InputBlocker
             _release?.Dispose();
             _release = on ? new System.Threading.Timer(_ => Set(false), null, SafetyMs, System.Threading.Timeout.Infinite) : null;
             RemoteInputLog.Note(on ? "입력 막기 켬" : "입력 막기 끔");
+            Changed?.Invoke(on);
         }
         catch
         {
