@@ -319,7 +319,7 @@ public class RemoteRequestForm : Form
             return Task.CompletedTask;
         }
 
-        string code = RemoteSupportAgent.RequestSession(host, settings.RemoteSupportPort);
+        string code = RemoteSupportAgent.RequestSession(host, settings.RemoteSupportPort, _branchName);
         // The code is split after its third character; for example "482913" becomes "482 913".
         _lblCode.Text = code.Insert(3, " ");
         return Task.CompletedTask;

@@ -18,7 +18,7 @@ public sealed class RemoteViewerForm : Form
     private readonly TextBox _txtCode = new();
     private readonly Button _btnConnect;
     private readonly Label _lblStatus = new();
-    private readonly Button _btnRefresh, _btnFiles, _btnBlock, _btnClose;
+    private readonly Button _btnRefresh, _btnFiles, _btnBlock, _btnCad, _btnTaskMgr, _btnClose;
     private readonly ScreenView _view;
 
     private RemoteChannel? _ch;
@@ -81,6 +81,10 @@ public sealed class RemoteViewerForm : Form
             _btnBlock.Text = _blocked ? "🔓 입력 막기 풀기" : "🔒 매장 입력 막기";
             await SendAsync(RemoteMsg.Command, RemoteChannel.BuildIndex((int)(_blocked ? RemoteCommand.BlockInputOn : RemoteCommand.BlockInputOff)));
         };
+        _btnCad = BarButton(bar, "Ctrl+Alt+Del", ref x, S(104));
+        _btnCad.Click += async (_, _) => await SendAsync(RemoteMsg.Command, RemoteChannel.BuildIndex((int)RemoteCommand.CtrlAltDel));
+        _btnTaskMgr = BarButton(bar, "작업 관리자", ref x, S(96));
+        _btnTaskMgr.Click += async (_, _) => await SendAsync(RemoteMsg.Command, RemoteChannel.BuildIndex((int)RemoteCommand.TaskManager));
         _btnClose = BarButton(bar, "끊기", ref x, S(70));
         _btnClose.Click += (_, _) => Close();
 
@@ -116,7 +120,7 @@ public sealed class RemoteViewerForm : Form
 
     private void SetConnected(bool on)
     {
-        _btnRefresh.Enabled = _btnFiles.Enabled = _btnBlock.Enabled = on;
+        _btnRefresh.Enabled = _btnFiles.Enabled = _btnBlock.Enabled = _btnCad.Enabled = _btnTaskMgr.Enabled = on;
         _refresh.Enabled = on;
     }
 
@@ -178,6 +182,9 @@ public sealed class RemoteViewerForm : Form
     private async Task ReceiveLoopAsync(RemoteChannel ch)
     {
         string why = "연결이 끊겼습니다.";
+        // 번호가 틀리면 중계가 매장과 짝을 짓지 못해 매장의 Hello 가 오지 않는다 — 15초를 넘기면 끊는다.
+        var helloWait = new CancellationTokenSource(15000);
+        helloWait.Token.Register(ch.Dispose);
         try
         {
             while (true)
@@ -188,6 +195,7 @@ public sealed class RemoteViewerForm : Form
                 switch (type)
                 {
                     case RemoteMsg.Hello:
+                        helloWait.Dispose();
                         var (w, h, branch) = RemoteChannel.ReadHello(p);
                         _remoteW = w; _remoteH = h;
                         await ch.SendAsync(RemoteMsg.Hello, RemoteChannel.BuildHello(0, 0, _grant)).ConfigureAwait(false);
@@ -227,7 +235,7 @@ public sealed class RemoteViewerForm : Form
                 }
             }
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException || helloWait.IsCancellationRequested)
         {
             why = "번호가 맞지 않습니다.";
         }

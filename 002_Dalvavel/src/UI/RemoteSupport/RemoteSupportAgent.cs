@@ -66,9 +66,11 @@ public static class RemoteSupportAgent
         });
     }
 
-    /// <summary>번호 요청: 새 6자리 코드로 중계에 붙어 상담원을 기다린다. 코드를 곧바로 돌려준다.</summary>
-    public static string RequestSession(string host, int port)
+    /// <summary>번호 요청: 새 6자리 코드로 중계에 붙어 상담원을 기다린다. 코드를 곧바로 돌려준다.
+    /// 로그인 전(지점이 아직 붙지 않았을 때)에는 요청 창의 이름을 상담원에게 보인다.</summary>
+    public static string RequestSession(string host, int port, string branchName = "")
     {
+        if (_branchName.Length == 0) _branchName = branchName ?? "";
         var code = RemoteChannel.NewSessionCode();
         _ = Task.Run(async () =>
         {
@@ -281,6 +283,8 @@ public static class RemoteSupportAgent
                 var cmd = (RemoteCommand)RemoteChannel.ReadIndex(p);
                 if (cmd == RemoteCommand.BlockInputOn) InputBlocker.Set(true);
                 else if (cmd == RemoteCommand.BlockInputOff) InputBlocker.Set(false);
+                else if (cmd == RemoteCommand.CtrlAltDel) { try { SendSAS(false); } catch { } }   // sas.dll: Windows 밖에서는 넘어간다
+                else if (cmd == RemoteCommand.TaskManager) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("taskmgr.exe") { UseShellExecute = false }); } catch { } }
                 break;
             case RemoteMsg.DirList:
                 await ch.SendAsync(RemoteMsg.DirListReply, Encoding.UTF8.GetBytes(ListDir(RemoteChannel.ReadText(p)))).ConfigureAwait(false);
@@ -453,6 +457,10 @@ public static class RemoteSupportAgent
 
     [DllImport("user32.dll")]
     private static extern bool SetCursorPos(int x, int y);
+
+    // 보안 주의 신호(Ctrl+Alt+Del). 서비스이거나 정책(SoftwareSASGeneration)이 허락할 때만 듣는다.
+    [DllImport("sas.dll")]
+    private static extern void SendSAS(bool asUser);
 
     private static void Replay((RemoteInputKind kind, int a, int b, int c) e)
     {
