@@ -9,33 +9,39 @@ using Microsoft.Data.SqlClient;
 namespace Dalvavel.Tests;
 
 /// <summary>
-/// MainForm as Program.Main builds it, on its own UI thread on the X display that test.sh starts
+/// MainForm as Program.Main builds it, on the tests' one UI thread on the X display that test.sh starts
 /// (Xvfb), against the stand-ins. Tests reach its controls and fields by name and run code on its
 /// thread; windows it opens are found among Application.OpenForms.
 /// </summary>
 internal sealed class MainFormHost : IDisposable
 {
     public MainForm Form { get; private set; } = null!;
-    readonly Thread _thread;
+
+    // Mono's WinForms posts every await continuation to one control made on the first UI thread
+    // (WindowsFormsSynchronizationContext), so all hosts share one UI thread that lives as long as
+    // the test run; a second thread's awaits would otherwise wait for a thread that has ended.
+    static readonly Lazy<Control> UiThread = new(() =>
+    {
+        Control? pump = null;
+        var made = new ManualResetEventSlim();
+        var thread = new Thread(() => { pump = new Control(); pump.CreateControl(); made.Set(); Application.Run(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        made.Wait();
+        return pump!;
+    });
 
     public MainFormHost()
     {
         var shown = new ManualResetEventSlim();
-        Exception? failed = null;
-        _thread = new Thread(() =>
+        UiThread.Value.Invoke(new Action(() =>
         {
-            try
-            {
-                Form = new MainForm();
-                Form.Shown += (_, _) => shown.Set();
-                Application.Run(Form);
-            }
-            catch (Exception ex) { failed = ex; shown.Set(); }
-        }) { IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
-        if (!shown.Wait(TimeSpan.FromSeconds(60)) || failed != null)
-            throw new InvalidOperationException("MainForm did not show", failed);
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Form.Show();
+        }));
+        if (!shown.Wait(TimeSpan.FromSeconds(60)))
+            throw new InvalidOperationException("MainForm did not show");
     }
 
     public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
@@ -100,7 +106,6 @@ internal sealed class MainFormHost : IDisposable
     public void Dispose()
     {
         try { Ui(() => Form.Close()); } catch { }
-        _thread.Join(TimeSpan.FromSeconds(30));
     }
 }
 

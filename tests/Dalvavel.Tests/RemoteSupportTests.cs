@@ -2,7 +2,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Windows.Forms;
+using Dalvavel.Core.Services;
+using Dalvavel.UI.Forms;
 using Dalvavel.UI.RemoteSupport;
+using Microsoft.Data.SqlClient;
 
 namespace Dalvavel.Tests;
 
@@ -60,5 +64,38 @@ public class RemoteSupportTests
         var client = await RemoteSupportAgent.ConnectRelayAsync("127.0.0.1", Port, RelayRole.Viewer, code2);
         using var wrong = new RemoteChannel(client, code2 == "123456" ? "654321" : "123456");
         await Assert.ThrowsAnyAsync<CryptographicException>(() => wrong.ReceiveAsync());
+    }
+
+    [Fact]
+    public async Task StaffViewerGivenAWrongCodeSaysSoWithinTheTimeout()
+    {
+        EnsureRelay();
+        var settings = new AppSettingsService();
+        var saved = settings.Load();
+        var s = settings.Load();
+        s.RemoteSupportHost = "127.0.0.1";   // the relay stand-in
+        settings.Save(s);
+        try
+        {
+            var id = await MainFormHost.NewApprovedBranchAsync();
+            using (var conn = new SqlConnection(TestDb.Connection))
+            {
+                await conn.OpenAsync();
+                using var cmd = new SqlCommand("UPDATE branchplus2 SET branch_grant = 'superadmin' WHERE id = @id", conn);
+                cmd.Parameters.AddWithValue("@id", id);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            using var host = new MainFormHost();
+            host.LogIn(id, "first-pw1");
+            host.Ui(() => host.Get<Button>("btnNavInavi2D").PerformClick());
+            var viewer = host.WaitForForm<RemoteViewerForm>();
+            Assert.NotNull(viewer);
+            T Field<T>(string name) => (T)typeof(RemoteViewerForm).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(viewer)!;
+            // 000000 is never a session code (NewSessionCode gives 100000-999999), so no store waits on it.
+            host.Ui(() => { Field<TextBox>("_txtCode").Text = "000000"; Field<Button>("_btnConnect").PerformClick(); });
+            Assert.True(host.WaitFor(() => Field<Label>("_lblStatus").Text == "번호가 맞지 않습니다.", 25));
+            host.Ui(() => viewer!.Close());
+        }
+        finally { settings.Save(saved); }
     }
 }
