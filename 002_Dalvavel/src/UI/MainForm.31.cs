@@ -22,6 +22,11 @@ namespace Dalvavel.UI;
 
 public partial class MainForm : Form, IMessageFilter
 {
+    private async Task OpenGuideFolderSafeAsync()
+    {
+        await Task.Run(() => NaviUpdateGuidePictureHelper.OpenFolderInExplorer());
+    }
+
     private Button Roundify(Button b, int radius = 18, Color? outsideBg = null)
     {
         b.FlatAppearance.BorderSize = 0;
