@@ -1,6 +1,7 @@
 // Runs T-SQL batches on SQLite: one Engine per client session, each with its own SQLite connection
 // to the one database file. Statements are rewritten by Sql.cs; IF/BEGIN..END/TRY..CATCH,
-// DECLARE/SET @v, transactions, @@ROWCOUNT and SCOPE_IDENTITY() are carried out here.
+// DECLARE/SET @v, transactions, @@ROWCOUNT, SCOPE_IDENTITY() and CONNECTIONPROPERTY('client_net_address')
+// (the client's address) are carried out here.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -35,6 +36,7 @@ sealed class Engine : IDisposable
 
     readonly sqlite3 db;
     public string Database = "master";
+    public string ClientAddress = "";
     Dictionary<string, Var> vars = new(StringComparer.OrdinalIgnoreCase);
     int tranCount;
     bool xactAbort, nocount;
@@ -629,6 +631,7 @@ sealed class Engine : IDisposable
                 object? v;
                 if (name == "@__rowcount") v = rowcount;
                 else if (name == "@__identity") v = identity;
+                else if (name == "@__client_address") v = ClientAddress;
                 else if (vars.TryGetValue(name, out var var)) v = var.Value;
                 else throw new SqlError(137, $"Must declare the scalar variable \"{name}\".");
                 Bind(st, i, v);

@@ -483,7 +483,7 @@ static partial class Sql
 
     // ── normalisation at T-SQL level ──
 
-    /// <summary>Drops dbo. prefixes and table hints, and turns @@ROWCOUNT / SCOPE_IDENTITY() into parameters.</summary>
+    /// <summary>Drops dbo. prefixes and table hints, and turns @@ROWCOUNT / SCOPE_IDENTITY() / CONNECTIONPROPERTY('client_net_address') into parameters.</summary>
     public static List<Tok> Normalize(List<Tok> t)
     {
         var o = new List<Tok>();
@@ -495,6 +495,7 @@ static partial class Sql
             if (k.K == TK.SysVar && k.V.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) { o.Add(new Tok(TK.Param, "@__rowcount")); continue; }
             if (k.K == TK.SysVar && k.V.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) { o.Add(new Tok(TK.Param, "@__identity")); continue; }
             if (k.W("SCOPE_IDENTITY") && i + 2 < t.Count && t[i + 1].S("(") && t[i + 2].S(")")) { o.Add(new Tok(TK.Param, "@__identity")); i += 2; continue; }
+            if (k.W("CONNECTIONPROPERTY") && i + 3 < t.Count && t[i + 1].S("(") && t[i + 2].V.Equals("client_net_address", StringComparison.OrdinalIgnoreCase) && t[i + 3].S(")")) { o.Add(new Tok(TK.Param, "@__client_address")); i += 3; continue; }
             o.Add(k);
         }
         return o;

@@ -40,7 +40,7 @@ sealed class TdsSession
 
     public void Run()
     {
-        using var engine = new Engine(dbPath);
+        using var engine = new Engine(dbPath) { ClientAddress = (client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "" };
         try
         {
             if (!Handshake(engine)) return;

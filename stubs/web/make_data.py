@@ -97,5 +97,8 @@ put("dalvavel.example/sshard.htm", "<html><body><h1>삼성자동차 업그레이
 # ---- Google Drive folder (folder id = directory name) ---------------------------------------
 put("drive.google.com/folders/YOUR_FOLDER_ID/try-map.zip", make_zip({"TRY/map.dat": noise(70 * 1024)}))
 
+# ---- the app's own installer (AppUpdateService; applying it stays Windows-only) -----------------
+put("downloads.example/DalvavelSmartManagerSetup.exe", b"MZ" + noise(256 * 1024))
+
 os.makedirs(os.path.join(DATA, "r2.mapfiles.example", "tmap"), exist_ok=True)
 print("try data in", DATA)
