@@ -204,6 +204,7 @@ public partial class MainForm
         catch (Exception ex)
         {
             _appUpdateInProgress = false;
+            Show();   // 로그인 전 받기에 숨겼던 창을 다시 띄운다
             AppendLog("[업데이트] 확인 실패: " + ex.Message);
             return false;
         }
