@@ -129,6 +129,17 @@ public partial class MainForm
         catch { /* 기록 실패는 다음 하트비트에서 다시 처리될 뿐 */ }
     }
 
+    /// <summary>처리한 명령 표식(WriteHandledCommandStamp 가 남긴 것). 없거나 못 읽으면 "".</summary>
+    private static string ReadHandledCommandStamp()
+    {
+        try
+        {
+            using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Dalvavel");
+            return k?.GetValue(HandledCommandValue) as string ?? "";
+        }
+        catch { return ""; }
+    }
+
     // ════════════════════════════════ 로그인 전 화면 ═══
 
     private void ShowLogin()

@@ -340,7 +340,7 @@ public partial class MainForm
                 return;
             }
             if (cmd.Notice.Length > 0) await ShowAdminNoticeAsync(acc, cmd.Notice, "접속 중");
-            if (cmd.Command == PresenceService.CmdRestart) await HandleRestartCommandAsync(cmd);
+            if (cmd.Command == PresenceService.CmdRestart && cmd.Stamp != ReadHandledCommandStamp()) await HandleRestartCommandAsync(cmd);
             else if (cmd.Command == PresenceService.CmdUpdate || cmd.Command == PresenceService.CmdUpdateTest)
                 await CheckForAppUpdateAsync(false, false);
         }
