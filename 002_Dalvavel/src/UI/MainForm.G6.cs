@@ -450,6 +450,7 @@ public partial class MainForm
             if (id == null) return;
             var info = await _dbService.GetBranchInfoAsync(id);
             await FetchWeatherAsync(info?.Address ?? "");
+            await SpeakGreetingAsync(info?.President ?? "");   // 인사말은 날씨를 받은 뒤(날씨를 말에 넣는다)
         }
         catch { }
     }
