@@ -159,6 +159,8 @@ public partial class MainForm
         var otp = new OtpAccountService();
         var st = await otp.GetAsync(id);
         if (!st.Enabled) return true;
+        string pc = _machineIdentity.GetPcGuid();
+        if (await otp.IsDeviceRememberedAsync("app", id, pc)) return true;   // "30일 묻지 않기"로 기억한 PC
         using var dlg = new OtpPromptForm(id, Icon);
         // 다섯 번 틀리면 이번 로그인은 멈춘다.
         for (int tries = 0; tries < 5; tries++)
@@ -167,8 +169,9 @@ public partial class MainForm
             string code = dlg.Code;
             bool ok = TotpService.Check(st.Secret, code, st.Last, DateTime.UtcNow) >= 0
                       || (code.Count(char.IsDigit) == 8 && await otp.UseBackupAsync(id, code));
-            // "30일 묻지 않기"와 쓴 칸 기록은 이 빌드의 OtpAccountService 에 쓸 곳이 없어 남기지 않는다.
+            // 쓴 칸 기록은 이 빌드의 OtpAccountService 에 쓸 곳이 없어 남기지 않는다.
             await otp.LogAsync("app", id, ok ? "otp_ok" : "otp_fail", id, "");
+            if (ok && dlg.Remember) await otp.RememberDeviceAsync("app", id, pc);
             if (ok) return true;
             dlg.ShowError("번호가 맞지 않습니다. 다시 입력해 주세요.");
         }

@@ -132,6 +132,30 @@ public class OtpAccountService
         return Convert.ToInt32(await cmd.ExecuteScalarAsync());
     }
 
+    /// <summary>"30일 묻지 않기" — 이 PC(pcGuid)를 30일 동안 기억한다.</summary>
+    public async Task RememberDeviceAsync(string place, string id, string pcGuid)
+    {
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("INSERT INTO otp_device (place, id, pc_guid, until_at) VALUES (@p, @id, @g, DATEADD(day, 30, GETDATE()))", conn);
+        cmd.Parameters.AddWithValue("@p", place ?? "");
+        cmd.Parameters.AddWithValue("@id", id ?? "");
+        cmd.Parameters.AddWithValue("@g", pcGuid ?? "");
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>이 PC(pcGuid)를 "30일 묻지 않기" 로 기억 중인가.</summary>
+    public async Task<bool> IsDeviceRememberedAsync(string place, string id, string pcGuid)
+    {
+        using var conn = new SqlConnection(ConnectionString);
+        await conn.OpenAsync();
+        using var cmd = new SqlCommand("SELECT COUNT(*) FROM otp_device WHERE place = @p AND id = @id AND pc_guid = @g AND until_at > GETDATE()", conn);
+        cmd.Parameters.AddWithValue("@p", place ?? "");
+        cmd.Parameters.AddWithValue("@id", id ?? "");
+        cmd.Parameters.AddWithValue("@g", pcGuid ?? "");
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync()) > 0;
+    }
+
     /// <summary>기억한 PC 를 모두 지운다 — 다음 로그인부터 다시 6자리를 묻는다.</summary>
     public async Task ForgetDevicesAsync(string place, string id)
     {
