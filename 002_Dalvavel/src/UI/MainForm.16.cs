@@ -26,6 +26,10 @@ namespace Dalvavel.UI
             grpSearchResults.Controls.Add(_idleBoard);
             _idleBoard.BringToFront();
             _idleSearchTitle = grpSearchResults.Text;
+            // 3초에 한 번 - 핑·드라이브 수 갱신
+            _idleTick = new System.Windows.Forms.Timer();
+            _idleTick.Interval = 3000;
+            _idleTick.Tick += (object s, EventArgs e) => IdleTick();
             dgvModels.SizeChanged += (object s, EventArgs e) => UpdateIdleBoard();
             dgvModels.LocationChanged += (object s, EventArgs e) => UpdateIdleBoard();
             ApplyBottomAnchorMargin(dgvModels, 30, ref _bottomAnchorMargin); // 대기판 기준으로 다시 잰다(아래가 남지 않게)
@@ -44,10 +48,6 @@ namespace Dalvavel.UI
             _idleBoard.NetClicked += (object s, EventArgs e) => MeasureIdleNetAsync(true);
             _idleBoard.PortRemeasureClicked += (object s, EventArgs e) => RemeasurePortAsync();
             _idleBoard.UsageClicked += (object s, bool neverNotify) => ShowDriveUsageHint(neverNotify);
-            // 3초에 한 번 - 핑·드라이브 수 갱신
-            _idleTick = new System.Windows.Forms.Timer();
-            _idleTick.Interval = 3000;
-            _idleTick.Tick += (object s, EventArgs e) => IdleTick();
         }
 
         private void UpdateIdleBoard()
@@ -63,6 +63,7 @@ namespace Dalvavel.UI
                 InitIdleBoard();
                 var b = _idleBoard;
                 if (b == null || b.IsDisposed) return;
+                b.Bounds = dgvModels.Bounds;   // 대기판 자리 = 결과표 자리(결과표가 움직이면 따라간다)
                 // 드라이브 변경 = 대기화면 재진입 - 드라이브가 바뀌면 대기판을 다시 띄운다
                 var drives = cmbDrives.Items.OfType<DriveInfoModel>().Where(d => d.IsReady).ToList();
                 // The signature is the list of ready drive letters in list order. Any change
@@ -362,14 +363,15 @@ namespace Dalvavel.UI
             });
         }
 
-        // 1.1.1.1 ICMP는 흔히 막혀 있어 실패하면 TCP 443 연결 시간을 지연 지표로 쓴다
+        // 핑 주소(환경설정 PingHost, 기본 1.1.1.1) ICMP는 흔히 막혀 있어 실패하면 TCP 443 연결 시간을 지연 지표로 쓴다
         private static int PingOnce()
         {
+            string host = new AppSettingsService().Load().PingHost;
             try
             {
                 using (var p = new System.Net.NetworkInformation.Ping())
                 {
-                    var rep = p.Send("1.1.1.1", 1500);
+                    var rep = p.Send(host, 1500);
                     if (rep.Status == System.Net.NetworkInformation.IPStatus.Success) return (int)rep.RoundtripTime;
                 }
             }
@@ -379,7 +381,7 @@ namespace Dalvavel.UI
                 var sw = Stopwatch.StartNew();
                 using (var c = new System.Net.Sockets.TcpClient())
                 {
-                    var t = c.ConnectAsync("1.1.1.1", 443);
+                    var t = c.ConnectAsync(host, 443);
                     t.ContinueWith(x => { var e = x.Exception; }, TaskContinuationOptions.OnlyOnFaulted);  // 관찰하지 않은 예외가 남지 않게
                     // A connect that faults inside 1.5 s throws from Wait. That is caught and the
                     // method returns -1.

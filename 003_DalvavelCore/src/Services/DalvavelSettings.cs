@@ -27,6 +27,9 @@ public class DalvavelSettings
     public string RemoteSupportHost { get; set; } = "";
     public int RemoteSupportPort { get; set; } = 5900;
 
+    // 대기판 인터넷 지연을 재는 핑 주소
+    public string PingHost { get; set; } = "1.1.1.1";
+
     // 아이나비3D 새 제품 등록 창의 '계정 기억하기'
     public string Inavi3dRegSavedId { get; set; } = "";
     public string Inavi3dRegSavedPw { get; set; } = "";
