@@ -491,6 +491,8 @@ public partial class MainForm : Form, IMessageFilter
             HookLaunchProbe();
             _ = new Dalvavel.Core.Services.BranchEventService().LogAsync("login", account.Id, account.DisplayName, null, true, null);
             ReportAppInstallHealth(account.Id);
+            _ = Task.Run(AutoFixBadDownloadPlaceAtLogin);   // 기다림(45초)·DB 읽기가 있어 뒤에서 돈다
+            LogScreenInfoOncePerDay();
             var pcService = new Dalvavel.Core.Services.BranchPcService();
             // The public IP is awaited while the arguments are built. Only the touch call itself
             // is left running in the background.

@@ -420,6 +420,7 @@ namespace Dalvavel.UI
 
             StartIdleUpdateWatch();
             StartResumeWatch();
+            _ = Task.Run(() => StrayAppRescue.CatchAtLaunch(AppendLog));   // 딴 자리 옛 판이 막 떴으면 닫고 맞춘다
 
             // 종료(EOL) 모델 - 본사 보관 목록 선행 캐시 (다 받으면 종료 모델에도 약식 버튼이 붙는다)
             GiniEolMapService.WarmUp(() => { try { if (!IsDisposed && IsHandleCreated) UiPost(() => { int n = GiniEolMapService.CachedCount; AppendLog(n > 0 ? $"[종료모델] 본사 보관 목록 {n}종을 읽었습니다." : "[종료모델] 본사 보관 목록을 읽지 못했습니다 - 종료 모델은 예전처럼 안내만 합니다."); dgvModels_SelectionChanged(this, EventArgs.Empty); }); } catch { } });   // 목록이 다 받히면 선택된 모델 상태도 다시 잡는다

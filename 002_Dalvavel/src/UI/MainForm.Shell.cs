@@ -49,6 +49,8 @@ public partial class MainForm
         Load += (_, _) => ApplyLoginState();
         Load += async (_, _) => await OnFormLoadAsync();
         FormClosing += OnFormClosingCleanup;
+        // WebView2 창(우편번호·게임방·WebView2Form)이 못 열리면 엔진이 없는 탓인지 보고 깐다
+        Forms.WebView2Form.OpenFailed = why => UiPost(async () => await TryWebView2AfterOpenFailAsync(why));
 
         // 이 앱 창에 들어온 사람의 입력을 적는다(NoteOwnInput).
         Application.AddMessageFilter(this);

@@ -122,6 +122,7 @@ public sealed class GameForm : Form
         catch (Exception ex)
         {
             _log?.Invoke("[게임방] WebView2 를 못 띄웠습니다: " + ex.Message);
+            WebView2Form.OpenFailed?.Invoke(ex.ToString());
             var lbl = new Label
             {
                 Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,

@@ -131,6 +131,7 @@ public sealed class PostcodeDialog : Form
             {
                 // Shown to the user only after ShowDialog returns.
                 failure = ex.Message;
+                WebView2Form.OpenFailed?.Invoke(ex.ToString());
                 dlg.Close();
             }
         };

@@ -24,6 +24,9 @@ public class WebView2Form : Form
     /// <summary>웹 페이지에서 보낸 메시지 (WebView2 모드일 때만 전달됨)</summary>
     public event Action<string>? WebMessage;
 
+    /// <summary>WebView2 창(이 창·우편번호·게임방)이 못 열렸을 때 그 까닭을 받는다(MainForm 이 건다).</summary>
+    public static Action<string>? OpenFailed;
+
     /// <summary>footerNote = 폼 하단에 고정 표시할 안내(웹 본문이 가리지 않음)</summary>
     public WebView2Form(string url, string title) : this(url, title, null) { }
 
@@ -98,8 +101,9 @@ public class WebView2Form : Form
                 // load are not lost.
                 _web.CoreWebView2.Navigate(_url);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                OpenFailed?.Invoke(ex.ToString());
                 // WebView2 사용 불가 시 기본 브라우저로 자동 전환
                 try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); } catch { }
                 // The form closes even if launching the browser also failed.
