@@ -9,37 +9,52 @@ using Microsoft.Data.SqlClient;
 namespace Dalvavel.Tests;
 
 /// <summary>
-/// MainForm as Program.Main builds it, on its own UI thread on the X display that test.sh starts
-/// (Xvfb), against the stand-ins. Tests reach its controls and fields by name and run code on its
+/// MainForm as Program.Main builds it, on the UI thread of the test run on the X display that test.sh
+/// starts (Xvfb), against the stand-ins. Tests reach its controls and fields by name and run code on its
 /// thread; windows it opens are found among Application.OpenForms.
 /// </summary>
 internal sealed class MainFormHost : IDisposable
 {
     public MainForm Form { get; private set; } = null!;
-    readonly Thread _thread;
+
+    // Mono posts every await continuation of a WinForms thread through one control made on the first
+    // such thread, so the MainForms of a test run all live on one UI thread, kept for the whole run.
+    static readonly Lazy<Control> UiThread = new(() =>
+    {
+        Control? c = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() => { c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+        return c!;
+    });
 
     public MainFormHost()
     {
+        SetPingHost("127.0.0.1");
         var shown = new ManualResetEventSlim();
-        Exception? failed = null;
-        _thread = new Thread(() =>
+        Ui(() =>
         {
-            try
-            {
-                Form = new MainForm();
-                Form.Shown += (_, _) => shown.Set();
-                Application.Run(Form);
-            }
-            catch (Exception ex) { failed = ex; shown.Set(); }
-        }) { IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
-        if (!shown.Wait(TimeSpan.FromSeconds(60)) || failed != null)
-            throw new InvalidOperationException("MainForm did not show", failed);
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Form.Show();
+        });
+        if (!shown.Wait(TimeSpan.FromSeconds(60)))
+            throw new InvalidOperationException("MainForm did not show");
     }
 
-    public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
-    public void Ui(Action a) => Form.Invoke(a);
+    /// <summary>The idle board pings the settings' PingHost (default 1.1.1.1): the tests ping this machine.</summary>
+    public static void SetPingHost(string host)
+    {
+        var store = new AppSettingsService();
+        var settings = store.Load();
+        settings.PingHost = host;
+        store.Save(settings);
+    }
+
+    public T Ui<T>(Func<T> f) => (T)UiThread.Value.Invoke(f);
+    public void Ui(Action a) => UiThread.Value.Invoke(a);
 
     /// <summary>A field of MainForm (a control or state) by its name in the code.</summary>
     public T Get<T>(string name) => Ui(() => (T)typeof(MainForm)
@@ -100,7 +115,7 @@ internal sealed class MainFormHost : IDisposable
     public void Dispose()
     {
         try { Ui(() => Form.Close()); } catch { }
-        _thread.Join(TimeSpan.FromSeconds(30));
+        WaitFor(() => Form.IsDisposed);
     }
 }
 
