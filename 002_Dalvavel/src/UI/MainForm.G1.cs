@@ -231,7 +231,7 @@ public partial class MainForm
     {
         if (_loginAccount == null) { AppendLog("[게임] 로그인 뒤에 열 수 있습니다."); return; }
         var acc = _loginAccount;
-        OpenMenuTab("game", () => new GameForm(acc.Id, acc.BranchName, AppendLog), false);
+        OpenMenuTab("games", () => new GameForm(acc.Id, acc.BranchName, AppendLog), false);
     }
 
     // ── 창 틀·제목 띠 ──
