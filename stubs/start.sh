@@ -17,7 +17,10 @@ fi
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_up() { for _ in $(seq 1 150); do up "$1" && return 0; sleep 0.2; done; echo "stand-in on port $1 did not start; see $state/run" >&2; return 1; }
 
-[ -f "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" ] || dotnet build "$here/sqlserver/SqlServerStub.csproj" -v q -nologo >/dev/null
+dll="$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll"   # built again when missing or older than its sources
+if [ ! -f "$dll" ] || [ -n "$(find "$here/sqlserver" -maxdepth 1 -name '*.cs' -newer "$dll")" ]; then
+  dotnet build "$here/sqlserver/SqlServerStub.csproj" -v q -nologo >/dev/null
+fi
 if ! up 1433; then
   nohup dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" \
     "$here/../003_DalvavelCore/sql/schema.sql" --certs "$state" >"$state/run/sql.log" 2>&1 &

@@ -207,6 +207,7 @@ public partial class MainForm
         catch (Exception ex)
         {
             _appUpdateInProgress = false;
+            _exitingForUpdate = false;
             Show();   // 로그인 전 받기에 숨겼던 창을 다시 띄운다
             AppendLog("[업데이트] 확인 실패: " + ex.Message);
             return false;
@@ -399,9 +400,10 @@ public partial class MainForm
         {
             var parent = lblIpValue.Parent;
             if (parent == null) return;
-            int w = lblIpValue.Width + lblIpSuffix.Width;
-            int x = (parent.ClientSize.Width - w) / 2;
-            lblIpValue.Left = Math.Max(0, x);
+            // 제목·값·꼬리를 한 줄로 보고 가운데에 둔다(제목과 값 사이는 디자이너대로 5px).
+            int w = lblIpTitle.Width + Px(5) + lblIpValue.Width + lblIpSuffix.Width;
+            lblIpTitle.Left = Math.Max(0, (parent.ClientSize.Width - w) / 2);
+            lblIpValue.Left = lblIpTitle.Right + Px(5);
             lblIpSuffix.Left = lblIpValue.Right;
         }
         catch { }
