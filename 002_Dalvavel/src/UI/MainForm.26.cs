@@ -215,9 +215,9 @@ namespace Dalvavel.UI
             _artPulseTimer.Tick += (_, __) =>
             {
                 if (_sideArt == null || _sideArt.IsDisposed) return;
-                // The pulse rises by 0.055 per tick, about 0.92 per second. It feeds the alpha and
-                // radius of the GPS dots and the destination fan below.
-                _artPulse += 0.055f;
+                // The pulse rises by 0.055 per tick, about 0.92 per second, and wraps back to 0 past 1.
+                // It feeds the alpha and radius of the GPS dots and the destination fan below.
+                _artPulse = (_artPulse + 0.055f) % 1f;
                 _sideArt.Invalidate();
                 frmVerifyArt.Instance?.RequestArtRender();
                 bool urgentFrame = VerifyForm != null
