@@ -45,6 +45,9 @@ IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[쉐보레] 말리부 
 IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[타타대우] 프리마 상용')
   INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_system, [date])
   VALUES (N'타타대우', N'[타타대우] 프리마 상용', N'tata', N'16GB', N'', N'', GETDATE());
+IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE model = N'[르노삼성] SM6 순정 내비')
+  INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_system, [date])
+  VALUES (N'르노삼성', N'[르노삼성] SM6 순정 내비', N'sshard', N'16GB', N'', N'', GETDATE());
 -- An ended Gini model whose final map the head office keeps on the mirrors (stubs/web: eol/gini-eol.txt).
 IF NOT EXISTS (SELECT 1 FROM product_2012 WHERE memoryver = N'GNT-EOL-TRY')
   INSERT INTO product_2012 (model_gubun, model, company, memory, memoryver, model_index, model_system, [date])

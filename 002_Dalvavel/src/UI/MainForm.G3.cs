@@ -503,11 +503,12 @@ public partial class MainForm
     {
         await Task.Yield();
         char l = SelectedDriveLetter();
-        bool ok = new ExternalUpdaterService().LaunchUpdaterProcess(brand, l == '\0' ? "" : l + ":", out string msg,
+        bool ok = _updaterService.LaunchUpdaterProcess(brand, l == '\0' ? "" : l + ":", out string msg,
             name, "", name, "", "", "");
         AppendLog($"[순정] {name}({key}) 업데이터 {(ok ? "띄움" : "못 띄움")}" + (msg.Length > 0 ? " - " + msg : ""));
         if (_loginAccount != null)
             _ = new BranchEventService().LogAsync("install", _loginAccount.Id, "oem:" + key, ok ? "바로실행" : "바로실행 실패 " + msg, ok);
+        if (!ok) await HandleLaunchFailureAsync(brand, name, () => LaunchOemBrandAsync(brand, key, name));
     }
 
     /// <summary>[순정차량 바로실행] — 고른 타일을 그 브랜드의 업데이터(또는 그 차의 창)로.</summary>
@@ -524,6 +525,15 @@ public partial class MainForm
             case HdkiaForm.PageAction.CommercialTata: LaunchCommercialUpdater(true, visible: true); break;
             case HdkiaForm.PageAction.Volkswagen: OpenVolkswagen(""); break;
             case HdkiaForm.PageAction.Chevrolet: OpenTelenavFromSearch(); break;
+            // 지니 줄과 쌍용은 순정형지니(UpdateCenter) — 어느 모델 파일인지는 타일이 말하지 않는다(null).
+            case HdkiaForm.PageAction.GiniPorter2New: await RunGiniSerialOnlyAsync(null, "포터2(19년9월이후버전)", null); break;
+            case HdkiaForm.PageAction.GiniPorter2Old: await RunGiniSerialOnlyAsync(null, "포터2(19년8월이전버전)", null); break;
+            case HdkiaForm.PageAction.GiniBonggoNew: await RunGiniSerialOnlyAsync(null, "봉고3(19년9월이후버전)", null); break;
+            case HdkiaForm.PageAction.GiniBonggoOld: await RunGiniSerialOnlyAsync(null, "봉고3(19년8월이전버전)", null); break;
+            case HdkiaForm.PageAction.GiniVeracruz: await RunGiniSerialOnlyAsync(null, "베라크루즈 지니모델", null); break;
+            case HdkiaForm.PageAction.GiniSsangyong: await RunGiniSerialOnlyAsync(null, "쌍용자동차", null); break;
+            case HdkiaForm.PageAction.SearchSamsung: txtSearchModel.Text = "르노삼성"; await PerformSearchAsync(); break;
+            case HdkiaForm.PageAction.ToyotaLexus: await LaunchOemBrandAsync(VendorCategory.Inavi3d, "inavi3d", "토요타/렉서스 아이나비3D"); break;
         }
     }
 

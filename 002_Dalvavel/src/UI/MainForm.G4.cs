@@ -393,6 +393,7 @@ public partial class MainForm
                 name, _selectedModel?.ModelName ?? name, tata ? "tata" : "hdbus", "", "", "");
             AppendLog("[상용차] " + msg);
             if (ok && visible) BringToFront();
+            if (!ok) _ = HandleLaunchFailureAsync(VendorCategory.Commercial, name);
         }
         catch (Exception ex) { AppendLog("[상용차] 업데이터 실행 실패: " + ex.Message); }
     }
