@@ -50,8 +50,18 @@ public partial class MainForm
         dgvModels.CellClick += dgvModels_CellClick;
         btnSearchModel.Click += btnSearchModel_Click;
         btnLogin.Click += async (_, _) => await TryLoginAsync();
-        // 로그아웃 = 접속 중 사용 정지와 같이 로그인을 풀어 로그인 관문으로 돌려보낸다
-        btnLogout.Click += (_, _) => { AppendLog("[로그아웃] " + _loginAccount?.DisplayName + " 로그아웃했습니다."); _loginAccount = null; ApplyLoginState(); };
+        // 로그아웃 = 접속 중 사용 정지와 같이 로그인을 풀어 로그인 관문으로 돌려보낸다. 다음 지점이 앞 지점의
+        // 공지 표시·메뉴 칸을 물려받지 않고, 로그인 칸은 새로 켠 때처럼 저장을 고른 것만 남긴다.
+        btnLogout.Click += (_, _) =>
+        {
+            AppendLog("[로그아웃] " + _loginAccount?.DisplayName + " 로그아웃했습니다.");
+            _loginAccount = null;
+            _broadcastShown.Clear();
+            CloseAllMenuWindows(null);
+            if (!chkSaveId.Checked) txtLoginId.Text = "";
+            if (!chkSavePw.Checked) txtLoginPw.Text = "";
+            ApplyLoginState();
+        };
         btnNavGini.Click += (_, _) => CloseMenuTab();   // 메인메뉴 = 열린 칸을 접고 본 화면으로
         // 로그인 전 서비스 줄: 신규신청서, PC 원격지원, 인증IP초기화, ID/PW 찾기, 1:1문의
         btnSvcApply.Click += (_, _) => ShowSignupPanel();
