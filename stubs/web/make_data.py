@@ -97,6 +97,37 @@ put("dalvavel.example/sshard.htm", "<html><body><h1>삼성자동차 업그레이
 # ---- Google Drive folder (folder id = directory name) ---------------------------------------
 put("drive.google.com/folders/YOUR_FOLDER_ID/try-map.zip", make_zip({"TRY/map.dat": noise(70 * 1024)}))
 
+# ---- Volkswagen: the maker's page (key: { pdf, down } as VolkswagenNaviService.LoadAsync reads it) and
+# one try archive (Data/, Meta/) per group on navi.vwkr.co.kr ------------------------------------
+vw = {"jetta": "MIB3_Meta_try.zip", "golf": "MIB3_37w_try.zip", "golf25": "MIB4_try.zip",
+      "touareg": "Touareg_try.zip", "touareg_my24": "Touareg_MY24_try.zip"}
+
+
+def tiny_pdf(title):
+    """A one-page PDF that shows one line of text (ASCII)."""
+    text = "BT /F1 18 Tf 72 720 Td (%s) Tj ET" % title
+    objs = ["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            "<< /Length %d >>\nstream\n%s\nendstream" % (len(text), text),
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"]
+    out, offsets = "%PDF-1.4\n", []
+    for i, o in enumerate(objs, 1):
+        offsets.append(len(out))
+        out += "%d 0 obj\n%s\nendobj\n" % (i, o)
+    xref = len(out)
+    out += "xref\n0 %d\n0000000000 65535 f \n" % (len(objs) + 1) + "".join("%010d 00000 n \n" % o for o in offsets)
+    return out + "trailer\n<< /Size %d /Root 1 0 R >>\nstartxref\n%d\n%%%%EOF\n" % (len(objs) + 1, xref)
+
+
+entries = []
+for key, name in vw.items():
+    put("navi.vwkr.co.kr/try/%s.pdf" % key, tiny_pdf("Map update guide (stand-in): " + key))
+    put("navi.vwkr.co.kr/try/" + name, make_zip({"Data/%s.dat" % key: noise(64 * 1024), "Meta/%s.meta" % key: noise(1024)}))
+    entries.append('  %s: { pdf: "https://navi.vwkr.co.kr/try/%s.pdf", down: "https://navi.vwkr.co.kr/try/%s" }' % (key, key, name))
+put("www.volkswagen.co.kr/app/locals/information/download/navigation.jsp",
+    "<html><body><h1>내비게이션 지도 업데이트 (stand-in)</h1>\n<script>\nvar maps = {\n%s\n};\n</script></body></html>\n"
+    % ",\n".join(entries))
+
 # ---- the app's own installer (AppUpdateService; applying it stays Windows-only) -----------------
 put("downloads.example/DalvavelSmartManagerSetup.exe", b"MZ" + noise(256 * 1024))
 

@@ -6,8 +6,9 @@ It stands in for:
     the greeting list (dalvavel.example), the weather answer (api.open-meteo.com), the EOL map
     mirrors and their list (r2.object-store.example, pub-bucket.r2-dev.example, *.files-mirror.example),
     the safe-driving release, T map Auto pages (www.tmapmobility.com) and their files
-    (r2.mapfiles.example), iNavi product photos, the guide pages and the app's installer
-    (downloads.example);
+    (r2.mapfiles.example), iNavi product photos, the guide pages, the app's installer
+    (downloads.example), the Volkswagen map page (www.volkswagen.co.kr) and its archives and
+    guides (navi.vwkr.co.kr);
   * Google Drive folders and downloads (drive.google.com/embeddedfolderview,
     drive.usercontent.google.com/download) from DATA_DIR/drive.google.com/folders/<folder id>/;
   * the chunked upload protocol of webhard-upload.ashx and bbreport-upload.ashx (probe, chunks,
