@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using Dalvavel.Core.Models;
@@ -20,6 +21,52 @@ public class SessionTests
         Assert.True(host.Get<Button>("btnLogin").Visible);
         host.LogIn(second, "first-pw1");
         Assert.Equal(second, host.Get<BranchAccount>("_loginAccount").Id);
+    }
+
+    /// <summary>Closes the notices that come up within the time and tells whether one had that title.</summary>
+    static bool SawNotice(MainFormHost host, string title, int seconds = 30)
+    {
+        Form? f = null;
+        while (host.WaitFor(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(w => w != host.Form && w.Visible && w.Modal)) != null, seconds))
+            if (host.Ui(() => { var t = f!.Text; f.Close(); return t; }) == title) return true;
+        return false;
+    }
+
+    [Fact]
+    public async Task AfterLogoutAnotherBranchIsShownABroadcastTheFirstHasRead()
+    {
+        string first = await MainFormHost.NewApprovedBranchAsync(), second = await MainFormHost.NewApprovedBranchAsync();
+        string title = "지점 공지 " + first;
+        var now = DateTime.Now;
+        var svc = new BroadcastNoticeService("navi");
+        int idx = await svc.CreateAsync(title, "본문", null, null, null, "navi", now.AddMinutes(-1), now.AddHours(1), false, false, "naviadmin");
+        try
+        {
+            using var host = new MainFormHost();
+            host.LogIn(first, "first-pw1");
+            Assert.True(SawNotice(host, title), "the first branch was not shown the notice");
+            host.Ui(() => host.Get<Button>("btnLogout").PerformClick());
+            Assert.Equal("", host.Ui(() => host.Get<TextBox>("txtLoginPw").Text));
+            host.LogIn(second, "first-pw1");
+            Assert.True(SawNotice(host, title), "the second branch was not shown the notice");
+        }
+        finally { await svc.DeleteAsync(idx); }
+    }
+
+    [Fact]
+    public void TheWindowShownAgainAfterAWhileHiddenRepaints()
+    {
+        using var host = new MainFormHost();
+        // Hidden as for an app update: no animated art is visible, while the pulse timer goes on.
+        host.Ui(() => host.Form.Hide());
+        Thread.Sleep(4000);
+        host.Ui(() =>
+        {
+            host.Form.Show();
+            var art = host.Get<Panel>("_preLoginArt");
+            using var bmp = new Bitmap(art.Width, art.Height);
+            art.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+        });
     }
 
     [Fact]
