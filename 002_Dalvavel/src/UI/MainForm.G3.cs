@@ -532,7 +532,7 @@ public partial class MainForm
             case HdkiaForm.PageAction.GiniBonggoOld: await RunGiniSerialOnlyAsync(null, "봉고3(19년8월이전버전)", null); break;
             case HdkiaForm.PageAction.GiniVeracruz: await RunGiniSerialOnlyAsync(null, "베라크루즈 지니모델", null); break;
             case HdkiaForm.PageAction.GiniSsangyong: await RunGiniSerialOnlyAsync(null, "쌍용자동차", null); break;
-            case HdkiaForm.PageAction.SearchSamsung: txtSearchModel.Text = "르노삼성"; await PerformSearchAsync(); break;
+            case HdkiaForm.PageAction.SearchSamsung: txtSearchModel.Text = "르노삼성"; DismissIdleBoard("르노삼성 타일"); await PerformSearchAsync(); break;
             case HdkiaForm.PageAction.ToyotaLexus: await LaunchOemBrandAsync(VendorCategory.Inavi3d, "inavi3d", "토요타/렉서스 아이나비3D"); break;
         }
     }
