@@ -39,12 +39,17 @@ public class SessionTests
         string title = "지점 공지 " + first;
         var now = DateTime.Now;
         var svc = new BroadcastNoticeService("navi");
-        int idx = await svc.CreateAsync(title, "본문", null, null, null, "navi", now.AddMinutes(-1), now.AddHours(1), false, false, "naviadmin");
+        // Live for minutes only: a run stopped midway leaves no notice in the way of later logins of the agency.
+        int idx = await svc.CreateAsync(title, "본문", null, null, null, "navi", now.AddMinutes(-1), now.AddMinutes(3), false, false, "naviadmin");
         try
         {
             using var host = new MainFormHost();
             host.LogIn(first, "first-pw1");
             Assert.True(SawNotice(host, title), "the first branch was not shown the notice");
+            // Closing the notice marks it read for the first branch (broadcast_read).
+            var until = DateTime.Now.AddSeconds(30);
+            while (!(await svc.ReadersAsync(idx)).Any(r => r.BranchId == first) && DateTime.Now < until)
+                await Task.Delay(200);
             host.Ui(() => host.Get<Button>("btnLogout").PerformClick());
             Assert.Equal("", host.Ui(() => host.Get<TextBox>("txtLoginPw").Text));
             host.LogIn(second, "first-pw1");
