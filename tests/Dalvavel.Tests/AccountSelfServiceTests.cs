@@ -123,4 +123,11 @@ public class AccountSelfServiceTests
         Click(host, host.Ui(() => Find<Button>(settings, b => b.Text == "저  장")));
         Assert.True(host.WaitFor(() => host.Get<bool>("_recentOn") == want), "the side art did not take the saved setting");
     }
+
+    [Fact]
+    public void TheTermsAndPrivacyTextsTheConsentButtonsShowAreInTheProgram()
+    {
+        foreach (var name in new[] { "Dalvavel.UI.Resources.terms.txt", "Dalvavel.UI.Resources.privacy.txt" })
+            Assert.False(string.IsNullOrWhiteSpace(UiStyle.ReadResourceText(name)), name + " is missing");
+    }
 }
