@@ -306,9 +306,9 @@ internal static class PcProbe
                 foreach (System.Management.ManagementObject o in q.Get())
                 {
                     string raw = o["InstalledOn"]?.ToString() ?? "";
-                    // InstalledOn is parsed with the current culture. Entries that cannot be
-                    // parsed are skipped.
-                    if (DateTime.TryParse(raw, out DateTime d) && d > newest) newest = d;
+                    // InstalledOn is parsed as month/day/year with the invariant culture. Entries
+                    // that cannot be parsed are skipped.
+                    if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime d) && d > newest) newest = d;
                 }
                 if (newest == DateTime.MinValue) return "";
                 int days = (int)(DateTime.Now.Date - newest.Date).TotalDays;
