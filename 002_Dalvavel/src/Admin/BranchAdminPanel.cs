@@ -1684,7 +1684,7 @@ public sealed class BranchAdminPanel : Panel
         {
             grid.Rows.Clear();
             foreach (var r in rows)
-                grid.Rows.Add(r.Id, r.BranchName, r.President, r.CellPhone, r.RetiredAt.ToString("MM-dd HH:mm"), r.RetiredBy);
+                grid.Rows[grid.Rows.Add(r.Id, r.BranchName, r.President, r.CellPhone, r.RetiredAt.ToString("MM-dd HH:mm"), r.RetiredBy)].Tag = r;
         }
         Fill();
         dlg.Controls.Add(grid);
@@ -1725,11 +1725,9 @@ public sealed class BranchAdminPanel : Panel
         btnRestore.Click += async (s, e) =>
         {
             if (grid.SelectedRows.Count == 0) return;
-            int idx = grid.SelectedRows[0].Index;
-            // Grid rows were filled from rows in the same order, so the index maps to the same
-            // entry.
-            if (idx < 0 || idx >= rows.Count) return;
-            var r = rows[idx];
+            // Each row holds its branch in Tag, so a grid sorted by a column still restores the right one.
+            var picked = grid.SelectedRows[0];
+            if (picked.Tag is not AdminBranchService.RetiredRow r) return;
             if (!UiStyle.ShowConfirm(dlg, "↩  복원", UiStyle.Warning,
                     $"[{r.BranchName}] ({r.Id}) 를 본 목록으로 되돌립니다.\n로그인도 다시 됩니다.",
                     "복원", UiStyle.Warning, "취  소"))
@@ -1738,9 +1736,9 @@ public sealed class BranchAdminPanel : Panel
             if (ok)
             {
                 UiStyle.ShowNotice(dlg, "✅", "복원", "[" + r.BranchName + "] 복원했습니다.", UiStyle.Success);
-                // Removed from both the list and the grid at the same index to keep them aligned.
-                rows.RemoveAt(idx);
-                grid.Rows.RemoveAt(idx);
+                // Removed from both the list and the grid to keep them aligned.
+                rows.Remove(r);
+                grid.Rows.Remove(picked);
                 await SearchAsync();
             }
             else
@@ -1768,20 +1766,27 @@ public sealed class BranchAdminPanel : Panel
     {
         var b = Selected;
         if (b is null) return;
-        var lastAck = await _svc.GetLastNoticeAckAsync(b.Id);
-        string? notice = await NoticeEditDialog.AskAsync(FindForm(), b.BranchName, b.Info, lastAck);
-        if (notice is null) return;
-        if (await _svc.SetNoticeAsync(b.Id, notice))
+        try
         {
-            UiStyle.ShowNotice(FindForm(), "✅",
-                notice.Length == 0 ? "공지 내림" : "공지 걸기 완료",
-                notice.Length == 0 ? "[" + b.BranchName + "] 의 개별 공지를 내렸습니다." : "[" + b.BranchName + "] 이(가) 다음 로그인할 때 공지가 뜹니다.",
-                UiStyle.Success);
-            await SearchAsync();
+            var lastAck = await _svc.GetLastNoticeAckAsync(b.Id);
+            string? notice = await NoticeEditDialog.AskAsync(FindForm(), b.BranchName, b.Info, lastAck);
+            if (notice is null) return;
+            if (await _svc.SetNoticeAsync(b.Id, notice))
+            {
+                UiStyle.ShowNotice(FindForm(), "✅",
+                    notice.Length == 0 ? "공지 내림" : "공지 걸기 완료",
+                    notice.Length == 0 ? "[" + b.BranchName + "] 의 개별 공지를 내렸습니다." : "[" + b.BranchName + "] 이(가) 다음 로그인할 때 공지가 뜹니다.",
+                    UiStyle.Success);
+                await SearchAsync();
+            }
+            else
+            {
+                UiStyle.ShowNotice(FindForm(), "❗", "실패", "공지를 저장하지 못했습니다.", UiStyle.Danger);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            UiStyle.ShowNotice(FindForm(), "❗", "실패", "공지를 저장하지 못했습니다.", UiStyle.Danger);
+            UiStyle.ShowNotice(FindForm(), "❗", "실패", ex.Message, UiStyle.Danger);
         }
     }
 
@@ -2155,14 +2160,21 @@ public sealed class BranchAdminPanel : Panel
                 "[" + b.BranchName + "] 의 인증 PC를 초기화할까요?\n\n등록된 MAC·IP가 지워져, 다음 로그인하는 PC가 새로 등록됩니다.",
                 "초기화", UiStyle.Accent, "취  소"))
             return;
-        if (await _svc.ResetPcAsync(b.Id))
+        try
         {
-            UiStyle.ShowNotice(FindForm(), "✅", "초기화 완료", "[" + b.BranchName + "] 인증 PC를 초기화했습니다.\n지점에서 다시 로그인하면 그 PC로 등록됩니다.", UiStyle.Success);
-            await SearchAsync();
+            if (await _svc.ResetPcAsync(b.Id))
+            {
+                UiStyle.ShowNotice(FindForm(), "✅", "초기화 완료", "[" + b.BranchName + "] 인증 PC를 초기화했습니다.\n지점에서 다시 로그인하면 그 PC로 등록됩니다.", UiStyle.Success);
+                await SearchAsync();
+            }
+            else
+            {
+                UiStyle.ShowNotice(FindForm(), "❗", "실패", "초기화하지 못했습니다.", UiStyle.Danger);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            UiStyle.ShowNotice(FindForm(), "❗", "실패", "초기화하지 못했습니다.", UiStyle.Danger);
+            UiStyle.ShowNotice(FindForm(), "❗", "실패", ex.Message, UiStyle.Danger);
         }
     }
 
@@ -2426,7 +2438,8 @@ public sealed class BranchAdminPanel : Panel
             return;
         if (await _svc.CompleteCmsAsync(b.Id))
         {
-            await new OtpAccountService(null).LogAsync("admin", _myId, "cms_done", b.Id, "자동이체 처리 완료 (" + b.BranchName + ")");
+            try { await new OtpAccountService(null).LogAsync("admin", _myId, "cms_done", b.Id, "자동이체 처리 완료 (" + b.BranchName + ")"); }
+            catch { }
             UiStyle.ShowNotice(FindForm(), "✅", "자동이체 처리 완료", "[" + b.BranchName + "] 을(를) '사용' 으로 바꿨습니다.", UiStyle.Success);
             await SearchAsync();
             await RefreshPendingCountAsync();
