@@ -235,6 +235,8 @@ public sealed class BroadcastNoticePanel : Panel
         if (_shownImageIdx == n.Idx) return;
         _shownImageIdx = n.Idx;
         var bytes = await _svc.GetImageAsync(n.Idx);
+        // Another notice was picked while this image loaded, so its preview stays as it is.
+        if (_shownImageIdx != n.Idx) return;
         // The old image is disposed only after the PictureBox holds the new one, so the control
         // never paints a disposed image. A failed or empty load leaves the preview blank.
         var old = _previewImage.Image;
