@@ -289,10 +289,9 @@ public sealed class DownloadAdminPanel : Panel
         if (!IsLogView) return list;
         foreach (DataGridViewRow r in _grid.SelectedRows)
         {
-            // Grid row i is taken as _rows[i], which holds because FillLogGrid adds rows in list
-            // order. The bounds check drops rows beyond the list.
-            var i = r.Index;
-            if (i >= 0 && i < _rows.Count) list.Add(_rows[i]);
+            // Each grid row carries its record in Tag, set by FillLogGrid, so sorting the grid
+            // does not change which record a row stands for. Rows without a record are skipped.
+            if (r.Tag is AdminDownloadService.DownRow d) list.Add(d);
         }
         return list;
     }
@@ -399,6 +398,7 @@ public sealed class DownloadAdminPanel : Panel
         {
             var i = _grid.Rows.Add(p.Date, p.BranchName, p.BranchId, p.Model, p.Version,
                 p.IsTry ? "안 남음" : p.Channel, p.Ip, p.Mac, p.Host);
+            _grid.Rows[i].Tag = p;
             if (p.IsTry)
             {
                 _grid.Rows[i].DefaultCellStyle.BackColor = Color.FromArgb(255, 247, 232);
@@ -414,45 +414,46 @@ public sealed class DownloadAdminPanel : Panel
         _grid.Rows.Clear();
         foreach (var p in _counts)
         {
-            _grid.Rows.Add(p.Name, p.Sub, p.Count.ToString("N0"), p.Last);
+            var i = _grid.Rows.Add(p.Name, p.Sub, p.Count.ToString("N0"), p.Last);
+            _grid.Rows[i].Tag = p;
         }
     }
 
     /// <summary>지금 고른 줄의 지점(아이디, 이름). 모델별 보기에서는 지점이 없어 비어 있다.</summary>
     private (string Id, string Name) CurrentBranch()
     {
-        var idx = _grid.CurrentRow?.Index ?? -1;
-        if (idx < 0) return ("", "");
+        var tag = _grid.CurrentRow?.Tag;
+        if (tag is null) return ("", "");
         if (IsLogView)
         {
-            if (idx >= _rows.Count) return ("", "");
-            return (_rows[idx].BranchId, _rows[idx].BranchName);
+            if (tag is not AdminDownloadService.DownRow d) return ("", "");
+            return (d.BranchId, d.BranchName);
         }
         // Only the branch view carries a branch, and its Sub column is the branch id.
-        if (_cmbView.SelectedIndex == 1 && idx < _counts.Count) return (_counts[idx].Sub, _counts[idx].Name);
+        if (_cmbView.SelectedIndex == 1 && tag is AdminDownloadService.CountRow c) return (c.Sub, c.Name);
         return ("", "");
     }
 
     /// <summary>↳ 이 지점만 보기 — 화면이 곧 그 지점의 이력이 되도록 검색을 바꾼다.</summary>
     private async Task ShowBranchOnlyAsync()
     {
-        var idx = _grid.CurrentRow?.Index ?? -1;
-        if (idx < 0) return;
+        var tag = _grid.CurrentRow?.Tag;
+        if (tag is null) return;
         string bid;
         string label;
         if (IsLogView)
         {
-            if (idx >= _rows.Count) return;
-            bid = _rows[idx].BranchId;
+            if (tag is not AdminDownloadService.DownRow d) return;
+            bid = d.BranchId;
             label = "아이디";
         }
         else
         {
-            if (idx >= _counts.Count) return;
+            if (tag is not AdminDownloadService.CountRow c) return;
             var byBranch = _cmbView.SelectedIndex == 1;
             // In the model view this value is the model name and the search switches to the 모델
             // field, so the result is that model's history.
-            bid = byBranch ? _counts[idx].Sub : _counts[idx].Name;
+            bid = byBranch ? c.Sub : c.Name;
             label = byBranch ? "아이디" : "모델";
         }
         if (bid.Length == 0) return;
