@@ -154,6 +154,7 @@ public sealed class MacBlockPanel : Panel
                 // Values must follow the order of the Columns.Add calls; the returned index
                 // addresses the new row for dimming.
                 int i = _grid.Rows.Add(r.Date, r.Name, r.Id, r.Mac, r.Ip, r.Etc);
+                _grid.Rows[i].Tag = r;
                 // MAC이 아닌 리터럴은 흐리게 — 이런 행은 넣어도 막히지 않는다
                 if (!LooksLikeMac(r.Mac))
                     _grid.Rows[i].Cells["mac"].Style.ForeColor = Color.FromArgb(170, 176, 188);
@@ -228,7 +229,7 @@ public sealed class MacBlockPanel : Panel
     {
         var picked = new List<AdminMiscService.CutRow>();
         foreach (DataGridViewRow row in _grid.SelectedRows)
-            if (row.Index >= 0 && row.Index < _rows.Count) picked.Add(_rows[row.Index]);
+            if (row.Tag is AdminMiscService.CutRow cr) picked.Add(cr);
         if (picked.Count == 0) return;
 
         // The preview shows name, ID and MAC for at most 5 rows, plus a count of the rest.
