@@ -124,11 +124,10 @@ public sealed class QaAdminPanel : Panel
         // 사용정지·해지 요청의 종류 칸을 누르면 지점 관리로 넘어갑니다. 그 칸 위에서는 손가락 모양을 씁니다.
         _grid.CellClick += async (_, e) =>
         {
-            // The grid row index is used directly as the _rows index. This holds only while grid
-            // rows are added in _rows order.
+            // The clicked row's Tag holds its inquiry, so the order of grid rows does not matter.
             if (e.RowIndex < 0 || e.RowIndex >= _rows.Count) return;
             if (_grid.Columns[e.ColumnIndex].Name != "kind") return;
-            var row = _rows[e.RowIndex];
+            if (_grid.Rows[e.RowIndex].Tag is not AdminMiscService.QaRow row) return;
             if (!AdminMiscService.IsStopRequest(row.Category) || OpenBranchRequested == null) return;
             await OpenBranchRequested(row.BranchId, row.BranchName);
         };
@@ -136,8 +135,8 @@ public sealed class QaAdminPanel : Panel
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             bool link = _grid.Columns[e.ColumnIndex].Name == "kind"
-                && e.RowIndex < _rows.Count
-                && AdminMiscService.IsStopRequest(_rows[e.RowIndex].Category);
+                && _grid.Rows[e.RowIndex].Tag is AdminMiscService.QaRow q
+                && AdminMiscService.IsStopRequest(q.Category);
             _grid.Cursor = link ? Cursors.Hand : Cursors.Default;
         };
 
@@ -475,7 +474,7 @@ public sealed class QaAdminPanel : Panel
         // 고른 줄의 문의를 모아 지웁니다.
         var rows = new List<AdminMiscService.QaRow>();
         foreach (DataGridViewRow r in _grid.SelectedRows)
-            if (r.Index >= 0 && r.Index < _rows.Count) rows.Add(_rows[r.Index]);
+            if (r.Tag is AdminMiscService.QaRow sel) rows.Add(sel);
         if (rows.Count == 0) return;
         // Example: 8 rows chosen shows 5 lines plus "… 외 3건".
         var summary = string.Join("\n", rows.Take(5).Select(p => "  " + p.Date + "   " + p.BranchName));
