@@ -34,9 +34,9 @@ namespace Dalvavel.UI.Forms
                 if (HasC3) try { _pC3?.controls.play(); } catch { }
                 if (HasC4) try { _pC4?.controls.play(); } catch { }
                 ApplySound();
-                // Zoom 1 is forced when Cur.Rear is null; zoom 3 or 4 drops to 0 when neither
-                // extra camera exists; otherwise _zoom is kept.
-                SetZoom(Cur.Rear == null ? 1 : (_zoom is 3 or 4) && !HasC3 && !HasC4 ? 0 : _zoom);
+                // Zoom 1 is forced when Cur.Rear is null; zoom 3 or 4 drops to 0 when that
+                // camera does not exist; otherwise _zoom is kept.
+                SetZoom(Cur.Rear == null ? 1 : (_zoom == 3 && !HasC3) || (_zoom == 4 && !HasC4) ? 0 : _zoom);
                 ShowNow();
                 Diag($"올림 [{_at}] {_front}");
             }
