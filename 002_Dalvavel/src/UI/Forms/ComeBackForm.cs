@@ -17,6 +17,7 @@ public sealed class ComeBackForm : Form
     private readonly DataGridView    _grid;
     private readonly Label           _lblStatus;
     private List<CrmCustomer>        _rows = [];
+    private int                      _loadGen;
 
     /// <summary>
     /// Scales a layout value given at 96 DPI to the form's DPI. For example, at 144 DPI S(24) is
@@ -142,6 +143,7 @@ public sealed class ComeBackForm : Form
 
     private async Task LoadAsync()
     {
+        var gen = ++_loadGen;
         _lblStatus.ForeColor = Color.FromArgb(90, 100, 115);
         _lblStatus.Text = "찾는 중...";
         // The grid is cleared before the await so stale rows from the previous filter are not
@@ -149,16 +151,19 @@ public sealed class ComeBackForm : Form
         _grid.Rows.Clear();
 
         // At most 500 rows are fetched. The status text flags the case where the limit is reached.
-        try { _rows = await _svc.GetComeBackCustomersAsync(_scopeAgency, Months, _chkPhoneOnly.Checked, 500); }
+        List<CrmCustomer> rows;
+        try { rows = await _svc.GetComeBackCustomersAsync(_scopeAgency, Months, _chkPhoneOnly.Checked, 500); }
         catch (Exception ex)
         {
+            if (IsDisposed || gen != _loadGen) return;
             _lblStatus.Text = "찾지 못했습니다: " + ex.Message;
             _log($"[다시 오실 손님] 조회 실패: {ex.Message}");
             return;
         }
         // The form can be closed while the query is awaited. In that case the controls must not be
         // touched.
-        if (IsDisposed) return;
+        if (IsDisposed || gen != _loadGen) return;
+        _rows = rows;
 
         _grid.SuspendLayout();
         foreach (var r in _rows)
