@@ -134,8 +134,8 @@ namespace Dalvavel.UI.Forms
                 _rows = await _svc.ListDeletedAsync(_scopeAgency, 90, _chkAll.Checked);
                 foreach (var d in _rows)
                 {
-                    // Rows are added in list order, so a grid row index maps straight to the same
-                    // index in _rows. Current() depends on this.
+                    // Each grid row keeps its list entry in Tag, so the mapping survives column
+                    // sorting. Current() depends on this.
                     int ri = _grid.Rows.Add(
                         d.DelAt.ToString("MM-dd HH:mm"),
                         d.CuName,
@@ -145,6 +145,7 @@ namespace Dalvavel.UI.Forms
                         d.Price > 0 ? d.Price.ToString("N0") : "",
                         d.DelBy,
                         d.IsRestored ? "되살림" : "지워짐");
+                    _grid.Rows[ri].Tag = d;
                     if (d.IsRestored)
                         _grid.Rows[ri].DefaultCellStyle.ForeColor = Color.FromArgb(150, 158, 170);
                 }
@@ -165,9 +166,8 @@ namespace Dalvavel.UI.Forms
         private CustomerCrmService.DeletedCustomer Current()
         {
             if (_grid.CurrentRow == null) return null;
-            int i = _grid.CurrentRow.Index;
-            // The bounds check covers a current row that has no matching list entry.
-            return i >= 0 && i < _rows.Count ? _rows[i] : null;
+            // A current row that has no list entry in its Tag gives null.
+            return _grid.CurrentRow.Tag as CustomerCrmService.DeletedCustomer;
         }
 
         private void UpdateButton()
