@@ -262,7 +262,9 @@ namespace Dalvavel.UI.Forms
                 {
                     try { f.IsReadOnly = false; f.Delete(); } catch { }
                 }
-                foreach (var sub in d.EnumerateDirectories()) DeleteTree(sub);
+                // _백업 folders at any depth are kept, as DirBytes leaves them out of the size.
+                foreach (var sub in d.EnumerateDirectories())
+                    if (!IsKeptBackup(sub.FullName)) DeleteTree(sub);
                 // Resetting the attributes clears read-only and hidden before Delete(false). That
                 // call removes only an empty folder, so a folder still holding a locked file
                 // remains.
@@ -369,10 +371,12 @@ namespace Dalvavel.UI.Forms
             }
             _lblInavi.Text = string.Join("  |  ", _inaviDirs) + "  ·  용량 계산 중...";
             BarBusy(_lblInavi, true);
-            // sizes[i] belongs to _inaviDirs[i]; the label below relies on that order.
-            var sizes = await Task.Run(() => _inaviDirs.Select(DirBytes).ToList());
+            // sizes[i] belongs to dirsNow[i], a copy that a second measurement cannot change; the
+            // label below relies on that order.
+            var dirsNow = _inaviDirs.ToList();
+            var sizes = await Task.Run(() => dirsNow.Select(DirBytes).ToList());
             if (IsDisposed) return;
-            _lblInavi.Text = string.Join("   |   ", _inaviDirs.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}")) + mineNote;
+            _lblInavi.Text = string.Join("   |   ", dirsNow.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}")) + mineNote;
             BarSet(_lblInavi, sizes.Sum());
             _btnInavi.Enabled = sizes.Sum() > 0;
         }
@@ -401,9 +405,10 @@ namespace Dalvavel.UI.Forms
 
             _lblOem.Text = string.Join("  |  ", _oemDirs) + "  ·  용량 계산 중...";
             BarBusy(_lblOem, true);
-            var sizes = await Task.Run(() => _oemDirs.Select(DirBytes).ToList());
+            var dirsNow = _oemDirs.ToList();
+            var sizes = await Task.Run(() => dirsNow.Select(DirBytes).ToList());
             if (IsDisposed) return;
-            var lines = _oemDirs.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}");
+            var lines = dirsNow.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}");
             _lblOem.Text = string.Join("   |   ", lines) + (cfgIsMine ? "  ·  지금은 맵토리 받는 폴더에 받아 위에서 같이 비웁니다" : "");
             BarSet(_lblOem, sizes.Sum());
             _btnOem.Enabled = sizes.Sum() > 0;
@@ -473,9 +478,10 @@ namespace Dalvavel.UI.Forms
             }
             _lblBus.Text = string.Join("  |  ", _busDirs) + "  ·  용량 계산 중...";
             BarBusy(_lblBus, true);
-            var sizes = await Task.Run(() => _busDirs.Select(DirBytes).ToList());
+            var dirsNow = _busDirs.ToList();
+            var sizes = await Task.Run(() => dirsNow.Select(DirBytes).ToList());
             if (IsDisposed) return;
-            _lblBus.Text = string.Join("   |   ", _busDirs.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}")) + (mineNote.Length > 0 ? "  ·  지금은 맵토리 받는 폴더에 받아 위에서 같이 비웁니다" : "");
+            _lblBus.Text = string.Join("   |   ", dirsNow.Select((d, i) => $"{d}  ·  {Bytes(sizes[i])}")) + (mineNote.Length > 0 ? "  ·  지금은 맵토리 받는 폴더에 받아 위에서 같이 비웁니다" : "");
             BarSet(_lblBus, sizes.Sum());
             _btnBus.Enabled = sizes.Sum() > 0;
         }
@@ -653,10 +659,10 @@ namespace Dalvavel.UI.Forms
                         {
                             // Every subfolder is remembered so the empty ones can be removed after
                             // their files are deleted.
-                            foreach (var sub in Directory.EnumerateDirectories(dir))
+                            foreach (var sub in new DirectoryInfo(dir).EnumerateDirectories())
                             {
-                                stack.Push(sub);
-                                dirs.Add(sub);
+                                if ((sub.Attributes & FileAttributes.ReparsePoint) == 0) stack.Push(sub.FullName);
+                                dirs.Add(sub.FullName);
                             }
                         }
                         catch { }
