@@ -621,6 +621,7 @@ public partial class DriveInstallForm : Form
         if (!confirmed && !ShowConfirmCard("⚠  포맷 경고", Color.FromArgb(216, 67, 21), $"정말로 [{selected.Substring(0,2)}] 메모리를 빠른 포맷할까요?\n\n메모리의 모든 데이터가 삭제되며 되돌릴 수 없습니다!", "💾 포맷 진행", Color.FromArgb(216, 67, 21), "취  소"))
             return false;
 
+        _working = true;
         _btnFormat.Enabled = false;
         _btnStart.Enabled = false;
         _lblStage.Text = "포맷 중... 잠시만 기다리세요";
@@ -629,6 +630,7 @@ public partial class DriveInstallForm : Form
 
         // 포맷은 화면을 멈추지 않도록 작업 스레드에서 돌린다.
         bool ok = await Task.Run(() => _driveService.FormatDrive(letter, _log, null, null, "FAT32"));
+        _working = false;
         if (IsDisposed) return false;
         _bar.Style = ProgressBarStyle.Continuous; _bar.Value = 0;
         _lblStage.Text = ok ? "✅ 포맷 완료" : "⚠ 포맷 실패";
