@@ -279,9 +279,15 @@ public class LibraryForm : Form
     {
         _drawn = 0;
         _cards.SuspendLayout();
-        // The "more" button leaves the panel here, but _moreBtn still points at it; the next
-        // AppendCards disposes it.
+        // The old cards and the "more" button leave the panel here and are disposed with their
+        // fonts; the reusable empty label is kept.
+        var old = _cards.Controls.Cast<Control>().Where(c => c != _empty).ToList();
+        var oldFonts = new List<Font>();
+        foreach (var c in old) CollectOwnFonts(c, oldFonts);
         _cards.Controls.Clear();
+        foreach (var c in old) c.Dispose();
+        foreach (var f in oldFonts) f.Dispose();
+        _moreBtn = null;
 
         // With no category, shown is _all itself. The "more" closure keeps whichever list was
         // current at render time.
@@ -297,6 +303,12 @@ public class LibraryForm : Form
         }
         AppendCards(shown);
         _cards.ResumeLayout();
+    }
+
+    private static void CollectOwnFonts(Control c, List<Font> fonts)
+    {
+        if (c.Parent is not null && !ReferenceEquals(c.Font, c.Parent.Font)) fonts.Add(c.Font);
+        foreach (Control child in c.Controls) CollectOwnFonts(child, fonts);
     }
 
     /// <summary>다음 페이지만 그려 붙인다 — "더 보기" 버튼은 맨 뒤로 옮겨 붙인다.</summary>
