@@ -118,8 +118,13 @@ sealed class MarketDetailForm : Form
     {
         // Images that fail to decode are skipped. The thumbnail is used only when no photo decoded
         // at all.
-        foreach (var raw in await _svc.PhotosAsync(_p.Id))
-            try { _imgs.Add(Image.FromStream(new MemoryStream(raw))); } catch { }
+        // If the fetch fails, the thumbnail or the category art is shown instead.
+        try
+        {
+            foreach (var raw in await _svc.PhotosAsync(_p.Id))
+                try { _imgs.Add(Image.FromStream(new MemoryStream(raw))); } catch { }
+        }
+        catch { }
         if (_imgs.Count == 0 && _p.Thumb is { Length: > 0 } th) try { _imgs.Add(Image.FromStream(new MemoryStream(th))); } catch { }
         _photo.Invalidate();
     }
@@ -165,7 +170,9 @@ sealed class MarketDetailForm : Form
     async Task EditAsync()
     {
         // Photos are fetched again for the editor rather than taken from the decoded images.
-        var photos = await _svc.PhotosAsync(_p.Id);
+        List<byte[]> photos;
+        try { photos = await _svc.PhotosAsync(_p.Id); }
+        catch { UiStyle.ShowNotice(this, "❗", "사진을 불러오지 못했습니다", "인터넷 연결을 확인하고 다시 해 주세요.", UiStyle.Warning); return; }
         using var f = new MarketWriteForm(_svc, _branch, _p, photos, _admin);
         if (f.ShowDialog(this) == DialogResult.OK) { Changed = true; Close(); }
     }
