@@ -13,7 +13,7 @@ namespace Dalvavel.UI.Forms
     {
         /// <summary>
         /// Both lists are static and shared across openings. _shown always holds exactly the rows
-        /// the grid shows, in the same order, so a grid row index is an index into _shown.
+        /// the grid shows, and each grid row carries its own entry in its Tag.
         /// </summary>
         private static List<Inavi3dOwned> _all = new();
         private static List<Inavi3dOwned> _shown = new();
@@ -214,11 +214,8 @@ namespace Dalvavel.UI.Forms
             // 지금 골라 둔 줄 — 없으면 null
             Inavi3dOwned? CurrentRow()
             {
-                int idx = grid.CurrentRow?.Index ?? -1;
-                // The index is checked against _shown, not the grid, so a row index outside the
-                // list yields null instead of throwing.
-                if (idx < 0 || idx >= _shown.Count) return null;
-                return _shown[idx];
+                // Each row holds its entry in Tag, so a sorted grid still gives the row's own entry.
+                return grid.CurrentRow?.Tag is Inavi3dOwned t ? t : null;
             }
 
             void CopyTo(Inavi3dOwned r)
@@ -442,8 +439,8 @@ namespace Dalvavel.UI.Forms
             grid.SuspendLayout();
             grid.Rows.Clear();
             foreach (var r in _shown)
-                grid.Rows.Add(ShortName(r.Model), r.MemoryVer, r.Serial, r.RegId,
-                    r.When?.ToString("yyyy-MM-dd") ?? "");
+                grid.Rows[grid.Rows.Add(ShortName(r.Model), r.MemoryVer, r.Serial, r.RegId,
+                    r.When?.ToString("yyyy-MM-dd") ?? "")].Tag = r;
             grid.ResumeLayout();
             // The first row is selected so the copy, edit and delete buttons have a target without
             // a click.
