@@ -533,7 +533,7 @@ public partial class NoticeBoardForm : Form
             UpdateDetailBar();
             // HTML 로 저장된 글이 아니면(평문 저장 글) 평문을 HTML 로 바꿔 보여 준다
             string rawBody = post.Content ?? "";
-            string body = LooksLikeHtml(rawBody) ? rawBody : PlainToHtml(rawBody.Trim());
+            string body = LooksLikeHtml(rawBody) ? SanitizeHtml(rawBody) : PlainToHtml(rawBody.Trim());
             string cmtHtml = "";
             if (_allowComment && comments != null)
             {
@@ -659,6 +659,43 @@ public partial class NoticeBoardForm : Form
         return System.Text.RegularExpressions.Regex.IsMatch(s,
             @"<(br|p|div|img|a|table|tr|td|span|b|i|u|font|h[1-6]|ul|ol|li|strong|em|hr|blockquote|center|pre)\b|</[a-z]",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    }
+
+    private static readonly Regex AnyTag = new(@"<[^<>]*>?", RegexOptions.Compiled);
+    private static readonly Regex TagParts = new(@"^<(/?)([a-zA-Z][a-zA-Z0-9]*)\b([^>]*)>$", RegexOptions.Compiled);
+    private static readonly Regex AttrPart = new(@"([a-zA-Z-]+)\s*=\s*(""[^""]*""|'[^']*'|[^\s""'>]+)", RegexOptions.Compiled);
+    private static readonly HashSet<string> SafeTags = new(StringComparer.OrdinalIgnoreCase) {
+        "br","p","div","img","a","table","thead","tbody","tr","th","td","span","b","i","u","font",
+        "h1","h2","h3","h4","h5","h6","ul","ol","li","strong","em","hr","blockquote","center","pre" };
+    private static readonly HashSet<string> SafeAttrs = new(StringComparer.OrdinalIgnoreCase) {
+        "href","src","alt","title","width","height","align","color","size","face","colspan","rowspan","border","style" };
+
+    /// <summary>HTML 저장 글은 허용한 서식 태그·속성만 남기고 나머지는 글자로 보여 준다.</summary>
+    private static string SanitizeHtml(string s) => AnyTag.Replace(s, m =>
+    {
+        var t = TagParts.Match(m.Value);
+        if (!t.Success || !SafeTags.Contains(t.Groups[2].Value)) return H(m.Value);
+        var sb = new StringBuilder("<").Append(t.Groups[1].Value).Append(t.Groups[2].Value.ToLowerInvariant());
+        if (t.Groups[1].Value.Length == 0)
+            foreach (Match a in AttrPart.Matches(t.Groups[3].Value))
+            {
+                string name = a.Groups[1].Value.ToLowerInvariant();
+                string val = System.Net.WebUtility.HtmlDecode(a.Groups[2].Value.Trim('"', '\''));
+                if (!SafeAttrs.Contains(name) || !SafeAttrValue(name, val)) continue;
+                sb.Append(' ').Append(name).Append("=\"").Append(H(val)).Append('"');
+            }
+        return sb.Append('>').ToString();
+    });
+
+    private static bool SafeAttrValue(string name, string val)
+    {
+        string v = Regex.Replace(val, @"[\s\x00-\x1f]", "").ToLowerInvariant();
+        if (name == "href" || name == "src")
+            return v.StartsWith("http://") || v.StartsWith("https://") || (name == "src" && v.StartsWith("data:image/"));
+        if (name == "style")
+            return !(v.Contains("expression") || v.Contains("javascript") || v.Contains("behavior") || v.Contains("url(")
+                     || v.Contains("@import") || v.Contains("binding") || v.Contains("/*") || v.Contains("\\"));
+        return true;
     }
 
     // ===== 댓글 =====
