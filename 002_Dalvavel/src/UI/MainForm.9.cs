@@ -599,7 +599,7 @@ namespace Dalvavel.UI
             Controls.SetChildIndex(form, 0);
             EnableDoubleBuffer(form);
             // 위쪽 띠 높이만큼 비워 두고 나머지를 덮는다
-            int stripH = Px(ResumeWaitSeconds);
+            int stripH = _stripH;
             Action relayout = () =>
             {
                 form.Bounds = new Rectangle(0, stripH,
@@ -645,6 +645,7 @@ namespace Dalvavel.UI
                 {
                     if (root.IsDisposed) return;
                     int w = _menuHost.ClientSize.Width, h = _menuHost.ClientSize.Height;
+                    if (w <= 0 || h <= 0) return;   // 최소화 중에는 배율을 건드리지 않는다
                     // The smaller of the two ratios is used, so the design fits both ways with its
                     // proportions kept. Max(1, …) keeps a zero-sized design from dividing by zero.
                     float f = Math.Min(w / (float)Math.Max(1, design.Width), h / (float)Math.Max(1, design.Height));
