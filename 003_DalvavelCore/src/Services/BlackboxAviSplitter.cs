@@ -333,10 +333,12 @@ public static class BlackboxAviSplitter
         bool Wrap(string raw, string outPath)
         {
             // The raw stream carries no container timing, so the frame rate
-            // is given as 15.
+            // is given as 15. ffmpeg writes a part file that becomes outPath only when it ends
+            // well, so a cut-off file is never taken for a finished one.
+            var part = outPath + ".part.mp4";
             var psi = new System.Diagnostics.ProcessStartInfo(ff!)
             {
-                Arguments = $"-hide_banner -loglevel error -y -r 15 -f h264 -i \"{raw}\" -c copy \"{outPath}\"",
+                Arguments = $"-hide_banner -loglevel error -y -r 15 -f h264 -i \"{raw}\" -c copy \"{part}\"",
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardError = true
@@ -347,10 +349,17 @@ public static class BlackboxAviSplitter
             if (!proc.WaitForExit(300 * 1000))
             {
                 try { proc.Kill(); } catch { /* best effort */ }
+                try { File.Delete(part); } catch { /* best effort */ }
                 return false;
             }
             errTask.GetAwaiter().GetResult();
-            return proc.ExitCode == 0;
+            if (proc.ExitCode != 0 || !File.Exists(part))
+            {
+                try { File.Delete(part); } catch { /* best effort */ }
+                return false;
+            }
+            File.Move(part, outPath, true);
+            return true;
         }
         if (ff == null) return null;
         var src_size_gb_rim = new FileInfo(src).Length / 1073741824.0;
