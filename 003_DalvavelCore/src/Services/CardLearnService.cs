@@ -166,9 +166,9 @@ ORDER BY CASE WHEN card_key LIKE '%\_info.txt' ESCAPE '\' THEN 1 ELSE 0 END,
         // The generic-key guard throws before any connection is opened.
         using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        // A reject for one model must not remove another model's approval. If the key is approved
+        // A reject or hold for one model must not remove another model's approval. If the key is approved
         // for a different model, the method returns without writing anything.
-        if (state == 'r')
+        if (state != 'a')
         {
             // 쉴드: 반려가 다른 모델의 승인 연결을 끊지 않게
             const string chk = "SELECT TOP 1 model_name FROM card_map WHERE card_key = @k AND state = 'a'";
