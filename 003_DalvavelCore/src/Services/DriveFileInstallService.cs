@@ -1599,7 +1599,13 @@ public partial class DriveFileInstallService
                                          .Where(name => name.Length > 0)
                                          .Distinct(StringComparer.OrdinalIgnoreCase))
                             {
-                                var existing = Path.Combine(driveRoot, top);
+                                var existing = Path.GetFullPath(Path.Combine(driveRoot, top));
+                                if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetDirectoryName(existing) ?? ""),
+                                        Path.TrimEndingDirectorySeparator(Path.GetFullPath(driveRoot)),
+                                        StringComparison.OrdinalIgnoreCase))
+                                {
+                                    continue;
+                                }
                                 if (Directory.Exists(existing) || File.Exists(existing))
                                 {
                                     conflicts.Add(top);
