@@ -455,9 +455,10 @@ namespace Dalvavel.Core.Services
                 using (Process p = Process.Start(psi))
                 {
                     if (p == null) { why = "diskpart 를 띄우지 못했습니다"; return false; }
-                    string so = p.StandardOutput.ReadToEnd(), se = p.StandardError.ReadToEnd();
-                    // The wait starts only after both output streams have been read to the end.
+                    Task<string> soT = p.StandardOutput.ReadToEndAsync(), seT = p.StandardError.ReadToEndAsync();
+                    // Both output streams are read in the background while the wait runs.
                     if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } why = "diskpart 가 30초를 넘겼습니다"; return false; }
+                    string so = soT.Result, se = seT.Result;
 
                     // Line breaks and runs of spaces are collapsed so the 160-character tail holds
                     // text, not padding.
