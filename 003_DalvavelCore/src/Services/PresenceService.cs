@@ -286,7 +286,8 @@ namespace Dalvavel.Core.Services
                 if (g.Length > 0)
                 {
                     using var one = new SqlCommand("UPDATE branch_presence_pc SET cmd=@c, cmd_at=GETDATE() " +
-                        " WHERE branch_id=@id AND pc_guid=@g", conn);
+                        " WHERE branch_id=@id AND pc_guid=@g" + ScopeAnd(), conn);
+                    BindScope(one);
                     one.Parameters.AddWithValue("@c", (object?)command ?? DBNull.Value);
                     one.Parameters.AddWithValue("@id", branchId);
                     one.Parameters.AddWithValue("@g", g);
