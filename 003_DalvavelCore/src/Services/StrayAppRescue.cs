@@ -141,6 +141,7 @@ public static class StrayAppRescue
             try { if (AppUpdateService.IsUpdatingNow()) return false; } catch { }
 
             string? running = RunningStrayDir(installDir);
+            if (running is not null && TryVer(Path.Combine(running, "Dalvavel.UI.exe"), out Version runVer) && installVer < runVer) running = null;   // 설치 판보다 새 판이면 건드리지 않음
             if (running is not null)
             {
                 // 떠 있는 딴 자리 - 기억해 두고 떠 있는 채로 바로가기·파일을 맞춘다.
@@ -358,9 +359,9 @@ public static class StrayAppRescue
                     string target = (string)sc.TargetPath ?? "";
                     if (target.Length == 0) continue;
                     string dir = Path.GetDirectoryName(target) ?? "";
-                    // Every shortcut whose target lies in strayDir is repointed, whatever the
-                    // target file's name.
+                    // Only shortcuts whose target is Dalvavel.UI.exe in strayDir are repointed.
                     if (dir.Length == 0 || !Same(dir, strayDir)) continue;
+                    if (!string.Equals(Path.GetFileName(target), "Dalvavel.UI.exe", StringComparison.OrdinalIgnoreCase)) continue;
 
                     sc.TargetPath = installExe;
                     // The working directory moves with the target, so the program starts in the
