@@ -53,12 +53,12 @@ public static class WhoisKrService
             // '# ENGLISH' 아래에는 같은 항목이 영어로 한 번 더 나옵니다 - 한 번만 셉니다
             var e = raw.IndexOf("# ENGLISH", StringComparison.Ordinal);
             if (e > 0) raw = raw[..e];
-            // 회사는 '마지막' 기관명에서 읽고, 회선사 칸은 주소가 둘 이상이며
-            // 처음과 마지막이 다를 때만 마지막 주소로 채웁니다.
-            var addrs = AllOf(raw, "주소");
+            // 회사는 '마지막' 기관명에서 읽고, 회선사 칸은 기관명이 둘 이상이며
+            // 처음과 마지막이 다를 때만 처음 기관명(회선사)으로 채웁니다.
+            var names = AllOf(raw, "기관명");
             var org = LastOf(raw, "기관명");
-            var isp = addrs.Count >= 2 && addrs[0] != addrs[addrs.Count - 1] ? addrs[addrs.Count - 1]
-                      : addrs.Count == 1 ? "" : "";
+            var isp = names.Count >= 2 && names[0] != names[names.Count - 1] ? names[0]
+                      : names.Count == 1 ? "" : "";
             got = (org, isp);
         }
         catch (Exception)
