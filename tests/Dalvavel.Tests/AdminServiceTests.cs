@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.Windows.Forms;
 using Dalvavel.Core.Services;
+using Dalvavel.UI.Forms;
 using Microsoft.Data.SqlClient;
 
 namespace Dalvavel.Tests;
@@ -314,6 +317,33 @@ public class CustomerCrmServiceTests
         var admin = await _svc.EnsureAdminAsync(id, "가게 " + id);
         Assert.Equal((true, 100, "가게 " + id), (admin.Found, admin.Grade, admin.Agency));
         Assert.Equal(admin, await _svc.EnsureAdminAsync(id, "다른 이름"));
+    }
+
+    [Fact]
+    public async Task GradeAdminSavesTheEditedRowsOwnAdminWhenTheGridIsSorted()
+    {
+        string a = Seed.NewId(), b = Seed.NewId();
+        await _svc.EnsureAdminAsync(a, "가가가 " + a);
+        await _svc.EnsureAdminAsync(b, "나나나 " + b);
+        using var host = new MainFormHost();
+        var form = host.Ui(() => { var f = new GradeAdminForm(_svc, _ => { }); f.Show(host.Form); return f; });
+        try
+        {
+            var grid = host.Ui(() => form.Controls.OfType<DataGridView>().Single());
+            DataGridViewRow RowOf(string id) => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == id);
+            Assert.True(host.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[0].Value == b)));
+            // Sorted by 대리점 from the last, the grid's rows no longer follow the list's order.
+            host.Ui(() =>
+            {
+                grid.Sort(grid.Columns[1], ListSortDirection.Descending);
+                RowOf(a).Cells[1].Value = "다른 대리점 " + a;
+                form.Controls.OfType<Button>().Single(c => c.Text == "저장").PerformClick();
+            });
+            Assert.True(host.WaitFor(() => form.Controls.OfType<Label>().Any(l => l.Text == "1명 저장했습니다.")));
+        }
+        finally { host.Ui(form.Close); }
+        Assert.Equal("다른 대리점 " + a, (await _svc.GetAdminAsync(a)).Agency);
+        Assert.Equal("나나나 " + b, (await _svc.GetAdminAsync(b)).Agency);
     }
 
     [Fact]

@@ -55,7 +55,7 @@ public class GradeAdminForm : Form
         if (IsDisposed) return;
         _grid.Rows.Clear();
         foreach (var a in _rows)
-            _grid.Rows.Add(a.AdminId, a.Agency, a.Grade.ToString(), a.RegDate == DateTime.MinValue ? "" : a.RegDate.ToString("yyyy-MM-dd"));
+            _grid.Rows[_grid.Rows.Add(a.AdminId, a.Agency, a.Grade.ToString(), a.RegDate == DateTime.MinValue ? "" : a.RegDate.ToString("yyyy-MM-dd"))].Tag = a;
         _status.Text = $"{_rows.Count}명 · 100 자기 대리점 · 200 전체 · 255 관리";
     }
 
@@ -65,7 +65,8 @@ public class GradeAdminForm : Form
         int saved = 0;
         for (int i = 0; i < _rows.Count && i < _grid.Rows.Count; i++)
         {
-            var a = _rows[i];
+            // Each row holds its admin in Tag, so a grid sorted by a column still saves the right one.
+            if (_grid.Rows[i].Tag is not CustomerCrmService.AdminRow a) continue;
             string agency = (_grid.Rows[i].Cells[1].Value?.ToString() ?? "").Trim();
             if (!int.TryParse(_grid.Rows[i].Cells[2].Value?.ToString(), out int grade) || grade < 0)
             {
