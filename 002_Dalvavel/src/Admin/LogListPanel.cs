@@ -209,7 +209,7 @@ public sealed class LogListPanel : Panel
 
             _rows = rows;
             _grid.Rows.Clear();
-            foreach (var r in _rows) _grid.Rows.Add(r.Cast<object>().ToArray());
+            foreach (var r in _rows) _grid.Rows[_grid.Rows.Add(r.Cast<object>().ToArray())].Tag = r;
             // Starting with no selection keeps delete disabled until rows are picked by hand.
             _grid.ClearSelection();
             // The total is fetched after the rows are shown, so the view could change before it
@@ -235,7 +235,7 @@ public sealed class LogListPanel : Panel
         if (_grouped) return;
         var picked = new List<string[]>();
         foreach (DataGridViewRow row in _grid.SelectedRows)
-            if (row.Index >= 0 && row.Index < _rows.Count) picked.Add(_rows[row.Index]);
+            if (row.Tag is string[] rec) picked.Add(rec);
         if (picked.Count == 0) return;
 
         // The preview shows at most 5 records with 3 fields each; 8 picked gives 5 lines and "… 외
