@@ -431,8 +431,7 @@ public class QnaForm : Form
         _myGrid.Columns["state"].Width = S(110);
         _myGrid.Columns["memo"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         _myGrid.ColumnHeadersDefaultCellStyle.Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold);
-        // Also fires while LoadMineAsync adds rows. ShowMineDetailAsync reads _myRows by grid row
-        // index, so the list must be replaced before the rows are rebuilt.
+        // Also fires while LoadMineAsync adds rows; ShowMineDetailAsync reads the row's Tag.
         _myGrid.SelectionChanged += async (s, e) => await ShowMineDetailAsync();
 
         // 목록을 담는 카드
@@ -492,6 +491,7 @@ public class QnaForm : Form
                 // the view below.
                 var memo = q.Memo.Replace("\r", " ").Replace("\n", " ");
                 int idx = _myGrid.Rows.Add(q.Date, q.Category.Length > 0 ? q.Category : "기타문의", state, memo);
+                _myGrid.Rows[idx].Tag = q;
                 if (q.Unread)
                 {
                     _myGrid.Rows[idx].DefaultCellStyle.ForeColor = Color.FromArgb(200, 40, 40);
@@ -509,11 +509,9 @@ public class QnaForm : Form
     async Task ShowMineDetailAsync()
     {
         if (_myGrid is null || _myView is null) return;
-        // Relies on the grid row index equalling the position in _myRows, since rows were added in
-        // list order.
-        int idx = _myGrid.CurrentRow?.Index ?? -1;
-        if (idx < 0 || idx >= _myRows.Count) return;
-        var q = _myRows[idx];
+        // Each row holds its inquiry in Tag, so a grid sorted by a column still shows the right one.
+        var row = _myGrid.CurrentRow;
+        if (row?.Tag is not DatabaseService.MyQaRow q) return;
         var sb = new StringBuilder();
         sb.AppendLine($"[보낸 문의]  {q.Date}").AppendLine();
         sb.AppendLine(q.Memo).AppendLine().AppendLine(new string('─', 60)).AppendLine();
@@ -530,10 +528,10 @@ public class QnaForm : Form
         if (q.Unread && !_previewNoRead)
         {
             await _db.MarkQnaReadAsync(q.Inx);
-            _myRows[idx] = q with { Unread = false };
-            _myGrid.Rows[idx].Cells["state"].Value = "✅ 답변 완료";
-            _myGrid.Rows[idx].DefaultCellStyle.ForeColor = Color.Black;
-            _myGrid.Rows[idx].DefaultCellStyle.Font = new Font("맑은 고딕", 9f);
+            row.Tag = q with { Unread = false };
+            row.Cells["state"].Value = "✅ 답변 완료";
+            row.DefaultCellStyle.ForeColor = Color.Black;
+            row.DefaultCellStyle.Font = new Font("맑은 고딕", 9f);
         }
     }
 
