@@ -2,11 +2,11 @@
 -- Plain T-SQL for SQL Server; the stand-in (stubs/sqlserver) builds its database from this file.
 -- The connection strings name several databases (appdb, app_db, dalvavel24_tory, presence_db,
 -- mapstore, library_db, card_db, game_db, dalvavel_gostop, app_telemetry, watch_db); the same tables
--- serve all of them. Issue 3 (tables of the Core services in src/Services) comes first; the sections
--- of later issues follow. branchplus2, branch_event and product_2012, which those services use too,
--- are defined in issue 4's section.
+-- serve all of them. The downloads and other Core-service tables come first, then the app options,
+-- the branch accounts and the admin data. branchplus2, branch_event and product_2012, which the
+-- first services use too, are defined in the branch accounts section.
 
--- ============ issue 3: downloads ============
+-- ============ downloads ============
 
 -- map download ("install monitor") log
 CREATE TABLE branch_monitor_2012 (
@@ -259,13 +259,13 @@ CREATE TABLE dbo.watch_status (
   updated_at DATETIME      NOT NULL DEFAULT GETDATE()
 );
 
--- issue 6: app options (update versions, auto-free mode)
+-- app options (update versions, auto-free mode)
 CREATE TABLE app_option (
     name   VARCHAR(60)   NOT NULL PRIMARY KEY,  -- app_version_live, app_version_test, app_required, app_startup_only, autofree_mode
     value  NVARCHAR(200) NULL
 );
 
--- issue 4: branch accounts, login, PC/IP binding, OTP, Q&A, schedule, event log, models
+-- branch accounts, login, PC/IP binding, OTP, Q&A, schedule, event log, models
 
 -- 지사(가맹점) 계정. id = 로그인 아이디. onoff: 'on' | 'off'(정지) | 'info'(branch_info 공지 표시).
 -- branch_pass 는 옛 평문 비밀번호, pass_hash 가 있으면 그쪽으로 확인한다(새로 쓰는 비밀번호는 모두 해시).
@@ -557,7 +557,7 @@ CREATE TABLE vendor_account (
   branch_name NVARCHAR(100)  NULL
 );
 
--- issue 5: admin and customer data services
+-- admin and customer data services
 -- 관리자가 바꾼 지점 이력 (정보수정 · 사용정지 · 사용재개). 명의변경 신청은 branch_change_request.
 CREATE TABLE branch_history (
   idx           INT IDENTITY PRIMARY KEY,

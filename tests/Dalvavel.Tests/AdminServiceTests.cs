@@ -6,7 +6,7 @@ using Microsoft.Data.SqlClient;
 
 namespace Dalvavel.Tests;
 
-/// <summary>Rows the account side (issue 4) writes, put in directly so the admin services have something to work on.</summary>
+/// <summary>Rows the account side writes, put in directly so the admin services have something to work on.</summary>
 internal static class Seed
 {
     const string Ops = "Server=db.example;Database=dalvavel24_tory;User Id=dalvavel24_tory;Password=<password>;TrustServerCertificate=True;Encrypt=False;Connection Timeout=10;";
