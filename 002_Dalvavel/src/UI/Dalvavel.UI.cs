@@ -526,7 +526,7 @@ namespace Dalvavel.UI
                 // precedence over focus for both color and width.
                 bool flag = input == (Control)owner.cmbDrives && owner._targetDriveHot;
                 bool flag2 = input == (Control)owner.txtSearchModel && owner._searchHot;
-                Color color = (flag ? Color.FromArgb(210, ResumeWaitSeconds, ResumeWaitSeconds) : (flag2 ? Color.FromArgb(245, 124, 0) : (focused ? MainForm.UiAccent : Color.FromArgb(172, 187, 209))));
+                Color color = (flag ? Color.FromArgb(210, 30, 30) : (flag2 ? Color.FromArgb(245, 124, 0) : (focused ? MainForm.UiAccent : Color.FromArgb(172, 187, 209))));
                 float width = (flag2 ? 3f : (flag ? 1.8f : (focused ? 1.5f : 1f)));
                 using Pen pen = new Pen(color, width);
                 e.Graphics.DrawPath(pen, path);
@@ -629,9 +629,9 @@ namespace Dalvavel.UI
                 int num = owner.Px(324);
                 // The pill rectangles are recomputed on every paint. Hover and click test against
                 // whatever the last paint stored, so they are empty until the first paint.
-                owner._guideRect = new Rectangle(rectangle.X + owner.Px(6), rectangle.Y + (rectangle.Height - owner.Px(ResumeWaitSeconds)) / 2, owner.Px(110), owner.Px(ResumeWaitSeconds));
-                owner._marketRect = new Rectangle(owner._guideRect.Right + owner.Px(6), owner._guideRect.Y, owner.Px(104), owner.Px(ResumeWaitSeconds));
-                owner._gameRect = new Rectangle(owner._marketRect.Right + owner.Px(6), owner._guideRect.Y, owner.Px(86), owner.Px(ResumeWaitSeconds));
+                owner._guideRect = new Rectangle(rectangle.X + owner.Px(6), rectangle.Y + (rectangle.Height - owner.Px(30)) / 2, owner.Px(110), owner.Px(30));
+                owner._marketRect = new Rectangle(owner._guideRect.Right + owner.Px(6), owner._guideRect.Y, owner.Px(104), owner.Px(30));
+                owner._gameRect = new Rectangle(owner._marketRect.Right + owner.Px(6), owner._guideRect.Y, owner.Px(86), owner.Px(30));
                 Rectangle rectangle2 = new Rectangle(rectangle.X + num, rectangle.Y, rectangle.Width - num, rectangle.Height);
                 if (owner._bannerImage != null)
                 {

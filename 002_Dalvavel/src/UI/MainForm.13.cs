@@ -241,7 +241,7 @@ namespace Dalvavel.UI
             this.lblTitle.ForeColor = Color.White;
             this.lblTitle.Location = new Point(15, 10);
             this.lblTitle.Name = "lblTitle";
-            this.lblTitle.Size = new Size(370, ResumeWaitSeconds);
+            this.lblTitle.Size = new Size(370, 30);
             this.lblTitle.TabIndex = 0;
             this.lblTitle.Text = "DalvaVel SmartManager";
 
@@ -347,7 +347,7 @@ namespace Dalvavel.UI
             this.btnLogout.ForeColor = Color.White;
             this.btnLogout.Location = new Point(888, 29);
             this.btnLogout.Name = "btnLogout";
-            this.btnLogout.Size = new Size(115, ResumeWaitSeconds);
+            this.btnLogout.Size = new Size(115, 30);
             this.btnLogout.TabIndex = 9;
             this.btnLogout.Text = "로그아웃";
             this.btnLogout.UseVisualStyleBackColor = false;
@@ -375,7 +375,7 @@ namespace Dalvavel.UI
             int navX = 6;
             int navY = 4;
             int navW = 100;
-            int navH = ResumeWaitSeconds;
+            int navH = 30;
             int navPad = 8;
 
             Button[] navButtons = { btnNavGini, btnNavInavi3D, btnNavInavi2D, btnNavHdkia, btnNavAtlan, btnNavTmap, btnNavCustomer, btnNavQna, btnNavNotice, btnNavReport };
@@ -443,7 +443,7 @@ namespace Dalvavel.UI
 
             this.lblServiceTitle.AutoSize = true;
             this.lblServiceTitle.Font = new Font("맑은 고딕", 10F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblServiceTitle.ForeColor = Color.FromArgb(ResumeWaitSeconds, ResumeWaitSeconds, ResumeWaitSeconds);
+            this.lblServiceTitle.ForeColor = Color.FromArgb(30, 30, 30);
             this.lblServiceTitle.Location = new Point(12, 6);
             this.lblServiceTitle.Name = "lblServiceTitle";
             this.lblServiceTitle.Size = new Size(200, 19);
@@ -477,7 +477,7 @@ namespace Dalvavel.UI
             for (int i = 0; i < 5; i++)
             {
                 Button sb = svcBtns[i];
-                sb.BackColor = Color.FromArgb(ResumeWaitSeconds, 86, 160);
+                sb.BackColor = Color.FromArgb(30, 86, 160);
                 sb.FlatAppearance.BorderSize = 0;
                 sb.FlatStyle = FlatStyle.Flat;
                 sb.Font = new Font("맑은 고딕", 9F, FontStyle.Bold, GraphicsUnit.Point);
@@ -621,7 +621,7 @@ namespace Dalvavel.UI
 
             this.lblSearchTitle.AutoSize = true;
             this.lblSearchTitle.Font = new Font("맑은 고딕", 10F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblSearchTitle.ForeColor = Color.FromArgb(ResumeWaitSeconds, ResumeWaitSeconds, ResumeWaitSeconds);
+            this.lblSearchTitle.ForeColor = Color.FromArgb(30, 30, 30);
             this.lblSearchTitle.Location = new Point(12, 13);
             this.lblSearchTitle.Name = "lblSearchTitle";
             this.lblSearchTitle.Size = new Size(160, 19);
@@ -668,7 +668,7 @@ namespace Dalvavel.UI
 
             this.lblVendorHeader.AutoSize = true;
             this.lblVendorHeader.Font = new Font("맑은 고딕", 9.5F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblVendorHeader.ForeColor = Color.FromArgb(ResumeWaitSeconds, ResumeWaitSeconds, ResumeWaitSeconds);
+            this.lblVendorHeader.ForeColor = Color.FromArgb(30, 30, 30);
             this.lblVendorHeader.Location = new Point(10, 10);
             this.lblVendorHeader.Name = "lblVendorHeader";
             this.lblVendorHeader.Size = new Size(127, 17);
@@ -730,7 +730,7 @@ namespace Dalvavel.UI
             this.dgvModels.Name = "dgvModels";
             this.dgvModels.ReadOnly = true;
             this.dgvModels.RowHeadersVisible = false;
-            this.dgvModels.RowTemplate.Height = ResumeWaitSeconds;
+            this.dgvModels.RowTemplate.Height = 30;
             this.dgvModels.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             this.dgvModels.Size = new Size(976, 230);
             this.dgvModels.TabIndex = 0;

@@ -251,7 +251,7 @@ namespace Dalvavel.UI
                     // generation, however often the check runs.
                     _productWarnGen = _pushGeneration;
                     // 짧은 용량 표식이 있으면 그것으로 보여 준다
-                    string want = !string.IsNullOrWhiteSpace(m?.MemorySize) && m.MemorySize.Trim().Length <= ResumeWaitSeconds ? m.MemorySize.Trim() : _sessionModel;
+                    string want = !string.IsNullOrWhiteSpace(m?.MemorySize) && m.MemorySize.Trim().Length <= 30 ? m.MemorySize.Trim() : _sessionModel;
                     UiPost(() => { try { new ProductMismatchToast(want, actual).ShowAtCorner(this); } catch { } });
                 }
                 return actual;

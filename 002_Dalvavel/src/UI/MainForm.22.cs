@@ -550,7 +550,7 @@ public partial class MainForm
                 // stays lit until the stop tick.
                 _searchHot = _searchNudgeTicks <= 8 ? !_searchHot : true;
                 LayoutOf(txtSearchModel).Invalidate();
-                if (_searchNudgeTicks >= ResumeWaitSeconds) StopSearchNudge();
+                if (_searchNudgeTicks >= 30) StopSearchNudge();
             };
             _searchNudgeTimer.Start();
 

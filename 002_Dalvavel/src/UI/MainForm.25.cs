@@ -33,7 +33,7 @@ public partial class MainForm : Form, IMessageFilter
         UiStyle.EnableWindowSizing(this, true, false, 8);
 
         // Custom title strip
-        _stripH = Px(ResumeWaitSeconds);
+        _stripH = Px(30);
         pnlTitleStrip = new Panel { Dock = DockStyle.Top, Height = _stripH, BackColor = UiNavyDeep };
         EnableDoubleBuffer(pnlTitleStrip);
         DfHooks.titleStrip = pnlTitleStrip;
@@ -119,9 +119,7 @@ public partial class MainForm : Form, IMessageFilter
 
         // Model list
         Color greenFill = Color.FromArgb(208, 227, 247);   // 포커스 잃어도 유지되는 부드러운 하늘색 채움
-        // ResumeWaitSeconds is used as the green channel here. Color.FromArgb throws if it falls
-        // outside 0 to 255.
-        Color greenText = Color.FromArgb(20, ResumeWaitSeconds, 45);
+        Color greenText = Color.FromArgb(20, 30, 45);
         dgvModels.EnableHeadersVisualStyles = false;
         dgvModels.BorderStyle = BorderStyle.None;
         dgvModels.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
@@ -330,7 +328,7 @@ public partial class MainForm : Form, IMessageFilter
             int sEnd = pillOk ? pill.Right : hasStrong ? s2End : titleInk;
             // The shine is skipped when the drawn text is narrower than the threshold.
             if (hasTitle && sEnd - x >= Px(QuietBlockReportGapMinutes))
-                DrawBrandShine(g, size, new RectangleF(x, y, sEnd - x, Px(ResumeWaitSeconds)));
+                DrawBrandShine(g, size, new RectangleF(x, y, sEnd - x, Px(30)));
         }
     }
 

@@ -386,7 +386,7 @@ namespace Dalvavel.UI
         // The inset is half the font height, but never less than 6 px.
         int inset = Math.Max(6, input.Font.Height / 2);
         input.Left = inset;
-        input.Width = Math.Max(Px(ResumeWaitSeconds), box.Width - inset * 2);
+        input.Width = Math.Max(Px(30), box.Width - inset * 2);
         foreach (Control control in box.Controls)
         {
           if (control is Panel adorner)

@@ -149,7 +149,7 @@ namespace Dalvavel.UI
                 if (!(cmbDrives.SelectedItem is DriveInfoModel))
                 {
                     AppendLog("[업데이트 시작] 중단 - " + truckName + "은 SD메모리가 필요합니다.");
-                    Forms.UiStyle.ShowNotice(this, "💾", "메모리 인식확인", "SD메모리가 삽입되지 않았거나 인식불량입니다. 확인하시기 바랍니다.\nSD메모리 확인 후 재시도 하시기 바랍니다.", Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, false);
+                    Forms.UiStyle.ShowNotice(this, "💾", "메모리 인식확인", "SD메모리가 삽입되지 않았거나 인식불량입니다. 확인하시기 바랍니다.\nSD메모리 확인 후 재시도 하시기 바랍니다.", Color.FromArgb(235, 150, 30), null, null, null, null, false);
                     return;
                 }
                 AppendLog($"[업데이트 시작] {truckName} 모델({_selectedModel.ModelName}) - 상용차 업데이터를 실행합니다.");
@@ -288,7 +288,7 @@ namespace Dalvavel.UI
             if (drive == null)
             {
                 AppendLog("[업데이트 시작] 중단 - 선택된 이동식 드라이브(SD/USB)가 없습니다.");
-                Forms.UiStyle.ShowNotice(this, "💾", "메모리 선택", "업데이트 데이터를 저장할 이동식 드라이브(SD/USB)가 없습니다.", Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, false);
+                Forms.UiStyle.ShowNotice(this, "💾", "메모리 선택", "업데이트 데이터를 저장할 이동식 드라이브(SD/USB)가 없습니다.", Color.FromArgb(235, 150, 30), null, null, null, null, false);
                 return;
             }
             // 4294967296 bytes is 4 GiB. A size of 0 is treated as unknown and skipped. This is
@@ -296,7 +296,7 @@ namespace Dalvavel.UI
             if (drive.TotalSizeBytes > 0L && drive.TotalSizeBytes < 4294967296L)
             {
                 AppendLog("[업데이트 시작] 경고 - 메모리 총 용량이 작습니다 (" + drive.TotalSizeFormatted + ").");
-                Forms.UiStyle.ShowNotice(this, "⚠️", "메모리 용량 부족", "업그레이드할 메모리 총 용량이 작습니다. (전체 " + drive.TotalSizeFormatted + ")\n지도 데이터가 다 들어가지 않을 수 있습니다.", Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, false);
+                Forms.UiStyle.ShowNotice(this, "⚠️", "메모리 용량 부족", "업그레이드할 메모리 총 용량이 작습니다. (전체 " + drive.TotalSizeFormatted + ")\n지도 데이터가 다 들어가지 않을 수 있습니다.", Color.FromArgb(235, 150, 30), null, null, null, null, false);
             }
 
             // Only a Gini model with a usable account is stopped, and only on Windows 7 or older.
@@ -691,7 +691,7 @@ namespace Dalvavel.UI
                                 // No owner is passed while the form is minimized.
                                 Forms.UiStyle.ShowNotice(WindowState == FormWindowState.Minimized ? null : this, "⚠️", "파인 로그인이 안 됩니다",
                                     "파인 프로그램이 아이디·비밀번호를 계속 받아 주지 않습니다.\n여러 번 다시 넣고 프로그램도 다시 켜 봤지만 안 됐습니다.\n\n본사에 자동으로 알렸습니다. 잠시 뒤 다시 해 보시거나\n전화 주세요. (" + Forms.ContactInfo.Tel + ")",
-                                    Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, true);
+                                    Color.FromArgb(235, 150, 30), null, null, null, null, true);
                                 try
                                 {
                                     _updaterService.KillUpdater(VendorCategory.FineDrive);
@@ -769,7 +769,7 @@ namespace Dalvavel.UI
                         {
                             Forms.UiStyle.ShowNotice(WindowState == FormWindowState.Minimized ? null : this, "⚠️", "지니 계정에 문제가 생겼습니다",
                                 "지니 쪽에서 이 모델의 계정을 받아 주지 않습니다\n(이 모델은 정지된 모델이거나 기타 다른 문제가 있습니다).\n\n본사에 자동으로 알렸습니다. 계정을 고친 뒤 다시 해 주시면 됩니다.\n급하시면 전화 주세요. (" + Forms.ContactInfo.Tel + ")",
-                                Color.FromArgb(235, 150, ResumeWaitSeconds), null, null, null, null, true);
+                                Color.FromArgb(235, 150, 30), null, null, null, null, true);
                             try
                             {
                                 _updaterService.KillUpdater(VendorCategory.GiniMappy);
