@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-dotnet build 002_Dalvavel/Dalvavel.UI.csproj -v q -nologo
+dotnet build Dalvavel.UI/Dalvavel.UI.csproj -v q -nologo
 bash stubs/start.sh
 trap 'bash stubs/stop.sh' EXIT
 if [ -z "${DISPLAY:-}" ]; then
@@ -16,4 +16,4 @@ cfg="${XDG_CONFIG_HOME:-$HOME/.config}/Dalvavel/settings.json"
 mkdir -p "$(dirname "$cfg")"; [ -s "$cfg" ] || echo '{}' >"$cfg"
 python3 -c 'import json, sys; p = sys.argv[1]; s = json.load(open(p, encoding="utf-8-sig")); s["PingHost"] = "127.0.0.1"
 json.dump(s, open(p, "w", encoding="utf-8"), ensure_ascii=False, indent=2)' "$cfg"
-mono 002_Dalvavel/bin/Debug/net48/Dalvavel.UI.exe "$@"
+mono Dalvavel.UI/bin/Debug/net48/Dalvavel.UI.exe "$@"

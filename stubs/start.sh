@@ -23,7 +23,7 @@ if [ ! -f "$dll" ] || [ -n "$(find "$here/sqlserver" -maxdepth 1 -name '*.cs' -n
 fi
 if ! up 1433; then
   nohup dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" \
-    "$here/../003_DalvavelCore/sql/schema.sql" --certs "$state" >"$state/run/sql.log" 2>&1 &
+    "$here/../Dalvavel.Core/sql/schema.sql" --certs "$state" >"$state/run/sql.log" 2>&1 &
   echo $! >"$state/run/sql.pid"
 fi
 if ! up 2525; then
@@ -37,7 +37,7 @@ fi
 WEB_CERT="$state/server.crt" WEB_KEY="$state/server.key" bash "$here/web/start.sh" >/dev/null
 wait_up 1433
 # The try seed (one agency-admin account, a few models; sqlserver/seed.sql), loaded again at each start.
-dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" "$here/../003_DalvavelCore/sql/schema.sql" \
+dotnet "$here/sqlserver/bin/Debug/net10.0/SqlServerStub.dll" "$state/db" "$here/../Dalvavel.Core/sql/schema.sql" \
   --seed "$here/sqlserver/seed.sql" >>"$state/run/sql.log" 2>&1 || echo "try seed not loaded; see $state/run/sql.log" >&2
 wait_up 2525
 wait_up 5900

@@ -1,4 +1,4 @@
--- Tables read or written by the Core services (003_DalvavelCore/src/Services), one CREATE TABLE each.
+-- Tables read or written by the Core services (Dalvavel.Core/src/Services), one CREATE TABLE each.
 -- Plain T-SQL for SQL Server; the stand-in (stubs/sqlserver) builds its database from this file.
 -- The connection strings name several databases (appdb, app_db, dalvavel24_tory, presence_db,
 -- mapstore, library_db, card_db, game_db, dalvavel_gostop, app_telemetry, watch_db); the same tables
