@@ -682,7 +682,7 @@ namespace Dalvavel.UI
                 using (Font font = new Font("맑은 고딕", 10f, FontStyle.Bold))
                 {
                     using Font font2 = new Font("맑은 고딕", 8.5f);
-                    using SolidBrush brush4 = new SolidBrush(Color.FromArgb(120, 140, VerifyBoxTop));
+                    using SolidBrush brush4 = new SolidBrush(Color.FromArgb(120, 140, 160));
                     using SolidBrush brush5 = new SolidBrush(Color.FromArgb(160, 176, 196));
                     StringFormat format = new StringFormat
                     {

@@ -235,7 +235,7 @@ public partial class MainForm : Form, IMessageFilter
         if (quiet && inPlace) MarkStealthRestart();
 
         updater.ApplyAndRestart(filePath, AppendLog, currentVer, serverVer.ToString(), !quiet);
-        await Task.Delay(quiet ? IdleSecondsBeforeUpdate : 1800);
+        await Task.Delay(quiet ? 600 : 1800);
         Application.Exit();
     }
 
@@ -253,7 +253,7 @@ public partial class MainForm : Form, IMessageFilter
 
         AppendLog("[공지] 관리자 안내가 있습니다.");
         var preview = AdminBranchService.StripNoticeMark(text);
-        if (preview.Length > QuietBlockReportGapMinutes) preview = preview.Substring(0, QuietBlockReportGapMinutes);
+        if (preview.Length > 92) preview = preview.Substring(0, 92);
         bool oncePerDay = AdminBranchService.IsOncePerDayNotice(text);
         // Not awaited, so the notice shows without waiting for the log.
         _ = new BranchEventService().LogAsync("notice_shown", account.Id, account.BranchName,

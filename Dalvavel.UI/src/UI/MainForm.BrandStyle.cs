@@ -172,7 +172,7 @@ public partial class MainForm : Form, IMessageFilter
         {
             // A low R+G+B sum marks a dark fill. Dark fills get lighter on hover and press, and
             // light fills get slightly darker.
-            bool strongFill = b.BackColor.R + b.BackColor.G + b.BackColor.B < IdleSecondsBeforeUpdate;  // 진한 채움 버튼(로그인=파랑 등)
+            bool strongFill = b.BackColor.R + b.BackColor.G + b.BackColor.B < 600;  // 진한 채움 버튼(로그인=파랑 등)
             b.FlatAppearance.MouseOverBackColor = strongFill ? ControlPaint.Light(b.BackColor, 0.35f) : ControlPaint.Dark(b.BackColor, 0.05f);
             b.FlatAppearance.MouseDownBackColor = strongFill ? ControlPaint.Light(b.BackColor, 0.15f) : ControlPaint.Dark(b.BackColor, 0.15f);
             b.Cursor = Cursors.Hand;
@@ -327,7 +327,7 @@ public partial class MainForm : Form, IMessageFilter
             // 글자 밑 반짝임 — 타이틀 시작에서 버전 알약 오른쪽까지.
             int sEnd = pillOk ? pill.Right : hasStrong ? s2End : titleInk;
             // The shine is skipped when the drawn text is narrower than the threshold.
-            if (hasTitle && sEnd - x >= Px(QuietBlockReportGapMinutes))
+            if (hasTitle && sEnd - x >= Px(92))
                 DrawBrandShine(g, size, new RectangleF(x, y, sEnd - x, Px(30)));
         }
     }

@@ -247,7 +247,7 @@ namespace Dalvavel.UI
 
             this.lblSubtitle.AutoSize = true;
             this.lblSubtitle.Font = new Font("맑은 고딕", 9F, FontStyle.Regular, GraphicsUnit.Point);
-            this.lblSubtitle.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.lblSubtitle.ForeColor = Color.FromArgb(180, 200, 240);
             this.lblSubtitle.Location = new Point(18, 38);
             this.lblSubtitle.Name = "lblSubtitle";
             this.lblSubtitle.Size = new Size(320, 15);
@@ -256,7 +256,7 @@ namespace Dalvavel.UI
 
             this.lblLoginId.AutoSize = true;
             this.lblLoginId.Font = new Font("맑은 고딕", 9F, FontStyle.Regular, GraphicsUnit.Point);
-            this.lblLoginId.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.lblLoginId.ForeColor = Color.FromArgb(180, 200, 240);
             this.lblLoginId.Location = new Point(571, 44);
             this.lblLoginId.Name = "lblLoginId";
             this.lblLoginId.Size = new Size(45, 15);
@@ -273,7 +273,7 @@ namespace Dalvavel.UI
 
             this.lblLoginPw.AutoSize = true;
             this.lblLoginPw.Font = new Font("맑은 고딕", 9F, FontStyle.Regular, GraphicsUnit.Point);
-            this.lblLoginPw.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.lblLoginPw.ForeColor = Color.FromArgb(180, 200, 240);
             this.lblLoginPw.Location = new Point(727, 44);
             this.lblLoginPw.Name = "lblLoginPw";
             this.lblLoginPw.Size = new Size(58, 15);
@@ -291,7 +291,7 @@ namespace Dalvavel.UI
 
             this.chkSaveId.AutoSize = true;
             this.chkSaveId.Font = new Font("맑은 고딕", 8F, FontStyle.Regular, GraphicsUnit.Point);
-            this.chkSaveId.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.chkSaveId.ForeColor = Color.FromArgb(180, 200, 240);
             this.chkSaveId.Location = new Point(610, 70);
             this.chkSaveId.Name = "chkSaveId";
             this.chkSaveId.Size = new Size(85, 19);
@@ -301,7 +301,7 @@ namespace Dalvavel.UI
 
             this.chkSavePw.AutoSize = true;
             this.chkSavePw.Font = new Font("맑은 고딕", 8F, FontStyle.Regular, GraphicsUnit.Point);
-            this.chkSavePw.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.chkSavePw.ForeColor = Color.FromArgb(180, 200, 240);
             this.chkSavePw.Location = new Point(704, 70);
             this.chkSavePw.Name = "chkSavePw";
             this.chkSavePw.Size = new Size(100, 19);
@@ -311,7 +311,7 @@ namespace Dalvavel.UI
 
             this.chkAutoLogin.AutoSize = true;
             this.chkAutoLogin.Font = new Font("맑은 고딕", 8F, FontStyle.Regular, GraphicsUnit.Point);
-            this.chkAutoLogin.ForeColor = Color.FromArgb(UrgentCheckSeconds, 200, 240);
+            this.chkAutoLogin.ForeColor = Color.FromArgb(180, 200, 240);
             this.chkAutoLogin.Location = new Point(808, 70);
             this.chkAutoLogin.Name = "chkAutoLogin";
             this.chkAutoLogin.Size = new Size(80, 19);
@@ -366,7 +366,7 @@ namespace Dalvavel.UI
             this.pnlTopNav.Controls.Add(this.btnNavNotice);
             this.pnlTopNav.Controls.Add(this.btnNavReport);
             this.pnlTopNav.Dock = DockStyle.Top;
-            this.pnlTopNav.Location = new Point(0, QuietBlockReportGapMinutes);
+            this.pnlTopNav.Location = new Point(0, 92);
             this.pnlTopNav.Name = "pnlTopNav";
             this.pnlTopNav.Size = new Size(1020, 38);
             this.pnlTopNav.TabIndex = 1;
@@ -461,10 +461,10 @@ namespace Dalvavel.UI
 
             this.lblRouterStatus.AutoSize = true;
             this.lblRouterStatus.Font = new Font("맑은 고딕", 9.5F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblRouterStatus.ForeColor = Color.FromArgb(230, QuietBlockReportGapMinutes, QuietBlockReportGapMinutes);
+            this.lblRouterStatus.ForeColor = Color.FromArgb(230, 92, 92);
             this.lblRouterStatus.Location = new Point(910, 7);
             this.lblRouterStatus.Name = "lblRouterStatus";
-            this.lblRouterStatus.Size = new Size(UpdaterAliveStartSeconds, 17);
+            this.lblRouterStatus.Size = new Size(90, 17);
             this.lblRouterStatus.TabIndex = 2;
             this.lblRouterStatus.Text = "공유기사용중";
             this.lblRouterStatus.Visible = false;
@@ -513,7 +513,7 @@ namespace Dalvavel.UI
             this.lblNotice1.AutoSize = true;
             this.lblNotice1.BackColor = Color.FromArgb(243, 247, 253);
             this.lblNotice1.Font = new Font("맑은 고딕", 9.75F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblNotice1.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
+            this.lblNotice1.ForeColor = Color.FromArgb(0, 92, 190);
             this.lblNotice1.Location = new Point(32, 24);
             this.lblNotice1.Name = "lblNotice1";
             this.lblNotice1.Size = new Size(430, 17);
@@ -523,7 +523,7 @@ namespace Dalvavel.UI
             this.lblNotice2.AutoSize = true;
             this.lblNotice2.BackColor = Color.FromArgb(243, 247, 253);
             this.lblNotice2.Font = new Font("맑은 고딕", 9.75F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblNotice2.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
+            this.lblNotice2.ForeColor = Color.FromArgb(0, 92, 190);
             this.lblNotice2.Location = new Point(32, 52);
             this.lblNotice2.Name = "lblNotice2";
             this.lblNotice2.Size = new Size(450, 17);
@@ -533,7 +533,7 @@ namespace Dalvavel.UI
             this.lblNotice3.AutoSize = true;
             this.lblNotice3.BackColor = Color.FromArgb(243, 247, 253);
             this.lblNotice3.Font = new Font("맑은 고딕", 9.75F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblNotice3.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
+            this.lblNotice3.ForeColor = Color.FromArgb(0, 92, 190);
             this.lblNotice3.Location = new Point(32, 80);
             this.lblNotice3.Name = "lblNotice3";
             this.lblNotice3.Size = new Size(500, 17);
@@ -553,8 +553,8 @@ namespace Dalvavel.UI
             this.lblNotice4.AutoSize = true;
             this.lblNotice4.BackColor = Color.FromArgb(243, 247, 253);
             this.lblNotice4.Font = new Font("맑은 고딕", 9.75F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblNotice4.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
-            this.lblNotice4.Location = new Point(QuietBlockReportGapMinutes, 62);
+            this.lblNotice4.ForeColor = Color.FromArgb(0, 92, 190);
+            this.lblNotice4.Location = new Point(92, 62);
             this.lblNotice4.Name = "lblNotice4";
             this.lblNotice4.Size = new Size(400, 17);
             this.lblNotice4.TabIndex = 3;
@@ -563,7 +563,7 @@ namespace Dalvavel.UI
             this.lblIpTitle.AutoSize = true;
             this.lblIpTitle.BackColor = Color.FromArgb(243, 247, 253);
             this.lblIpTitle.Font = new Font("맑은 고딕", 14F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblIpTitle.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
+            this.lblIpTitle.ForeColor = Color.FromArgb(0, 92, 190);
             this.lblIpTitle.Location = new Point(85, 18);
             this.lblIpTitle.Name = "lblIpTitle";
             this.lblIpTitle.Size = new Size(120, 25);
@@ -583,7 +583,7 @@ namespace Dalvavel.UI
             this.lblIpSuffix.AutoSize = true;
             this.lblIpSuffix.BackColor = Color.FromArgb(243, 247, 253);
             this.lblIpSuffix.Font = new Font("맑은 고딕", 14F, FontStyle.Bold, GraphicsUnit.Point);
-            this.lblIpSuffix.ForeColor = Color.FromArgb(0, QuietBlockReportGapMinutes, 190);
+            this.lblIpSuffix.ForeColor = Color.FromArgb(0, 92, 190);
             this.lblIpSuffix.Location = new Point(330, 18);
             this.lblIpSuffix.Name = "lblIpSuffix";
             this.lblIpSuffix.Size = new Size(65, 25);
@@ -592,7 +592,7 @@ namespace Dalvavel.UI
 
             this.picLogo.Location = new Point(330, 330);
             this.picLogo.Name = "picLogo";
-            this.picLogo.Size = new Size(360, UpdaterAliveStartSeconds);
+            this.picLogo.Size = new Size(360, 90);
             this.picLogo.SizeMode = PictureBoxSizeMode.AutoSize;
             this.picLogo.TabIndex = 7;
             this.picLogo.TabStop = false;
@@ -846,7 +846,7 @@ namespace Dalvavel.UI
             this.btnHdkia.ForeColor = Color.White;
             this.btnHdkia.Location = new Point(6, 6);
             this.btnHdkia.Name = "btnHdkia";
-            this.btnHdkia.Size = new Size(UrgentCheckSeconds, 38);
+            this.btnHdkia.Size = new Size(180, 38);
             this.btnHdkia.TabIndex = 3;
             this.btnHdkia.Text = "🚗 순정차량 바로실행";
             this.btnHdkia.UseVisualStyleBackColor = false;

@@ -371,7 +371,7 @@ namespace Dalvavel.UI
             // work switched on, a logged-in account, and at least one recent entry.
             bool verify = slot == "main" && !showContact && _recentOn && _loginAccount != null && _recent.Count > 0;
             using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(bg,
-                verify ? Color.FromArgb(20, 96, UrgentCheckSeconds) : Color.FromArgb(0, 38, 84),
+                verify ? Color.FromArgb(20, 96, 180) : Color.FromArgb(0, 38, 84),
                 verify ? Color.FromArgb(70, 165, 235) : Color.FromArgb(0, 118, 200), 35f))
                 g.FillRectangle(brush, bg);
             using (var soft = new SolidBrush(Color.FromArgb(14, 255, 255, 255)))

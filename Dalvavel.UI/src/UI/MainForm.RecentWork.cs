@@ -98,7 +98,7 @@ namespace Dalvavel.UI
                         }
                         state.Applied = true;
                         btnStartUpdate.Text = "⏳  준비 중입니다…";
-                        btnStartUpdate.BackColor = Color.FromArgb(120, 144, VerifyBoxTop);
+                        btnStartUpdate.BackColor = Color.FromArgb(120, 144, 160);
                     }
                     catch
                     {

@@ -99,7 +99,7 @@ public partial class MainForm
         {
             _btnSafeRoad = Forms.UiStyle.MakeCardButton(
                 "아이나비 안전운전", new Point(0, 0),
-                new Size((int)(UrgentCheckSeconds * this.CurrentDpi / 96f), (int)(36 * this.CurrentDpi / 96f)),
+                new Size((int)(180 * this.CurrentDpi / 96f), (int)(36 * this.CurrentDpi / 96f)),
                 Color.FromArgb(228, 238, 250));
             _btnSafeRoad.Font = new Font("맑은 고딕", 9f, FontStyle.Bold);
             _btnSafeRoad.ForeColor = Color.FromArgb(210, 35, 40);

@@ -382,7 +382,7 @@ namespace Dalvavel.UI
         if (!(input.Parent is Panel box))
           return;
         box.Left = left;
-        box.Width = Math.Max(Px(QuietBlockReportGapMinutes), width);
+        box.Width = Math.Max(Px(92), width);
         // The inset is half the font height, but never less than 6 px.
         int inset = Math.Max(6, input.Font.Height / 2);
         input.Left = inset;

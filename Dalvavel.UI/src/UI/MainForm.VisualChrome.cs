@@ -12,7 +12,7 @@ public partial class MainForm
 {
     // ── 공용 치수·상수 ──
     private const int ResumeWaitSeconds = 30;                 // 업데이터 종료 뒤 카드 쓰기 멎음 대기(초)
-    private const int QuietBlockReportGapMinutes = 92;        // 헤더 높이(상단 메뉴 띠 Y)와 같은 수; 파랑 글자색 G 값으로도 쓴다
+    private const int QuietBlockReportGapMinutes = 92;
     private const int IdleSecondsBeforeUpdate = 600;          // 마지막 입력 뒤 조용한 업데이트까지(초, 기본값)
     private const int VerifyBoxHeight = 86;
     private const int VerifyBoxTop = 160;

@@ -238,7 +238,7 @@ namespace Dalvavel.UI
                 AppendLog("[순정형지니] " + label + " - UpdateCenter 실행 준비...");
                 // Leftover updater processes are killed before the new launch.
                 ExternalUpdaterService.KillAllExistingUpdaters(leaveIe: false, andBrowser: false);
-                await Task.Delay(IdleSecondsBeforeUpdate);
+                await Task.Delay(600);
                 // When no drive is selected, this falls back to the first usable removable drive.
                 // Its Name "E:\" becomes "E".
                 string text = (cmbDrives.SelectedItem as DriveInfoModel)?.DriveLetter ?? "";
