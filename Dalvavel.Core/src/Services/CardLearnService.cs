@@ -166,8 +166,8 @@ ORDER BY CASE WHEN card_key LIKE '%\_info.txt' ESCAPE '\' THEN 1 ELSE 0 END,
         // The generic-key guard throws before any connection is opened.
         using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync();
-        // A reject or hold for one model must not remove another model's approval. If the key is approved
-        // for a different model, the method returns without writing anything.
+        // A reject or hold for one model must not remove another model's approval. If the key is
+        // approved for a different model, the method returns without writing anything.
         if (state != 'a')
         {
             // 쉴드: 반려가 다른 모델의 승인 연결을 끊지 않게

@@ -1725,7 +1725,8 @@ public sealed class BranchAdminPanel : Panel
         btnRestore.Click += async (s, e) =>
         {
             if (grid.SelectedRows.Count == 0) return;
-            // Each row holds its branch in Tag, so a grid sorted by a column still restores the right one.
+            // Each row holds its branch in Tag, so a grid sorted by a column still restores the
+            // right one.
             var picked = grid.SelectedRows[0];
             if (picked.Tag is not AdminBranchService.RetiredRow r) return;
             if (!UiStyle.ShowConfirm(dlg, "↩  복원", UiStyle.Warning,

@@ -65,7 +65,8 @@ public class GradeAdminForm : Form
         int saved = 0;
         for (int i = 0; i < _rows.Count && i < _grid.Rows.Count; i++)
         {
-            // Each row holds its admin in Tag, so a grid sorted by a column still saves the right one.
+            // Each row holds its admin in Tag, so a grid sorted by a column still saves the right
+            // one.
             if (_grid.Rows[i].Tag is not CustomerCrmService.AdminRow a) continue;
             string agency = (_grid.Rows[i].Cells[1].Value?.ToString() ?? "").Trim();
             if (!int.TryParse(_grid.Rows[i].Cells[2].Value?.ToString(), out int grade) || grade < 0)

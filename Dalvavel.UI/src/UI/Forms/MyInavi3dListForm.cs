@@ -214,7 +214,8 @@ namespace Dalvavel.UI.Forms
             // 지금 골라 둔 줄 — 없으면 null
             Inavi3dOwned? CurrentRow()
             {
-                // Each row holds its entry in Tag, so a sorted grid still gives the row's own entry.
+                // Each row holds its entry in Tag, so a sorted grid still gives the row's own
+                // entry.
                 return grid.CurrentRow?.Tag is Inavi3dOwned t ? t : null;
             }
 

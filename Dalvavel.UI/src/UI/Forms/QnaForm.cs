@@ -509,7 +509,8 @@ public class QnaForm : Form
     async Task ShowMineDetailAsync()
     {
         if (_myGrid is null || _myView is null) return;
-        // Each row holds its inquiry in Tag, so a grid sorted by a column still shows the right one.
+        // Each row holds its inquiry in Tag, so a grid sorted by a column still shows the right
+        // one.
         var row = _myGrid.CurrentRow;
         if (row?.Tag is not DatabaseService.MyQaRow q) return;
         var sb = new StringBuilder();
