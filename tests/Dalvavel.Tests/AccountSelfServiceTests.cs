@@ -94,6 +94,7 @@ public class AccountSelfServiceTests
     public async Task TheFindPanelsTemporaryPasswordLogsIn()
     {
         await UseMailStandIn();
+        string other = await MainFormHost.NewApprovedBranchAsync();
         string id = await MainFormHost.NewApprovedBranchAsync();
         using var host = new MainFormHost();
         host.Ui(() =>
@@ -104,10 +105,38 @@ public class AccountSelfServiceTests
         });
         var blk = host.Get<object>("_fpVerify");
         Verify(host, host.Ui(() => Field<TextBox>(blk, "Code").Parent!.Parent!), () => Field<TextBox>(blk, "Code"));
-        Click(host, host.Ui(() => Find<Button>(host.Get<Panel>("_pnlFind"), b => b.Text.Contains("임시 비밀번호"))));
+        var issue = host.Ui(() => Find<Button>(host.Get<Panel>("_pnlFind"), b => b.Text.Contains("임시 비밀번호")));
+        // Verified for id, then the ID box changed to another branch: no password for that branch.
+        host.Ui(() => host.Get<TextBox>("_fpId").Text = other);
+        Click(host, issue);
+        Assert.Equal("", CloseNotice(host));
+        host.Ui(() => host.Get<TextBox>("_fpId").Text = id);
+        Click(host, issue);
         string temp = CloseNotice(host);
         Assert.NotEqual("", temp);
         host.LogIn(id, temp);
+    }
+
+    [Fact]
+    public async Task TheFindPanelsIdSearchNamesOnlyTheIdOfTheVerifiedAddress()
+    {
+        await UseMailStandIn();
+        await MainFormHost.NewApprovedBranchAsync();   // another branch with the same phone and president
+        string id = await MainFormHost.NewApprovedBranchAsync();
+        using var host = new MainFormHost();
+        host.Ui(() =>
+        {
+            host.Get<Button>("btnSvcFindIdPw").PerformClick();
+            host.Get<TextBox>("_fiPhone").Text = "01055500101";
+            host.Get<TextBox>("_fiPresident").Text = "홍길동";
+            Field<EmailInput>(host.Get<object>("_fiVerify"), "MailInput").Address = id + "@shop.example";
+        });
+        var blk = host.Get<object>("_fiVerify");
+        Verify(host, host.Ui(() => Field<TextBox>(blk, "Code").Parent!.Parent!), () => Field<TextBox>(blk, "Code"));
+        Click(host, host.Ui(() => Find<Button>(host.Get<Panel>("_pnlFind"), b => b.Text.Contains("아이디 찾기"))));
+        CloseNotice(host);
+        // The one ID found is handed to the password card.
+        Assert.True(host.WaitFor(() => host.Ui(() => host.Get<TextBox>("_fpId").Text) == id), "the verified branch's ID was not the one found");
     }
 
     [Fact]
@@ -122,6 +151,36 @@ public class AccountSelfServiceTests
         host.Ui(() => Find<CheckBox>(settings, c => c.Text == "최근 작업 표시").Checked = want);
         Click(host, host.Ui(() => Find<Button>(settings, b => b.Text == "저  장")));
         Assert.True(host.WaitFor(() => host.Get<bool>("_recentOn") == want), "the side art did not take the saved setting");
+    }
+
+    [Fact]
+    public async Task TheSideArtBesideTheModelListShowsTheBranchsRecentWork()
+    {
+        string id = await MainFormHost.NewApprovedBranchAsync();
+        using (var conn = new SqlConnection(TestDb.Connection))
+        {
+            await conn.OpenAsync();
+            // a model of the list, and one that has left it since
+            using var cmd = new SqlCommand("INSERT INTO branch_event (branch_id, kind, target, ok) VALUES (@id, 'install', N'[르노] QM6 순정 T-MAP', 1), (@id, 'install', N'[단종] 옛 모델', 1)", conn);
+            cmd.Parameters.AddWithValue("@id", id);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        var store = new AppSettingsService();
+        var settings = store.Load();
+        settings.RecentWork = true;
+        store.Save(settings);
+        using var host = new MainFormHost();
+        host.LogIn(id, "first-pw1");
+        Assert.True(host.WaitFor(() => host.Get<List<DatabaseService.RecentModel>>("_recent").Count > 0), "the recent work was not loaded");
+        var art = host.Get<Panel>("_sideArt");
+        var rows = host.Get<List<(System.Drawing.Rectangle, int)>>("_recentRects");
+        // Each row that has slid in leaves its click area.
+        Assert.True(host.WaitFor(() => host.Ui(() =>
+        {
+            using var bmp = new System.Drawing.Bitmap(art.Width, art.Height);
+            art.DrawToBitmap(bmp, art.ClientRectangle);
+            return rows.Count == 2;
+        })), "the recent work was not drawn");
     }
 
     [Fact]

@@ -529,7 +529,7 @@ public partial class MainForm : Form, IMessageFilter
 			}
 		}
 
-	// 아이디 찾기 탭의 자가검증: 전화번호·대표자와 일치하는 지점이 있어야 인증번호를 보낸다.
+	// 아이디 찾기 탭의 자가검증: 전화번호·대표자와 인증 주소가 모두 맞는 지점이 있어야 인증번호를 보낸다.
 	private async Task<bool> VerifyFindIdInfoAsync()
 		{
 			if (_fiPhone.Text.Trim() == "" || _fiPresident.Text.Trim() == "")
@@ -537,9 +537,9 @@ public partial class MainForm : Form, IMessageFilter
 				UiStyle.ShowNotice(this, "⚠️", "아이디 찾기", "위의 전화번호와 대표자를 먼저 입력하세요.", Color.FromArgb(235, 150, 30));
 				return false;
 			}
-			if ((await _dbService.FindBranchIdsAsync(_fiPhone.Text, _fiPresident.Text)).Count == 0)
+			if ((await FindOwnBranchIdsAsync()).Count == 0)
 			{
-				UiStyle.ShowNotice(this, "⚠️", "등록된 정보와 다릅니다", "입력한 전화번호·대표자와 일치하는 지점이 없습니다.\n다시 확인해 주세요.", Color.FromArgb(235, 150, 30));
+				UiStyle.ShowNotice(this, "⚠️", "등록된 정보와 다릅니다", "입력한 전화번호·대표자·인증 주소와 일치하는 지점이 없습니다.\n다시 확인해 주세요.", Color.FromArgb(235, 150, 30));
 				return false;
 			}
 			return true;

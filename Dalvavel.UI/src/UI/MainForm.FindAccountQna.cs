@@ -21,7 +21,7 @@ public partial class MainForm : Form, IMessageFilter
         btn.Enabled = false;
         try
         {
-            var ids = await _dbService.FindBranchIdsAsync(_fiPhone.Text, _fiPresident.Text);
+            var ids = await FindOwnBranchIdsAsync();
             if (ids.Count == 0)
             {
                 UiStyle.ShowNotice(this, "⚠️", "아이디 찾기",
@@ -88,6 +88,18 @@ public partial class MainForm : Form, IMessageFilter
         return dlg.DialogResult == DialogResult.OK ? selected : null;
     }
 
+    // 전화번호·대표자가 맞는 아이디 가운데 인증 칸의 이메일(문자면 휴대폰)이 등록된 것과 같은 아이디만.
+    private async Task<List<string>> FindOwnBranchIdsAsync()
+    {
+        bool bySms = _fiVerify.Channel == FormMailService.CodeChannel.Sms;
+        var own = new List<string>();
+        foreach (var id in await _dbService.FindBranchIdsAsync(_fiPhone.Text, _fiPresident.Text))
+            if (bySms ? await _dbService.BranchPhoneMatchesAsync(id, _fiVerify.Email.Text)
+                      : await _dbService.BranchEmailMatchesAsync(id, _fiVerify.Email.Text))
+                own.Add(id);
+        return own;
+    }
+
     private async Task<bool> VerifyFindPwInfoAsync()
     {
         if (_fpId.Text.Trim() == "")
@@ -123,6 +135,8 @@ public partial class MainForm : Form, IMessageFilter
         btn.Enabled = false;
         try
         {
+            // 인증한 주소가 지금 칸의 아이디에 등록된 것인지 다시 본다(인증 뒤 아이디를 바꾼 경우).
+            if (!await VerifyFindPwInfoAsync()) return;
             var pw = await _dbService.IssueTempPasswordAsync(_fpId.Text);
             if (pw is not null)
             {
