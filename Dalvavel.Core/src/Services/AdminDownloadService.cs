@@ -42,7 +42,7 @@ public class AdminDownloadService
     /// <summary>조회 건수 드롭다운.</summary>
     public static readonly int[] RowLimits = { 300, 1000, 3000, 10000 };
 
-    private readonly string _connectionString = "Server=db.example;Database=appdb;User Id=appuser;Password=<password>;TrustServerCertificate=False;Encrypt=False;Connection Timeout=10;";
+    private readonly string _connectionString = "Server=db.example;Database=appdb;User Id=appuser;Password=<password>;TrustServerCertificate=False;Encrypt=True;Connection Timeout=10;";
 
     /// <summary>
     /// 검색 범위 — "" 면 전 지점, 값이 있으면 해당 branch_ad 로 한정한다.

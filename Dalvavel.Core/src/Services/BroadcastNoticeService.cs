@@ -15,7 +15,7 @@ namespace Dalvavel.Core.Services
         ///   ad="" → 기존 그대로(전 지점).
         ///   ad="navi" 등 → 자기 그룹 것만.
         private readonly string _scopeAd;
-        private readonly string _connectionString = "Server=db.example;Database=<database>;User Id=<user>;Password=<password>;TrustServerCertificate=False;Encrypt=False;Connection Timeout=10;";
+        private readonly string _connectionString = "Server=db.example;Database=<database>;User Id=<user>;Password=<password>;TrustServerCertificate=False;Encrypt=True;Connection Timeout=10;";
 
         public BroadcastNoticeService(string scopeAd = "") { _scopeAd = (scopeAd ?? "").Trim(); }
         public bool IsScoped => _scopeAd.Length > 0;

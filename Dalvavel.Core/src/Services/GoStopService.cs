@@ -44,7 +44,7 @@ CREATE TABLE dalvavel_gs_action (
     public sealed record Act(int Seq, int Seat, string Json);
     public sealed record Polled(List<Act> Actions, int Status, int OppSeenAgo, string? Result);
     public sealed record RankRow(string Id, string Name, int Money, int Wins, int Losses);
-    private readonly string _cs = "Server=db.dalvavel.example;Database=dalvavel_gostop;User Id=dalvavel_app;Password=<password>;TrustServerCertificate=True;Encrypt=False;Connection Timeout=10;";
+    private readonly string _cs = "Server=db.dalvavel.example;Database=dalvavel_gostop;User Id=dalvavel_app;Password=<password>;TrustServerCertificate=False;Encrypt=True;Connection Timeout=10;";
 
     private static string Cut(string s, int n) => string.IsNullOrEmpty(s) ? "" : s.Length <= n ? s : s[..n];
 

@@ -4,7 +4,7 @@ namespace Dalvavel.Core.Services;
 /// <summary>공지사항 — 직접 dalvavel_notice 테이블.</summary>
 public class NoticeService
 {
-    const string ConnectionString = "Server=db.example;Database=appdb;User Id=app_user;Password=<password>;TrustServerCertificate=True;Encrypt=False;Connection Timeout=12;";
+    const string ConnectionString = "Server=db.example;Database=appdb;User Id=app_user;Password=<password>;TrustServerCertificate=False;Encrypt=True;Connection Timeout=12;";
 
     // board: 게시판 구분(기본 "notice"), keyword: 제목/본문에 그 단어가 든 글만 (검색)
     public async Task<List<NoticePost>> ListAsync(string board, string? keyword = null)
