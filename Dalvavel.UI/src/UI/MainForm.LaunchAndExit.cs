@@ -243,6 +243,8 @@ public partial class MainForm : Form, IMessageFilter
             _runningFlowAt = DateTime.Now;
         }
 
+        // 기다리는 동안 다시 누른 시작도 막히도록 바쁨 표시는 기다리기 전에 건다.
+        _installFlowBusy = true;
         // 방금 업데이터를 끝냈다면 그 정리가 끝나도록, 업데이터 종료 후 2.5초까지는 기다린 뒤 시작한다.
         try
         {
@@ -258,7 +260,6 @@ public partial class MainForm : Form, IMessageFilter
         {
         }
 
-        _installFlowBusy = true;
         _jobSeq++;
         // 시작하는 동안 버튼을 잠근다.
         var busyUi = BeginStartButtonBusy();
