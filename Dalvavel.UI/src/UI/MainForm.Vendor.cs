@@ -108,7 +108,7 @@ public partial class MainForm
                 {
                     if (d.DriveType != System.IO.DriveType.Removable || !d.IsReady) continue;
                     char dl = char.ToUpperInvariant(d.Name[0]);
-                    bool isTarget = Dalvavel.Core.Services.MemoryCardAnalyzer.IsInavi(dl);
+                    bool isTarget = dl == letter || Dalvavel.Core.Services.MemoryCardAnalyzer.IsInavi(dl);
                     bool isWatchedStorage = dl != letter
                         && Dalvavel.Core.Services.SwitchScanService.Instance.GetWatchedLetters().Contains(dl);
                     bool isNaviExtraWatched = dl != letter
@@ -163,7 +163,7 @@ public partial class MainForm
             _slowCheckPaused = false;
             if (slowWins.Count > 0)
             {
-                var target = slowWins.FirstOrDefault(x => Dalvavel.Core.Services.MemoryCardAnalyzer.IsInavi(x.Letter));
+                var target = slowWins.FirstOrDefault(x => x.Letter == letter);
                 if (target != default)
                 {
                     letter = target.Letter;
