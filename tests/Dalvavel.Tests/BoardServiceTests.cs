@@ -1,5 +1,8 @@
+using System.Reflection;
+using System.Windows.Forms;
 using Dalvavel.Core.Models;
 using Dalvavel.Core.Services;
+using Dalvavel.UI.Forms;
 
 namespace Dalvavel.Tests;
 
@@ -128,6 +131,25 @@ public class BoardServiceTests
         Assert.Equal((1, false), (hidden.Downloads, hidden.Active));
         await svc.DeleteAsync(a);
         Assert.Null(await svc.GetAsync(a));
+    }
+
+    [Fact]
+    public async Task AWebhardSearchInTheProgramDisposesTheCardsItReplaces()
+    {
+        var id = await MainFormHost.NewApprovedBranchAsync();
+        await new WebhardService().InsertAsync(id, "시험점", "카드 " + id, null, null, null, null);
+        using var host = new MainFormHost();
+        host.LogIn(id, "first-pw1");
+        host.Ui(() => host.Get<Button>("btnNavAtlan").PerformClick());
+        WebhardForm? wh = null;
+        Assert.True(host.WaitFor(() => (wh = (host.Get<Dictionary<string, Form>>("_menuTabs").TryGetValue("webhard", out var f) ? f : null) as WebhardForm) != null));
+        T Field<T>(string name) => (T)typeof(WebhardForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(wh)!;
+        var cards = Field<FlowLayoutPanel>("_cards");
+        Control? card = null;
+        Assert.True(host.WaitFor(() => (card = host.Ui(() => cards.Controls.Cast<Control>()
+            .FirstOrDefault(c => c.Controls.Cast<Control>().Any(l => l.Text == "카드 " + id)))) != null), "the branch's card is not listed");
+        host.Ui(() => { Field<TextBox>("_search").Text = id; Field<Button>("_searchBtn").PerformClick(); });
+        Assert.True(host.WaitFor(() => host.Ui(() => card!.IsDisposed)), "the replaced card was not disposed");
     }
 
     [Fact]

@@ -435,7 +435,9 @@ public class WebhardForm : Form
             : $"올라온 자료  {_all.Count}건";
 
         _cards.SuspendLayout();
+        var old = _cards.Controls.Cast<Control>().ToList();
         _cards.Controls.Clear();
+        foreach (var c in old) c.Dispose();
         int w = _body.ClientSize.Width - _body.Padding.Left - _body.Padding.Right
                 - SystemInformation.VerticalScrollBarWidth;
         if (w < S(320)) w = S(320);
