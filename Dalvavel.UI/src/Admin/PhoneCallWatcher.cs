@@ -297,8 +297,9 @@ static class PhoneCallWatcher
                 lock (_rows)
                 {
                     if (!_rows.Add(row)) continue;
-                    if (_rows.Count > 400) _rows.Clear();
                     if (!_primed) continue;
+                    // 비운 뒤에는 다음 바퀴가 알림 칸에 남은 줄을 다시 외운다(옛 전화를 새로 알리지 않게).
+                    if (_rows.Count > 400) { _rows.Clear(); _primed = false; }
                 }
                 var name = NameOf(item, row);
                 if (name.Length > 0) return name;
