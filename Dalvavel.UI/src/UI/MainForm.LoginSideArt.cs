@@ -207,7 +207,7 @@ namespace Dalvavel.UI
             _sideArtWidth = w;
             art.Resize += (_, __) => art.Invalidate();
             DrawSideArt(art);
-            art.Paint += (__, e) => DrawSideArt(e.Graphics, art.ClientSize, false);
+            art.Paint += (__, e) => DrawSideArt(e.Graphics, art.ClientSize, false, "main");
             HookRecentWork(art);
             pnlMainBody.Controls.Add(art);
             EnableDoubleBuffer(art);

@@ -387,10 +387,10 @@ namespace Dalvavel.UI
                     }
                     // The install count is added only when a model was installed more than once.
                     string info = RecentWhen(it.Last) + (it.Count > 1 ? $" · {it.Count}번" : "");
-                    // Device info is shown only when MemoryVer has more than four characters. A
-                    // ".ver" suffix is dropped and the last seven characters are kept:
-                    // "ABCDEFGHIJ.ver" shows as "…DEFGHIJ".
-                    if (it.MemoryVer.Length > 4)
+                    // Device info is shown only when MemoryVer has more than four characters; a model
+                    // no longer in the list has none. A ".ver" suffix is dropped and the last seven
+                    // characters are kept: "ABCDEFGHIJ.ver" shows as "…DEFGHIJ".
+                    if ((it.MemoryVer?.Length ?? 0) > 4)
                     {
                         string device = it.MemoryVer.EndsWith(".ver", StringComparison.OrdinalIgnoreCase)
                             ? it.MemoryVer.Substring(0, it.MemoryVer.Length - 4)
