@@ -223,7 +223,7 @@ public partial class MainForm
             }
         }
 
-        else if (!allowAutoDrive && IsCardAutoSyncStart)
+        if (!allowAutoDrive && IsCardAutoSyncStart)
         {
             try
             {
