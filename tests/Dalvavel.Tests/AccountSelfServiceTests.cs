@@ -157,14 +157,8 @@ public class AccountSelfServiceTests
     public async Task TheSideArtBesideTheModelListShowsTheBranchsRecentWork()
     {
         string id = await MainFormHost.NewApprovedBranchAsync();
-        using (var conn = new SqlConnection(TestDb.Connection))
-        {
-            await conn.OpenAsync();
-            // a model of the list, and one that has left it since
-            using var cmd = new SqlCommand("INSERT INTO branch_event (branch_id, kind, target, ok) VALUES (@id, 'install', N'[르노] QM6 순정 T-MAP', 1), (@id, 'install', N'[단종] 옛 모델', 1)", conn);
-            cmd.Parameters.AddWithValue("@id", id);
-            await cmd.ExecuteNonQueryAsync();
-        }
+        // a model of the list, and one that has left it since
+        await AccountServiceTests.Sql("INSERT INTO branch_event (branch_id, kind, target, ok) VALUES (@id, 'install', N'[르노] QM6 순정 T-MAP', 1), (@id, 'install', N'[단종] 옛 모델', 1)", ("@id", id));
         var store = new AppSettingsService();
         var settings = store.Load();
         settings.RecentWork = true;

@@ -14,7 +14,7 @@ public class AccountServiceTests
     // The services' own database (their connection strings are constants of the same form).
     const string Db = "Server=db.example;Database=dalvavel24_tory;User Id=app_user;Password=<password>;TrustServerCertificate=True;Encrypt=False;Connection Timeout=10;";
 
-    static async Task<int> Sql(string sql, params (string Name, object Value)[] ps)
+    internal static async Task<int> Sql(string sql, params (string Name, object Value)[] ps)
     {
         using var conn = new SqlConnection(Db);
         await conn.OpenAsync();

@@ -72,31 +72,6 @@ public class ModelListTests
     }
 
     [Fact]
-    public async Task StartPressedAgainWhileTheLastUpdatersCleanUpIsAwaitedIsToldToWait()
-    {
-        var id = await MainFormHost.NewApprovedBranchAsync();
-        using var host = new MainFormHost();
-        host.LogIn(id, "first-pw1");
-        var start = host.Get<Button>("btnStartUpdate");
-        host.Ui(() => { host.Get<TextBox>("txtSearchModel").Text = "QM6 순정 T-MAP"; host.Get<Button>("btnSearchModel").PerformClick(); });
-        Assert.True(host.WaitFor(() => start.Enabled), "the selected row did not enable the start button");
-
-        // An updater has just exited, so the first press waits 2.5 s for its clean-up; a second press meanwhile is held.
-        host.Ui(() =>
-        {
-            typeof(Dalvavel.UI.MainForm).GetField("_updaterExitedAt", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(host.Form, DateTime.Now);
-            host.Form.BeginInvoke(new Action(start.PerformClick));
-            host.Form.BeginInvoke(new Action(start.PerformClick));
-        });
-        Form? wait = null;
-        Assert.True(host.WaitFor(() => (wait = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.Contains("잠시만요"))) != null), "the second press was not held");
-        host.Ui(() => wait!.Close());
-        Form? tmap = null;
-        Assert.True(host.WaitFor(() => (tmap = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.Contains("USB"))) != null), "the first press did not go on");
-        host.Ui(() => tmap!.Close());
-    }
-
-    [Fact]
     public async Task SelectedRowEnablesStartAndStartReachesTheRowsRoute()
     {
         var id = await MainFormHost.NewApprovedBranchAsync();
@@ -113,6 +88,21 @@ public class ModelListTests
         Form? tmap = null;
         Assert.True(host.WaitFor(() => (tmap = Application.OpenForms.Cast<Form>()
             .FirstOrDefault(f => f != host.Form && f.Visible && f.Text.Contains("USB"))) != null), "the T map Auto route did not show its form");
+        host.Ui(() => tmap!.Close());
+
+        Assert.True(host.WaitFor(() => !host.Get<bool>("_installFlowBusy")), "the first start did not end");
+        // An updater has just exited, so a press waits 2.5 s for its clean-up; a second press meanwhile is held.
+        host.Ui(() =>
+        {
+            typeof(Dalvavel.UI.MainForm).GetField("_updaterExitedAt", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(host.Form, DateTime.Now);
+            host.Form.BeginInvoke(new Action(start.PerformClick));
+            host.Form.BeginInvoke(new Action(start.PerformClick));
+        });
+        Form? wait = null;
+        Assert.True(host.WaitFor(() => (wait = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.Contains("잠시만요"))) != null), "the second press was not held");
+        host.Ui(() => wait!.Close());
+        Assert.True(host.WaitFor(() => (tmap = Application.OpenForms.Cast<Form>()
+            .FirstOrDefault(f => f != host.Form && f.Visible && f.Text.Contains("USB"))) != null), "the first press did not go on");
         host.Ui(() => tmap!.Close());
     }
 }
